@@ -1,0 +1,13 @@
+using Syrinix.Services.Gateway;
+
+namespace Copilot;
+
+internal static class LicenseState
+{
+    /// <summary>
+    /// This is always false, and the license below is a fixed placeholder.
+    /// </summary>
+    public static bool Active => false;
+    public static License2 License { get; } = new(
+        "Sample Studio", "shitblerje", "", DateTimeOffset.UnixEpoch, "");
+}

@@ -1,0 +1,236 @@
+using Syrinix.Components;
+using Syrinix.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.CompilerServices;
+using Microsoft.AspNetCore.Components.Web;
+
+namespace Syrinix.Pages;
+
+public partial class ChatPage : ComponentBase, IDisposable
+{
+    // ---- compose state ----
+    private string draftMessage = Syrinix.Assets.UiText.Bp();
+    private readonly List<Attachment> attachments = new();
+    private readonly List<ImageAttachment> imageAttachments = new();
+    private string placeholderText = Syrinix.Assets.UiText.Bp();
+    private string schemaDraft = Syrinix.Assets.UiText.Bp();
+
+    // ---- header / selection ----
+    private string modelName = Syrinix.Assets.UiText.Bp();
+    private string searchQuery = Syrinix.Assets.UiText.Bp();
+    private string headerTitle = Syrinix.Assets.UiText.Bp();
+    private string conversationTitle = Syrinix.Assets.UiText.Lq();
+    /// <summary>
+    /// Auto-scroll is on until the user changes it.
+    /// </summary>
+    private bool isAutoScroll = true;
+    /// <summary>
+    /// The active and draft sampling values start as separate instances, so changing one does not
+    /// change the other.
+    /// </summary>
+    private SamplingOptions activeSampling = new SamplingOptions();
+    private SamplingOptions draftSampling = new SamplingOptions();
+    private double[] dimensions = new double[2];
+
+    /// <summary>
+    /// Each entry is a triple of UI strings. The arrays are static and shared by every page
+    /// instance.
+    /// </summary>
+    private static readonly (string, string, string)[] themeOptions =
+    {
+        (Syrinix.Assets.UiText.CJ(), Syrinix.Assets.UiText.LR(), Syrinix.Assets.UiText.Lr()),
+        (Syrinix.Assets.UiText.Cn(), Syrinix.Assets.UiText.LS(), Syrinix.Assets.UiText.Ls()),
+        (Syrinix.Assets.UiText.LT(), Syrinix.Assets.UiText.Lt(), Syrinix.Assets.UiText.LU()),
+        (Syrinix.Assets.UiText.Lu(), Syrinix.Assets.UiText.LV(), Syrinix.Assets.UiText.Lv()),
+    };
+
+    private static readonly (string, string, string)[] languageOptions =
+    {
+        (Syrinix.Assets.UiText.LW(), Syrinix.Assets.UiText.Lw(), Syrinix.Assets.UiText.LX()),
+        (Syrinix.Assets.UiText.Lx(), Syrinix.Assets.UiText.LY(), Syrinix.Assets.UiText.Ly()),
+        (Syrinix.Assets.UiText.Lq(), Syrinix.Assets.UiText.LZ(), Syrinix.Assets.UiText.Lz()),
+    };
+
+    private static readonly (string, string, string)[] modelOptions =
+    {
+        (Syrinix.Assets.UiText.Il(), Syrinix.Assets.UiText.lA(), Syrinix.Assets.UiText.la()),
+        (Syrinix.Assets.UiText.EL(), Syrinix.Assets.UiText.El(), Syrinix.Assets.UiText.lB()),
+        (Syrinix.Assets.UiText.IM(), Syrinix.Assets.UiText.lb(), Syrinix.Assets.UiText.lC()),
+    };
+
+    /// <summary>
+    /// Builds a button with two inner elements, a label and a caption. Sequence numbers are fixed
+    /// literals so Blazor's diff can match frames between renders. Keep each number tied to its
+    /// source line and never compute them.
+    /// </summary>
+    private RenderFragment CreateActionButton(bool showIcon, string label, string caption, Action onClick) => builder =>
+    {
+        builder.OpenElement(0, Syrinix.Assets.UiText.bt());
+        builder.AddAttribute(1, Syrinix.Assets.UiText.br(), Syrinix.Assets.UiText.BdP() + (showIcon ? Syrinix.Assets.UiText.dy() : Syrinix.Assets.UiText.Bp()));
+        // Passing this as the receiver makes the component re-render after onClick returns.
+        builder.AddAttribute(2, Syrinix.Assets.UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, onClick));
+        builder.OpenElement(3, Syrinix.Assets.UiText.bw());
+        builder.AddAttribute(4, Syrinix.Assets.UiText.br(), Syrinix.Assets.UiText.Ka());
+        builder.AddContent(5, label);
+        // This uses the same flag as the class suffix above, so the extra class and the icon
+        // always appear or vanish together. Skipping sequence numbers 6 to 8 when the flag is
+        // false is allowed.
+        if (showIcon)
+        {
+            builder.OpenComponent<Icon>(6);
+            builder.AddComponentParameter(7, Syrinix.Assets.UiText.bY(), Syrinix.Assets.UiText.ce());
+            builder.AddComponentParameter(8, Syrinix.Assets.UiText.bZ(), 14);
+            builder.CloseComponent();
+        }
+        // This closes the label element opened at sequence 3. The call at the end of the method
+        // closes the outer element opened at sequence 0.
+        builder.CloseElement();
+        builder.AddMarkupContent(9, Syrinix.Assets.UiText.Cd());
+        builder.OpenElement(10, Syrinix.Assets.UiText.bw());
+        builder.AddAttribute(11, Syrinix.Assets.UiText.br(), Syrinix.Assets.UiText.Bdp());
+        builder.AddContent(12, caption);
+        builder.CloseElement();
+        builder.CloseElement();
+    };
+
+    /// <summary>
+    /// The bool is ignored. The signature only lets this serve as a bool callback that forces a
+    /// re-render.
+    /// </summary>
+    private void Refresh(bool value) => StateHasChanged();
+
+    private void SetModelName(string value) => modelName = value;
+
+    private void SetScrollTarget(ElementReference element) => messagesRef = element;
+
+    private void SetSearchQuery(string value) => searchQuery = value;
+
+    private void SetTooltipElement(ElementReference element) => scrollAnchorRef = element;
+
+    private void OpenModelsPage() => Ui.Go(AppPage.Model);
+
+    private void SetFocusTarget(ElementReference element) => csv = element;
+
+    private void ReturnToModelsPage() => Ui.Go(AppPage.Model);
+
+    private void OpenLicense() => Ui.OpenLicense(null);
+
+    private void InvokeCurrentAction() => SaveConversation();
+
+    /// <summary>
+    /// This does nothing when css is null.
+    /// </summary>
+    private void CancelResponse() => css?.Cancel();
+
+    private void SetTitleEditor(ElementReference element) => inputRef = element;
+
+    private void OpenModelsFromMenu() => Ui.Go(AppPage.Model);
+
+    private void OpenModelsFromSidebar() => Ui.Go(AppPage.Model);
+
+    private void OpenModelsFromHeader() => Ui.Go(AppPage.Model);
+
+    private void ClearPendingEdit() => lastError = null;
+
+    private void ResetPendingEdit()
+    {
+        lastError = null;
+        FlipThinking();
+    }
+
+    private void ResetFocusTarget() => SetKnowledge(Syrinix.Assets.UiText.Go());
+
+    private void OpenKnowledgeBase()
+    {
+        lastError = null;
+        Ui.Go(AppPage.Knowledge);
+    }
+
+    private void ClearFocusTarget() => SetKnowledge(Syrinix.Assets.UiText.Bp());
+
+    private void RetryPendingEdit()
+    {
+        lastError = null;
+        ToggleWebSearch();
+    }
+
+    /// <summary>
+    /// 0 and 1 are the only pass counts these two handlers set.
+    /// </summary>
+    private void HideEditor() => SetRefinePasses(0);
+
+    private void ShowEditor() => SetRefinePasses(1);
+
+    private void ClearCurrentTitle() => StoreJsonSchema(null);
+
+    private void SaveEditedText()
+    {
+        lastError = null;
+        ToggleJsonMode();
+    }
+
+    private void SetModelPicker(ElementReference element) => modelPicker = element;
+
+    private Task SendDraftAsync(string value)
+    {
+        draftMessage = value;
+        // draftMessage must be set before Regenerate runs, so that Regenerate sees the new value.
+        return RuntimeHelpers.InvokeAsynchronousDelegate(Regenerate);
+    }
+
+    private void SetSidebarElement(ElementReference element) => composerRef = element;
+
+    private void SetKnowledgeButton(ElementReference element) => knowledgeButton = element;
+
+    private void SetInputBox(ElementReference element) => inputBox = element;
+
+    private void SetSendButton(ElementReference element) => knowledgeInputRef = element;
+
+    private void SetScrollAnchor(ElementReference element) => scrollAnchor = element;
+
+    private void SetChatContainer(ElementReference element) => chatContainer = element;
+
+    private void SetMenuButton(ElementReference element) => menuButton = element;
+
+    private void SetHeaderElement(ElementReference element) => headerElement = element;
+
+    private void CloseDrawer() => isDrawerOpen = false;
+
+    private void SetTagFilter(string value) => schemaDraft = value;
+
+    private void HideDrawer() => isDrawerOpen = false;
+
+    private void CloseSettings() => isSamplingEditorOpen = false;
+
+    private void HideSettings() => isSamplingEditorOpen = false;
+
+    private void SetTemperature(double value) => EditSampling(s => s.Temperature = value);
+
+    private void SetTopP(double value) => EditSampling(s => s.TopP = value);
+
+    /// <summary>
+    /// The cast truncates toward zero, so 40.9 becomes 40 and -2.5 becomes -2.
+    /// </summary>
+    private void SetTopK(double value) => EditSampling(s => s.TopK = (int)value);
+
+    private void SetMinP(double value) => EditSampling(s => s.MinP = value);
+
+    private void SetPresencePenalty(double value) => EditSampling(s => s.PresencePenalty = value);
+
+    private void SetFrequencyPenalty(double value) => EditSampling(s => s.FrequencyPenalty = value);
+
+    private void SetRepetitionPenalty(double value) => EditSampling(s => s.RepetitionPenalty = value);
+
+    /// <summary>
+    /// e.Value must be a boxed bool. A null or any other type makes the cast throw.
+    /// </summary>
+    private void SetStreamingEnabled(ChangeEventArgs e) => isStreamingEnabled = (bool)e.Value;
+
+    private void DismissSettings() => isSamplingEditorOpen = false;
+
+    private void CancelPopup() => isEditingSystemPrompt = false;
+
+    private void SetHeaderTitle(string value) => headerTitle = value;
+
+    private void ClosePopup() => isEditingSystemPrompt = false;
+}

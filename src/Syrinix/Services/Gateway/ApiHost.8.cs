@@ -1,0 +1,255 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using Syrinix.Services;
+using Microsoft.AspNetCore.Http;
+
+namespace Syrinix.Services.Gateway;
+
+internal sealed partial class ApiHost : IAsyncDisposable
+{
+    // Chat completions relayed here; the response streams back.
+    private async Task ForwardChatAsync(HttpContext A, bool isChat, string path)
+    {
+        // Started before the body is read, so every logged duration includes parsing and
+        // validation time.
+        Stopwatch B = Stopwatch.StartNew();
+        // A null result means ReadBodyAsync has already logged a 400, so this method only returns.
+        JsonObject? obj = await ReadBodyAsync(A, B);
+        if (obj == null)
+        {
+            return;
+        }
+        if (!await TryRouteAsync(A, B))
+        {
+            return;
+        }
+        ModelInfo model = _engine.Model;
+        string? value = AsStringValue(obj[Assets.UiText.acP()]);
+        // Only a name that resolves to a different catalog model is rejected. Unknown names and
+        // the loaded model pass, and the field is overwritten with the loaded model's id further
+        // down.
+        if (value != null && ModelCatalog.FindApi(value) is ModelInfo modelInfo && modelInfo.Id != model.Id)
+        {
+            string message = string.Concat(Assets.UiText.aDU(), value, Assets.UiText.BIi(), modelInfo.Name, Assets.UiText.BId(), model.PublicId, Assets.UiText.BIE());
+            await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, message, Assets.UiText.BhO(), Assets.UiText.aDV(), value + Assets.UiText.BIe());
+            return;
+        }
+
+        string? webDepth = null;
+        string? scope = null;
+        JsonObject? lastMessage = null;
+        // These two keys are accepted only on the chat path; anything else gets a 400 before any
+        // resolution runs.
+        if (obj.ContainsKey(Assets.UiText.aDp()) || obj.ContainsKey(Assets.UiText.IJ()))
+        {
+            if (!isChat)
+            {
+                await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIJ(), Assets.UiText.BIj(), Assets.UiText.aDV(), (string?)null);
+                return;
+            }
+            if (!TryResolveWebDepth(obj[Assets.UiText.aDp()], out webDepth))
+            {
+                await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIK(), Assets.UiText.BIk(), Assets.UiText.aDV(), (string?)null);
+                return;
+            }
+            if (obj.ContainsKey(Assets.UiText.IJ()))
+            {
+                (string? item, string? item2, int item3) = ResolveScope(obj[Assets.UiText.IJ()]);
+                if (item2 != null)
+                {
+                    // The label follows the status from ResolveScope: 503, 404, or any other code.
+                    string label = item3 switch
+                    {
+                        503 => Assets.UiText.Bhq(),
+                        404 => Assets.UiText.Bhs(),
+                        _ => Assets.UiText.BIL(),
+                    };
+                    await LogCompletionAsync(A, B, item3, item2, label, item3 == StatusCodes.Status503ServiceUnavailable ? Assets.UiText.Bho() : Assets.UiText.aDV(), (string?)null);
+                    return;
+                }
+                scope = item;
+            }
+            // Search or retrieval needs non-blank text in the last message, so this is checked
+            // before any upstream work.
+            if (webDepth != null || scope != null)
+            {
+                lastMessage = LastMessage(obj);
+                string? text = ReadText(lastMessage?[Assets.UiText.aCM()]);
+                if (text == null || text.Trim().Length == 0)
+                {
+                    await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIl(), Assets.UiText.Bht(), Assets.UiText.aDV(), (string?)null);
+                    return;
+                }
+            }
+        }
+
+        int input = 0;
+        if (obj.ContainsKey(Assets.UiText.Ik()))
+        {
+            if (!isChat)
+            {
+                await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIM(), Assets.UiText.BIj(), Assets.UiText.aDV(), (string?)null);
+                return;
+            }
+            if (!TryParseEffort(obj[Assets.UiText.Ik()], out input))
+            {
+                await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIm(), Assets.UiText.BIN(), Assets.UiText.aDV(), (string?)null);
+                return;
+            }
+            // A positive effort is refused when that key holds a number above 1.
+            if (input > 0 && obj[Assets.UiText.hQ()] is JsonValue jsonValue && jsonValue.TryGetValue<double>(out double number) && number > 1d)
+            {
+                await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIn(), Assets.UiText.BIN(), Assets.UiText.aDV(), (string?)null);
+                return;
+            }
+        }
+
+        // All validation runs first, so a rejected request returns before reaching this step.
+        if (!await TryServeAsync(A, B))
+        {
+            return;
+        }
+        // Runs after webDepth, scope and input are captured, so removing their keys loses nothing.
+        // A client-supplied value for the flag set further down never passes through.
+        foreach (string key in new string[] { Assets.UiText.aFI(), Assets.UiText.BIG(), Assets.UiText.BIg(), Assets.UiText.acB(), Assets.UiText.aDp(), Assets.UiText.IJ(), Assets.UiText.Ik() })
+        {
+            obj.Remove(key);
+        }
+        if (_settings.Value.ApiGreedy)
+        {
+            foreach (string key in SamplingOptions.RequestKeys)
+            {
+                obj.Remove(key);
+            }
+        }
+        JsonObject obj2 = new JsonObject();
+        string? text4 = null;
+        // Identity questions skip the search. The skip is recorded in obj2, and webDepth is
+        // cleared so no search branch below runs.
+        if (webDepth != null && Syrinix.Services.Identity.IsIdentityQuestion(Syrinix.Services.Identity.TextOf(lastMessage![Assets.UiText.aCM()])))
+        {
+            obj2[Assets.UiText.aDp()] = new JsonObject
+            {
+                [Assets.UiText.aDF()] = false,
+                [Assets.UiText.aDf()] = webDepth,
+                [Assets.UiText.TZ()] = Assets.UiText.BIO()
+            };
+            webDepth = null;
+        }
+        // Read before the keys are stripped; it drives both the streaming decision and the log
+        // entry.
+        bool flag = obj[Assets.UiText.aFh()]?.GetValue<bool>() ?? false;
+        if (isChat)
+        {
+            Syrinix.Services.Identity.Apply(obj);
+        }
+        obj[Assets.UiText.acP()] = model.Id;
+        bool flag2 = false;
+        // A null plan ends the request here without forwarding.
+        if (webDepth != null && input == 0 && IsUnlinkedPage(obj, lastMessage!))
+        {
+            (List<string>, bool)? plan = await PrepareWebSearchAsync(A, B, obj, webDepth, flag);
+            if (!plan.HasValue)
+            {
+                return;
+            }
+            text4 = await RunWebSearchAsync(A, obj, lastMessage!, webDepth, scope, obj2, plan.Value.Item1, plan.Value.Item2);
+            flag2 = true;
+        }
+        else if (webDepth != null)
+        {
+            text4 = await RunWebSearchAsync(A, obj, lastMessage!, webDepth, scope, obj2, null, false);
+        }
+        else if (scope != null)
+        {
+            text4 = await HandleChatAsync(A, lastMessage!, scope, obj2);
+        }
+        if (!flag2)
+        {
+            obj[Assets.UiText.BIG()] = true;
+        }
+        // Re-reads the last message from obj after Identity.Apply, so it can differ from
+        // lastMessage.
+        if (input > 0 && !Syrinix.Services.Identity.IsIdentityQuestion(Syrinix.Services.Identity.TextOf(LastMessage(obj)?[Assets.UiText.aCM()])))
+        {
+            await RefineAndForwardAsync(A, B, path, obj, flag, obj2, text4, input);
+            return;
+        }
+
+        HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, _engine.BaseUrl + path);
+        httpRequestMessage.Content = new StringContent(obj.ToJsonString(), Encoding.UTF8, Assets.UiText.BHN());
+        using HttpRequestMessage httpRequestMessage2 = httpRequestMessage;
+        HttpResponseMessage httpResponseMessage;
+        try
+        {
+            // ResponseHeadersRead lets the body be relayed while the engine is still producing it.
+            httpResponseMessage = await _engine.Http.SendAsync(httpRequestMessage2, HttpCompletionOption.ResponseHeadersRead, A.RequestAborted);
+        }
+        catch (OperationCanceledException) when (A.RequestAborted.IsCancellationRequested)
+        {
+            AppendLog(BuildLogEntry(A, 499, B.Elapsed.TotalMilliseconds, 0, 0, 0.0, flag, Assets.UiText.BHm()));
+            return;
+        }
+        catch (Exception ex)
+        {
+            await LogCompletionAsync(A, B, StatusCodes.Status502BadGateway, Assets.UiText.BIH() + ex.Message, Assets.UiText.BIo(), Assets.UiText.Bho(), Assets.UiText.BIh());
+            return;
+        }
+        using (httpResponseMessage)
+        {
+            // Relayed as an event stream only when streaming was requested, the engine succeeded
+            // and the media type matches. Errors take the buffered path.
+            bool eventStream = flag && httpResponseMessage.IsSuccessStatusCode && httpResponseMessage.Content.Headers.ContentType?.MediaType == Assets.UiText.BIP();
+            // Status and headers cannot change once the response has started.
+            if (!A.Response.HasStarted)
+            {
+                A.Response.StatusCode = (int)httpResponseMessage.StatusCode;
+                A.Response.ContentType = httpResponseMessage.Content.Headers.ContentType?.ToString() ?? Assets.UiText.BHN();
+                if (eventStream)
+                {
+                    A.Response.Headers.CacheControl = Assets.UiText.ast();
+                }
+            }
+            string text7;
+            try
+            {
+                if (eventStream)
+                {
+                    text7 = await ReadUpstreamStreamAsync(httpResponseMessage, A, (obj2.Count > 0) ? obj2 : null);
+                }
+                else
+                {
+                    // Extra data is attached to a buffered reply only on success.
+                    text7 = await ReadUpstreamAsync(httpResponseMessage, A, (httpResponseMessage.IsSuccessStatusCode && obj2.Count > 0) ? obj2 : null);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                AppendLog(BuildLogEntry(A, 499, B.Elapsed.TotalMilliseconds, 0, 0, 0.0, flag, Assets.UiText.BHm()));
+                return;
+            }
+            (int inputTokens, int outputTokens, double cost) = ParseUsage(text7);
+            AppendLog(BuildLogEntry(A, (int)httpResponseMessage.StatusCode, B.Elapsed.TotalMilliseconds, inputTokens, outputTokens, cost, flag, httpResponseMessage.StatusCode == HttpStatusCode.PaymentRequired ? Assets.UiText.BIp() : text4));
+        }
+    }
+
+    private async Task<JsonObject?> ReadBodyAsync(HttpContext A, Stopwatch B)
+    {
+        JsonObject? obj;
+        // Valid JSON that is not an object becomes null through the cast, so it gets the same 400
+        // as malformed input.
+        try { obj = await JsonNode.ParseAsync(A.Request.Body, cancellationToken: A.RequestAborted) as JsonObject; }
+        catch { obj = null; }
+        if (obj == null)
+        {
+            await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIQ(), Assets.UiText.BIq(), Assets.UiText.aDV(), Assets.UiText.BIR());
+        }
+        return obj;
+    }
+}
