@@ -414,7 +414,7 @@ internal sealed class LicenseManager : IDisposable
                 // Polls every 3 seconds. The delay observes the token, so cancellation ends the
                 // wait at once.
                 await Task.Delay(TimeSpan.FromSeconds(3), ct);
-                PurchaseStatus claim;
+                FulfillResult claim;
                 try
                 {
                     claim = await _client.GetLicenseStatusAsync(checkout.SessionId, MachineIdRaw, ct);
@@ -504,7 +504,7 @@ internal sealed class LicenseManager : IDisposable
             OpenUrl(await _client.GetCheckoutUrlAsync(orderId, CancellationToken.None));
             return null;
         }
-        catch (ServiceException e)
+        catch (LicenseException e)
         {
             return e.Message;
         }

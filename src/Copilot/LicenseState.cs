@@ -8,6 +8,6 @@ internal static class LicenseState
     /// This is always false, and the license below is a fixed placeholder.
     /// </summary>
     public static bool Active => false;
-    public static License2 License { get; } = new(
+    public static LicenseRecord License { get; } = new(
         "Sample Studio", "shitblerje", "", DateTimeOffset.UnixEpoch, "");
 }

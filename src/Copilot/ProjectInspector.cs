@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Syrinix.Services.Code.Snapshots;
+using static Syrinix.Services.Code.Snapshots;
 using UiText = Assets.UiText;
 
 namespace Copilot;

@@ -84,7 +84,7 @@ internal sealed class ResearchService
         _engine = engine; _client = client; _web = web; _rag = rag; _license = license;
     }
 
-    public bool KnowledgeAvailable => _rag.CanSearch && _rag.Store.Stats().Documents > 0;
+    public bool KnowledgeAvailable => _rag.CanSearch && _rag.Store.Stats().Docs > 0;
     public IReadOnlyList<ResearchReport> History
     {
         get
@@ -809,7 +809,7 @@ internal sealed class ResearchService
         private static string ExpandRange(Match m)
         {
             var numbers = new List<int>();
-            foreach (var part in Regex.Split(m.Groups[1].Value, UiText.RangeSeparator))
+            foreach (var part in Regex.Split(m.Groups[1].Value, UiText.RangeSeparator()))
             {
                 var range = Regex.Match(part, UiText.RangePattern);
                 if (range.Success)

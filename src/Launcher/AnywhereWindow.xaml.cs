@@ -54,7 +54,7 @@ public partial class AnywhereWindow : Window
     {
         this.anywhere = anywhere;
         InitializeComponent();
-        blazorView.Services = App.Services;
+        blazorView.Services = Syrinix.App.Services;
         blazorView.BlazorWebViewInitialized += static (_, e) =>
         {
             // Stops WebView2 from handling browser shortcuts such as reload or print.

@@ -119,7 +119,7 @@ public partial class App : System.Windows.Application
         var host = Services.GetRequiredService<EngineHost>();
         // Free memory is shown to one decimal, so 1.26 prints as "1.3 GB free". The toast stays
         // for 20 s.
-        gpu.LowMemory += gb => ui.Notify($"Low GPU memory ({gb:0.0} GB free) — loading a small model or restarting the engine may help.", level: "warn", ttlMs: 20000);
+        gpu.LowMemory += gb => ui.Notify($"Low GPU memory ({gb:0.0} GB free) — loading a small model or restarting the engine may help.", kind: "warn", ms: 20000);
         gpu.Watch(() => host.IsReady);
 
         base.OnStartup(e);

@@ -24,7 +24,7 @@ public class CodeTaskView : ComponentBase, IDisposable
 
 	private ElementReference _itemsElement;
 	private bool _polling;
-	private string _answer = UiText.Empty();
+	private string _answer = UiText.Empty;
 	private List<JsonObject> _turns = new();
 
 	[Parameter][EditorRequired] public CodeTask Task { get; set; } = null!;
@@ -112,7 +112,7 @@ public class CodeTaskView : ComponentBase, IDisposable
 	/// cleared before the turn is awaited, and the trimmed text is put back if starting the turn
 	/// throws, so a failed send loses nothing.
 	/// </summary>
-	private async Task Ask() { var q = _answer.Trim(); if (q.Length == 0) return; _answer = UiText.Empty(); try { await Tasks.RunTurnAsync(Task, q, false); } catch (Exception e) { _answer = q; await OnError.InvokeAsync(e.Message); } }
+	private async Task Ask() { var q = _answer.Trim(); if (q.Length == 0) return; _answer = UiText.Empty; try { await Tasks.RunTurnAsync(Task, q, false); } catch (Exception e) { _answer = q; await OnError.InvokeAsync(e.Message); } }
 
 	/// <summary>
 	/// The project path is wrapped in quotes so that a path with spaces reaches the file browser as
@@ -196,7 +196,7 @@ public class CodeTaskView : ComponentBase, IDisposable
 		foreach (var (mode, label, hint) in RenderMsgs)
 		{
 			builder.OpenElement(38, UiText.Button());
-			builder.AddAttribute(39, UiText.ClassAttribute(), Task.Mode == mode ? UiText.ActiveClass() : UiText.Empty());
+			builder.AddAttribute(39, UiText.ClassAttribute(), Task.Mode == mode ? UiText.ActiveClass() : UiText.Empty);
 			builder.AddAttribute(40, UiText.Title(), hint);
 			builder.AddAttribute(41, UiText.OnClick(), EventCallback.Factory.Create<MouseEventArgs>(this, () => SetMode(mode)));
 			builder.AddContent(42, label);
@@ -320,7 +320,7 @@ public class CodeTaskView : ComponentBase, IDisposable
 		builder.AddAttribute(76, UiText.ClassAttribute(), UiText.TextItemClass());
 		builder.SetKey(seq);
 		builder.OpenComponent<MarkdownView>(77);
-		builder.AddComponentParameter(78, UiText.MarkdownTextParameter(), (string?)item[UiText.Text()] ?? UiText.Empty());
+		builder.AddComponentParameter(78, UiText.MarkdownTextParameter(), (string?)item[UiText.Text()] ?? UiText.Empty);
 		// Streaming is signalled by the key's presence, not its value, so even a stored false
 		// counts as streaming.
 		builder.AddComponentParameter(79, UiText.MarkdownStreamingParameter(), item[UiText.StreamingKey()] != null);
@@ -352,7 +352,7 @@ public class CodeTaskView : ComponentBase, IDisposable
 		builder.OpenElement(89, UiText.Details());
 		// The status is appended even when null. The expanded class depends only on the key being
 		// present.
-		builder.AddAttribute(90, UiText.ClassAttribute(), UiText.ToolItemClassPrefix() + status + UiText.Space() + (item[UiText.Expanded()] != null ? UiText.Expanded() : UiText.Empty()));
+		builder.AddAttribute(90, UiText.ClassAttribute(), UiText.ToolItemClassPrefix() + status + UiText.Space() + (item[UiText.Expanded()] != null ? UiText.Expanded() : UiText.Empty));
 		builder.SetKey(seq);
 		builder.OpenElement(91, UiText.Summary());
 		builder.OpenElement(92, UiText.Span());
@@ -409,14 +409,14 @@ public class CodeTaskView : ComponentBase, IDisposable
 		{
 			builder.OpenElement(117, UiText.Div());
 			builder.AddAttribute(118, UiText.ClassAttribute(), UiText.DiffClass());
-			foreach (var line in diff.Select(n => (string?)n ?? UiText.Empty()))
+			foreach (var line in diff.Select(n => (string?)n ?? UiText.Empty))
 			{
 				builder.OpenElement(119, UiText.Div());
 				// The hunk prefix is tested first, so a line matching it never gets the added or
 				// removed class. Null entries render as empty lines with no class.
 				builder.AddAttribute(120, UiText.ClassAttribute(), line.StartsWith(UiText.HunkPrefix()) ? UiText.HunkClass()
 											  : line.StartsWith('+') ? UiText.AddedLineClass()
-											  : line.StartsWith('-') ? UiText.RemovedLineClass() : UiText.Empty());
+											  : line.StartsWith('-') ? UiText.RemovedLineClass() : UiText.Empty);
 				builder.AddContent(121, line);
 				builder.CloseElement();
 			}
@@ -514,7 +514,7 @@ public class CodeTaskView : ComponentBase, IDisposable
 	{
 		var pending = (string?)item[UiText.StatusKey()] == UiText.Pending();
 		builder.OpenElement(157, UiText.Div());
-		builder.AddAttribute(158, UiText.ClassAttribute(), UiText.RequestClassPrefix() + (pending ? UiText.Pending() : UiText.Empty()));
+		builder.AddAttribute(158, UiText.ClassAttribute(), UiText.RequestClassPrefix() + (pending ? UiText.Pending() : UiText.Empty));
 		builder.SetKey(seq);
 		builder.OpenElement(159, UiText.Div());
 		builder.AddAttribute(160, UiText.ClassAttribute(), UiText.RequestHeadClass());
@@ -533,7 +533,7 @@ public class CodeTaskView : ComponentBase, IDisposable
 		var groups = item[UiText.QuestionsKey()] as JsonArray ?? new JsonArray();
 		foreach (var groupNode in groups.OfType<JsonObject>())
 		{
-			var group = (string?)groupNode[UiText.Question()] ?? UiText.Empty();
+			var group = (string?)groupNode[UiText.Question()] ?? UiText.Empty;
 			builder.OpenElement(167, UiText.GroupTitleTag());
 			builder.AddAttribute(168, UiText.ClassAttribute(), UiText.GroupTitleClass());
 			builder.AddContent(169, group);
@@ -544,12 +544,12 @@ public class CodeTaskView : ComponentBase, IDisposable
 			var options = groupNode[UiText.OptionsKey()] as JsonArray ?? new JsonArray();
 			foreach (var option in options.OfType<JsonObject>())
 			{
-				var value = (string?)option[UiText.Label()] ?? UiText.Empty();
+				var value = (string?)option[UiText.Label()] ?? UiText.Empty;
 				// The question text is the key into the answers object, so two groups with the
 				// same text share one selection.
 				var selected = (string?)item[UiText.AnswersKey()]?[group] == value;
 				builder.OpenElement(173, UiText.Button());
-				builder.AddAttribute(174, UiText.ClassAttribute(), UiText.OptionClassPrefix() + (selected ? UiText.SelectedSuffix() : UiText.Empty()));
+				builder.AddAttribute(174, UiText.ClassAttribute(), UiText.OptionClassPrefix() + (selected ? UiText.SelectedSuffix() : UiText.Empty));
 				// Options stay visible after answering but are disabled. The selected one keeps
 				// its highlight.
 				builder.AddAttribute(175, UiText.Disabled(), !pending);

@@ -18,37 +18,37 @@ public class Logo : ComponentBase
     /// </summary>
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
-        __builder.OpenElement(0, global::Syrinix.Assets.UiText.bw());
+        __builder.OpenElement(0, global::Assets.UiText.bw());
         // Variant and Class are joined as given. A null Class adds nothing, and an empty Variant
         // still leaves the fixed text around it.
-        __builder.AddAttribute(1, global::Syrinix.Assets.UiText.br(), global::Syrinix.Assets.UiText.wQ() + Variant + global::Syrinix.Assets.UiText.bJ() + Class);
-        __builder.AddAttribute(2, global::Syrinix.Assets.UiText.bX(), global::Syrinix.Assets.UiText.wq() + Size.ToString() + global::Syrinix.Assets.UiText.IL());
-        __builder.AddAttribute(3, global::Syrinix.Assets.UiText.lp(), global::Syrinix.Assets.UiText.jX());
-        __builder.AddAttribute(4, global::Syrinix.Assets.UiText.Qn(), global::Syrinix.Assets.UiText.al());
+        __builder.AddAttribute(1, global::Assets.UiText.br(), global::Assets.UiText.wQ() + Variant + global::Assets.UiText.bJ() + Class);
+        __builder.AddAttribute(2, global::Assets.UiText.bX(), global::Assets.UiText.wq() + Size.ToString() + global::Assets.UiText.IL());
+        __builder.AddAttribute(3, global::Assets.UiText.lp(), global::Assets.UiText.jX());
+        __builder.AddAttribute(4, global::Assets.UiText.Qn(), global::Assets.UiText.al());
         // On dark, one child element is drawn. Otherwise two are drawn with static markup between
         // them, and both use the same Variant.
         if (OnDark)
         {
-            __builder.OpenElement(5, global::Syrinix.Assets.UiText.jX());
-            __builder.AddAttribute(6, global::Syrinix.Assets.UiText.jx(), global::Syrinix.Assets.UiText.wR() + Variant + global::Syrinix.Assets.UiText.wr());
-            __builder.AddAttribute(7, global::Syrinix.Assets.UiText.jY());
-            __builder.AddAttribute(8, global::Syrinix.Assets.UiText.wS(), global::Syrinix.Assets.UiText.dk());
+            __builder.OpenElement(5, global::Assets.UiText.jX());
+            __builder.AddAttribute(6, global::Assets.UiText.jx(), global::Assets.UiText.wR() + Variant + global::Assets.UiText.wr());
+            __builder.AddAttribute(7, global::Assets.UiText.jY());
+            __builder.AddAttribute(8, global::Assets.UiText.wS(), global::Assets.UiText.dk());
             __builder.CloseElement();
         }
         else
         {
-            __builder.OpenElement(9, global::Syrinix.Assets.UiText.jX());
-            __builder.AddAttribute(10, global::Syrinix.Assets.UiText.br(), global::Syrinix.Assets.UiText.ws());
-            __builder.AddAttribute(11, global::Syrinix.Assets.UiText.jx(), global::Syrinix.Assets.UiText.wR() + Variant + global::Syrinix.Assets.UiText.wT());
-            __builder.AddAttribute(12, global::Syrinix.Assets.UiText.jY());
-            __builder.AddAttribute(13, global::Syrinix.Assets.UiText.wS(), global::Syrinix.Assets.UiText.dk());
+            __builder.OpenElement(9, global::Assets.UiText.jX());
+            __builder.AddAttribute(10, global::Assets.UiText.br(), global::Assets.UiText.ws());
+            __builder.AddAttribute(11, global::Assets.UiText.jx(), global::Assets.UiText.wR() + Variant + global::Assets.UiText.wT());
+            __builder.AddAttribute(12, global::Assets.UiText.jY());
+            __builder.AddAttribute(13, global::Assets.UiText.wS(), global::Assets.UiText.dk());
             __builder.CloseElement();
-            __builder.AddMarkupContent(14, global::Syrinix.Assets.UiText.Ce());
-            __builder.OpenElement(15, global::Syrinix.Assets.UiText.jX());
-            __builder.AddAttribute(16, global::Syrinix.Assets.UiText.br(), global::Syrinix.Assets.UiText.wt());
-            __builder.AddAttribute(17, global::Syrinix.Assets.UiText.jx(), global::Syrinix.Assets.UiText.wR() + Variant + global::Syrinix.Assets.UiText.wr());
-            __builder.AddAttribute(18, global::Syrinix.Assets.UiText.jY());
-            __builder.AddAttribute(19, global::Syrinix.Assets.UiText.wS(), global::Syrinix.Assets.UiText.dk());
+            __builder.AddMarkupContent(14, global::Assets.UiText.Ce());
+            __builder.OpenElement(15, global::Assets.UiText.jX());
+            __builder.AddAttribute(16, global::Assets.UiText.br(), global::Assets.UiText.wt());
+            __builder.AddAttribute(17, global::Assets.UiText.jx(), global::Assets.UiText.wR() + Variant + global::Assets.UiText.wr());
+            __builder.AddAttribute(18, global::Assets.UiText.jY());
+            __builder.AddAttribute(19, global::Assets.UiText.wS(), global::Assets.UiText.dk());
             __builder.CloseElement();
         }
         __builder.CloseElement();

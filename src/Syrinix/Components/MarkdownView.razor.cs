@@ -39,8 +39,8 @@ public class MarkdownView : ComponentBase
     {
         // The element has no children in the render tree, so re-renders leave the script-set
         // content alone.
-        __builder.OpenElement(0, global::Syrinix.Assets.UiText.bR());
-        __builder.AddAttribute(1, global::Syrinix.Assets.UiText.br(), global::Syrinix.Assets.UiText.wU() + Class);
+        __builder.OpenElement(0, global::Assets.UiText.bR());
+        __builder.AddAttribute(1, global::Assets.UiText.br(), global::Assets.UiText.wU() + Class);
         __builder.AddElementReferenceCapture(2, capturedRef => _ref = capturedRef);
         __builder.CloseElement();
     }

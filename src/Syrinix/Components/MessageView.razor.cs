@@ -10,7 +10,7 @@ using Syrinix.Services.Refine;
 using Syrinix.Services.Web;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using static Assets;
+using Assets;
 
 namespace Syrinix.Components;
 

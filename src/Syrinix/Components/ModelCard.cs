@@ -80,8 +80,8 @@ public class ModelCard : ComponentBase
         // numbers. For example, it is called at 97 and the next frame is 100. Keep that gap if
         // parameters are added here.
         builder.OpenComponent<Icon>(sequence);
-        builder.AddComponentParameter(sequence + 1, UiText.IconNameParameter, name);
-        builder.AddComponentParameter(sequence + 2, UiText.IconSizeParameter, size);
+        builder.AddComponentParameter(sequence + 1, UiText.IconNameParameter(), name);
+        builder.AddComponentParameter(sequence + 2, UiText.IconSizeParameter(), size);
         builder.CloseComponent();
     }
 
@@ -94,7 +94,7 @@ public class ModelCard : ComponentBase
         for (var star = 1; star <= 5; star++)
         {
             builder.OpenElement(sequence, UiText.MarkTag);
-            builder.AddAttribute(sequence + 1, UiText.ClassAttribute, star <= M.Intelligence ? UiText.FilledStarClass : UiText.Blank);
+            builder.AddAttribute(sequence + 1, UiText.ClassAttribute(), star <= M.Intelligence ? UiText.FilledStarClass : UiText.Blank);
             builder.CloseElement();
         }
     }
@@ -108,7 +108,7 @@ public class ModelCard : ComponentBase
         if (string.IsNullOrEmpty(state))
             return;
         builder.OpenElement(sequence, UiText.InlineTag);
-        builder.AddAttribute(sequence + 1, UiText.ClassAttribute, UiText.PillClass + StateClass);
+        builder.AddAttribute(sequence + 1, UiText.ClassAttribute(), UiText.PillClass + StateClass);
         builder.AddMarkupContent(sequence + 2, UiText.StatePillMarkup);
         builder.AddContent(sequence + 3, State);
         builder.CloseElement();
@@ -120,7 +120,7 @@ public class ModelCard : ComponentBase
         if (ChildContent == null)
             return;
         builder.OpenElement(sequence, UiText.BlockTag);
-        builder.AddAttribute(sequence + 1, UiText.ClassAttribute, UiText.ChildContentClass);
+        builder.AddAttribute(sequence + 1, UiText.ClassAttribute(), UiText.ChildContentClass);
         builder.AddContent(sequence + 2, ChildContent);
         builder.CloseElement();
     }
@@ -137,17 +137,17 @@ public class ModelCard : ComponentBase
         }
 
         builder.OpenElement(91, UiText.BlockTag);
-        builder.AddAttribute(92, UiText.ClassAttribute, UiText.CardClass + (M.Featured ? UiText.FeaturedClass : UiText.Blank)
+        builder.AddAttribute(92, UiText.ClassAttribute(), UiText.CardClass + (M.Featured ? UiText.FeaturedClass : UiText.Blank)
             + UiText.ClassSeparator + (Current ? UiText.CurrentCardClass : UiText.Blank));
 
         // Header: tagline, badge and status pill.
         builder.OpenElement(93, UiText.BlockTag);
-        builder.AddAttribute(94, UiText.ClassAttribute, UiText.BadgeAreaClass);
+        builder.AddAttribute(94, UiText.ClassAttribute(), UiText.BadgeAreaClass);
         // The tagline only shows on featured models that have a non-empty tagline.
         if (M.Featured && M.Tagline.Length > 0)
         {
             builder.OpenElement(95, UiText.InlineTag);
-            builder.AddAttribute(96, UiText.ClassAttribute, UiText.TaglineClass);
+            builder.AddAttribute(96, UiText.ClassAttribute(), UiText.TaglineClass);
             AddIcon(builder, 97, UiText.TaglineIcon, 13);
             builder.AddContent(100, M.Tagline);
             builder.CloseElement();
@@ -155,7 +155,7 @@ public class ModelCard : ComponentBase
         // The special badge is matched by exact string equality, which is case-sensitive.
         var special = M.Badge == UiText.SpecialBadge;
         builder.OpenElement(101, UiText.InlineTag);
-        builder.AddAttribute(102, UiText.ClassAttribute, UiText.PillClass + (special ? UiText.SpecialBadgeClass : UiText.StandardBadgeClass));
+        builder.AddAttribute(102, UiText.ClassAttribute(), UiText.PillClass + (special ? UiText.SpecialBadgeClass : UiText.StandardBadgeClass));
         AddIcon(builder, 103, special ? UiText.SpecialBadgeIcon : UiText.IntelligenceIcon, 13);
         builder.AddContent(106, M.Badge);
         builder.CloseElement();
@@ -165,19 +165,19 @@ public class ModelCard : ComponentBase
         builder.AddMarkupContent(112, UiText.SectionSeparator);
 
         builder.OpenElement(113, UiText.BlockTag);
-        builder.AddAttribute(114, UiText.ClassAttribute, UiText.BodyClass);
+        builder.AddAttribute(114, UiText.ClassAttribute(), UiText.BodyClass);
 
         // Description: summary, highlights, best-for list and prompt speed.
         builder.OpenElement(115, UiText.BlockTag);
-        builder.AddAttribute(116, UiText.ClassAttribute, UiText.DescriptionClass);
+        builder.AddAttribute(116, UiText.ClassAttribute(), UiText.DescriptionClass);
         builder.OpenElement(117, UiText.SummaryTag);
-        builder.AddAttribute(118, UiText.ClassAttribute, UiText.SummaryClass);
+        builder.AddAttribute(118, UiText.ClassAttribute(), UiText.SummaryClass);
         builder.AddContent(119, M.Summary);
         builder.CloseElement();
         if (M.Highlights.Length != 0)
         {
             builder.OpenElement(120, UiText.BlockTag);
-            builder.AddAttribute(121, UiText.ClassAttribute, UiText.HighlightsClass);
+            builder.AddAttribute(121, UiText.ClassAttribute(), UiText.HighlightsClass);
             // Each highlight, and each BestFor use further down, reuses the same sequence numbers
             // per item. Items have no key, so the diff matches them by position.
             foreach (var highlight in M.Highlights)
@@ -189,15 +189,15 @@ public class ModelCard : ComponentBase
             builder.CloseElement();
         }
         builder.OpenElement(124, UiText.ListTag);
-        builder.AddAttribute(125, UiText.ClassAttribute, UiText.BestForClass);
+        builder.AddAttribute(125, UiText.ClassAttribute(), UiText.BestForClass);
         foreach (var use in M.BestFor)
         {
             builder.OpenElement(126, UiText.ListItemTag);
             // The icon is built inline rather than through AddIcon because it also sets a stroke
             // width. It uses sequence numbers 127 to 130.
             builder.OpenComponent<Icon>(127);
-            builder.AddComponentParameter(128, UiText.IconNameParameter, UiText.BestForIcon);
-            builder.AddComponentParameter(129, UiText.IconSizeParameter, 14);
+            builder.AddComponentParameter(128, UiText.IconNameParameter(), UiText.BestForIcon);
+            builder.AddComponentParameter(129, UiText.IconSizeParameter(), 14);
             builder.AddComponentParameter(130, UiText.IconStrokeParameter, 2.6);
             builder.CloseComponent();
             builder.AddContent(131, use);
@@ -207,17 +207,17 @@ public class ModelCard : ComponentBase
         if (M.PromptSpeed > 0)
         {
             builder.OpenElement(132, UiText.BlockTag);
-            builder.AddAttribute(133, UiText.ClassAttribute, UiText.PromptSpeedClass);
+            builder.AddAttribute(133, UiText.ClassAttribute(), UiText.PromptSpeedClass);
             builder.AddAttribute(134, UiText.TitleAttribute, UiText.PromptSpeedTitle);
             builder.OpenElement(135, UiText.BlockTag);
-            builder.AddAttribute(136, UiText.ClassAttribute, UiText.PromptValueClass);
+            builder.AddAttribute(136, UiText.ClassAttribute(), UiText.PromptValueClass);
             builder.AddContent(137, UiText.ValuePrefix);
             builder.AddContent(138, M.PromptSpeed.ToString(UiText.WholeNumberFormat));
             builder.AddMarkupContent(139, UiText.PromptUnitMarkup);
             builder.CloseElement();
             builder.AddMarkupContent(140, UiText.LineSeparator);
             builder.OpenElement(141, UiText.BlockTag);
-            builder.AddAttribute(142, UiText.ClassAttribute, UiText.PromptCompareClass);
+            builder.AddAttribute(142, UiText.ClassAttribute(), UiText.PromptCompareClass);
             builder.AddMarkupContent(143, UiText.PromptCompareMarkup);
             // A LlamaPromptSpeed of zero or less shows nothing, because the double division would
             // otherwise yield Infinity or a negative ratio. For example, 1200 over 400 gives a
@@ -233,17 +233,17 @@ public class ModelCard : ComponentBase
 
         // Stats: peak speed, speedup and comparison rows, intelligence.
         builder.OpenElement(146, UiText.BlockTag);
-        builder.AddAttribute(147, UiText.ClassAttribute, UiText.StatsClass);
+        builder.AddAttribute(147, UiText.ClassAttribute(), UiText.StatsClass);
         builder.OpenElement(148, UiText.BlockTag);
-        builder.AddAttribute(149, UiText.ClassAttribute, UiText.StatTileClass);
+        builder.AddAttribute(149, UiText.ClassAttribute(), UiText.StatTileClass);
         builder.OpenElement(150, UiText.BlockTag);
-        builder.AddAttribute(151, UiText.ClassAttribute, UiText.StatLabelClass);
+        builder.AddAttribute(151, UiText.ClassAttribute(), UiText.StatLabelClass);
         AddIcon(builder, 152, UiText.SpeedIcon, 14);
         builder.AddContent(155, UiText.SpeedLabel);
         builder.CloseElement();
         builder.AddMarkupContent(156, UiText.RowSeparator);
         builder.OpenElement(157, UiText.BlockTag);
-        builder.AddAttribute(158, UiText.ClassAttribute, UiText.SpeedValueClass);
+        builder.AddAttribute(158, UiText.ClassAttribute(), UiText.SpeedValueClass);
         builder.AddContent(159, M.PeakSpeed.ToString(UiText.WholeNumberFormat));
         builder.OpenElement(160, UiText.NoteTag);
         builder.AddContent(161, UiText.StreamNoteText);
@@ -270,17 +270,17 @@ public class ModelCard : ComponentBase
         if (M.LlamaTypicalSpeed > 0)
         {
             builder.OpenElement(163, UiText.BlockTag);
-            builder.AddAttribute(164, UiText.ClassAttribute, UiText.SpeedupClass);
+            builder.AddAttribute(164, UiText.ClassAttribute(), UiText.SpeedupClass);
             builder.AddAttribute(165, UiText.TitleAttribute, M.BaseModel + UiText.SpeedupTitleSuffix);
             builder.OpenElement(166, UiText.BlockTag);
-            builder.AddAttribute(167, UiText.ClassAttribute, UiText.SpeedupHeadlineClass);
+            builder.AddAttribute(167, UiText.ClassAttribute(), UiText.SpeedupHeadlineClass);
             builder.AddMarkupContent(168, UiText.SpeedupPrefixMarkup);
             builder.AddContent(169, M.PeakSpeedup.ToString(UiText.DecimalFormat));
             builder.AddMarkupContent(170, UiText.SpeedupSuffixMarkup);
             builder.CloseElement();
             builder.AddMarkupContent(171, UiText.LineSeparator);
             builder.OpenElement(172, UiText.BlockTag);
-            builder.AddAttribute(173, UiText.ClassAttribute, UiText.SpeedupDetailClass);
+            builder.AddAttribute(173, UiText.ClassAttribute(), UiText.SpeedupDetailClass);
             builder.OpenElement(174, UiText.EmphasisTag);
             builder.AddContent(175, UiText.BaseModelPrefix);
             builder.AddContent(176, M.BaseModel.Length > 0 ? M.BaseModel : UiText.BaseModelFallback);
@@ -295,12 +295,12 @@ public class ModelCard : ComponentBase
             builder.AddMarkupContent(182, UiText.RowSeparator);
 
             builder.OpenElement(183, UiText.BlockTag);
-            builder.AddAttribute(184, UiText.ClassAttribute, UiText.SpeedRowsClass);
+            builder.AddAttribute(184, UiText.ClassAttribute(), UiText.SpeedRowsClass);
             builder.AddAttribute(185, UiText.TitleAttribute, UiText.SpeedRowsTitlePrefix + M.CloudModel + UiText.SpeedRowsTitleSuffix);
             foreach (var (model, setup, speed, mark) in SpeedRows())
             {
                 builder.OpenElement(186, UiText.InlineTag);
-                builder.AddAttribute(187, UiText.ClassAttribute, UiText.SpeedRowLabelClass);
+                builder.AddAttribute(187, UiText.ClassAttribute(), UiText.SpeedRowLabelClass);
                 builder.AddContent(188, model);
                 builder.OpenElement(189, UiText.NoteTag);
                 builder.AddContent(190, setup);
@@ -308,9 +308,9 @@ public class ModelCard : ComponentBase
                 builder.CloseElement();
                 builder.AddMarkupContent(191, UiText.BarSeparator);
                 builder.OpenElement(192, UiText.BlockTag);
-                builder.AddAttribute(193, UiText.ClassAttribute, UiText.BarTrackClass);
+                builder.AddAttribute(193, UiText.ClassAttribute(), UiText.BarTrackClass);
                 builder.OpenElement(194, UiText.MarkTag);
-                builder.AddAttribute(195, UiText.ClassAttribute, mark);
+                builder.AddAttribute(195, UiText.ClassAttribute(), mark);
                 // Bar widths are relative to this model's own peak speed. The model's own bar is
                 // therefore 100 percent and faster rows overflow the track.
                 builder.AddAttribute(196, UiText.StyleAttribute, UiText.WidthStylePrefix + Pct(speed, M.PeakSpeed) + UiText.WidthStyleSuffix);
@@ -321,7 +321,7 @@ public class ModelCard : ComponentBase
                 // value prefix, while every other row gets the prefix.
                 var isThis = mark == UiText.This;
                 builder.OpenElement(198, UiText.EmphasisTag);
-                builder.AddAttribute(199, UiText.ClassAttribute, isThis ? UiText.This : UiText.Blank);
+                builder.AddAttribute(199, UiText.ClassAttribute(), isThis ? UiText.This : UiText.Blank);
                 builder.AddContent(200, isThis ? UiText.Blank : UiText.ValuePrefix);
                 builder.AddContent(201, speed);
                 builder.AddContent(202, UiText.SpeedUnit);
@@ -331,18 +331,18 @@ public class ModelCard : ComponentBase
         }
 
         builder.OpenElement(203, UiText.BlockTag);
-        builder.AddAttribute(204, UiText.ClassAttribute, UiText.StatTileClass);
+        builder.AddAttribute(204, UiText.ClassAttribute(), UiText.StatTileClass);
         builder.OpenElement(205, UiText.BlockTag);
-        builder.AddAttribute(206, UiText.ClassAttribute, UiText.StatLabelClass);
+        builder.AddAttribute(206, UiText.ClassAttribute(), UiText.StatLabelClass);
         AddIcon(builder, 207, UiText.IntelligenceIcon, 14);
         builder.AddContent(210, UiText.IntelligenceLabel);
         builder.CloseElement();
         builder.AddMarkupContent(211, UiText.RowSeparator);
         builder.OpenElement(212, UiText.BlockTag);
-        builder.AddAttribute(213, UiText.ClassAttribute, UiText.StarsClass);
+        builder.AddAttribute(213, UiText.ClassAttribute(), UiText.StarsClass);
         AddStars(builder, 214);
         builder.OpenElement(216, UiText.InlineTag);
-        builder.AddAttribute(217, UiText.ClassAttribute, UiText.IntelligenceNoteClass);
+        builder.AddAttribute(217, UiText.ClassAttribute(), UiText.IntelligenceNoteClass);
         builder.AddContent(218, M.IntelligenceNote);
         builder.CloseElement();
         // These four closes end the stars row, the intelligence tile, the stats block and the body
@@ -355,7 +355,7 @@ public class ModelCard : ComponentBase
 
         // Facts: size, memory, context and quantisation.
         builder.OpenElement(220, UiText.BlockTag);
-        builder.AddAttribute(221, UiText.ClassAttribute, UiText.FactsClass);
+        builder.AddAttribute(221, UiText.ClassAttribute(), UiText.FactsClass);
         builder.OpenElement(222, UiText.InlineTag);
         AddIcon(builder, 223, UiText.SizeIcon, 13);
         // The size is in decimal gigabytes, so 4,500,000,000 bytes gives 4.5 before formatting.
@@ -426,17 +426,17 @@ public class ModelCard : ComponentBase
     private void BuildSecondary(RenderTreeBuilder builder)
     {
         builder.OpenElement(0, UiText.BlockTag);
-        builder.AddAttribute(1, UiText.ClassAttribute, UiText.SecondaryCardClass + (Current ? UiText.CurrentCardClass : UiText.Blank));
+        builder.AddAttribute(1, UiText.ClassAttribute(), UiText.SecondaryCardClass + (Current ? UiText.CurrentCardClass : UiText.Blank));
         builder.OpenElement(2, UiText.BlockTag);
-        builder.AddAttribute(3, UiText.ClassAttribute, UiText.SecondaryHeaderClass);
+        builder.AddAttribute(3, UiText.ClassAttribute(), UiText.SecondaryHeaderClass);
 
         // Badge, status pill, name, architecture and summary.
         builder.OpenElement(4, UiText.BlockTag);
-        builder.AddAttribute(5, UiText.ClassAttribute, UiText.SecondaryBadgeWrapClass);
+        builder.AddAttribute(5, UiText.ClassAttribute(), UiText.SecondaryBadgeWrapClass);
         builder.OpenElement(6, UiText.BlockTag);
-        builder.AddAttribute(7, UiText.ClassAttribute, UiText.BadgeAreaClass);
+        builder.AddAttribute(7, UiText.ClassAttribute(), UiText.BadgeAreaClass);
         builder.OpenElement(8, UiText.InlineTag);
-        builder.AddAttribute(9, UiText.ClassAttribute, UiText.SecondaryBadgeClass);
+        builder.AddAttribute(9, UiText.ClassAttribute(), UiText.SecondaryBadgeClass);
         // The compact badge always uses the special badge icon and pill class, whatever the Badge
         // text is.
         AddIcon(builder, 10, UiText.SpecialBadgeIcon, 13);
@@ -451,12 +451,12 @@ public class ModelCard : ComponentBase
         if (M.Architecture.Length > 0)
         {
             builder.OpenElement(21, UiText.BlockTag);
-            builder.AddAttribute(22, UiText.ClassAttribute, UiText.ArchitectureClass);
+            builder.AddAttribute(22, UiText.ClassAttribute(), UiText.ArchitectureClass);
             builder.AddContent(23, M.Architecture);
             builder.CloseElement();
         }
         builder.OpenElement(24, UiText.SummaryTag);
-        builder.AddAttribute(25, UiText.ClassAttribute, UiText.SummaryClass);
+        builder.AddAttribute(25, UiText.ClassAttribute(), UiText.SummaryClass);
         builder.AddContent(26, M.Summary);
         builder.CloseElement();
         builder.CloseElement();
@@ -464,30 +464,30 @@ public class ModelCard : ComponentBase
 
         // Peak speed and intelligence.
         builder.OpenElement(28, UiText.BlockTag);
-        builder.AddAttribute(29, UiText.ClassAttribute, UiText.SecondaryStatsClass);
+        builder.AddAttribute(29, UiText.ClassAttribute(), UiText.SecondaryStatsClass);
         builder.OpenElement(30, UiText.BlockTag);
-        builder.AddAttribute(31, UiText.ClassAttribute, UiText.StatLabelClass);
+        builder.AddAttribute(31, UiText.ClassAttribute(), UiText.StatLabelClass);
         AddIcon(builder, 32, UiText.SpeedIcon, 14);
         builder.AddContent(35, UiText.SpeedLabel);
         builder.CloseElement();
         builder.AddMarkupContent(36, UiText.InnerSeparator);
         builder.OpenElement(37, UiText.BlockTag);
-        builder.AddAttribute(38, UiText.ClassAttribute, UiText.SpeedValueClass);
+        builder.AddAttribute(38, UiText.ClassAttribute(), UiText.SpeedValueClass);
         builder.AddContent(39, M.PeakSpeed.ToString(UiText.WholeNumberFormat));
         builder.AddMarkupContent(40, UiText.SpeedUnitMarkup);
         builder.CloseElement();
         builder.AddMarkupContent(41, UiText.InnerSeparator);
         builder.OpenElement(42, UiText.BlockTag);
-        builder.AddAttribute(43, UiText.ClassAttribute, UiText.StatLabelClass);
+        builder.AddAttribute(43, UiText.ClassAttribute(), UiText.StatLabelClass);
         AddIcon(builder, 44, UiText.IntelligenceIcon, 14);
         builder.AddContent(47, UiText.IntelligenceLabel);
         builder.CloseElement();
         builder.AddMarkupContent(48, UiText.InnerSeparator);
         builder.OpenElement(49, UiText.BlockTag);
-        builder.AddAttribute(50, UiText.ClassAttribute, UiText.StarsClass);
+        builder.AddAttribute(50, UiText.ClassAttribute(), UiText.StarsClass);
         AddStars(builder, 51);
         builder.OpenElement(53, UiText.InlineTag);
-        builder.AddAttribute(54, UiText.ClassAttribute, UiText.IntelligenceNoteClass);
+        builder.AddAttribute(54, UiText.ClassAttribute(), UiText.IntelligenceNoteClass);
         builder.AddContent(55, M.IntelligenceNote);
         builder.CloseElement();
         builder.CloseElement();
@@ -497,7 +497,7 @@ public class ModelCard : ComponentBase
 
         // Facts: size, memory and context.
         builder.OpenElement(57, UiText.BlockTag);
-        builder.AddAttribute(58, UiText.ClassAttribute, UiText.FactsClass);
+        builder.AddAttribute(58, UiText.ClassAttribute(), UiText.FactsClass);
         builder.OpenElement(59, UiText.InlineTag);
         AddIcon(builder, 60, UiText.SizeIcon, 13);
         builder.AddContent(63, (Pack.TotalBytes / 1e9).ToString(UiText.DecimalFormat));

@@ -9,17 +9,17 @@ namespace Syrinix.Pages;
 public partial class ChatPage : ComponentBase, IDisposable
 {
     // ---- compose state ----
-    private string draftMessage = Syrinix.Assets.UiText.Bp();
+    private string draftMessage = global::Assets.UiText.Bp();
     private readonly List<Attachment> attachments = new();
     private readonly List<ImageAttachment> imageAttachments = new();
-    private string placeholderText = Syrinix.Assets.UiText.Bp();
-    private string schemaDraft = Syrinix.Assets.UiText.Bp();
+    private string placeholderText = global::Assets.UiText.Bp();
+    private string schemaDraft = global::Assets.UiText.Bp();
 
     // ---- header / selection ----
-    private string modelName = Syrinix.Assets.UiText.Bp();
-    private string searchQuery = Syrinix.Assets.UiText.Bp();
-    private string headerTitle = Syrinix.Assets.UiText.Bp();
-    private string conversationTitle = Syrinix.Assets.UiText.Lq();
+    private string modelName = global::Assets.UiText.Bp();
+    private string searchQuery = global::Assets.UiText.Bp();
+    private string headerTitle = global::Assets.UiText.Bp();
+    private string conversationTitle = global::Assets.UiText.Lq();
     /// <summary>
     /// Auto-scroll is on until the user changes it.
     /// </summary>
@@ -38,24 +38,24 @@ public partial class ChatPage : ComponentBase, IDisposable
     /// </summary>
     private static readonly (string, string, string)[] themeOptions =
     {
-        (Syrinix.Assets.UiText.CJ(), Syrinix.Assets.UiText.LR(), Syrinix.Assets.UiText.Lr()),
-        (Syrinix.Assets.UiText.Cn(), Syrinix.Assets.UiText.LS(), Syrinix.Assets.UiText.Ls()),
-        (Syrinix.Assets.UiText.LT(), Syrinix.Assets.UiText.Lt(), Syrinix.Assets.UiText.LU()),
-        (Syrinix.Assets.UiText.Lu(), Syrinix.Assets.UiText.LV(), Syrinix.Assets.UiText.Lv()),
+        (global::Assets.UiText.CJ(), global::Assets.UiText.LR(), global::Assets.UiText.Lr()),
+        (global::Assets.UiText.Cn(), global::Assets.UiText.LS(), global::Assets.UiText.Ls()),
+        (global::Assets.UiText.LT(), global::Assets.UiText.Lt(), global::Assets.UiText.LU()),
+        (global::Assets.UiText.Lu(), global::Assets.UiText.LV(), global::Assets.UiText.Lv()),
     };
 
     private static readonly (string, string, string)[] languageOptions =
     {
-        (Syrinix.Assets.UiText.LW(), Syrinix.Assets.UiText.Lw(), Syrinix.Assets.UiText.LX()),
-        (Syrinix.Assets.UiText.Lx(), Syrinix.Assets.UiText.LY(), Syrinix.Assets.UiText.Ly()),
-        (Syrinix.Assets.UiText.Lq(), Syrinix.Assets.UiText.LZ(), Syrinix.Assets.UiText.Lz()),
+        (global::Assets.UiText.LW(), global::Assets.UiText.Lw(), global::Assets.UiText.LX()),
+        (global::Assets.UiText.Lx(), global::Assets.UiText.LY(), global::Assets.UiText.Ly()),
+        (global::Assets.UiText.Lq(), global::Assets.UiText.LZ(), global::Assets.UiText.Lz()),
     };
 
     private static readonly (string, string, string)[] modelOptions =
     {
-        (Syrinix.Assets.UiText.Il(), Syrinix.Assets.UiText.lA(), Syrinix.Assets.UiText.la()),
-        (Syrinix.Assets.UiText.EL(), Syrinix.Assets.UiText.El(), Syrinix.Assets.UiText.lB()),
-        (Syrinix.Assets.UiText.IM(), Syrinix.Assets.UiText.lb(), Syrinix.Assets.UiText.lC()),
+        (global::Assets.UiText.Il(), global::Assets.UiText.lA(), global::Assets.UiText.la()),
+        (global::Assets.UiText.EL(), global::Assets.UiText.El(), global::Assets.UiText.lB()),
+        (global::Assets.UiText.IM(), global::Assets.UiText.lb(), global::Assets.UiText.lC()),
     };
 
     /// <summary>
@@ -65,12 +65,12 @@ public partial class ChatPage : ComponentBase, IDisposable
     /// </summary>
     private RenderFragment CreateActionButton(bool showIcon, string label, string caption, Action onClick) => builder =>
     {
-        builder.OpenElement(0, Syrinix.Assets.UiText.bt());
-        builder.AddAttribute(1, Syrinix.Assets.UiText.br(), Syrinix.Assets.UiText.BdP() + (showIcon ? Syrinix.Assets.UiText.dy() : Syrinix.Assets.UiText.Bp()));
+        builder.OpenElement(0, global::Assets.UiText.bt());
+        builder.AddAttribute(1, global::Assets.UiText.br(), global::Assets.UiText.BdP() + (showIcon ? global::Assets.UiText.dy() : global::Assets.UiText.Bp()));
         // Passing this as the receiver makes the component re-render after onClick returns.
-        builder.AddAttribute(2, Syrinix.Assets.UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, onClick));
-        builder.OpenElement(3, Syrinix.Assets.UiText.bw());
-        builder.AddAttribute(4, Syrinix.Assets.UiText.br(), Syrinix.Assets.UiText.Ka());
+        builder.AddAttribute(2, global::Assets.UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, onClick));
+        builder.OpenElement(3, global::Assets.UiText.bw());
+        builder.AddAttribute(4, global::Assets.UiText.br(), global::Assets.UiText.Ka());
         builder.AddContent(5, label);
         // This uses the same flag as the class suffix above, so the extra class and the icon
         // always appear or vanish together. Skipping sequence numbers 6 to 8 when the flag is
@@ -78,16 +78,16 @@ public partial class ChatPage : ComponentBase, IDisposable
         if (showIcon)
         {
             builder.OpenComponent<Icon>(6);
-            builder.AddComponentParameter(7, Syrinix.Assets.UiText.bY(), Syrinix.Assets.UiText.ce());
-            builder.AddComponentParameter(8, Syrinix.Assets.UiText.bZ(), 14);
+            builder.AddComponentParameter(7, global::Assets.UiText.bY(), global::Assets.UiText.ce());
+            builder.AddComponentParameter(8, global::Assets.UiText.bZ(), 14);
             builder.CloseComponent();
         }
         // This closes the label element opened at sequence 3. The call at the end of the method
         // closes the outer element opened at sequence 0.
         builder.CloseElement();
-        builder.AddMarkupContent(9, Syrinix.Assets.UiText.Cd());
-        builder.OpenElement(10, Syrinix.Assets.UiText.bw());
-        builder.AddAttribute(11, Syrinix.Assets.UiText.br(), Syrinix.Assets.UiText.Bdp());
+        builder.AddMarkupContent(9, global::Assets.UiText.Cd());
+        builder.OpenElement(10, global::Assets.UiText.bw());
+        builder.AddAttribute(11, global::Assets.UiText.br(), global::Assets.UiText.Bdp());
         builder.AddContent(12, caption);
         builder.CloseElement();
         builder.CloseElement();
@@ -138,7 +138,7 @@ public partial class ChatPage : ComponentBase, IDisposable
         FlipThinking();
     }
 
-    private void ResetFocusTarget() => SetKnowledge(Syrinix.Assets.UiText.Go());
+    private void ResetFocusTarget() => SetKnowledge(global::Assets.UiText.Go());
 
     private void OpenKnowledgeBase()
     {
@@ -146,7 +146,7 @@ public partial class ChatPage : ComponentBase, IDisposable
         Ui.Go(AppPage.Knowledge);
     }
 
-    private void ClearFocusTarget() => SetKnowledge(Syrinix.Assets.UiText.Bp());
+    private void ClearFocusTarget() => SetKnowledge(global::Assets.UiText.Bp());
 
     private void RetryPendingEdit()
     {

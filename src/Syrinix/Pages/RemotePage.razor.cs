@@ -195,7 +195,7 @@ public partial class RemotePage : IDisposable
     private async Task PersistRelay()
     {
         var trimmed = relay.Trim().TrimEnd('/');
-        if (trimmed.Length == 0) trimmed = AppPaths.DefaultRelayUrl;
+        if (trimmed.Length == 0) trimmed = RemoteService.DefaultRelay;
         if (!Uri.TryCreate(trimmed, UriKind.Absolute, out var uri)
             || uri.Scheme != "http" && uri.Scheme != "https")
         {
@@ -206,7 +206,7 @@ public partial class RemotePage : IDisposable
         }
         if (trimmed == Remote.RelayUrl) return;
         // The default relay is saved as an empty string, not as its text.
-        await Apply(() => Cfg.Value.RemoteRelay = trimmed == AppPaths.DefaultRelayUrl ? "" : trimmed);
+        await Apply(() => Cfg.Value.RemoteRelay = trimmed == RemoteService.DefaultRelay ? "" : trimmed);
         // Re-read after the restart so the box shows the address the service reports.
         relay = Remote.RelayUrl;
     }
@@ -218,7 +218,7 @@ public partial class RemotePage : IDisposable
 
     private async Task UseDefaultRelay()
     {
-        relay = AppPaths.DefaultRelayUrl;
+        relay = RemoteService.DefaultRelay;
         await PersistRelay();
     }
 

@@ -17,6 +17,9 @@ namespace Syrinix.Services;
 /// </summary>
 public sealed class EngineClient
 {
+    /// <summary>The finish reason of a reply cut off at its token limit (see <see cref="Completion.CutOff"/>).</summary>
+    public const string StopLength = "length";
+
     private readonly EngineHost host;
 
     public EngineClient(EngineHost engine) { host = engine; }

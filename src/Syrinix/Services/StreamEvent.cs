@@ -9,4 +9,13 @@ public sealed record StreamEvent(string? Reasoning = null, string? Content = nul
     Timings? Stats = null, string? Error = null,
     string? ErrorCode = null,
     IReadOnlyList<ToolCall>? ToolCalls = null,
-    int? Status = null);
+    int? Status = null)
+{
+    /// <summary>The HTTP status of a failed request: the same value as <see cref="Status"/>.</summary>
+    public int? StatusCode { get => Status; init => Status = value; }
+    /// <summary>Prompt size from the usage block (also when the context was exceeded).</summary>
+    public int? PromptTokens { get; init; }
+    /// <summary>Cached prompt tokens; when the context was exceeded, the context length.</summary>
+    public int? CachedTokens { get; init; }
+    public double? TokensPerSecond { get; init; }
+}

@@ -69,6 +69,14 @@ namespace Syrinix.Services
 
         public void RaiseShortcut(string key) => Shortcut?.Invoke(key);
 
+        /// <summary>The shortcut that puts the cursor in the chat box; Main switches to Chat for it first.</summary>
+        public const string FocusInput = "p";
+
+        /// <summary>Toast kind of a failure, as the error notices pass it.</summary>
+        public string Bad => Assets.UiText.cD();
+        /// <summary>Toast kind of a warning.</summary>
+        public string Warn => "warn";
+
         /// <summary>Raised when a saved conversation should be shown.</summary>
         public event Action<string>? ConversationRequested;
 

@@ -8,7 +8,15 @@ namespace Syrinix.Services.Anywhere;
 /// <summary>Одна колонка data-профиля.</summary>
 public sealed record DataColumn(
     string Name, string Type, int Unique, int Empty, double? Min, double? Max, double? Mean, double? Sum,
-    double? Median, string? First, string? Last, List<(string V, int N)> Top);
+    double? Median, string? First, string? Last, List<(string V, int N)> Top)
+{
+    /// <summary>A text column (the type <see cref="DataProfile.From"/> gives when the scan names none).</summary>
+    public bool Text => Type == "Text";
+    /// <summary>A column the quick suggestions may name as the measure. Nothing derives it from the profile; false unless set.</summary>
+    public bool Id { get; init; }
+    /// <summary>A column the scan treats as categories. Nothing derives it from the profile; false unless set.</summary>
+    public bool Category { get; init; }
+}
 
 /// <summary>Data-профиль файла: строки, колонки со статистикой и топом, примеры строк и примечание.</summary>
 public sealed class DataProfile

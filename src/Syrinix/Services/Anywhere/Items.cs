@@ -17,6 +17,23 @@ public sealed class PageItem
     /// </summary>
     public string Show(ItemColumn c)
         => Num.TryGetValue(c.Key, out var v) ? ItemsRun.Format(c, v) : Text.GetValueOrDefault(c.Key, "");
+
+    /// <summary>
+    /// Every field as text: the text values, with a numeric value (invariant digits, as
+    /// <see cref="ItemsRun.ToCsv"/> writes it) winning under the same key. A new copy on each read.
+    /// </summary>
+    public Dictionary<string, string> Fields
+    {
+        get
+        {
+            var all = new Dictionary<string, string>(Text);
+            foreach (var (k, v) in Num) all[k] = v.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            return all;
+        }
+    }
+
+    /// <summary><see cref="Fields"/> as a JSON object.</summary>
+    public string DataJson => System.Text.Json.JsonSerializer.Serialize(Fields);
 }
 
 /// <summary>Items pulled from a page: what they are, what to compare on, the items, and how to look at them.</summary>

@@ -29,8 +29,3 @@ public sealed class LabResult
     public System.Text.Json.Nodes.JsonObject? Profile { get; set; }
     public double Seconds { get; set; }
 }
-
-/// <summary>
-/// One column of a structured dataset: its name and type, empty and unique counts, numeric statistics, first / last values and the most frequent values with their counts.
-/// </summary>
-public sealed record DataColumn(string Name, string Type, int Empty, int Unique, double? Min, double? Max, double? Mean, double? Median, double? Sum, string? First, string? Last, List<(string Value, int Count)> Top);

@@ -32,12 +32,7 @@ using System.Text.Encodings.Web;
 using Syrinix.Services;
 using Syrinix.Services.Refine;
 using System.Text.Json.Serialization;
-using Syrinix.Services.Artifacts;
-using Syrinix.Services.Health;
-using Syrinix.Services.Images;
 using Syrinix.Services.Web;
-using Syrinix.Services.Files;
-using Syrinix.Services.Tools;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 

@@ -53,7 +53,7 @@ internal sealed class SuggestionPopup2 : Window
     // 系统模糊背景是否启用成功,决定玻璃底色的透明度
     private bool _blurEnabled;
     private nint _hwnd;
-    private string _hint = UiText.Empty();
+    private string _hint = UiText.Empty;
     /// <summary>
     /// This drives both the chrome's CornerRadius and the window region, which must match.
     /// </summary>
@@ -743,7 +743,7 @@ internal sealed class SuggestionPopup2 : Window
     {
         if (!suggestion.Prepared)
         {
-            return UiText.Empty();
+            return UiText.Empty;
         }
 
         var items = suggestion.Items;
@@ -771,12 +771,12 @@ internal sealed class SuggestionPopup2 : Window
             return NativeMethods.CollapseAndTruncate(CleanText(suggestion.Result), 220);
         }
 
-        return UiText.Empty();
+        return UiText.Empty;
     }
 
     private static string CleanText(string text)
     {
-        return Regex.Replace(text, UiText.NoisePattern(), UiText.Empty()).Trim();
+        return Regex.Replace(text, UiText.NoisePattern(), UiText.Empty).Trim();
     }
 
     private void Choose(Analysis analysis, Suggestion suggestion)

@@ -3,7 +3,11 @@ using System;
 namespace Syrinix.Services.Knowledge;
 
 /// <summary>A knowledge collection.</summary>
-public sealed record Collection(long Id, string Name, int Documents);
+public sealed record Collection(long Id, string Name, int Documents)
+{
+    /// <summary>The same count as <see cref="Documents"/>, under the name the gateway reads.</summary>
+    public int DocumentCount => Documents;
+}
 
 /// <summary>An ingested document (file in a collection). A mutable holder whose status fields are updated in place.</summary>
 public sealed class KDocument
@@ -37,3 +41,20 @@ public sealed record ChunkInput(string Location, string Heading, string Text);
 
 /// <summary>A retrieval candidate: a chunk id plus its vector rank and keyword rank.</summary>
 public sealed record Candidate(long ChunkId, double VectorRank, double KeywordRank);
+
+/// <summary>One retrieved chunk: its document, where it sits, its text, cosine similarity and fused score.</summary>
+public sealed record RagHit(long ChunkId, KDocument Doc, string Location, string Heading, string Text, double Similarity, double Score);
+
+/// <summary>A numbered citation under an answer: a knowledge chunk (DocId, Path) or a web page (Url).</summary>
+public sealed class SourceRef
+{
+    public int Index { get; set; }
+    public long DocId { get; set; }
+    public string Name { get; set; } = "";
+    public string Location { get; set; } = "";
+    public string? Path { get; set; }
+    public double Similarity { get; set; }
+    public string Snippet { get; set; } = "";
+    /// <summary>Null for a knowledge source.</summary>
+    public string? Url { get; set; }
+}

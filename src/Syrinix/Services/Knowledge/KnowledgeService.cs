@@ -1,6 +1,5 @@
 using System.Text;
 using System.Threading.Channels;
-using Syrinix.Ui;
 using Syrinix.Engine;
 using Syrinix.Services;
 
@@ -61,7 +60,7 @@ public sealed partial class KnowledgeService : IDisposable
         // after the next start.
         if (engineHost.IsReady) work.Release(); else resumeStarted = false;
         // Warm-up happens only for GPU embedding and only when something is already indexed.
-        if (engineHost.IsReady && !resumeStarted && engineHost.EmbedStatus == "gpu" && Store!.Stats().chunks > 0)
+        if (engineHost.IsReady && !resumeStarted && engineHost.EmbedStatus == "gpu" && Store!.Stats().Chunks > 0)
         {
             resumeStarted = true; _ = Task.Run(WarmUpEmbeddingAsync);
         }

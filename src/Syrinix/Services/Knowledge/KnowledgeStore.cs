@@ -290,7 +290,7 @@ public sealed class KnowledgeStore : IDisposable
     /// The nearest chunks to the query vector as (<c>chunk_id</c>, cosine distance), optionally limited
     /// to one collection.
     /// </summary>
-    public List<(long, double)> VectorSearch(float[] query, int k, long? collectionId)
+    public List<(long id, double)> VectorSearch(float[] query, int k, long? collectionId)
     {
         lock (_gate)
         {

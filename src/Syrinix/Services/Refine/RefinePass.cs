@@ -29,4 +29,7 @@ public sealed class RefinePass
     public string? Error { get; set; }
     [JsonIgnore]
     public bool Accepted => Outcome == RefineVerdicts.C;
+    /// <summary>The review finished and was acted on: nothing to fix ("ready") or revised.</summary>
+    [JsonIgnore]
+    public bool Applied => Outcome is RefineVerdicts.A or RefineVerdicts.C;
 }

@@ -54,6 +54,25 @@ public sealed class WebSearchLog
 }
 
 /// <summary>
+/// One page web search touched: where it is, what it was called, whether it was read
+/// (and how), and which source number it became.
+/// </summary>
+public sealed class WebPageLog
+{
+	public string Url { get; set; } = "";
+	public string Title { get; set; } = "";
+	public string Site { get; set; } = "";
+	public string Status { get; set; } = "";
+	/// <summary>How the page was fetched, when it was read.</summary>
+	public string? Via { get; set; }
+	/// <summary>The source number the answer cites it by; null when it became no source.</summary>
+	public int? Source { get; set; }
+	public string? Published { get; set; }
+	/// <summary>Whether a screenshot of the page was taken.</summary>
+	public bool Screenshot { get; set; }
+}
+
+/// <summary>
 /// Progress the UI shows while web search works.
 /// </summary>
 public sealed record WebProgress(string Text, int Done = 0, int Total = 0);
