@@ -1256,7 +1256,8 @@ public static partial class UiText
     public static string IconSizeParameter() => nameof(IconSizeParameter);
     public static string IconStrokeParameter => nameof(IconStrokeParameter);
     public static string Id() => nameof(Id);
-    public static string IdFormat() => nameof(IdFormat);
+    // Guid format: CopilotService passes it to Guid.ToString
+    public static string IdFormat() => "";
     public static string IdKey() => nameof(IdKey);
     public static string IdLead() => nameof(IdLead);
     public static string IdlePlaceholder() => nameof(IdlePlaceholder);
@@ -3221,8 +3222,10 @@ public static partial class UiText
     public static string acd() => nameof(acd);
     public static string ace() => nameof(ace);
     public static string acf() => nameof(acf);
-    public static string acg() => nameof(acg);
-    public static string ach() => nameof(ach);
+    // Guid format: MessageConverter passes it to Guid.ToString
+    public static string acg() => "";
+    // call-id prefix: MessageConverter.NormalizeCallId cuts 5 characters after it
+    public static string ach() => "ach__";
     public static string aci() => nameof(aci);
     public static string acj() => nameof(acj);
     public static string ack() => nameof(ack);
