@@ -280,7 +280,7 @@ class Handler(BaseHTTPRequestHandler):
             self.wfile.flush()
 
         if chat:
-            send({"delta": {"role": "assistant"}, "finish_reason": None}, {"usage": {"completion_tokens": 0}})
+            send({"delta": {"role": "assistant"}, "finish_reason": None}, {"usage": usage_and_timings(n_prompt, 0)[0]})
         count = 0
         for kind, piece, tokens in events:
             time.sleep(TOKEN_MS / 1000.0)
@@ -291,7 +291,7 @@ class Handler(BaseHTTPRequestHandler):
                 choice = {"delta": {"tool_calls": [dict(piece, index=0)]}}
             else:
                 choice = {"delta": {"reasoning_content" if kind == "reasoning" else "content": piece}}
-            send(dict(choice, finish_reason=None), {"usage": {"completion_tokens": count}})
+            send(dict(choice, finish_reason=None), {"usage": usage_and_timings(n_prompt, count)[0]})
         send({"delta": {}, "finish_reason": finish} if chat else {"text": "", "finish_reason": finish},
              {"usage": usage, "timings": timings})
         self.wfile.write(b"data: [DONE]\n\n")

@@ -105,7 +105,7 @@ public sealed class EngineClient
             {
                 var body2 = await resp.Content.ReadAsStringAsync(ct);
                 var (msg, code) = ErrorText(body2, resp);
-                yield return new StreamEvent { Error = msg, ErrorCode = code, StatusCode = (int)resp.StatusCode };
+                yield return new StreamEvent { Error = msg, ErrorCode = code, Status = (int)resp.StatusCode };
                 yield break;
             }
             using var stream = await resp.Content.ReadAsStreamAsync(ct);
@@ -201,7 +201,7 @@ public sealed class EngineClient
 
         string content = null, reasoning = null, finish = null;
         List<ToolCall> toolCalls = null;
-        int? tokens = null, promptTokens = null, cached = null;
+        int? tokens = null, promptTokens = null, cached = null, prefill = null;
         double? tps = null;
         Timings stats = null;
 
@@ -243,6 +243,8 @@ public sealed class EngineClient
                 tokens = ct.GetInt32();
             if (usage.TryGetProperty("tokens_per_second", out var tp) && tp.ValueKind == JsonValueKind.Number)
                 tps = tp.GetDouble();
+            // The engine has read the whole prompt once it reports tokens for it.
+            prefill = IntProp(usage, "prompt_tokens");
         }
 
 
@@ -267,7 +269,10 @@ public sealed class EngineClient
             Content = content,
             Reasoning = reasoning,
             Tokens = tokens,
-            TokensPerSecond = tps,
+            // The decode time so far, from the running token count and rate.
+            DecodeMs = tokens > 0 && tps > 0 ? tokens * 1000.0 / tps : null,
+            PrefillDone = prefill,
+            PrefillTotal = prefill,
             PromptTokens = promptTokens,
             CachedTokens = cached,
             Finish = finish,

@@ -11,11 +11,8 @@ public sealed record StreamEvent(string? Reasoning = null, string? Content = nul
     IReadOnlyList<ToolCall>? ToolCalls = null,
     int? Status = null)
 {
-    /// <summary>The HTTP status of a failed request: the same value as <see cref="Status"/>.</summary>
-    public int? StatusCode { get => Status; init => Status = value; }
     /// <summary>Prompt size from the usage block (also when the context was exceeded).</summary>
     public int? PromptTokens { get; init; }
     /// <summary>Cached prompt tokens; when the context was exceeded, the context length.</summary>
     public int? CachedTokens { get; init; }
-    public double? TokensPerSecond { get; init; }
 }
