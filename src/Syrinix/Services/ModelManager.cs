@@ -359,8 +359,8 @@ public sealed class ModelManager
                     var match = @default.FirstOrDefault(_ => _.Name == name || _.OldNames.Contains(name));
                     return new ModelFile(name,
                         f.GetProperty("size").GetInt64(),
-                        f.TryGetProperty("url", out var u) ? u.GetString() : null,
                         f.TryGetProperty("hash", out var h) ? h.GetString() : null,
+                        f.TryGetProperty("url", out var u) ? u.GetString() : null,
                         llama) { Label = match?.Label,
                                  OldNames = match?.OldNames.Where(_ => _ != name).ToArray() ?? Array.Empty<string>() };
                 }).ToList();

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -163,7 +164,9 @@ public sealed partial class ModelPack
         }
         catch (OperationCanceledException) { DownloadStatus = "Cancelled"; }
         catch (Exception ex) when (ex is not OperationCanceledException) { DownloadError = ex.Message; }
-        finally { _cts.Dispose(); _cts = null; BytesPerSecond = 0; CurrentFile = null; Downloading = false; Changed?.Invoke(); }
+        // Refresh re-surveys the folders, so a finished download turns the pack Present, and
+        // raises Changed.
+        finally { _cts.Dispose(); _cts = null; BytesPerSecond = 0; CurrentFile = null; Downloading = false; Refresh(); }
     }
 
     // Bytes of one file already on disk: the finished file, the chunk map of a partial, or the partial's length.
@@ -289,6 +292,105 @@ public sealed partial class ModelPack
 
     int ActiveConnectionCount;
     public int ActiveConnections => Volatile.Read(ref ActiveConnectionCount); // sampled cross-thread for display.
+
+    // Ranged download over DownloadConnections parallel connections into the partial, resumable
+    // through the chunk map beside it; false when the server does not serve ranges.
+    async Task<bool> ChunkedDownloadAsync(HttpClient client, ModelFile f, string part, CancellationToken cancel)
+    {
+        var mapPath = part + ".chunks";
+        var progress = ChunkProgress.LoadFrom(mapPath, f);
+        if (!await ProbeRangeAsync(client, f, cancel))
+        {
+            // A partial written in chunks is no prefix the stream could append to, so it goes.
+            if (progress != null)
+            {
+                File.Delete(part);
+                File.Delete(mapPath);
+                Interlocked.Add(ref DownloadDoneField, -progress.DoneBytes);
+            }
+            return false;
+        }
+        // BytesOf counted the map, else the partial's capped length; only whole chunks of a
+        // partial without a map (the stream fallback's, written from byte 0) are kept, and an
+        // oversized one is discarded as StreamFileAsync does.
+        long length = File.Exists(part) ? new FileInfo(part).Length : 0;
+        long counted = progress?.DoneBytes ?? Math.Min(length, f.Size);
+        progress ??= ChunkProgress.CreateForBytes(f, length <= f.Size ? length : 0);
+        Interlocked.Add(ref DownloadDoneField, progress.DoneBytes - counted);
+        Interlocked.Exchange(ref CurrentFileDoneField, progress.DoneBytes);
+        // The map is saved before the partial is sized, so a full-length partial never stands
+        // without one and BytesOf never reads its length as bytes received.
+        progress.Save(mapPath);
+        DownloadStatus = "Downloading " + f.Display;
+        Changed?.Invoke();
+
+        using var handle = File.OpenHandle(part, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, FileOptions.Asynchronous);
+        RandomAccess.SetLength(handle, f.Size);
+        var pending = new Queue<int>(Enumerable.Range(0, progress.Count).Where(i => !progress.Done[i]));
+        var sw = Stopwatch.StartNew();
+        long sinceSample = 0;
+        void OnBytes(int n)
+        {
+            Interlocked.Add(ref DownloadDoneField, n);
+            Interlocked.Add(ref CurrentFileDoneField, n);
+            lock (sw)
+            {
+                sinceSample += n;
+                if (sw.ElapsedMilliseconds < 500) return;
+                var rate = sinceSample * 1000d / sw.ElapsedMilliseconds;
+                BytesPerSecond = BytesPerSecond == 0d ? rate : BytesPerSecond * 0.7 + 0.3 * rate;
+                sinceSample = 0;
+                sw.Restart();
+            }
+            Changed?.Invoke();
+        }
+
+        // The first chunk that fails for good stops the other connections and is rethrown.
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+        Exception? failed = null;
+        async Task Connection()
+        {
+            var buffer = new byte[1 << 20];
+            Interlocked.Increment(ref ActiveConnectionCount);
+            try
+            {
+                while (true)
+                {
+                    int i;
+                    lock (pending) { if (!pending.TryDequeue(out i)) return; }
+                    // A transfer fault (IOException, HTTP error) fails only this attempt of the
+                    // chunk; a refusal (InvalidDataException) fails the download at once.
+                    for (int attempt = 1; ; attempt++)
+                    {
+                        long got = 0;
+                        try
+                        {
+                            await DownloadChunkAsync(client, f, handle, i, buffer, n => { got += n; OnBytes(n); }, stop.Token);
+                            break;
+                        }
+                        catch (Exception ex) when (attempt < 3 && (ex is IOException or HttpRequestException) && !stop.IsCancellationRequested)
+                        {
+                            // The bytes of the failed attempt are fetched again, so they come off.
+                            Interlocked.Add(ref DownloadDoneField, -got);
+                            Interlocked.Add(ref CurrentFileDoneField, -got);
+                            await Task.Delay(TimeSpan.FromSeconds(attempt), stop.Token);
+                        }
+                    }
+                    lock (progress) { progress.Done[i] = true; progress.Save(mapPath); }
+                }
+            }
+            catch (Exception ex) when (!cancel.IsCancellationRequested)
+            {
+                Interlocked.CompareExchange(ref failed, ex, null);
+                stop.Cancel();
+            }
+            finally { Interlocked.Decrement(ref ActiveConnectionCount); }
+        }
+        int connections = Math.Min(Math.Max(Cfg.Value.DownloadConnections, 1), pending.Count);
+        await Task.WhenAll(Enumerable.Range(0, connections).Select(_ => Task.Run(Connection)));
+        if (failed != null) ExceptionDispatchInfo.Throw(failed);
+        return true;
+    }
 
     // Fetches one chunk into its place in the partial file; a read that stalls for 30 s fails the chunk.
     async Task DownloadChunkAsync(HttpClient client, ModelFile f, SafeFileHandle handle, int chunkIndex, byte[] buffer, Action<int> onBytes, CancellationToken cancel)
