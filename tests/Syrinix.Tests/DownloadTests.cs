@@ -97,6 +97,25 @@ public class DownloadTests : IDisposable
     }
 
     [Fact]
+    public async Task AQueuedPackIsDownloadedAndTheEngineThenLoadsIt()
+    {
+        await using var server = await FileServer.StartAsync();
+        TestModels.Ensure();
+        var cfg = new SettingsService();
+        cfg.Value.ModelsDir = dir;
+        cfg.Value.DevPython = "python3";
+        var models = new ModelManager(cfg);
+        using var engine = new Syrinix.Engine.EngineHost(cfg, models);
+        using var downloader = new ModelDownloader(models, cfg, engine, new UiState());
+
+        downloader.Enqueue(models.Active!);
+        await EngineTests.Until(() => engine.IsReady);
+
+        AssertInstalled(models.Active!, TestModels.Chat);
+        Assert.False(downloader.HasWork);
+    }
+
+    [Fact]
     public async Task AnInterruptedRangedDownloadFetchesOnlyTheMissingChunks()
     {
         await using var server = await FileServer.StartAsync();

@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The tests share one data folder, one settings file and one process environment: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Syrinix.Tests;
 
 /// <summary>Points the program's data folder at a temporary folder before AppPaths fixes it.</summary>

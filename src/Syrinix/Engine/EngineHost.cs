@@ -226,6 +226,7 @@ public sealed class EngineHost : IDisposable
 
     private void OnExited(Process proc)
     {
+        if (proc != _proc) return;
         // Give the output readers a moment to deliver the last lines.
         proc.WaitForExit(1000);
         lock (_gate)
@@ -241,7 +242,8 @@ public sealed class EngineHost : IDisposable
         }
     }
 
-    /// <summary>Ends the running process, if any; its exit is then not an error. Called under the lock.</summary>
+    /// <summary>Forgets the running process, if any, so its exit is not an error, and ends it
+    /// without waiting. Called under the lock.</summary>
     private void StopProcess()
     {
         _loadCts?.Cancel();
@@ -251,10 +253,8 @@ public sealed class EngineHost : IDisposable
         LoadedModel = null;
         MaxContext = 0;
         LoadPercent = 0;
-        if (proc is null) return;
-        try { if (!proc.HasExited) { proc.Kill(entireProcessTree: true); proc.WaitForExit(3000); } }
+        try { proc?.Kill(entireProcessTree: true); }
         catch (InvalidOperationException) { }
-        proc.Dispose();
     }
 
     private void Set(EngineState state, string message)
