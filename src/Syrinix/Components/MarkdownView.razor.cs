@@ -9,7 +9,7 @@ namespace Syrinix.Components;
 
 public class MarkdownView : ComponentBase
 {
-    [Parameter] public string Text { get; set; } = "";
+    [Parameter] public string Markdown { get; set; } = "";
     [Parameter] public bool Streaming { get; set; } = false;
     [Parameter] public string Class { get; set; } = "";
 
@@ -21,18 +21,18 @@ public class MarkdownView : ComponentBase
     private bool _lastStreaming;
 
     /// <summary>
-    /// The element reference is only filled after render. A null Text with Streaming false matches
+    /// The element reference is only filled after render. A null Markdown with Streaming false matches
     /// the initial state, so nothing is sent.
     /// </summary>
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (Text == _lastText && Streaming == _lastStreaming) return;
+        if (Markdown == _lastText && Streaming == _lastStreaming) return;
         // State is recorded before the await, so renders during the call don't resend the same
         // content.
-        _lastText = Text;
+        _lastText = Markdown;
         _lastStreaming = Streaming;
 
-        await JS.InvokeVoidAsync("syrinix.setMarkdown", _ref, Md.Render(Text), Streaming);
+        await JS.InvokeVoidAsync("syrinix.setMarkdown", _ref, Md.Render(Markdown), Streaming);
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)

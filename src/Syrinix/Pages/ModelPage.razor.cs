@@ -59,9 +59,9 @@ public class ModelPage : ComponentBase, IDisposable
         {
             b.OpenComponent<ModelCard>(23);
             b.AddComponentParameter(24, "Pack", pack);
-            b.AddComponentParameter(25, "Active", IsLoaded(pack));
-            b.AddComponentParameter(26, "Status", StatusText(pack));
-            b.AddComponentParameter(27, "Tone", StatusTone(pack));
+            b.AddComponentParameter(25, "Current", IsLoaded(pack));
+            b.AddComponentParameter(26, "State", StatusText(pack));
+            b.AddComponentParameter(27, "StateClass", StatusTone(pack));
             // The foreach variable is fresh on each iteration, so each fragment captures its own
             // pack.
             b.AddAttribute(28, "ChildContent", (RenderFragment)(c =>
@@ -82,7 +82,7 @@ public class ModelPage : ComponentBase, IDisposable
         b.CloseElement();
 
         b.OpenElement(38, "section"); b.AddAttribute(39, "class", "card");
-        b.OpenComponent<StreamSpeeds>(40); b.AddComponentParameter(41, "Featured", ModelCatalog.Featured); b.CloseComponent();
+        b.OpenComponent<StreamSpeeds>(40); b.AddComponentParameter(41, "Model", ModelCatalog.Featured); b.CloseComponent();
         b.CloseElement();
 
         // Cleanup only: classic SWAPS/<#> folders are retired legacy data. The
@@ -91,7 +91,7 @@ public class ModelPage : ComponentBase, IDisposable
         b.OpenComponent<StartupChoice>(45); b.CloseComponent();
         b.OpenElement(47, "div"); b.AddAttribute(48, "class", "swaprow");
         b.OpenElement(49, "div"); b.AddAttribute(50, "class", "swapmain");
-        b.OpenComponent<ModelFolder>(51); b.AddComponentParameter(52, "ShowAction", true); b.CloseComponent();
+        b.OpenComponent<ModelFolder>(51); b.AddComponentParameter(52, "Compact", true); b.CloseComponent();
         b.CloseElement();
         b.CloseElement();
         // This row shows only while measured bytes remain, so it disappears after a delete that
@@ -424,7 +424,7 @@ public class ModelPage : ComponentBase, IDisposable
         if (active && Engine.State == EngineState.Error)
         {
             b.OpenElement(197, "div"); b.AddAttribute(198, "class","modelerror");
-            b.OpenComponent<Icon>(199); b.AddComponentParameter(200, "Name", "od-alert"); b.AddComponentParameter(201, "Size", 20); b.AddComponentParameter(202, "Color", "var(--bad)"); b.CloseComponent();
+            b.OpenComponent<Icon>(199); b.AddComponentParameter(200, "Name", "od-alert"); b.AddComponentParameter(201, "Size", 20); b.AddComponentParameter(202, "Class", "bad"); b.CloseComponent();
             b.OpenElement(204, "div"); b.AddAttribute(205, "class","modelmetric");
             b.OpenElement(206, "div"); b.AddAttribute(207, "class","modelstatus");
             b.AddContent(208, Engine.Message);
