@@ -288,7 +288,7 @@ public sealed partial class PageReader
                 // Readability returns an HTML fragment, so it is wrapped in a body to give
                 // HtmlText an element to walk.
                 var adoc = Html.ParseDocument("<body>" + art.Content + "</body>");
-                articleText = adoc.Body == null ? "" : HtmlText.ToText(adoc.Body, readability: true);
+                articleText = adoc.Body == null ? "" : HtmlText.ToText(adoc.Body, pageChrome: true);
                 if (page.Title.Length == 0 && !string.IsNullOrEmpty(art.Title)) page.Title = art.Title;
                 // Readability's date is used only when no other source gave one, with the same
                 // lower year bound as Iso.
