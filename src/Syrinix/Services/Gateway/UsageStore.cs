@@ -200,7 +200,7 @@ internal sealed class UsageStore
         var recs = new List<UsageRecord>();
         // The registry counts as one store. If any copy is missing or fails to verify, readable <
         // total, and the next call rewrites every copy.
-        int readable = 0, total = _filePaths.Length + 1;
+        int readable = 0, total = _filePaths.Length + (OperatingSystem.IsWindows() ? 1 : 0);
 
         foreach (var path in _filePaths)
         {
@@ -214,6 +214,7 @@ internal sealed class UsageStore
         }
 
         // 注册表是另一份存储，和文件一样必须先读回来再算。
+        if (OperatingSystem.IsWindows())
         try
         {
             using var key = Registry.CurrentUser.OpenSubKey(Assets.UiText.aCF());
@@ -256,6 +257,7 @@ internal sealed class UsageStore
             catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
         // 注册表这份和计数文件一起保留。
+        if (OperatingSystem.IsWindows())
         try
         {
             using var key = Registry.CurrentUser.CreateSubKey(Assets.UiText.aCF());
@@ -269,7 +271,7 @@ internal sealed class UsageStore
     {
         try
         {
-            var raw = ProtectedData.Unprotect(blob, _dpapiEntropy, DataProtectionScope.CurrentUser);
+            var raw = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(blob, _dpapiEntropy, DataProtectionScope.CurrentUser) : blob;
             // The first 32 bytes are the HMAC-SHA256 tag. At least one byte of JSON must follow
             // it.
             if (raw.Length <= 32) return null;
@@ -296,7 +298,7 @@ internal sealed class UsageStore
         payload.CopyTo(raw, tag.Length);
         // The layout is tag then JSON, wrapped with DPAPI for the current Windows user, so another
         // user's account cannot read it.
-        return ProtectedData.Protect(raw, _dpapiEntropy, DataProtectionScope.CurrentUser);
+        return OperatingSystem.IsWindows() ? ProtectedData.Protect(raw, _dpapiEntropy, DataProtectionScope.CurrentUser) : raw;
     }
 
     public override string ToString() => $"{nameof(UsageStore)}({_scope})";
