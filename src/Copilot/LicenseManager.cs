@@ -40,6 +40,8 @@ internal sealed class LicenseManager : IDisposable
     private readonly Lazy<string> _machineId = new Lazy<string>(MachineIdentifier.A);
 
     public event Action? StateChanged;
+    public void AddStateChangedHandler(Action handler) => StateChanged += handler;
+    public void RemoveStateChangedHandler(Action handler) => StateChanged -= handler;
 
     public static string PriceApi1000 => GetCachedPrice(UiText.wK());
 

@@ -4,7 +4,10 @@
 It refuses every call: each request, whatever its method and path, is answered 403 with
 {"error": "..."}. So no licence is ever issued, and the program stays on the free plan.
 
-    python3 server.py --port N      (N = 0 picks a free port)
+    python3 server.py --port N [--exit-with-stdin]
+
+N = 0 picks a free port. With --exit-with-stdin it stops when its standard input closes, so it
+ends with the process that started it.
 
 It binds 127.0.0.1, prints "listening on PORT" once it accepts connections, then one line
 "METHOD PATH" for each request it receives, before answering it.
@@ -12,6 +15,7 @@ It binds 127.0.0.1, prints "listening on PORT" once it accepts connections, then
 import argparse
 import json
 import sys
+import threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 ERROR = "the licence server stand-in refuses every request"
@@ -41,7 +45,11 @@ class Refuse(BaseHTTPRequestHandler):
 def main():
     parser = argparse.ArgumentParser()
     parser.add_argument("--port", type=int, default=0)
-    server = ThreadingHTTPServer(("127.0.0.1", parser.parse_args().port), Refuse)
+    parser.add_argument("--exit-with-stdin", action="store_true")
+    args = parser.parse_args()
+    server = ThreadingHTTPServer(("127.0.0.1", args.port), Refuse)
+    if args.exit_with_stdin:
+        threading.Thread(target=lambda: (sys.stdin.read(), server.shutdown()), daemon=True).start()
     print(f"listening on {server.server_address[1]}", flush=True)
     try:
         server.serve_forever()

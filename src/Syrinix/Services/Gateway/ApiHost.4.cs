@@ -110,7 +110,7 @@ internal sealed partial class ApiHost
 
     private async Task<bool> TryRouteAsync(HttpContext context, Stopwatch timer)
     {
-        if (this.chatEngine.fpk(out var reason)) return true;
+        if (this.chatEngine.TryConsumeApi(out var reason)) return true;
         await this.LogCompletionAsync(context, timer, 402, reason, Assets.UiText.YP(), Assets.UiText.Bhb(), Assets.UiText.BhC());
         return false;
     }

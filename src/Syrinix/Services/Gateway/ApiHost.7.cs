@@ -43,7 +43,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
         }
 
         string quotaError;
-        bool blocked = marked ? !chatEngine.A(out quotaError) : !chatEngine.fpk(out quotaError);
+        bool blocked = marked ? !chatEngine.TryConsumeCode(out quotaError) : !chatEngine.TryConsumeApi(out quotaError);
         if (blocked)
         {
             await WriteErrorResponseAsync(context, timer, 402, UiText.BIF(), quotaError,
@@ -171,7 +171,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
 
             // This runs only after the engine accepted the request.
             if (marked)
-                chatEngine.c();
+                chatEngine.RecordCodeUsage();
             string usageTag = marked
                 ? UiText.CJ() + (trimNote == null ? UiText.Bp() : UiText.ZQ() + trimNote)
                 : null;
