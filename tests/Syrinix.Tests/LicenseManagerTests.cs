@@ -10,7 +10,6 @@ namespace Syrinix.Tests;
 /// The licence and its daily allowances, with LicenseManager built as App.OnStartup builds it and
 /// pointed at the licence-server stand-in, which refuses every call: every test runs on the free plan.
 /// </summary>
-[Collection("Licence")]
 public class LicenseManagerTests
 {
     /// <summary>The engine LicenseManager is given, as App.OnStartup builds it; every counter LicenseManager

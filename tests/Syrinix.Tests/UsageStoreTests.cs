@@ -6,7 +6,6 @@ using Syrinix.Services.Gateway;
 namespace Syrinix.Tests;
 
 /// <summary>The daily counter: how its copies are merged, rolled over and checked.</summary>
-[Collection("Licence")]
 public class UsageStoreTests
 {
     static string Day(DateTimeOffset t) => t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
