@@ -170,7 +170,7 @@ public sealed class WebSearchService : IAsyncDisposable
                 var q = (await client.EmbedAsync([question], true, ct))[0];
                 var v = await client.EmbedAsync(passages.Select(p => p.Text).ToList(), false, ct);
                 // Meaning first; the shared words only break ties.
-                for (var i = 0; i < scores.Length; i++) scores[i] = Cosine(q, v[i]) + 0.1 * scores[i];
+                scores = scores.Select((s, i) => Cosine(q, v[i]) + 0.1 * s).ToArray();
                 log.Embedded = true;
             }
             catch (Exception) when (!ct.IsCancellationRequested) { /* the word ranking stands */ }
@@ -187,14 +187,14 @@ public sealed class WebSearchService : IAsyncDisposable
         var block = new StringBuilder();
         foreach (var g in kept.GroupBy(i => passages[i].Page))
         {
-            var (hit, page) = pagesRead[g.Key];
+            var page = pagesRead[g.Key].Page;
             var n = sources.Count + 1;
             logs[g.Key].Source = n;
-            var best1 = passages[g.First()].Text;
+            var top = passages[g.First()].Text;
             sources.Add(new SourceRef
             {
                 Index = n, Url = page.FinalUrl, Name = logs[g.Key].Title, Location = page.Site,
-                Snippet = best1.Length > 280 ? best1[..280].TrimEnd() + "…" : best1,
+                Snippet = top.Length > 280 ? top[..280].TrimEnd() + "…" : top,
             });
             block.Append('[').Append(n).Append("] ").Append(logs[g.Key].Title).Append(" — ").Append(page.Site)
                 .Append(page.Published != null ? ", " + page.Published : "").Append('\n').Append(page.FinalUrl).Append('\n');
