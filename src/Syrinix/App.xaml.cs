@@ -18,7 +18,6 @@ namespace Syrinix;
 /// </summary>
 public partial class App : System.Windows.Application
 {
-    public static IServiceProvider? Services { get; private set; }
     private System.Threading.Mutex? _mutex;
     private System.Threading.EventWaitHandle? _reopenSignal;
     /// <summary>

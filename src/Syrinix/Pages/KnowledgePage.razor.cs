@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
+using Syrinix.Components;
 
 namespace Syrinix.Pages;
 
@@ -51,7 +52,7 @@ public partial class KnowledgePage : ComponentBase, IDisposable
     }
     private List<Collection> collections = [];
     private List<KDocument> docs = [];
-    private (int Chunks, int Collections, long Bytes) stats;
+    private (int Docs, int Chunks, long DiskBytes) stats;
     /// <summary>The collection the doc list is filtered to; null = all collections.</summary>
     private long? activeCollection;
     private string search = "", searchError;
@@ -238,8 +239,8 @@ public partial class KnowledgePage : ComponentBase, IDisposable
         searching = true;
         searchError = null;
         var sw = Stopwatch.StartNew();
-        // Scope is "c:{id}" for the viewed collection or "all", with at most 12 hits.
-        try { hits = await K.SearchAsync(search.Trim(), activeCollection is long id ? $"c:{id}" : "all", 12, CancellationToken.None); }
+        // Scope is the viewed collection's or "all", with at most 12 hits.
+        try { hits = await K.SearchAsync(search.Trim(), activeCollection is long id ? KnowledgeService.CollectionScope(id) : "all", 12, CancellationToken.None); }
         catch (Exception e) { searchError = e.Message; hits = null; }
         // The elapsed time is recorded for failed searches too.
         searchMs = sw.ElapsedMilliseconds;

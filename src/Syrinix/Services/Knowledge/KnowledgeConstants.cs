@@ -6,6 +6,8 @@ public static class DocStatus
     public const string Pending = "pending";
     public const string Indexing = "embedding";
     public const string Ready = "ready";
+    /// <summary>Set by KnowledgeService when parsing or embedding fails; the error is kept with it.</summary>
+    public const string Failed = "failed";
 }
 
 /// <summary>Document kinds as <see cref="DocumentParser.KindOf"/> returns them.</summary>

@@ -212,14 +212,16 @@ public sealed partial class KnowledgeService : IDisposable
     /// <summary>Loads the embedding model once the engine is up, so the first search does not wait for it.</summary>
     private async Task WarmUpEmbeddingAsync()
     {
-        try { await engineClient.EmbedAsync(["warm-up"], document: true, cts.Token); }
+        try { await engineClient.EmbedAsync(["warm-up"], query: true, cts.Token); }
         catch { }
     }
 
     /// <summary>
-    /// "col:42" gives 42. All, Off and anything malformed give null.
+    /// "c:42" gives 42. All, Off and anything malformed give null.
     /// </summary>
-    public static long? CollectionOf(string scope) => scope.StartsWith("col:") && long.TryParse(scope[4..], out var id) ? id : null;
+    public static long? CollectionOf(string scope) => scope.StartsWith("c:") && long.TryParse(scope[2..], out var id) ? id : null;
+    /// <summary>The scope that searches one collection, as the Knowledge page and remote access write it.</summary>
+    public static string CollectionScope(long id) => "c:" + id;
 
     public string ScopeName(string scope)
     {
@@ -233,7 +235,7 @@ public sealed partial class KnowledgeService : IDisposable
     public async Task<List<RagHit>> SearchAsync(string query, string scope, int limit, CancellationToken ct)
     {
         var collection = CollectionOf(scope);
-        var q = (await engineClient.EmbedAsync([query], document: true, ct))[0];
+        var q = (await engineClient.EmbedAsync([query], query: true, ct))[0];
         var vector  = Store!.VectorSearch(q, Candidates, collection);
         var keyword = Store.KeywordSearch(query, Candidates, collection);
 

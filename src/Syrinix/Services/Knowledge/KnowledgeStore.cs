@@ -265,8 +265,9 @@ public sealed class KnowledgeStore : IDisposable
                 vec.Parameters.AddWithValue("@c", doc.CollectionId);
                 vec.ExecuteNonQuery();
             }
+            // Chunks are added in batches from firstOrd on, so the count is all of them so far.
             using (var up = Cmd("UPDATE documents SET n_chunks = @n WHERE id=@d;",
-                	[("@n", chunks.Count), ("@d", doc.Id)])) { up.Transaction = tx; up.ExecuteNonQuery(); }
+                	[("@n", firstOrd + chunks.Count), ("@d", doc.Id)])) { up.Transaction = tx; up.ExecuteNonQuery(); }
             tx.Commit();
         }
     }
@@ -322,11 +323,12 @@ public sealed class KnowledgeStore : IDisposable
         lock (_gate)
         {
             // bm25 scores lower for better matches, hence ascending order. fts has no collection
-            // column, so the filtered form joins through chunks and documents.
+            // column, so the filtered form joins through chunks and documents; under an alias, MATCH
+            // and bm25 name the table's hidden column as f.fts (a bare alias is "no such column").
             using var c = Cmd(collectionId is null
                 ? "SELECT rowid FROM fts WHERE fts MATCH @q ORDER BY bm25(fts) LIMIT @k;"
                 : "SELECT f.rowid FROM fts f JOIN chunks ch ON ch.id = f.rowid JOIN documents d ON d.id = ch.doc_id " +
-                  "WHERE f MATCH @q AND d.collection_id=@c ORDER BY bm25(f) LIMIT @k;",
+                  "WHERE f.fts MATCH @q AND d.collection_id=@c ORDER BY bm25(f.fts) LIMIT @k;",
                 [("@q", fts), ("@k", k), ("@c", collectionId)]);
             // A query FTS5 rejects yields no hits instead of an error.
             try
