@@ -17,6 +17,8 @@ PROMPT_MS = 0.5
 DIM = 2560
 ARITHMETIC = re.compile(r"\d+(?:\.\d+)?(?:\s*[-+*/×÷]\s*\d+(?:\.\d+)?)+")
 IDS = itertools.count(1)
+# The data analyst's system prompt (ChatLoop) asks for its code this way.
+ANALYST = "reply with exactly one ```python code block"
 ARGS = None
 STARTED = time.monotonic()
 
@@ -124,13 +126,12 @@ def formatted(text, response_format):
 
 
 def pieces(text):
-    """Whitespace words, each but the last with its trailing space."""
-    words = text.split()
-    return [w + (" " if i < len(words) - 1 else "") for i, w in enumerate(words)]
+    """Whitespace words, each but the last with the white space that follows it."""
+    return re.findall(r"\S+\s*", text.strip())
 
 
-def plan(body, text, thinking, tools):
-    """The events to emit, cut at max_tokens: [(kind, piece, tokens)], finish_reason."""
+def plan(body, text, thinking, tools, reply=None):
+    """The events to emit, cut at max_tokens: [(kind, piece, tokens)], finish_reason. A given reply replaces the answer."""
     events = []
     if thinking:
         events += [("reasoning", p, 1) for p in pieces("Reading the question: " + " ".join(text.split()[:20]) + ".")]
@@ -140,7 +141,7 @@ def plan(body, text, thinking, tools):
                 "function": {"name": name, "arguments": json.dumps({"queries": [text]}, ensure_ascii=False)}}
         events.append(("tool", call, max(1, len(call["function"]["arguments"].split()))))
     else:
-        events += [("content", p, 1) for p in pieces(formatted(text, body.get("response_format")))]
+        events += [("content", p, 1) for p in pieces(reply if reply is not None else formatted(text, body.get("response_format")))]
     limit, used = body.get("max_tokens"), 0
     if isinstance(limit, int) and limit > 0:  # missing, 0 or -1: no limit
         for i, event in enumerate(events):
@@ -233,6 +234,12 @@ class Handler(BaseHTTPRequestHandler):
         answered = any(m.get("role") == "tool" for m in messages[last + 1:])
         tools = body.get("tools") if isinstance(body.get("tools"), list) and body.get("tools") else None
         wants_tool = tools and not answered and re.search(r"search|latest", text, re.I)
+        system = " ".join(text_of(m.get("content")) for m in messages if m.get("role") == "system")
+        code = re.search(r"`([^`]+)`", text)
+        if ANALYST in system and code and not any(m.get("role") == "assistant" for m in messages):
+            # The data analyst's first turn: the code the question quotes, as the fenced block it asks for.
+            return self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")), None,
+                                 chat=True, reply="```python\n" + code.group(1) + "\n```")
         self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")),
                       tools if wants_tool else None, chat=True)
 
@@ -241,11 +248,11 @@ class Handler(BaseHTTPRequestHandler):
         text = " ".join(map(str, prompt)) if isinstance(prompt, list) else str(prompt)
         self.generate(body, math.ceil(len(text) / 4), text, False, None, chat=False)
 
-    def generate(self, body, n_prompt, text, thinking, tools, chat):
+    def generate(self, body, n_prompt, text, thinking, tools, chat, reply=None):
         if n_prompt > ARGS.ctx_size:
             return self.error(400, "the request exceeds the available context size", "context_length_exceeded",
                               n_prompt_tokens=n_prompt, n_ctx=ARGS.ctx_size)
-        events, finish = plan(body, text, thinking, tools)
+        events, finish = plan(body, text, thinking, tools, reply)
         n_done = sum(e[2] for e in events)
         usage, timings = usage_and_timings(n_prompt, n_done)
         model = body.get("model") if isinstance(body.get("model"), str) else os.path.basename(ARGS.model)
