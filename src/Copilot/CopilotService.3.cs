@@ -247,5 +247,5 @@ internal sealed partial class CopilotService : IDisposable {
     /// Cancel first, then release handles on the UI thread; a failure there is swallowed so the
     /// store is still disposed.
     /// </summary>
-    public void Dispose() { cancelSource.Cancel(); try { UiDispatcher.Invoke(ReleaseHandles); } catch { } Store?.Dispose(); }
+    public void Dispose() { cancelSource.Cancel(); try { if (OperatingSystem.IsWindows()) ReleaseHandlesOnUi(); } catch { } Store?.Dispose(); }
 }

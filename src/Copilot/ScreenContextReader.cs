@@ -39,6 +39,50 @@ internal static class ScreenContextReader
         return NativeMethods.Truncate(b.ToString().Trim(), max);
     }
 
+    /// <summary>
+    /// The foreground app as a <see cref="ScreenContext"/>: its window, process, title, readable
+    /// text (UI Automation), the focused field (never a password field) and, for a browser, the
+    /// page address. Null for no window, a system window, this app or an app the user excluded.
+    /// </summary>
+    public static async Task<ScreenContext?> CaptureAsync(IReadOnlyCollection<string> excluded)
+    {
+        var watch = Stopwatch.StartNew();
+        var hwnd = WindowNative.GetForegroundRootWindow();
+        if (hwnd == 0 || WindowNative.IsSystemWindow(hwnd)) return null;
+        var pid = WindowNative.GetWindowProcessId(hwnd);
+        var process = GetProcessName(hwnd);
+        if (pid == Environment.ProcessId || excluded.Any(x => string.Equals(Path.GetFileNameWithoutExtension(x), process, StringComparison.OrdinalIgnoreCase)))
+            return null;
+        var browser = BrowserPageReader.IsBrowserWindow(hwnd);
+        var (text, _) = await ScreenReader.ReadAutomationTextAsync(hwnd, false, 2500);
+        var focus = await RunWithTimeout(ReadFocus, 1500, (false, (string?)null, ""));
+        var url = "";
+        if (browser)
+        {
+            var reader = new BrowserPageReader();
+            reader.ResolveWindow(hwnd);
+            url = (await reader.CapturePageAsync()).Url;
+        }
+        return new ScreenContext
+        {
+            Hwnd = hwnd, Pid = pid, Process = process, App = WindowNative.GetProcessDescription(hwnd),
+            Title = WindowNative.GetWindowTitle(hwnd), Browser = browser, Url = url, Text = text ?? "",
+            Typing = focus.Item1, FieldName = focus.Item2, FieldText = focus.Item3, ReadMs = watch.Elapsed.TotalMilliseconds,
+        };
+    }
+
+    /// <summary>Whether an editable field has the focus, its name and its text (not for password fields).</summary>
+    private static (bool Typing, string? Name, string Text) ReadFocus()
+    {
+        var element = AutomationElement.FocusedElement;
+        if (element == null || element.Current.IsPassword) return (false, null, "");
+        var type = element.Current.ControlType;
+        if (type != ControlType.Edit && type != ControlType.Document) return (false, null, "");
+        var text = element.TryGetCurrentPattern(ValuePattern.Pattern, out var value) ? ((ValuePattern)value).Current.Value
+            : element.TryGetCurrentPattern(TextPattern.Pattern, out var pattern) ? ((TextPattern)pattern).DocumentRange.GetText(20000) : "";
+        return (true, element.Current.Name, NormalizeText(text, 20000));
+    }
+
     /// <summary>The process name of the window's owner, "" when it cannot be read.</summary>
     public static string GetProcessName(nint hwnd)
     {

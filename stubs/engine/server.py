@@ -19,6 +19,8 @@ ARITHMETIC = re.compile(r"\d+(?:\.\d+)?(?:\s*[-+*/×÷]\s*\d+(?:\.\d+)?)+")
 IDS = itertools.count(1)
 # The data analyst's system prompt (ChatLoop) asks for its code this way.
 ANALYST = "reply with exactly one ```python code block"
+# The companion's system prompt (CopilotService) asks for its suggestions this way.
+COMPANION = "Reply with one JSON object per line"
 ARGS = None
 STARTED = time.monotonic()
 
@@ -236,6 +238,11 @@ class Handler(BaseHTTPRequestHandler):
         wants_tool = tools and not answered and re.search(r"search|latest", text, re.I)
         system = " ".join(text_of(m.get("content")) for m in messages if m.get("role") == "system")
         code = re.search(r"`([^`]+)`", text)
+        quoted = [l.strip() for l in text.splitlines() if l.strip().startswith("{") and l.strip().endswith("}")]
+        if COMPANION in system and quoted:
+            # The companion's screen analysis: the JSON lines the screen it was shown quotes, one a line.
+            return self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")), None,
+                                 chat=True, reply="\n".join(quoted))
         if ANALYST in system and code and not any(m.get("role") == "assistant" for m in messages):
             # The data analyst's first turn: the code the question quotes, as the fenced block it asks for.
             return self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")), None,

@@ -1,0 +1,69 @@
+using System.Windows.Threading;
+using Syrinix.Services.Anywhere;
+using Syrinix.Services.Gateway;
+
+namespace Copilot;
+
+/// <summary>The companion's WPF side (Windows): the suggestion popup and the task nudge, on the UI thread.</summary>
+internal sealed partial class CopilotService
+{
+    private Dispatcher UiDispatcher;
+    private SuggestionPopup2? popup;
+    private SuggestionPopup? nudge;
+
+    private void AttachUi()
+    {
+        UiDispatcher = Dispatcher.CurrentDispatcher;
+        taskCallback ??= task => UiDispatcher.BeginInvoke(() =>
+        {
+            nudge ??= CreateNudge();
+            nudge.ShowTask(task, !Dark);
+        });
+    }
+
+    private bool Dark => settingsService.Value.Theme == "Dark";
+
+    private SuggestionPopup CreateNudge()
+    {
+        var p = new SuggestionPopup();
+        p.ActionChosen += (analysis, suggestion) => Pick(analysis, suggestion);
+        p.AnalysisDismissed += Dismiss;
+        p.TaskNudgeChosen += (task, _) => Store?.SetTaskNotified(task.Id);
+        return p;
+    }
+
+    private void ShowPopup(Analysis analysis) => UiDispatcher.BeginInvoke(() =>
+    {
+        if (popup == null)
+        {
+            popup = new SuggestionPopup2();
+            popup.SuggestionChosen += Pick;
+            popup.Dismissed += Dismiss;
+            popup.CloseRequested += () => popup?.Hide();
+        }
+        popup.ShowFor(analysis, Dark, analysis.Situation);
+    });
+
+    /// <summary>A picked suggestion is logged as taken and its work started (if it was not prepared already).</summary>
+    private void Pick(Analysis analysis, Suggestion suggestion)
+    {
+        LogSuggestionEvent(analysis, suggestion, Assets.UiText.anB());
+        if (suggestion.Work != null) return;
+        suggestion.Cts = CancellationTokenSource.CreateLinkedTokenSource(cancelSource.Token);
+        suggestion.Work = suggestion.Kind == Assets.UiText.Bq() ? AskWithQuestionAsync(analysis.Context, suggestion, null, suggestion.Cts.Token)
+            : suggestion.Kind == Assets.UiText.BQ() ? AskAsync(analysis.Context, suggestion, suggestion.Cts.Token)
+            : RunSuggestionAsync(analysis.Context, suggestion, suggestion.Cts.Token);
+    }
+
+    /// <summary>The UI-thread half of Dispose, apart so that Dispose itself needs no WPF assembly where there is none.</summary>
+    private void ReleaseHandlesOnUi() => UiDispatcher.Invoke(ReleaseHandles);
+
+    /// <summary>Closes the popups (on the UI thread).</summary>
+    private void ReleaseHandles()
+    {
+        popup?.Close();
+        nudge?.Close();
+        popup = null;
+        nudge = null;
+    }
+}
