@@ -221,6 +221,23 @@ internal sealed partial class CopilotService
 
     // ---- suggestion work ------------------------------------------------------
 
+    /// <summary>
+    /// A picked suggestion (from the popup or the panel) is logged as taken and its work started,
+    /// or its prepared work awaited; a question asks the analyst again on the same card.
+    /// </summary>
+    public async Task StartAsync(Analysis? analysis, ScreenContext context, Suggestion suggestion, string? question)
+    {
+        if (analysis != null && question == null) LogSuggestionEvent(analysis, suggestion, UiText.anB());
+        if (suggestion.Work == null || question != null)
+        {
+            suggestion.Cts = CancellationTokenSource.CreateLinkedTokenSource(cancelSource.Token);
+            suggestion.Work = suggestion.Kind == UiText.Bq() || question != null ? AskWithQuestionAsync(context, suggestion, question, suggestion.Cts.Token)
+                : suggestion.Kind == UiText.BQ() ? AskAsync(context, suggestion, suggestion.Cts.Token)
+                : RunSuggestionAsync(context, suggestion, suggestion.Cts.Token);
+        }
+        await suggestion.Work;
+    }
+
     /// <summary>Runs a text suggestion: its turns (<see cref="BuildTurns"/>) streamed from the model into its result.</summary>
     private async Task RunSuggestionAsync(ScreenContext context, Suggestion suggestion, CancellationToken cancel)
     {
@@ -251,7 +268,7 @@ internal sealed partial class CopilotService
         var page = context.Deep?.FullText is { Length: > 0 } full && full.Length > context.Text.Length ? full : context.Text;
         await ItemExtractor.ExtractAsync(engine, LabRunner.Shared, run, page, context.Deep?.Links ?? new List<PageLink>(), suggestion.Arg(UiText.alq()), suggestion.Changed, cancel);
         suggestion.Error = run.Error;
-        suggestion.Status = run.Status == "FAILED" ? Suggestion.Failed : Suggestion.Ready;
+        suggestion.Status = run.Status == "stopped" ? Suggestion.Failed : Suggestion.Ready;
         suggestion.Result = FormatSuggestion(suggestion);
         suggestion.Changed();
     }

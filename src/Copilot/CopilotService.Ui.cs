@@ -44,16 +44,7 @@ internal sealed partial class CopilotService
         popup.ShowFor(analysis, Dark, analysis.Situation);
     });
 
-    /// <summary>A picked suggestion is logged as taken and its work started (if it was not prepared already).</summary>
-    private void Pick(Analysis analysis, Suggestion suggestion)
-    {
-        LogSuggestionEvent(analysis, suggestion, Assets.UiText.anB());
-        if (suggestion.Work != null) return;
-        suggestion.Cts = CancellationTokenSource.CreateLinkedTokenSource(cancelSource.Token);
-        suggestion.Work = suggestion.Kind == Assets.UiText.Bq() ? AskWithQuestionAsync(analysis.Context, suggestion, null, suggestion.Cts.Token)
-            : suggestion.Kind == Assets.UiText.BQ() ? AskAsync(analysis.Context, suggestion, suggestion.Cts.Token)
-            : RunSuggestionAsync(analysis.Context, suggestion, suggestion.Cts.Token);
-    }
+    private void Pick(Analysis analysis, Suggestion suggestion) => _ = StartAsync(analysis, analysis.Context, suggestion, null);
 
     /// <summary>The UI-thread half of Dispose, apart so that Dispose itself needs no WPF assembly where there is none.</summary>
     private void ReleaseHandlesOnUi() => UiDispatcher.Invoke(ReleaseHandles);

@@ -589,7 +589,7 @@ internal static class ScreenReader
                     && await ReadDocumentTextAsync(path, token) is { Length: > 0 } documentText)
                 {
                     content.FullText = documentText.Length > UiTextLimit ? documentText[..UiTextLimit] : documentText;
-                    content.FullSource = "file";
+                    content.FullSource = "File";
                 }
             }
 

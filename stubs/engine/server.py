@@ -132,12 +132,15 @@ def pieces(text):
     return re.findall(r"\S+\s*", text.strip())
 
 
-def plan(body, text, thinking, tools, reply=None):
-    """The events to emit, cut at max_tokens: [(kind, piece, tokens)], finish_reason. A given reply replaces the answer."""
+def plan(body, text, thinking, tools, reply=None, call=None):
+    """The events to emit, cut at max_tokens: [(kind, piece, tokens)], finish_reason. A given reply
+    replaces the answer; a given call is made as the tool call."""
     events = []
     if thinking:
         events += [("reasoning", p, 1) for p in pieces("Reading the question: " + " ".join(text.split()[:20]) + ".")]
-    if tools:
+    if call:
+        events.append(("tool", call, max(1, len(call["function"]["arguments"].split()))))
+    elif tools:
         name = (tools[0].get("function") or {}).get("name", "") if isinstance(tools[0], dict) else ""
         call = {"id": "call_%d" % next(IDS), "type": "function",
                 "function": {"name": name, "arguments": json.dumps({"queries": [text]}, ensure_ascii=False)}}
@@ -150,7 +153,7 @@ def plan(body, text, thinking, tools, reply=None):
             used += event[2]
             if used > limit:
                 return events[:i], "length"
-    return events, "tool_calls" if tools else "stop"
+    return events, "tool_calls" if tools or call else "stop"
 
 
 def usage_and_timings(n_prompt, n_done):
@@ -238,6 +241,14 @@ class Handler(BaseHTTPRequestHandler):
         wants_tool = tools and not answered and re.search(r"search|latest", text, re.I)
         system = " ".join(text_of(m.get("content")) for m in messages if m.get("role") == "system")
         code = re.search(r"`([^`]+)`", text)
+        offered = [(t.get("function") or {}).get("name") for t in tools or [] if isinstance(t, dict)]
+        first = next((text_of(m.get("content")) for m in messages if m.get("role") == "user"), "")
+        calls = [c for c in re.findall(r"`(\w+) (\{[^`]*\})`", first) if c[0] in offered]
+        done = sum(1 for m in messages if m.get("role") == "user") - 1
+        if calls and done < len(calls):
+            # A task that quotes tool calls (`name {json}`): each turn makes the next one, a result coming back as the next user turn.
+            call = {"id": "call_%d" % next(IDS), "type": "function", "function": {"name": calls[done][0], "arguments": calls[done][1]}}
+            return self.generate(body, prompt_tokens(messages), text, False, None, chat=True, call=call)
         quoted = [l.strip() for l in text.splitlines() if l.strip().startswith("{") and l.strip().endswith("}")]
         if COMPANION in system and quoted:
             # The companion's screen analysis: the JSON lines the screen it was shown quotes, one a line.
@@ -255,11 +266,11 @@ class Handler(BaseHTTPRequestHandler):
         text = " ".join(map(str, prompt)) if isinstance(prompt, list) else str(prompt)
         self.generate(body, math.ceil(len(text) / 4), text, False, None, chat=False)
 
-    def generate(self, body, n_prompt, text, thinking, tools, chat, reply=None):
+    def generate(self, body, n_prompt, text, thinking, tools, chat, reply=None, call=None):
         if n_prompt > ARGS.ctx_size:
             return self.error(400, "the request exceeds the available context size", "context_length_exceeded",
                               n_prompt_tokens=n_prompt, n_ctx=ARGS.ctx_size)
-        events, finish = plan(body, text, thinking, tools, reply)
+        events, finish = plan(body, text, thinking, tools, reply, call)
         n_done = sum(e[2] for e in events)
         usage, timings = usage_and_timings(n_prompt, n_done)
         model = body.get("model") if isinstance(body.get("model"), str) else os.path.basename(ARGS.model)

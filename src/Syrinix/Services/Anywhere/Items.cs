@@ -61,7 +61,8 @@ public sealed class ItemsRun
     /// <summary>The extra pass over the items, if one was made.</summary>
     public AnalystRun? Analyst { get; set; }
 
-    public bool Finished => Status is "DONE" or "FAILED";
+    /// <summary>ItemExtractor ends a run "stopped" (failed or cancelled) or with its "Compared - …" line.</summary>
+    public bool Finished => Status is "DONE" or "FAILED" or "stopped" || Status.StartsWith("Compared");
 
     /// <summary>The column on the sort key, or "" for item order — the order the page had.</summary>
     public string Sort { get; set; } = "";
