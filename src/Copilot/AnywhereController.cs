@@ -216,7 +216,9 @@ internal sealed partial class AnywhereController : IDisposable
 
     /// <summary>
     /// Runs a verb (or a typed instruction when <paramref name="verb"/> is null) on the session's
-    /// selection, streaming the answer into the session; charges the Anywhere allowance.
+    /// selection, streaming the answer into the session; refused when the day's Anywhere allowance
+    /// is used up, and an answered verb counts against it. A typed instruction with nothing
+    /// selected starts the autopilot (a browser in front) or an agent run.
     /// </summary>
     public async Task RunVerbAsync(AnywhereVerb? verb, string? instruction)
     {
@@ -255,6 +257,8 @@ internal sealed partial class AnywhereController : IDisposable
             s.Result = reply.Text;
             s.Error = reply.Error;
             s.Status = reply.Ok ? AnywhereSession.Done : AnywhereSession.Failed;
+            // Only an answered verb is counted against the day's allowance.
+            if (reply.Ok) licence.ConsumeFeature(AppFeature.Anywhere);
             s.TokensPerSecond = reply.Stats is { DecodeMs: > 0 } stats ? stats.Tokens * 1000.0 / stats.DecodeMs : 0;
         }
         catch (OperationCanceledException)
