@@ -19,8 +19,8 @@ ARITHMETIC = re.compile(r"\d+(?:\.\d+)?(?:\s*[-+*/×÷]\s*\d+(?:\.\d+)?)+")
 IDS = itertools.count(1)
 # The data analyst's system prompt (ChatLoop) asks for its code this way.
 ANALYST = "reply with exactly one ```python code block"
-# The companion's system prompt (CopilotService) asks for its suggestions this way.
-COMPANION = "Reply with one JSON object per line"
+# The companion (CopilotService) and the item extractor ask for their lines this way.
+JSON_LINES = "one json object per line"
 ARGS = None
 STARTED = time.monotonic()
 
@@ -122,7 +122,8 @@ def formatted(text, response_format):
     if isinstance(schema, dict):
         value = fill(schema, schema, re.findall(r"\w+", text), len(text.split()), [0])
         return json.dumps(value, ensure_ascii=False)
-    if kind in ("json_object", "json_schema"):
+    if kind in ("json_object", "json_schema") or (isinstance(response_format, dict) and kind is None):
+        # A response_format without a type (as a placeholder schema gives) still asks for JSON.
         return json.dumps({"answer": answer_text(text)}, ensure_ascii=False)
     return answer_text(text)
 
@@ -250,8 +251,8 @@ class Handler(BaseHTTPRequestHandler):
             call = {"id": "call_%d" % next(IDS), "type": "function", "function": {"name": calls[done][0], "arguments": calls[done][1]}}
             return self.generate(body, prompt_tokens(messages), text, False, None, chat=True, call=call)
         quoted = [l.strip() for l in text.splitlines() if l.strip().startswith("{") and l.strip().endswith("}")]
-        if COMPANION in system and quoted:
-            # The companion's screen analysis: the JSON lines the screen it was shown quotes, one a line.
+        if JSON_LINES in system.lower() and quoted:
+            # JSON lines asked for (the companion, the item extractor): the ones the message quotes, one a line.
             return self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")), None,
                                  chat=True, reply="\n".join(quoted))
         if ANALYST in system and code and not any(m.get("role") == "assistant" for m in messages):

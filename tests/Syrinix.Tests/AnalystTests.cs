@@ -86,6 +86,35 @@ public class AnalystTests : IDisposable
     }
 
     [Fact]
+    public async Task ItemExtractionOnPageTextGivesMergedDeduplicatedLinkedRowsAndAFinishedRun()
+    {
+        var client = await Engine();
+        // The page quotes the lines the model gives back (the stand-in answers with them); it is long
+        // enough for two overlapping parts, so the kettle at the cut comes back from both, and the
+        // first kettle is listed twice.
+        var filler = string.Concat(Enumerable.Repeat("Free delivery on orders over twenty pounds. Kettles for every kitchen.\n", 120));
+        var page = "Kettles\n{\"id\": 1, \"name\": \"Steel Kettle 1.7 L\", \"value\": \"24 GBP\"}\n"
+            + "{\"id\": 2, \"name\": \"Glass Kettle\", \"value\": \"30 GBP\"}\n"
+            + filler + "{\"id\": 3, \"name\": \"Travel Kettle\", \"value\": \"12 GBP\"}\n" + filler
+            + "{\"id\": 4, \"name\": \"Steel Kettle 1.7 L\", \"value\": \"24 GBP\"}\n";
+        var run = new ItemsRun { What = "kettles", Source = "Shop", Url = "https://shop.example/kettles" };
+        var links = new List<PageLink> { new("Glass Kettle (clear)", "https://shop.example/glass"), new("Steel Kettle 1.7 L", "https://shop.example/steel") };
+
+        await ItemExtractor.ExtractAsync(client, LabRunner.Shared, run, page, links, "", () => { }, CancellationToken.None);
+
+        Assert.True(run.Finished);
+        Assert.Null(run.Error);
+        Assert.Equal(2, run.Parts);
+        Assert.Equal(["Steel Kettle 1.7 L", "Glass Kettle", "Travel Kettle"], run.Items.Select(i => i.Name));
+        Assert.Equal([1, 2, 3], run.Items.Select(i => i.Index));
+        Assert.Equal("24 GBP", run.Items[0].Show(run.Columns[0]));
+        Assert.Equal(["https://shop.example/steel", "https://shop.example/glass", null], run.Items.Select(i => i.Link));
+        Assert.True(File.Exists(run.DataPath));
+        Assert.Contains("Travel Kettle", File.ReadAllText(run.DataPath!));
+        Assert.StartsWith("Item,Value,Link\nSteel Kettle 1.7 L,24 GBP,https://shop.example/steel\n", run.ToCsv());
+    }
+
+    [Fact]
     public async Task AProfileGivesEachColumnsTypeEmptiesUniquesAndRange()
     {
         var profile = await LabRunner.Shared.LoadProfileAsync(csv, CancellationToken.None);
