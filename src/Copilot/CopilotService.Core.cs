@@ -98,9 +98,6 @@ internal sealed partial class CopilotService
     public void A(Action handler) => AddAnalysisReadyHandler(handler);
     public void a(Action handler) => RemoveAnalysisReadyHandler(handler);
 
-    /// <summary>Receives each due task once, for the nudge.</summary>
-    public void SetTaskCallback(Action<CopilotTask>? callback) => taskCallback = callback;
-
     private bool IsDueAndPending(CopilotTask task) => !task.Done && !task.Notified && task.Due is { } due && due <= DateTime.Now;
 
     // ---- the ambient loop -----------------------------------------------------
@@ -228,6 +225,17 @@ internal sealed partial class CopilotService
     public async Task StartAsync(Analysis? analysis, ScreenContext context, Suggestion suggestion, string? question)
     {
         if (analysis != null && question == null) LogSuggestionEvent(analysis, suggestion, UiText.anB());
+        if (suggestion.Kind == UiText.az() && question == null)
+        {
+            // A reminder goes into the notebook's tasks; the nudge comes when it is due.
+            var text = suggestion.Arg(UiText.anI()) is { Length: > 0 } note ? note : suggestion.Title;
+            var due = ParseDate(suggestion.Arg(UiText.aZY()));
+            if (Store == null) { suggestion.Status = Suggestion.Failed; suggestion.Error = StoreError; }
+            else { Store.AddTask(due, text, context.Label); suggestion.Status = Suggestion.Done; suggestion.Result = "Noted: " + text + (due is { } d ? " (" + FormatDay(d) + ")" : ""); }
+            suggestion.Changed();
+            changed?.Invoke();
+            return;
+        }
         if (suggestion.Work == null || question != null)
         {
             suggestion.Cts = CancellationTokenSource.CreateLinkedTokenSource(cancelSource.Token);

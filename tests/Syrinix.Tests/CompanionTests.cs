@@ -93,6 +93,22 @@ public class CompanionTests : IDisposable
     }
 
     [Fact]
+    public async Task APickedReminderBecomesATaskInTheNotebook()
+    {
+        var (_, copilot) = await Program();
+        var note = "Call Ann back " + process;
+        var reminder = new Suggestion { Kind = U.az(), Title = "Remind me", Args = { [U.anI()] = note, [U.aZY()] = "2031-05-04 09:30" } };
+
+        await copilot.StartAsync(null, Screen(), reminder, null);
+
+        Assert.Equal(Suggestion.Done, reminder.Status);
+        var task = Assert.Single(copilot.Store!.Tasks(false), t => t.Text == note);
+        Assert.Equal(new DateTime(2031, 5, 4, 9, 30, 0), task.Due);
+        Assert.Equal("Mail — Inbox", task.Source);
+        Assert.Null(reminder.Work);
+    }
+
+    [Fact]
     public async Task ANotebookThatCannotBeOpenedGivesTheFailedStatusAndItsError()
     {
         var (_, working) = await Program();

@@ -112,10 +112,6 @@ public sealed class TimelineStore : IDisposable
             ("@si", situation), ("@x", text), ("@v", blob))!;
     }
 
-    /// <summary>Moves a moment's end (the same screen is still there) and its situation when one is given.</summary>
-    public void ExtendMoment(long id, DateTime end, string? situation) => Exec(
-        "UPDATE moments SET end=@e, situation=COALESCE(@si, situation) WHERE id=@id;", ("@e", end.Ticks), ("@si", situation), ("@id", id));
-
     public long AddEvent(long momentId, string process, string kind, string tag, string label, string? detail) => (long)Scalar(
         "INSERT INTO events(time, moment_id, process, kind, tag, label, detail) VALUES(@t, @m, @p, @k, @g, @l, @d) RETURNING id;",
         ("@t", DateTime.Now.Ticks), ("@m", momentId), ("@p", process), ("@k", kind), ("@g", tag), ("@l", label), ("@d", detail))!;
