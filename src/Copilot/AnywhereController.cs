@@ -252,7 +252,9 @@ internal sealed partial class AnywhereController : IDisposable
         var watch = Stopwatch.StartNew();
         try
         {
-            var reply = await engine.CompleteAsync(new List<ChatTurn> { new("system", system, null), new("user", text.Length > 0 ? text : "(nothing is selected)", null) },
+            // With nothing selected, the screenshot goes along for the model to read.
+            var images = s.Selection == null && s.Screenshot != null ? new[] { ImageStore.Save(s.Screenshot, "screen.png") } : null;
+            var reply = await engine.CompleteAsync(new List<ChatTurn> { new("system", system, null), new("user", text.Length > 0 ? text : "(nothing is selected)", images) },
                 false, "", 4000, s.Life.Token, null, partial => { s.Result = partial; Changed(); }, null, null);
             s.Result = reply.Text;
             s.Error = reply.Error;

@@ -114,7 +114,7 @@ internal sealed partial class CopilotService
                 NotifyFinishedTasks();
                 if (!settingsService.Value.CopilotEnabled || Paused || !host.IsReady) continue;
                 if (Environment.TickCount64 < lastCopilotTick) continue;
-                var context = await ScreenContextReader.CaptureAsync(settingsService.Value.CopilotExcluded);
+                var context = await ScreenContextReader.CaptureAsync(settingsService.Value.CopilotExcluded ?? new List<string>());
                 if (context == null || !context.HasContent) continue;
                 // The same screen is analysed again only after the quiet time.
                 if (lastContext is { } last && last.Key == context.Key && ScreenContext.Similarity(last.Text, context.Text) > 0.8
