@@ -11,6 +11,9 @@ namespace Syrinix.Tests;
 static class LicenceServer
 {
     static readonly List<string> Requests = new();
+    // Held for the whole run: if the process object were collected, its standard input would close
+    // and the stand-in would stop.
+    static Process? server;
 
     public static string Url { get; private set; } = "";
 
@@ -18,7 +21,7 @@ static class LicenceServer
     internal static void Start()
     {
         var script = Path.Combine(AppContext.BaseDirectory, "licence-server", "server.py");
-        var process = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { script, "--port", "0", "--exit-with-stdin" },
+        var process = server = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { script, "--port", "0", "--exit-with-stdin" },
             RedirectStandardInput = true, RedirectStandardOutput = true })!;
         // The stand-in stops when its standard input closes, that is, when this test process ends.
 
