@@ -69,7 +69,7 @@ public static class TextDiff
     }
 
     /// <summary>LCS DP with traceback using the classic reverse-suffix table.</summary>
-    private static void Diff(List<string> A, List<string> B, List<(Op, string)> result)
+    internal static void Diff(List<string> A, List<string> B, List<(Op, string)> result)
     {
         int n = A.Count, m = B.Count;
         // Flat table of LCS lengths for the suffixes A[i..] and B[j..]. Row n and column m stay

@@ -1,0 +1,106 @@
+using Copilot;
+using Syrinix.Services.Code;
+
+namespace Syrinix.Tests;
+
+/// <summary>Code tasks: snapshots and their diffs, and the terminal's output buffer.</summary>
+public class CodeTests : IDisposable
+{
+    readonly string project = Path.Combine(TestData.Root, "project-" + Guid.NewGuid().ToString("N")[..8]);
+
+    public CodeTests() => Directory.CreateDirectory(project);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(project, true); } catch { }
+    }
+
+    void Put(string name, string text) => File.WriteAllText(Path.Combine(project, name), text);
+
+    [Fact]
+    public void ASnapshotPairListsNewChangedDeletedAndBinaryFilesAndRestoreGoesBack()
+    {
+        Put("keep.txt", "same\n");
+        Put("change.txt", "one\ntwo\nthree\n");
+        Put("gone.txt", "a\nb\n");
+        File.WriteAllBytes(Path.Combine(project, "image.bin"), [1, 0, 2, 0]);
+        Directory.CreateDirectory(Path.Combine(project, "node_modules"));
+        Put("node_modules/lib.js", "ignored");
+        var before = Snapshots.Take(project, null);
+
+        Put("change.txt", "one\nTWO\nthree\nfour\n");
+        File.Delete(Path.Combine(project, "gone.txt"));
+        Put("new.txt", "x\ny\nz\n");
+        File.WriteAllBytes(Path.Combine(project, "image.bin"), [1, 0, 3, 0, 4]);
+        var file = Path.Combine(TestData.Root, "snapshot-test.json");
+        Snapshots.Save(Snapshots.Take(project, before), file);
+        var after = Snapshots.Read(file)!;
+
+        Assert.DoesNotContain("node_modules/lib.js", after.Files.Keys);
+        var changes = Snapshots.Compare(before, after);
+        Assert.Equal(["change.txt", "gone.txt", "image.bin", "new.txt"], changes.Select(c => c.Path));
+        Assert.Equal(new FileChange("change.txt", "修改", 2, 1, false, false), changes[0]);
+        Assert.Equal(new FileChange("gone.txt", "删除", 0, 2, false, false), changes[1]);
+        Assert.Equal(new FileChange("image.bin", "修改", 0, 0, true, false), changes[2]);
+        Assert.Equal(new FileChange("new.txt", "新建", 3, 0, false, false), changes[3]);
+        Assert.Equal(("one\nTWO\nthree\nfour\n", false, false), Snapshots.Content(after, "change.txt"));
+        Assert.Equal((null, true, false), Snapshots.Content(before, "image.bin"));
+        Assert.Equal(("", false, false), Snapshots.Content(before, "new.txt"));
+
+        var (done, skipped) = Snapshots.Restore(before, Snapshots.Take(project, after));
+
+        Assert.Equal(4, done);
+        Assert.Empty(skipped);
+        Assert.False(File.Exists(Path.Combine(project, "new.txt")));
+        Assert.Equal("a\nb\n", File.ReadAllText(Path.Combine(project, "gone.txt")));
+        Assert.Equal("one\ntwo\nthree\n", File.ReadAllText(Path.Combine(project, "change.txt")));
+        Assert.Equal([1, 0, 2, 0], File.ReadAllBytes(Path.Combine(project, "image.bin")));
+        Assert.Empty(Snapshots.Compare(before, Snapshots.Take(project, null)));
+    }
+
+    [Fact]
+    public void LineHunksGiveTheirRangesWithContextAndJoinNearChanges()
+    {
+        var old = string.Concat(Enumerable.Range(1, 20).Select(i => $"l{i}\n"));
+        var now = old.Replace("l2\n", "L2\n").Replace("l15\n", "") + "x\n";
+
+        var hunks = LineDiff.Hunks(old, now, 3);
+
+        Assert.Equal(2, hunks.Count);
+        Assert.Equal((1, 5, 1, 5), (hunks[0].OldStart, hunks[0].OldCount, hunks[0].NewStart, hunks[0].NewCount));
+        Assert.Equal([" l1", "-l2", "+L2", " l3", " l4", " l5"], hunks[0].Lines);
+        // The removed l15 and the added last line are five lines apart, so they share a hunk.
+        Assert.Equal((12, 9, 12, 9), (hunks[1].OldStart, hunks[1].OldCount, hunks[1].NewStart, hunks[1].NewCount));
+        Assert.Equal(["-l15", "+x"], hunks[1].Lines.Where(l => l[0] != ' '));
+        Assert.Equal((2, 2), LineDiff.Count(old, now));
+
+        var created = Assert.Single(LineDiff.Hunks("", "a\r\nb\r\n", 3));
+        Assert.Equal((0, 0, 1, 2), (created.OldStart, created.OldCount, created.NewStart, created.NewCount));
+        Assert.Equal(["+a", "+b"], created.Lines);
+        Assert.Empty(LineDiff.Hunks(old, old, 3));
+    }
+
+    [Fact]
+    public void ATerminalKeepsItsOutputAndHandsPendingTextOnce()
+    {
+        var session = new TerminalSession { Id = 1, Kind = SessionKind.Shell, Title = "shell", Folder = project };
+        var seen = new List<string>();
+        session.AddDataReceived((_, text) => seen.Add(text));
+
+        session.Write("hello ");
+        session.Write("world");
+
+        Assert.Equal("hello world", session.TakePending());
+        Assert.Null(session.TakePending());
+        Assert.Equal(["hello ", "world"], seen);
+        Assert.Equal("world", session.ReadTail(5));
+
+        session.Write("!");
+        Assert.Equal("hello world!", session.Snapshot());
+        // The snapshot already holds the text, so it is not pending any more.
+        Assert.Null(session.TakePending());
+
+        session.Resize(100, 40);
+        Assert.Equal((100, 40), (session.Cols, session.Rows));
+    }
+}
