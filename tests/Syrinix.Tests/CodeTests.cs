@@ -62,16 +62,16 @@ public class CodeTests : IDisposable
     public void LineHunksGiveTheirRangesWithContextAndJoinNearChanges()
     {
         var old = string.Concat(Enumerable.Range(1, 20).Select(i => $"l{i}\n"));
-        var now = old.Replace("l2\n", "L2\n").Replace("l15\n", "") + "x\n";
+        var now = old.Replace("l2\n", "L2\n").Replace("l14\n", "") + "x\n";
 
         var hunks = LineDiff.Hunks(old, now, 3);
 
         Assert.Equal(2, hunks.Count);
         Assert.Equal((1, 5, 1, 5), (hunks[0].OldStart, hunks[0].OldCount, hunks[0].NewStart, hunks[0].NewCount));
         Assert.Equal([" l1", "-l2", "+L2", " l3", " l4", " l5"], hunks[0].Lines);
-        // The removed l15 and the added last line are five lines apart, so they share a hunk.
-        Assert.Equal((12, 9, 12, 9), (hunks[1].OldStart, hunks[1].OldCount, hunks[1].NewStart, hunks[1].NewCount));
-        Assert.Equal(["-l15", "+x"], hunks[1].Lines.Where(l => l[0] != ' '));
+        // The removed l14 and the added last line are six lines apart, twice the context, so they share a hunk.
+        Assert.Equal((11, 10, 11, 10), (hunks[1].OldStart, hunks[1].OldCount, hunks[1].NewStart, hunks[1].NewCount));
+        Assert.Equal(["-l14", "+x"], hunks[1].Lines.Where(l => l[0] != ' '));
         Assert.Equal((2, 2), LineDiff.Count(old, now));
 
         var created = Assert.Single(LineDiff.Hunks("", "a\r\nb\r\n", 3));

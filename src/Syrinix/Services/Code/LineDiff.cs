@@ -46,7 +46,7 @@ public static class LineDiff
             int change = ops.FindIndex(i, o => o.Op != TextDiff.Op.Same);
             if (change < 0) break;
             int last = change;
-            for (int j = change + 1; j < ops.Count && j - last <= 2 * context; j++)
+            for (int j = change + 1; j < ops.Count && j - last <= 2 * context + 1; j++)
                 if (ops[j].Op != TextDiff.Op.Same) last = j;
             int start = Math.Max(i, change - context), end = Math.Min(ops.Count, last + context + 1);
             int oldCount = oldAt[end] - oldAt[start], newCount = newAt[end] - newAt[start];
