@@ -12,7 +12,7 @@ namespace Copilot;
 
 /// <summary>
 /// Desktop-app runs for the phone: starts a project's run command, keeps its output, shows the
-/// app's window as pictures and sends it clicks, keys and text. The window parts are Windows calls.
+/// app's window as pictures and sends it clicks, keys and text through WindowNative and NativeMethods.
 /// </summary>
 internal sealed class SessionManager : IDisposable
 {
@@ -172,48 +172,25 @@ internal sealed class SessionManager : IDisposable
 
     /// <summary>
     /// Input for the app's window, which is brought to the front first: kind "text" types the text, "key"
-    /// presses the virtual key <paramref name="key"/>, "scroll" turns the wheel by <paramref name="key"/>
-    /// at the point, "right" and "double" click so, anything else clicks. x and y are fractions of the
+    /// presses the key combination in the text (as "ctrl+s"), "scroll" turns the wheel <paramref name="amount"/>
+    /// notches at the point, "right" and "double" click so, anything else clicks. x and y are fractions of the
     /// window's width and height, as the picture shows it. Returns an error text, or null.
     /// </summary>
-    public async Task<string?> SendInput(Run run, string kind, double x, double y, int key, string? text)
+    public async Task<string?> SendInput(Run run, string kind, double x, double y, int amount, string? text)
     {
         IntPtr window = FindWindow(run);
         if (window == IntPtr.Zero) return "The app has no window.";
-        SetForegroundWindow(window);
+        WindowNative.SetForegroundWindow(window);
         await Task.Delay(60);
-        if (!GetWindowRect(window, out var rect)) return "The app's window is gone.";
-        var inputs = new List<Input>();
-        if (kind == "text")
-        {
-            foreach (char c in text ?? "")
-            {
-                inputs.Add(Keyboard(0, c, KeyEventUnicode));
-                inputs.Add(Keyboard(0, c, KeyEventUnicode | KeyEventKeyUp));
-            }
-        }
-        else if (kind == "key")
-        {
-            inputs.Add(Keyboard((ushort)key, (char)0, 0));
-            inputs.Add(Keyboard((ushort)key, (char)0, KeyEventKeyUp));
-        }
+        if (!WindowNative.GetWindowRect(window, out var rect)) return "The app's window is gone.";
+        if (kind == "text") return text is { Length: > 0 } && !WindowNative.SendUnicodeText(text) ? "The input was blocked." : null;
+        if (kind == "key") return NativeMethods.ParseKeyCombo(text ?? "");
+        int px = rect.Left + (int)(Math.Clamp(x, 0, 1) * rect.Width), py = rect.Top + (int)(Math.Clamp(y, 0, 1) * rect.Height);
+        if (kind == "scroll")
+            NativeMethods.ScrollWheel(px, py, amount);
         else
-        {
-            SetCursorPos(rect.Left + (int)(Math.Clamp(x, 0, 1) * (rect.Right - rect.Left)), rect.Top + (int)(Math.Clamp(y, 0, 1) * (rect.Bottom - rect.Top)));
-            if (kind == "scroll")
-                inputs.Add(Mouse(MouseEventWheel, key));
-            else
-            {
-                bool right = kind == "right";
-                for (int i = 0; i < (kind == "double" ? 2 : 1); i++)
-                {
-                    inputs.Add(Mouse(right ? MouseEventRightDown : MouseEventLeftDown, 0));
-                    inputs.Add(Mouse(right ? MouseEventRightUp : MouseEventLeftUp, 0));
-                }
-            }
-        }
-        if (inputs.Count == 0) return null;
-        return SendInput((uint)inputs.Count, inputs.ToArray(), Marshal.SizeOf<Input>()) == inputs.Count ? null : "The input was blocked.";
+            for (int i = 0; i < (kind == "double" ? 2 : 1); i++) NativeMethods.ClickAt(px, py, kind == "right");
+        return null;
     }
 
     /// <summary>Ends the run and the processes it started.</summary>
@@ -239,66 +216,29 @@ internal sealed class SessionManager : IDisposable
         // Top-level windows come in z-order, so the first match is the front-most.
         EnumWindows((window, _) =>
         {
-            GetWindowThreadProcessId(window, out uint pid);
-            if (!IsWindowVisible(window) || GetWindow(window, WindowOwner) != IntPtr.Zero || !ids.Contains((int)pid)) return true;
+            if (!IsWindowVisible(window) || GetWindow(window, WindowOwner) != IntPtr.Zero || !ids.Contains(WindowNative.GetWindowProcessId(window))) return true;
             found = window;
             return false;
         }, IntPtr.Zero);
         return found;
     }
 
-    /// <summary>The app's window drawn by itself (so covered parts show too), as JPEG.</summary>
+    /// <summary>The app's window as PNG, scaled down to at most <paramref name="width"/> pixels wide.</summary>
     private static (byte[] Image, int Width, int Height)? Capture(Run run, int width)
     {
         IntPtr window = FindWindow(run);
-        if (window == IntPtr.Zero || !GetWindowRect(window, out var rect)) return null;
-        int w = rect.Right - rect.Left, h = rect.Bottom - rect.Top;
-        if (w <= 0 || h <= 0) return null;
-        using var bitmap = new Bitmap(w, h);
-        using (var graphics = Graphics.FromImage(bitmap))
-        {
-            IntPtr dc = graphics.GetHdc();
-            try { PrintWindow(window, dc, PrintWindowRenderFullContent); }
-            finally { graphics.ReleaseHdc(dc); }
-        }
-        // Scaled down to the width asked for, never up.
-        int outWidth = Math.Min(width, w), outHeight = Math.Max(1, (int)((long)h * outWidth / w));
-        using var scaled = new Bitmap(bitmap, outWidth, outHeight);
+        var png = window == IntPtr.Zero ? null : WindowNative.CaptureWindowPng(window);
+        if (png == null) return null;
+        using var image = new Bitmap(new MemoryStream(png));
+        if (image.Width <= width) return (png, image.Width, image.Height);
+        int height = Math.Max(1, (int)((long)image.Height * width / image.Width));
+        using var scaled = new Bitmap(image, width, height);
         using var stream = new MemoryStream();
-        scaled.Save(stream, ImageFormat.Jpeg);
-        return (stream.ToArray(), outWidth, outHeight);
+        scaled.Save(stream, ImageFormat.Png);
+        return (stream.ToArray(), width, height);
     }
 
     private const uint WindowOwner = 4;
-    private const uint PrintWindowRenderFullContent = 2;
-    private const uint KeyEventKeyUp = 2;
-    private const uint KeyEventUnicode = 4;
-    private const uint MouseEventLeftDown = 2, MouseEventLeftUp = 4, MouseEventRightDown = 8, MouseEventRightUp = 16, MouseEventWheel = 0x800;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct NativeRect { public int Left, Top, Right, Bottom; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct KeyboardInput { public ushort VirtualKey, ScanCode; public uint Flags, Time; public IntPtr ExtraInfo; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MouseInput { public int Dx, Dy; public uint MouseData, Flags, Time; public IntPtr ExtraInfo; }
-
-    [StructLayout(LayoutKind.Explicit)]
-    private struct InputUnion
-    {
-        [FieldOffset(0)] public KeyboardInput Keyboard;
-        [FieldOffset(0)] public MouseInput Mouse;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Input { public int Type; public InputUnion Union; }
-
-    private static Input Keyboard(ushort virtualKey, char scan, uint flags)
-        => new() { Type = 1, Union = new InputUnion { Keyboard = new KeyboardInput { VirtualKey = virtualKey, ScanCode = scan, Flags = flags } } };
-
-    private static Input Mouse(uint flags, int data)
-        => new() { Type = 0, Union = new InputUnion { Mouse = new MouseInput { Flags = flags, MouseData = (uint)data } } };
 
     private delegate bool EnumWindowsProc(IntPtr window, IntPtr parameter);
 
@@ -306,26 +246,8 @@ internal sealed class SessionManager : IDisposable
     private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr parameter);
 
     [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
-
-    [DllImport("user32.dll")]
     private static extern bool IsWindowVisible(IntPtr window);
 
     [DllImport("user32.dll")]
     private static extern IntPtr GetWindow(IntPtr window, uint command);
-
-    [DllImport("user32.dll")]
-    private static extern bool GetWindowRect(IntPtr window, out NativeRect rect);
-
-    [DllImport("user32.dll")]
-    private static extern bool PrintWindow(IntPtr window, IntPtr dc, uint flags);
-
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(IntPtr window);
-
-    [DllImport("user32.dll")]
-    private static extern bool SetCursorPos(int x, int y);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint SendInput(uint count, Input[] inputs, int size);
 }
