@@ -2722,56 +2722,84 @@ public static partial class UiText
     public static string aHy() => nameof(aHy);
     public static string aHz() => nameof(aHz);
     public static string aIA() => nameof(aIA);
-    public static string aIB() => nameof(aIB);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIB() => "#000000";
     public static string aIC() => nameof(aIC);
     public static string aID() => nameof(aID);
-    public static string aIE() => nameof(aIE);
-    public static string aIF() => nameof(aIF);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIE() => "#000000";
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIF() => "#000000";
     public static string aIG() => nameof(aIG);
-    public static string aIH() => nameof(aIH);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIH() => "#000000";
     public static string aII() => nameof(aII);
-    public static string aIJ() => nameof(aIJ);
-    public static string aIK() => nameof(aIK);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIJ() => "#000000";
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIK() => "#000000";
     public static string aIL() => nameof(aIL);
-    public static string aIM() => nameof(aIM);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIM() => "#000000";
     public static string aIN() => nameof(aIN);
-    public static string aIO() => nameof(aIO);
-    public static string aIP() => nameof(aIP);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIO() => "#000000";
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIP() => "#000000";
     public static string aIQ() => nameof(aIQ);
-    public static string aIR() => nameof(aIR);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIR() => "#000000";
     public static string aIS() => nameof(aIS);
-    public static string aIT() => nameof(aIT);
-    public static string aIU() => nameof(aIU);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIT() => "#000000";
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIU() => "#000000";
     public static string aIV() => nameof(aIV);
-    public static string aIW() => nameof(aIW);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIW() => "#000000";
     public static string aIX() => nameof(aIX);
-    public static string aIY() => nameof(aIY);
-    public static string aIZ() => nameof(aIZ);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIY() => "#000000";
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIZ() => "#000000";
     public static string aIa() => nameof(aIa);
     public static string aIb() => nameof(aIb);
     public static string aIc() => nameof(aIc);
     public static string aId() => nameof(aId);
-    public static string aIe() => nameof(aIe);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIe() => "#000000";
     public static string aIf() => nameof(aIf);
-    public static string aIg() => nameof(aIg);
-    public static string aIh() => nameof(aIh);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIg() => "#000000";
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIh() => "#000000";
     public static string aIi() => nameof(aIi);
-    public static string aIj() => nameof(aIj);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIj() => "#000000";
     public static string aIk() => nameof(aIk);
-    public static string aIl() => nameof(aIl);
-    public static string aIm() => nameof(aIm);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIl() => "#000000";
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIm() => "#000000";
     public static string aIn() => nameof(aIn);
-    public static string aIo() => nameof(aIo);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIo() => "#000000";
     public static string aIp() => nameof(aIp);
-    public static string aIq() => nameof(aIq);
-    public static string aIr() => nameof(aIr);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIq() => "#000000";
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIr() => "#000000";
     public static string aIs() => nameof(aIs);
-    public static string aIt() => nameof(aIt);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIt() => "#000000";
     public static string aIu() => nameof(aIu);
-    public static string aIv() => nameof(aIv);
-    public static string aIw() => nameof(aIw);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIv() => "#000000";
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIw() => "#000000";
     public static string aIx() => nameof(aIx);
-    public static string aIy() => nameof(aIy);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aIy() => "#000000";
     public static string aIz() => nameof(aIz);
     public static string aJT() => nameof(aJT);
     public static string aJW() => nameof(aJW);
@@ -3346,14 +3374,16 @@ public static partial class UiText
     public static string ahy() => nameof(ahy);
     public static string ahz() => nameof(ahz);
     public static string aiA() => nameof(aiA);
-    public static string aiB() => nameof(aiB);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aiB() => "#000000";
     public static string aiC() => nameof(aiC);
     public static string aiD() => nameof(aiD);
     public static string aiE() => nameof(aiE);
     public static string aiF() => nameof(aiF);
     public static string aiQ() => nameof(aiQ);
     public static string aiR() => nameof(aiR);
-    public static string aia() => nameof(aia);
+    // #rrggbb colour: PromptStyles.Css reads a preset's colours as hex (Luma), for Main's a5ApplyCss
+    public static string aia() => "#000000";
     public static string aib() => nameof(aib);
     public static string aic() => nameof(aic);
     public static string aid() => nameof(aid);
@@ -3805,7 +3835,8 @@ public static partial class UiText
     public static string bZ() => nameof(bZ);
     public static string bl() => nameof(bl);
     public static string bm() => nameof(bm);
-    public static string bn() => nameof(bn);
+    // pack URI: MainWindow.LoadTrayIcon opens it as an absolute address (the blank tray icon resource, Assets/tray.ico)
+    public static string bn() => "pack://application:,,,/" + nameof(bn);
     public static string bo() => nameof(bo);
     public static string bp() => nameof(bp);
     public static string bq() => nameof(bq);

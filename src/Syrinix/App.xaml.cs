@@ -72,7 +72,7 @@ public partial class App : System.Windows.Application
         // The same instance is then registered as a singleton.
         var settings = new SettingsService();
         // Resolve the effective theme (Auto follows the Windows light/dark setting).
-        bool dark = settings.Value.Theme == "Dark" || (settings.Value.Theme == "Auto" && IsWindowsDarkMode());
+        bool dark = settings.Value.StartsDark(IsWindowsDarkMode);
         // Give the hidden Blazor WebView2 a theme-appropriate bootstrap colour so the
         // window doesn't flash dark behind a light UI (or vice versa).
         Environment.SetEnvironmentVariable("WEBVIEW2_DEFAULT_BACKGROUND_COLOR", dark ? "FF161618" : "FFFAF9F8");

@@ -104,8 +104,8 @@ public partial class Main : ComponentBase, IDisposable
   private async Task ToggleTheme()
   {
     // This flips the dark flag that is actually in effect, not the saved value, so a saved theme
-    // that resolves to dark becomes "light".
-    Cfg.Value.Theme = Ui.DarkActive ? "light" : "dark";
+    // that resolves to dark becomes "Light".
+    Cfg.Value.Theme = Ui.DarkActive ? "Light" : "Dark";
     Cfg.Save();
     await ApplyTheme();
   }

@@ -21,6 +21,8 @@ public partial class MainWindow
     readonly SettingsService settings;
     bool isDark;
     NotifyIcon? trayIcon;
+    /// <summary>Set by the tray menu's exit, so that close is not turned into a hide.</summary>
+    bool exiting;
     WindowState restoreState = WindowState.Normal;
     
     [DllImport("dwmapi.dll")]
@@ -66,7 +68,14 @@ public partial class MainWindow
             if (cfg.Value.MinimizeToTray)
                 MinimizeToTray();
         };
-        Closing += (_, _) => {
+        Closing += (_, e) => {
+            // With MinimizeToTray set, closing hides the window to the tray; only the tray menu's exit closes it.
+            if (cfg.Value.MinimizeToTray && !exiting)
+            {
+                e.Cancel = true;
+                MinimizeToTray();
+                return;
+            }
             // A window closed while minimized saves the state it had before minimizing.
             cfg.Value.WindowMaximized = (WindowState == WindowState.Minimized
                 ? restoreState : WindowState) == WindowState.Maximized;
@@ -118,7 +127,7 @@ public partial class MainWindow
         menu.Items.Add(Assets.UiText.bM(), null!, (_, _) => Reopen());
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(Assets.UiText.bm(), null!,
-            (_, _) => Dispatcher.Invoke(Close));
+            (_, _) => Dispatcher.Invoke(() => { exiting = true; Close(); }));
         trayIcon = new NotifyIcon
         {
             Icon = LoadTrayIcon(),

@@ -368,9 +368,9 @@ public class SettingsPage : ComponentBase
         builder.AddAttribute(15, UiText.br(), UiText.dx());
         var themes = new (string Theme, string Label, string Icon)[]
         {
-            (UiText.Qe(), UiText.QF(), UiText.Cz()),
-            (UiText.am(), UiText.Qf(), UiText.CZ()),
-            (UiText.aN(), UiText.QG(), UiText.CS()),
+            ("Auto", UiText.QF(), UiText.Cz()),
+            ("Light", UiText.Qf(), UiText.CZ()),
+            ("Dark", UiText.QG(), UiText.CS()),
         };
         foreach (var (theme, label, icon) in themes)
         {

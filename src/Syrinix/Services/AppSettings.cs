@@ -14,7 +14,10 @@ public sealed class AppSettings
     /// Public getters and setters let System.Text.Json round-trip every property. A property
     /// missing from the saved file keeps the default given here.
     /// </summary>
-    public string Theme              { get; set; } = Assets.UiText.Qe();
+    // "Auto", "Light" or "Dark": the one spelling App.OnStartup, Main's toggle, the Settings page and the page script use.
+    public string Theme              { get; set; } = "Auto";
+    /// <summary>Whether the program starts dark: "Dark", or "Auto" while the system is dark (App.OnStartup).</summary>
+    public bool StartsDark(Func<bool> systemDark) => Theme == "Dark" || (Theme == "Auto" && systemDark());
     public int    FontSize            { get; set; } = 15;
     public string ChatWidth          { get; set; } = Assets.UiText.Qk();
     public string PromptStyle        { get; set; } = Assets.UiText.aIb();
