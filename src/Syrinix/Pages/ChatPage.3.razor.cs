@@ -109,7 +109,7 @@ public partial class ChatPage : ComponentBase, IDisposable
 
     private void OpenModelsPage() => Ui.Go(AppPage.Model);
 
-    private void SetFocusTarget(ElementReference element) => csv = element;
+    private void SetFocusTarget(ElementReference element) => messageListRef = element;
 
     private void ReturnToModelsPage() => Ui.Go(AppPage.Model);
 
@@ -118,9 +118,9 @@ public partial class ChatPage : ComponentBase, IDisposable
     private void InvokeCurrentAction() => SaveConversation();
 
     /// <summary>
-    /// This does nothing when css is null.
+    /// This does nothing when no generation of this page is running.
     /// </summary>
-    private void CancelResponse() => css?.Cancel();
+    private void CancelResponse() => requestCancellation?.Cancel();
 
     private void SetTitleEditor(ElementReference element) => inputRef = element;
 
@@ -233,4 +233,98 @@ public partial class ChatPage : ComponentBase, IDisposable
     private void SetHeaderTitle(string value) => headerTitle = value;
 
     private void ClosePopup() => isEditingSystemPrompt = false;
+
+    // ---- the small objects the render tree creates per row or option, so that each handler it
+    // binds acts on that row's item rather than on whatever the loop variable last held ----
+
+    /// <summary>The actions of one sidebar row.</summary>
+    private sealed class ConversationActions
+    {
+        public ChatPage Page { get; init; } = default!;
+        public Conversation Conversation { get; init; } = default!;
+        public void Select() => Page.LoadConversation(Conversation);
+        public void TogglePinned() => Page.TogglePinned(Conversation);
+        public Task RenameAsync() => Page.BeginRenameAsync(Conversation);
+        public Task ExportAsync() => Page.ExportConversationAsync(Conversation);
+        public void Delete() => Page.DeleteConversation(Conversation);
+    }
+
+    /// <summary>Edit-and-resend for the message at <see cref="Index"/>.</summary>
+    private sealed class ChatIndexBinder
+    {
+        public ChatPage Page { get; init; } = default!;
+        public int Index { get; init; }
+        public Task Invoke(string text) => Page.ResendAsync(Index, text);
+    }
+
+    /// <summary>A follow-up chip: clicking it sends its text.</summary>
+    private sealed class FollowUpItem
+    {
+        public ChatPage Page { get; init; } = default!;
+        public string Title { get; init; } = "";
+        public Task SaveAsync() => Page.SendTextAsync(Title);
+    }
+
+    /// <summary>A starter card of the welcome view: clicking it sends its text.</summary>
+    private sealed class PendingTitleUpdate
+    {
+        public ChatPage Page { get; init; } = default!;
+        public string Title { get; init; } = "";
+        public Task SaveTitleAsync() => Page.SendTextAsync(Title);
+    }
+
+    /// <summary>A file chip of the composer.</summary>
+    private sealed class AttachmentItem
+    {
+        public ChatPage Page { get; init; } = default!;
+        public Attachment Attachment { get; init; } = default!;
+        public void Remove() => Page.attachments.Remove(Attachment);
+    }
+
+    /// <summary>An image chip of the composer.</summary>
+    private sealed class ImageAttachmentRemover
+    {
+        public ChatPage Page { get; init; } = default!;
+        public ImageAttachment Attachment { get; init; } = default!;
+        public void Remove() => Page.imageAttachments.Remove(Attachment);
+    }
+
+    /// <summary>A knowledge collection in the knowledge panel; <see cref="Key"/> is its scope.</summary>
+    private sealed class KnowledgeCollectionItem
+    {
+        public ChatPage Page { get; init; } = default!;
+        public string Key { get; init; } = "";
+        public void Forward() => Page.SetKnowledge(Key);
+    }
+
+    /// <summary>A reasoning-effort option of the thinking panel.</summary>
+    private sealed class ModeOptionItem
+    {
+        public ChatPage Page { get; init; } = default!;
+        public string Prompt { get; init; } = "";
+        public void Apply()
+        {
+            // Kept in the settings like the other panels' choices, which OnInitialized reads back.
+            Page.conversationTitle = Prompt;
+            Page.Cfg.Value.ReasoningEffort = Prompt;
+            Page.Cfg.Save();
+            Page.lastError = null;
+        }
+    }
+
+    /// <summary>A web-search depth option.</summary>
+    private sealed class ValueForwarder
+    {
+        public ChatPage Page { get; init; } = default!;
+        public string Value { get; init; } = "";
+        public void Forward() => Page.SetWebDepth(Value);
+    }
+
+    /// <summary>A sampling preset of the sampling editor.</summary>
+    private sealed class NameForwarder
+    {
+        public ChatPage Page { get; init; } = default!;
+        public string Name { get; init; } = "";
+        public void Apply() => Page.SetSamplingPreset(Name);
+    }
 }

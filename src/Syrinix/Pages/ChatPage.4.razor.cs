@@ -110,7 +110,7 @@ public partial class ChatPage : ComponentBase, IDisposable
         // cancelled through the runner.
         if (isGenerating)
         {
-            _streamCts?.Cancel();
+            requestCancellation?.Cancel();
             return;
         }
         if (Busy)

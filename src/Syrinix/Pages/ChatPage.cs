@@ -87,9 +87,9 @@ public partial class ChatPage : ComponentBase, IDisposable
             __builder.CloseElement();
             foreach (var conversation in group)
             {
-                // Each row gets its own ConversationActions object. The Select, Remove, export,
-                // share and archive handlers bound below then act on that row's conversation, not
-                // on whatever the loop last saw.
+                // Each row gets its own ConversationActions object. The select, pin, rename, export
+                // and delete handlers bound below then act on that row's conversation, not on
+                // whatever the loop last saw.
                 var actions = new ConversationActions { Page = this, Conversation = conversation };
                 __builder.OpenElement(40, UiText.bR());
                 // The active row is found by reference identity, not by Id. A separate instance
@@ -138,14 +138,14 @@ public partial class ChatPage : ComponentBase, IDisposable
                     __builder.AddMarkupContent(58, UiText.cY());
                     __builder.OpenElement(59, UiText.bw());
                     __builder.AddAttribute(60, UiText.br(), UiText.id());
-                    // The action group stops propagation of UiText.bV(). Pressing pin, export,
-                    // share or archive therefore does not also select the conversation.
+                    // The action group stops propagation of UiText.bV(). Pressing pin, rename,
+                    // export or delete therefore does not also select the conversation.
                     WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 61, UiText.bV(), true);
                     __builder.OpenElement(62, UiText.bt());
                     // The title attribute switches with Pinned. The button's handler is
-                    // actions.Remove in both states.
+                    // actions.TogglePinned in both states.
                     __builder.AddAttribute(63, UiText.bv(), actions.Conversation.Pinned ? UiText.ie() : UiText.iE());
-                    __builder.AddAttribute<MouseEventArgs>(64, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, actions.Remove));
+                    __builder.AddAttribute<MouseEventArgs>(64, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, actions.TogglePinned));
                     __builder.OpenComponent<Icon>(65);
                     __builder.AddComponentParameter(66, UiText.bY(), (object)UiText.iD());
                     __builder.AddComponentParameter(67, UiText.bZ(), (object)14);
@@ -154,7 +154,7 @@ public partial class ChatPage : ComponentBase, IDisposable
                     __builder.AddMarkupContent(68, UiText.dz());
                     __builder.OpenElement(69, UiText.bt());
                     __builder.AddAttribute(70, UiText.bv(), UiText.iF());
-                    __builder.AddAttribute<MouseEventArgs>(71, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, actions.ExportAsync));
+                    __builder.AddAttribute<MouseEventArgs>(71, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, actions.RenameAsync));
                     __builder.OpenComponent<Icon>(72);
                     __builder.AddComponentParameter(73, UiText.bY(), (object)UiText.@if());
                     __builder.AddComponentParameter(74, UiText.bZ(), (object)14);
@@ -163,7 +163,7 @@ public partial class ChatPage : ComponentBase, IDisposable
                     __builder.AddMarkupContent(75, UiText.dz());
                     __builder.OpenElement(76, UiText.bt());
                     __builder.AddAttribute(77, UiText.bv(), UiText.iG());
-                    __builder.AddAttribute<MouseEventArgs>(78, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, actions.ShareAsync));
+                    __builder.AddAttribute<MouseEventArgs>(78, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, actions.ExportAsync));
                     __builder.OpenComponent<Icon>(79);
                     __builder.AddComponentParameter(80, UiText.bY(), (object)UiText.HK());
                     __builder.AddComponentParameter(81, UiText.bZ(), (object)14);
@@ -173,7 +173,7 @@ public partial class ChatPage : ComponentBase, IDisposable
                     __builder.OpenElement(83, UiText.bt());
                     __builder.AddAttribute(84, UiText.br(), UiText.ig());
                     __builder.AddAttribute(85, UiText.bv(), UiText.dd());
-                    __builder.AddAttribute<MouseEventArgs>(86, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, actions.Archive));
+                    __builder.AddAttribute<MouseEventArgs>(86, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, actions.Delete));
                     __builder.OpenComponent<Icon>(87);
                     __builder.AddComponentParameter(88, UiText.bY(), (object)UiText.dE());
                     __builder.AddComponentParameter(89, UiText.bZ(), (object)14);
@@ -408,7 +408,7 @@ public partial class ChatPage : ComponentBase, IDisposable
                 // The flag needs both an idle page and a ready engine. Either a running response
                 // or an unloaded model clears it for every message.
                 __builder.AddComponentParameter(224, UiText.JG(), (object)(!Busy && Engine.IsReady));
-                __builder.AddComponentParameter(225, UiText.Jg(), (object)EventCallback.Factory.Create(this, RetryAsync));
+                __builder.AddComponentParameter(225, UiText.Jg(), (object)EventCallback.Factory.Create(this, RegenerateAsync));
                 __builder.AddComponentParameter(226, UiText.JH(), (object)EventCallback.Factory.Create<string>(this, binder.Invoke));
                 __builder.AddComponentParameter(227, UiText.Jh(), (object)EventCallback.Factory.Create(this, OpenLicense));
                 __builder.AddComponentParameter(228, UiText.JI(), (object)EventCallback.Factory.Create(this, InvokeCurrentAction));
@@ -938,7 +938,7 @@ public partial class ChatPage : ComponentBase, IDisposable
         __builder.OpenElement(503, UiText.bt());
         __builder.AddAttribute(504, UiText.br(), UiText.Kd());
         __builder.AddAttribute(505, UiText.bv(), UiText.KE());
-        __builder.AddAttribute<MouseEventArgs>(506, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, LoadModelAsync));
+        __builder.AddAttribute<MouseEventArgs>(506, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, InvokeKnowledgeAsync));
         __builder.OpenComponent<Icon>(507);
         __builder.AddComponentParameter(508, UiText.bY(), (object)UiText.Ke());
         __builder.AddComponentParameter(509, UiText.bZ(), (object)16);
@@ -1137,7 +1137,7 @@ public partial class ChatPage : ComponentBase, IDisposable
             __builder.CloseElement();
         }
         // While Busy, the same button switches icon, title and class to the UiText.HR() state, and
-        // SendAsync remains its handler. SendAsync therefore has to handle both the send and the
+        // StopOrSend remains its handler. StopOrSend therefore has to handle both the send and the
         // busy case.
         __builder.OpenElement(624, UiText.bt());
         __builder.AddAttribute(625, UiText.br(), UiText.kH() + (Busy ? UiText.HR() : UiText.Bp()));
@@ -1146,7 +1146,7 @@ public partial class ChatPage : ComponentBase, IDisposable
         // enabled whatever CanSend() returns.
         __builder.AddAttribute(627, UiText.eP(), !Busy && !CanSend());
         __builder.AddAttribute(628, UiText.bv(), Busy ? UiText.ki() : UiText.kI());
-        __builder.AddAttribute<MouseEventArgs>(629, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, SendAsync));
+        __builder.AddAttribute<MouseEventArgs>(629, UiText.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, StopOrSend));
         __builder.AddElementReferenceCapture(630, SetHeaderElement);
         __builder.OpenComponent<Icon>(631);
         __builder.AddComponentParameter(632, UiText.bY(), (object)(Busy ? UiText.HR() : UiText.JT()));

@@ -71,6 +71,7 @@ public partial class ChatPage : ComponentBase, IDisposable
     private ElementReference knowledgeButton;
     private ElementReference messagesRef;
     private ElementReference scrollAnchorRef;
+    private ElementReference messageListRef;
     private DotNetObjectReference<ChatPage>? selfReference;
 
     /// <summary>
@@ -154,45 +155,10 @@ public partial class ChatPage : ComponentBase, IDisposable
 
     // ---------------- Attachments ----------------
 
-    [JSInvokable]
-    public Task AddAttachment(string name, string content, long size) => InvokeAsync(() =>
-    {
-        var dir = Path.GetDirectoryName(name) ?? "";
-        var full = dir == "" ? Path.GetFileName(name) : Path.Combine(dir, Path.GetFileName(name));
-        attachments.Add(new Attachment(full, content, size,
-            hiddenTokens: (int)(content.Length / Attachment.CharsPerToken)));
-        activeConversation?.Touch();
-        StateHasChanged();
-        _ = JS.InvokeVoidAsync("syrinix.clearAttach", fileInputRef);
-    });
-
     private string DescribeImage(ImageAttachment img) =>
         img.Width > 0
             ? $"{img.Name} \u00B7 {img.Width}\u2009\u00D7\u2009{img.Height}{UiText.Ig()}{ImageStore.Tokens(img, Engine.VisionMaxTokens).ToString(UiText.bE())}{UiText.IH()}"
             : img.Name;
-
-    [JSInvokable]
-    public async Task AddImage(string name, long size, IJSStreamReference file)
-    {
-        try
-        {
-            // Reading is capped at 32 MiB (33,554,432 bytes). A larger stream throws, and the
-            // catch below reports it as an error toast.
-            var bytes = await file.OpenReadStreamAsync(32L * 1024 * 1024);
-            var ms = new MemoryStream();
-            await bytes.CopyToAsync(ms);
-            var img = await ImageStore.FromBytes(ms.ToArray(), name);
-            // The token count uses the engine's current vision limit. It is stored on a copy made
-            // with `with`.
-            imageAttachments.Add(img with { Tokens = ImageStore.Tokens(img, Engine.VisionMaxTokens) });
-            Ui.Notify($"Attached {img.Name}, {img.Width} \u00D7 {img.Height}, {ImageStore.Tokens(img, Engine.VisionMaxTokens)}",
-                ToastVariant.Success, 3000);
-            activeConversation?.Touch();
-            await JS.InvokeVoidAsync("syrinix.clearAttach", fileInputRef);
-        }
-        catch (Exception ex) { await AttachError(ex.Message); }
-        finally { await InvokeAsync(StateHasChanged); }
-    }
 
     [JSInvokable]
     public Task AttachError(string message) => InvokeAsync(() =>
@@ -412,7 +378,7 @@ public partial class ChatPage : ComponentBase, IDisposable
         // Context in use is prompt tokens plus generated tokens of the latest message that has
         // stats. For example, 1,200 + 300 = 1,500. It is null when no message has stats.
         contextTokensUsed = stats == null ? null : stats.PromptTokens + stats.Tokens;
-        _ = SubmitAsync();
+        _ = RenderAndScrollAsync();
     }
 
     private void DeleteConversation(Conversation conversation)
@@ -561,16 +527,24 @@ public partial class ChatPage : ComponentBase, IDisposable
 
     private void Regenerate() => StartGeneration();
 
+    /// <summary>Recounts the prompt tokens of the open chat plus the draft for the context meter.</summary>
     private void StartGeneration()
     {
-        // Any earlier generation is cancelled before the checks. A call that returns early still
+        // Any earlier recount is cancelled before the checks. A call that returns early still
         // cancels it.
         generationCancellation?.Cancel();
         if (isGenerating || !Engine.IsReady)
             return;
         generationCancellation = new CancellationTokenSource();
+        var ct = generationCancellation.Token;
+        var history = BuildHistory(activeConversation, includeDraft: true);
         // This runs on the thread pool and is not awaited, so the caller returns at once.
-        _ = Task.Run(() => WarmUpAsync());
+        _ = Task.Run(async () =>
+        {
+            var used = await Client.CountTokensAsync(history, thinkingEnabled, ct);
+            if (used != null && !ct.IsCancellationRequested)
+                await InvokeAsync(() => { contextTokensUsed = used; StateHasChanged(); });
+        });
     }
 
     private bool CanSend() =>

@@ -81,9 +81,6 @@ public partial class ChatPage : ComponentBase, IDisposable
         });
     }
 
-    [JSInvokable]
-    public void ReportAttachError(string message) => InvokeAsync(() => Ui.Notify(message, UiText.cD(), 4200));
-
     bool Matches(Conversation conversation)
     {
         // An empty filter matches every chat. Otherwise the title is checked first, then each
@@ -117,6 +114,9 @@ public partial class ChatPage : ComponentBase, IDisposable
         if (path != null)
             Ui.Notify(UiText.BdK() + Path.GetFileName(path), UiText.cd(), 4200);
     }
+
+    /// <summary>A character a file name cannot hold becomes '_'.</summary>
+    static char SanitizeFileNameChar(char c) => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c;
 
     async Task WarmUpAsync()
     {
