@@ -123,13 +123,33 @@ def formatted(text, response_format):
     return answer_text(text)
 
 
+def review(messages):
+    """A ReviewVerdict for the answer under review (the turn before the last): the arithmetic of the
+    request before it is worked out again, and an answer that does not give its result is sent back."""
+    request, draft = text_of(messages[-3].get("content")), text_of(messages[-2].get("content"))
+    expected = answer_text(request)
+    if not ARITHMETIC.search(request) or expected in draft:
+        return {"issues": [], "score": 9, "verdict": "ready", "summary": "The answer is correct."}
+    return {"issues": [{"severity": "high", "problem": "The result is wrong.", "fix": "Write: " + expected}],
+            "score": 3, "verdict": "revise", "summary": "The arithmetic is wrong."}
+
+
+def revising(messages):
+    """True when the turn before the last is a review (a JSON object with a verdict): the reply is
+    then the answer to the request that review was about (the fifth turn from the end)."""
+    try:
+        return len(messages) >= 5 and "verdict" in json.loads(text_of(messages[-2].get("content")))
+    except (ValueError, TypeError):
+        return False
+
+
 def pieces(text):
     """Whitespace words, each but the last with its trailing space."""
     words = text.split()
     return [w + (" " if i < len(words) - 1 else "") for i, w in enumerate(words)]
 
 
-def plan(body, text, thinking, tools):
+def plan(body, text, thinking, tools, reply=None):
     """The events to emit, cut at max_tokens: [(kind, piece, tokens)], finish_reason."""
     events = []
     if thinking:
@@ -140,7 +160,7 @@ def plan(body, text, thinking, tools):
                 "function": {"name": name, "arguments": json.dumps({"queries": [text]}, ensure_ascii=False)}}
         events.append(("tool", call, max(1, len(call["function"]["arguments"].split()))))
     else:
-        events += [("content", p, 1) for p in pieces(formatted(text, body.get("response_format")))]
+        events += [("content", p, 1) for p in pieces(reply if reply is not None else formatted(text, body.get("response_format")))]
     limit, used = body.get("max_tokens"), 0
     if isinstance(limit, int) and limit > 0:  # missing, 0 or -1: no limit
         for i, event in enumerate(events):
@@ -233,19 +253,25 @@ class Handler(BaseHTTPRequestHandler):
         answered = any(m.get("role") == "tool" for m in messages[last + 1:])
         tools = body.get("tools") if isinstance(body.get("tools"), list) and body.get("tools") else None
         wants_tool = tools and not answered and re.search(r"search|latest", text, re.I)
+        response_format = body.get("response_format") if isinstance(body.get("response_format"), dict) else {}
+        reply = None
+        if (response_format.get("json_schema") or {}).get("name") == "ReviewVerdict" and len(messages) >= 3:
+            reply = json.dumps(review(messages), ensure_ascii=False)
+        elif revising(messages):
+            text = text_of(messages[-5].get("content"))
         self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")),
-                      tools if wants_tool else None, chat=True)
+                      tools if wants_tool else None, chat=True, reply=reply)
 
     def completions(self, body):
         prompt = body.get("prompt", "")
         text = " ".join(map(str, prompt)) if isinstance(prompt, list) else str(prompt)
         self.generate(body, math.ceil(len(text) / 4), text, False, None, chat=False)
 
-    def generate(self, body, n_prompt, text, thinking, tools, chat):
+    def generate(self, body, n_prompt, text, thinking, tools, chat, reply=None):
         if n_prompt > ARGS.ctx_size:
             return self.error(400, "the request exceeds the available context size", "context_length_exceeded",
                               n_prompt_tokens=n_prompt, n_ctx=ARGS.ctx_size)
-        events, finish = plan(body, text, thinking, tools)
+        events, finish = plan(body, text, thinking, tools, reply)
         n_done = sum(e[2] for e in events)
         usage, timings = usage_and_timings(n_prompt, n_done)
         model = body.get("model") if isinstance(body.get("model"), str) else os.path.basename(ARGS.model)
