@@ -173,7 +173,7 @@ public partial class ChatPage : ComponentBase, IDisposable
         // time. Groups keep the order in which each key first appears in Store.Ordered.
         return Store.Ordered.Where(c => c != activeConversation).GroupBy(c =>
         {
-            var d = c.CreatedAt.ToLocalTime().Date;
+            var d = c.Created.ToLocalTime().Date;
             return c.Pinned ? "Pinned" : d == today ? "Today"
                 : d == today.AddDays(-1) ? "Yesterday" : "Earlier";
         });

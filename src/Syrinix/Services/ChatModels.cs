@@ -27,24 +27,9 @@ public sealed class Timings
 // re-saved later from the chat bubble.
 public sealed class Attachment
 {
-    /// <summary>Characters per token for the estimate of an attachment's size (Latin text, as <see cref="Knowledge.Chunker.EstimateTokens"/> counts it).</summary>
-    public const double CharsPerToken = 4.0;
-
-    public Attachment() { }
-
-    public Attachment(string name, string content, long size, int hiddenTokens)
-    {
-        Name = name;
-        Content = content;
-        Size = size;
-        HiddenTokens = hiddenTokens;
-    }
-
     public string Name { get; set; } = "";
     public string Content { get; set; } = "";
     public long Size { get; set; }
-    /// <summary>Estimated tokens of the inlined text, which the chat bubble does not show.</summary>
-    public int HiddenTokens { get; set; }
 }
 
 // A vision image the user attached: its raw bytes are written to the local image store, and
@@ -205,10 +190,4 @@ public sealed class Conversation
     public DateTime Created { get; set; } = DateTime.Now;
     public DateTime Updated { get; set; } = DateTime.Now;
     public List<ChatMessage> Messages { get; set; } = [];
-
-    /// <summary>The same moment as <see cref="Created"/>; not stored twice.</summary>
-    [JsonIgnore] public DateTime CreatedAt => Created;
-
-    /// <summary>Marks the conversation as changed now, so it sorts to the top of the list.</summary>
-    public void Touch() => Updated = DateTime.Now;
 }

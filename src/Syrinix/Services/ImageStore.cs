@@ -107,9 +107,6 @@ public static class ImageStore
         return new ImageAttachment { Id = id, Name = name, Size = bytes.Length, Width = w, Height = h };
     }
 
-    /// <summary>Stores bytes the chat page read from a picked or dropped file; the same as <see cref="SaveAsync"/>.</summary>
-    public static Task<ImageAttachment> FromBytes(byte[] data, string name) => SaveAsync(data, name);
-
     public static Task<ImageAttachment> SaveAsync(byte[] data, string name)
     {
         // Asynchronous continuations keep the awaiting code from running on the STA worker below.
