@@ -220,8 +220,8 @@ internal sealed class ResearchService
             try
             {
                 var c = await _client.CompleteAsync(
-                    history,
-                    stream, system, max, own.Token, format, null, null,
+                    [new ChatTurn("system", system, null), .. history],
+                    false, "", max, own.Token, format, null, null,
                     () => Interlocked.Exchange(ref progress.StartedTicks, Environment.TickCount64));
                 Log($"{UiText.LogCall}{stage}{UiText.LogTokens}{c.Tokens}{UiText.LogTook}{t.Elapsed.TotalSeconds.ToString(UiText.SecondsFormat)}{UiText.LogSecondsUnit}{(c.CutOff ? UiText.LogCutOff : UiText.Empty)}{(c.Ok ? UiText.Empty : UiText.LogCallError + c.Error)}");
                 return c;

@@ -133,7 +133,7 @@ public partial class ResearchPage : ComponentBase, IDisposable
         if (report.Status == UiText.StatusPlanning) return UiText.PlanningLabel;
         // Reading shows its activity even when that is empty. Only the other states fall back to a
         // section count.
-        if (report.Status == UiText.StatusReading) return report.Activity;
+        if (report.Status == UiText.ResearchResearching) return report.Activity;
 
         return report.Activity.Length > 0
             ? report.Activity
@@ -143,22 +143,22 @@ public partial class ResearchPage : ComponentBase, IDisposable
     /// <summary>The status line shown under a section heading.</summary>
     private static string Label(ResearchSection section)
     {
-        if (section.Status == UiText.StatusPending) return UiText.PendingLabel;
-        if (section.Status == UiText.StatusWorking) return section.Activity;
-        if (section.Status == UiText.StatusReading)
+        if (section.Status == UiText.StatusQueued) return UiText.PendingLabel;
+        if (section.Status == UiText.StatusSearching) return section.Activity;
+        if (section.Status == UiText.StatusWriting)
             return UiText.ReadingPrefix + section.PagesRead + UiText.ReadingSuffix;
         if (section.Status == UiText.StatusDone)
             return section.SourcesUsed + UiText.SourcesPrefix + (section.SourcesUsed == 1 ? UiText.DefaultResearchPrompt : UiText.SecondsSuffix)
                 + UiText.SourcesMiddle + section.PagesRead + UiText.SourcesSuffix;
 
         // Any other status is a failure, shown with its own error when it has one.
-        return section.Error ?? UiText.FailedLabel;
+        return section.Error.Length > 0 ? section.Error : UiText.FailedLabel;
     }
 
     /// <summary>Copy the report as Markdown to the clipboard.</summary>
     private async Task CopyMarkdown(ResearchReport report)
     {
-        await JS.InvokeVoidAsync(UiText.CopyTextFunction, report.Markdown(includeMethod: true));
+        await JS.InvokeVoidAsync(UiText.CopyTextFunction, report.Markdown(links: true));
         Ui.Notify(UiText.CopiedMessage, "ok", 4200);
     }
 
@@ -171,7 +171,7 @@ public partial class ResearchPage : ComponentBase, IDisposable
         if (name.Length > 80) name = name[..80].Trim();
 
         string? saved = await MainWindow.SaveTextAsync(name, UiText.MarkdownSaveFilter,
-            format => format == UiText.MarkdownFormat ? report.Markdown(includeMethod: true) : ResearchService.RenderHtml(report, Md));
+            format => format == UiText.MarkdownFormat ? report.Markdown(links: true) : ResearchService.RenderHtml(report, Md));
         // A null path means nothing was saved, so no notice is shown.
         if (saved != null) Ui.Notify(UiText.SavedPrefix + Path.GetFileName(saved), "ok", 4200);
     }

@@ -12,7 +12,7 @@ public sealed class ResearchSection
     public string Question { get; set; } = UiText.Bp();
     public List<string> Queries { get; set; } = new();
 
-    public string Status { get; set; } = UiText.NY();
+    public string Status { get; set; } = UiText.StatusQueued;
     public string Content { get; set; } = UiText.Bp();
     public int PagesRead { get; set; }
     public int SourcesUsed { get; set; }
