@@ -30,3 +30,10 @@ public sealed class BatchTask
 /// 批量任务模板。
 /// </summary>
 public sealed record BatchTemplate(string Id, string Name, string Icon, string Blurb, string Instruction, BatchOutput[] Outputs);
+
+/// <summary>Where a new batch task starts.</summary>
+public static class BatchPlan
+{
+    /// <summary>The template id of a task nobody has picked a template for.</summary>
+    public const string DefaultTemplate = "custom";
+}
