@@ -289,13 +289,13 @@ internal sealed class BatchJob
             var queue = new ConcurrentQueue<BatchRow>(rows);
             await Task.WhenAll(Enumerable.Range(0, Math.Min(RowsAtOnce, rows.Count)).Select(_ => Task.Run(async () =>
             {
-                while (!token.IsCancellationRequested && queue.TryDequeue(out BatchRow? row))
+                while (!token.IsCancellationRequested && !Volatile.Read(ref limited) && queue.TryDequeue(out BatchRow? row))
                 {
                     if (!_license.ConsumeFeature(AppFeature.Batch))
                     {
-                        // The day's rows are used up: this row and the rest stay pending.
-                        limited = true;
-                        _cts.Cancel();
+                        // The day's rows are used up: this row and the rest stay pending; rows
+                        // already sent finish.
+                        Volatile.Write(ref limited, true);
                         break;
                     }
                     await RunRowAsync(table, row, preview, token);
