@@ -97,9 +97,10 @@ public class BatchTests : IDisposable
         Assert.Equal(7, licence.GetFeatureUsage(AppFeature.Batch).Used);
         foreach (var row in table.Rows)
         {
-            // Each row went through one refine pass, whose revision (again JSON of the schema) is the answer kept.
-            Assert.Equal(1, row.Refine!.FinalVersion);
-            Assert.Equal(row.Refine.VersionText(1), row.Raw);
+            // Each row went through one refine pass; the review accepts the draft (no arithmetic to
+            // correct), so the draft is the answer kept.
+            Assert.Equal(0, row.Refine!.FinalVersion);
+            Assert.Equal(row.Refine.VersionText(0), row.Raw);
             var answer = JsonNode.Parse(row.Raw)!;
             Assert.Equal((string)answer["Summary"]!, row.Outputs[0]);
             Assert.Equal((double)answer["Words"]!, double.Parse(row.Outputs[1], CultureInfo.InvariantCulture));

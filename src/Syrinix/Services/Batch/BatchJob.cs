@@ -343,7 +343,7 @@ internal sealed class BatchJob
         {
             string prompt = Prompt(table, row);
             ChatTurn turn = row.IsImage
-                ? new ChatTurn("user", prompt, [await ImageStore.FromBytes(await File.ReadAllBytesAsync(row.FilePath, token), Path.GetFileName(row.FilePath))])
+                ? new ChatTurn("user", prompt, [await ImageStore.SaveAsync(await File.ReadAllBytesAsync(row.FilePath, token), Path.GetFileName(row.FilePath))])
                 : new ChatTurn("user", prompt);
             JsonObject format = ResponseFormat(Spec);
             int max = Spec.Thinking ? MaxTokensThinking : MaxTokens;
