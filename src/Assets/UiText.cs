@@ -708,7 +708,8 @@ public static partial class UiText
     public static string Bhh() => nameof(Bhh);
     public static string Bhi() => nameof(Bhi);
     public static string Bhj() => nameof(Bhj);
-    public static string Bhk() => nameof(Bhk);
+    // event-stream prefix: ApiHost.ReadUpstreamStreamAsync and ReportFailureAsync cut 6 characters after it
+    public static string Bhk() => "Bhk___";
     public static string Bho() => nameof(Bho);
     public static string Bhq() => nameof(Bhq);
     public static string Bhr() => nameof(Bhr);
@@ -943,7 +944,8 @@ public static partial class UiText
     public static string CountFormat() => nameof(CountFormat);
     public static string CountKey() => nameof(CountKey);
     public static string CountLogSuffix() => nameof(CountLogSuffix);
-    public static string CountPath() => nameof(CountPath);
+    // engine path: ApiHost.HandleHealthAsync appends it to EngineHost.BaseUrl
+    public static string CountPath() => "/" + nameof(CountPath);
     public static string CountResponseKey() => nameof(CountResponseKey);
     public static string CountSeparator() => nameof(CountSeparator);
     public static string Cq() => nameof(Cq);
@@ -1089,7 +1091,8 @@ public static partial class UiText
     public static string FontMono() => nameof(FontMono);
     public static string FooterSuffix() => nameof(FooterSuffix);
     public static string ForwardNote() => nameof(ForwardNote);
-    public static string ForwardPath() => nameof(ForwardPath);
+    // engine path: ApiHost.ForwardBodyAsync appends it to EngineHost.BaseUrl
+    public static string ForwardPath() => "/" + nameof(ForwardPath);
     public static string Fp() => nameof(Fp);
     public static string Ft() => nameof(Ft);
     public static string Fu() => nameof(Fu);
@@ -2596,7 +2599,8 @@ public static partial class UiText
     public static string aDT() => nameof(aDT);
     public static string aDU() => nameof(aDU);
     public static string aDV() => nameof(aDV);
-    public static string aDW() => nameof(aDW);
+    // route and engine path: ApiHost maps it and appends it to EngineHost.BaseUrl
+    public static string aDW() => "/" + nameof(aDW);
     public static string aDX() => nameof(aDX);
     public static string aDY() => nameof(aDY);
     public static string aDZ() => nameof(aDZ);
@@ -2615,13 +2619,15 @@ public static partial class UiText
     public static string aDn() => nameof(aDn);
     public static string aDo() => nameof(aDo);
     public static string aDp() => nameof(aDp);
-    public static string aDq() => nameof(aDq);
+    // event-stream prefix: ApiHost.ParseUsage cuts 6 characters after it
+    public static string aDq() => "aDq___";
     public static string aDr() => nameof(aDr);
     public static string aDs() => nameof(aDs);
     public static string aDt() => nameof(aDt);
     public static string aDu() => nameof(aDu);
     public static string aDv() => nameof(aDv);
-    public static string aDw() => nameof(aDw);
+    // route and engine path: ApiHost maps it and appends it to EngineHost.BaseUrl
+    public static string aDw() => "/" + nameof(aDw);
     public static string aDx() => nameof(aDx);
     public static string aDy() => nameof(aDy);
     public static string aDz() => nameof(aDz);

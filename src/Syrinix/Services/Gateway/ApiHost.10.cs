@@ -20,7 +20,7 @@ namespace Syrinix.Services.Gateway;
 
 internal sealed partial class ApiHost : IAsyncDisposable
 {
-public async Task<string> GetLocalAddress()
+public async Task<string> WaitForCodeAsync()
 {
 	// The gate lets only one caller build the callback server; later callers get the cached URL.
 	await logGate.WaitAsync();
@@ -99,11 +99,11 @@ public async Task StartAsync()
 		app.MapPost(Assets.UiText.aDw(), HandleDisableAsync);
 		app.MapPost(Assets.UiText.BHP(), ProxyAsync);
 		app.MapPost(Assets.UiText.BHp(), HandleHealthAsync);
-		app.MapPost(Assets.UiText.BHQ(), ServeChatAsync);
-		app.MapPost(Assets.UiText.BHq(), ServeRequestAsync);
-		app.MapGet(Assets.UiText.BHR(), ServeLogAsync);
-		app.MapGet(Assets.UiText.BHr(), ServeStatusAsync);
-		app.MapPost(Assets.UiText.BHS(), ServeModelsAsync);
+		app.MapPost(Assets.UiText.BHQ(), HandleAsync);
+		app.MapPost(Assets.UiText.BHq(), HandleCallbackAsync);
+		app.MapGet(Assets.UiText.BHR(), ListCollectionsAsync);
+		app.MapGet(Assets.UiText.BHr(), ServeDocumentsAsync);
+		app.MapPost(Assets.UiText.BHS(), ServeSearchAsync);
 		await app.StartAsync();
 		this.webApp = app;
 	}

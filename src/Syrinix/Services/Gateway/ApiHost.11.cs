@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 using Syrinix.Services;
 using Syrinix.Services.Knowledge;
@@ -156,5 +157,38 @@ internal sealed partial class ApiHost : IAsyncDisposable
         await writer.Context.Response.WriteAsync(UiText.BiD(), writer.Cancellation);
         await writer.Context.Response.Body.FlushAsync(writer.Cancellation);
         return result;
+    }
+
+    /// <summary>Writes a finished chat completion (BaseEvent) back as chat-completion chunk events.</summary>
+    private sealed class StreamEventWriter
+    {
+        public JsonObject BaseEvent;
+        public HttpContext Context;
+        public CancellationToken Cancellation;
+
+        /// <summary>One chunk with BaseEvent's id, creation time and model; no delta gives a chunk without choices.</summary>
+        public JsonObject BuildEvent(JsonObject? delta, string? finish)
+        {
+            var chunk = new JsonObject
+            {
+                ["id"] = BaseEvent["id"]?.DeepClone(),
+                ["object"] = "chat.completion.chunk",
+                ["created"] = BaseEvent["created"]?.DeepClone(),
+                ["model"] = BaseEvent["model"]?.DeepClone(),
+                ["choices"] = new JsonArray(),
+            };
+            if (delta != null)
+                chunk["choices"]!.AsArray().Add(new JsonObject { ["index"] = 0, ["delta"] = delta, ["finish_reason"] = finish });
+            return chunk;
+        }
+
+        public async Task WriteEventAsync(JsonObject evt, JsonObject? extras)
+        {
+            if (extras != null)
+                foreach (var (key, value) in extras)
+                    evt[key] = value?.DeepClone();
+            await Context.Response.WriteAsync(UiText.aDq() + evt.ToJsonString(JsonOptions) + "\n\n", Cancellation);
+            await Context.Response.Body.FlushAsync(Cancellation);
+        }
     }
 }

@@ -153,6 +153,22 @@ namespace Syrinix.Services.Gateway
             return false;
         }
 
+        /// <summary>A tool call or a tool result: the client is running its own tool loop.</summary>
+        private static bool IsFailureMarked(JsonObject message)
+        {
+            return AsStringValue(message[Assets.UiText.lp()]) == Assets.UiText.Kd() || message[Assets.UiText.aCs()] != null;
+        }
+
+        private static ChatTurn ParseChatTurn(JsonObject message)
+        {
+            return new ChatTurn(AsStringValue(message[Assets.UiText.lp()]) ?? Assets.UiText.Bp(), ReadText(message[Assets.UiText.aCM()]) ?? Assets.UiText.Bp());
+        }
+
+        private static bool IsModelPackPresent(ModelPack pack)
+        {
+            return pack.Present;
+        }
+
         private static (List<string>, bool)? ParseToolCall(JsonNode node)
         {
             // Null means no matching call was found, as distinct from one that failed to parse.
@@ -335,12 +351,12 @@ namespace Syrinix.Services.Gateway
 
         private Task HandleEnableAsync(HttpContext context)
         {
-            return ForwardRequestAsync(context, Assets.UiText.aDW(), true);
+            return ForwardChatAsync(context, true, Assets.UiText.aDW());
         }
 
         private Task HandleDisableAsync(HttpContext context)
         {
-            return ForwardRequestAsync(context, Assets.UiText.aDw(), false);
+            return ForwardChatAsync(context, false, Assets.UiText.aDw());
         }
 
         internal static JsonObject BuildRequestBody(string text, bool flag = false)

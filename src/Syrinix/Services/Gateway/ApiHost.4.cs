@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 using Syrinix.Services;
 using Syrinix.Services.Knowledge;
@@ -15,6 +16,12 @@ internal sealed partial class ApiHost
 {
     private sealed partial class RequestScope
     {
+        internal HttpContext Context;
+        internal CancellationToken Token;
+        internal SemaphoreSlim Gate;
+        internal Stopwatch Timer;
+        internal CancellationTokenSource CancellationSource;
+
         internal async Task WriteChunk(string text)
         {
             // Empty text is dropped so it neither takes the gate nor resets the idle timer.
@@ -84,7 +91,7 @@ internal sealed partial class ApiHost
         }
     }
 
-    private async Task<bool> TryServeAsync(HttpContext context, Stopwatch timer)
+    private async Task<bool> TryStreamAsync(HttpContext context, Stopwatch timer)
     {
         if (this._engine.IsReady) return true;
         // Loading answers 529 with a 10-second retry hint. Otherwise 503 with the cached header

@@ -11,7 +11,7 @@ namespace Syrinix.Services.Gateway
 {
     internal sealed partial class ApiHost : IAsyncDisposable
     {
-        private async Task ServeRequestAsync(HttpContext context)
+        private async Task HandleCallbackAsync(HttpContext context)
         {
             // Anything that fails to parse, or parses to something other than a JSON object, ends
             // up null here and gets a bare 400.
@@ -102,6 +102,23 @@ namespace Syrinix.Services.Gateway
 
             context.Response.ContentType = Assets.UiText.BHN();
             await context.Response.WriteAsync(response.ToJsonString(JsonOptions), context.RequestAborted);
+        }
+
+        /// <summary>The request id of a JSON-RPC call.</summary>
+        private struct JsonNodeHolder
+        {
+            public JsonNode? Node;
+        }
+
+        /// <summary>A JSON-RPC reply carrying the call's id and its result.</summary>
+        private static JsonObject BuildStepResult(JsonObject result, ref JsonNodeHolder id)
+        {
+            return new JsonObject
+            {
+                [Assets.UiText.aDX()] = Assets.UiText.aDx(),
+                [Assets.UiText.Ed()] = id.Node,
+                ["result"] = result
+            };
         }
 
         private static async Task<string?> ReadUpstreamStreamAsync(HttpResponseMessage response, HttpContext context, JsonObject? requestJson)

@@ -16,10 +16,10 @@ namespace Syrinix.Services.Gateway;
 
 internal sealed partial class ApiHost : IAsyncDisposable
 {
-    private async Task ForwardRequestAsync(HttpContext context)
+    private async Task HandleHealthAsync(HttpContext context)
     {
         var stopwatch = Stopwatch.StartNew();
-        var parsed = await ReadBodyAsync(context, stopwatch, true);
+        var parsed = await ParseRequestAsync(context, stopwatch, true);
         if (parsed is not { } pair)
             return;
         var request = pair.Item2;
@@ -53,7 +53,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
                 // Only an upstream 400 stays a 400; everything else, including a success without a
                 // count, becomes 500.
                 bool badRequest = response.StatusCode == HttpStatusCode.BadRequest;
-                await WriteErrorAsync(context, stopwatch,
+                await WriteStatusAsync(context, stopwatch,
                     badRequest ? 400 : 500,
                     badRequest ? Assets.UiText.BadRequestTitle() : Assets.UiText.UpstreamErrorTitle(),
                     AsStringValue(JsonNode.Parse(text)?[Assets.UiText.ErrorKey()]?[Assets.UiText.MessageKey()]) ?? Assets.UiText.UpstreamErrorFallback(),
@@ -120,7 +120,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
         AppendLog(BuildLogEntry(context, (int)response.StatusCode, stopwatch.Elapsed.TotalMilliseconds, 0, 0, 0d, false, Assets.UiText.ForwardNote()));
     }
 
-    private async Task<bool> TryStreamAsync(HttpContext context, Stopwatch stopwatch)
+    private async Task<bool> TryServeAsync(HttpContext context, Stopwatch stopwatch)
     {
         if (_engine.IsReady)
             return true;
@@ -155,7 +155,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
         {
             @object = Assets.UiText.CollectionListKind(),
             search = knowledgeService.CanSearch,
-            data = collections.Select(c => new { id = c.Id, name = c.Name, documents = c.DocumentCount })
+            data = collections.Select(c => new { id = c.Id, name = c.Name, documents = c.Documents })
         });
         AppendLog(BuildLogEntry(context, 200, stopwatch.Elapsed.TotalMilliseconds, 0, 0, 0d, false,
             $"{collections.Count}{Assets.UiText.CollectionsLogSuffix()}"));

@@ -13,11 +13,11 @@ namespace Syrinix.Services.Gateway;
 
 internal sealed partial class ApiHost : IAsyncDisposable
 {
-    private async Task ServeRequestAsync(HttpContext context)
+    private async Task ProxyAsync(HttpContext context)
     {
         var timer = Stopwatch.StartNew();
         bool marked = IsMarked(context);
-        var parsed = await ReadJsonBodyAsync(context, timer, false);
+        var parsed = await ParseRequestAsync(context, timer, false);
         if (parsed is not { } bodies)
             return;
         var (original, request) = bodies;
@@ -35,7 +35,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
             // loaded one is refused.
             if (apiModel is not null && apiModel.Id != model.Id)
             {
-                await WriteErrorResponseAsync(context, timer, 400, UiText.aDV(),
+                await WriteStatusAsync(context, timer, 400, UiText.aDV(),
                     $"{UiText.aDU()}{modelId}{UiText.BIc()}{UiText.BID()}{apiModel.Name}{UiText.BId()}{model.PublicId}{UiText.BIE()}",
                     modelId + UiText.BIe(), null, null);
                 return;
@@ -46,7 +46,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
         bool blocked = marked ? !chatEngine.A(out quotaError) : !chatEngine.fpk(out quotaError);
         if (blocked)
         {
-            await WriteErrorResponseAsync(context, timer, 402, UiText.BIF(), quotaError,
+            await WriteStatusAsync(context, timer, 402, UiText.BIF(), quotaError,
                 marked ? UiText.BIf() : UiText.BhC(), null, false);
             return;
         }
@@ -102,7 +102,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
             }
             catch (Exception ex)
             {
-                await WriteErrorResponseAsync(context, timer, 502, UiText.BHE(), UiText.BIH() + ex.Message, UiText.BIh(), null, null);
+                await WriteStatusAsync(context, timer, 502, UiText.BHE(), UiText.BIH() + ex.Message, UiText.BIh(), null, null);
                 return;
             }
 
@@ -126,7 +126,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
             if (trimmed == null)
             {
                 response.Dispose();
-                await WriteErrorResponseAsync(context, timer, 400, UiText.aDV(), error, null, null, false);
+                await WriteStatusAsync(context, timer, 400, UiText.aDV(), error, null, null, false);
                 return;
             }
             trimNote = trimmed;
@@ -165,7 +165,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
                     _ => null
                 };
                 int? retryAfter = status == 529 ? 10 : null;
-                await WriteErrorResponseAsync(context, timer, status, label, detail, null, retryAfter, retryable);
+                await WriteStatusAsync(context, timer, status, label, detail, null, retryAfter, retryable);
                 return;
             }
 
@@ -200,7 +200,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
             // A body that is not JSON, or not an object, gives 502.
             if (upstream == null)
             {
-                await WriteErrorResponseAsync(context, timer, 502, UiText.BHE(), UiText.BII(), null, null, null);
+                await WriteStatusAsync(context, timer, 502, UiText.BHE(), UiText.BII(), null, null, null);
                 return;
             }
 

@@ -4,9 +4,11 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Syrinix.Services;
+using Syrinix.Services.Web;
 using Microsoft.AspNetCore.Http;
 
 namespace Syrinix.Services.Gateway;
@@ -159,12 +161,12 @@ internal sealed partial class ApiHost : IAsyncDisposable
             {
                 return;
             }
-            text4 = await RunWebSearchAsync(A, obj, lastMessage!, webDepth, scope, obj2, plan.Value.Item1, plan.Value.Item2);
+            text4 = await RunWebSearchAsync(A, lastMessage!, obj, webDepth, scope, obj2, plan.Value.Item1, plan.Value.Item2);
             flag2 = true;
         }
         else if (webDepth != null)
         {
-            text4 = await RunWebSearchAsync(A, obj, lastMessage!, webDepth, scope, obj2, null, false);
+            text4 = await RunWebSearchAsync(A, lastMessage!, obj, webDepth, scope, obj2, null, false);
         }
         else if (scope != null)
         {
@@ -178,7 +180,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
         // lastMessage.
         if (input > 0 && !Syrinix.Services.Identity.IsIdentityQuestion(Syrinix.Services.Identity.TextOf(LastMessage(obj)?[Assets.UiText.aCM()])))
         {
-            await RefineAndForwardAsync(A, B, path, obj, flag, obj2, text4, input);
+            await RefineCompletionAsync(A, obj, path, B, flag, text4, obj2, input);
             return;
         }
 
@@ -251,5 +253,81 @@ internal sealed partial class ApiHost : IAsyncDisposable
             await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIQ(), Assets.UiText.BIq(), Assets.UiText.aDV(), Assets.UiText.BIR());
         }
         return obj;
+    }
+
+    /// <summary>
+    /// The step ChatRunner takes before a web search: the model is offered the search tool first.
+    /// Its tool call gives the queries; a reply without one (or an engine error) goes to the client
+    /// here and null is returned.
+    /// </summary>
+    private async Task<(List<string> Queries, bool Priority)?> PrepareWebSearchAsync(HttpContext A, Stopwatch B, JsonObject request, string depth, bool stream)
+    {
+        JsonObject probe = (JsonObject)request.DeepClone();
+        probe[Assets.UiText.aFh()] = false;
+        probe[Assets.UiText.Kc()] = WebSearchService.Tool(depth);
+        HttpStatusCode status;
+        string text;
+        string? contentType;
+        try
+        {
+            using HttpResponseMessage response = await _engine.Http.PostAsync(_engine.BaseUrl + Assets.UiText.aDW(),
+                new StringContent(probe.ToJsonString(), Encoding.UTF8, Assets.UiText.BHN()), A.RequestAborted);
+            status = response.StatusCode;
+            contentType = response.Content.Headers.ContentType?.ToString();
+            text = await response.Content.ReadAsStringAsync(A.RequestAborted);
+        }
+        catch (OperationCanceledException) when (A.RequestAborted.IsCancellationRequested)
+        {
+            AppendLog(BuildLogEntry(A, 499, B.Elapsed.TotalMilliseconds, 0, 0, 0.0, stream, Assets.UiText.BHm()));
+            return null;
+        }
+        catch (Exception ex)
+        {
+            await LogCompletionAsync(A, B, StatusCodes.Status502BadGateway, Assets.UiText.BIH() + ex.Message, Assets.UiText.BIo(), Assets.UiText.Bho(), Assets.UiText.BIh());
+            return null;
+        }
+
+        bool ok = (int)status >= 200 && (int)status < 300;
+        // As in ChatRunner: an engine that refuses the tool gets the search without the model's queries.
+        if (!ok && text.Contains(Assets.UiText.Bie(), StringComparison.OrdinalIgnoreCase))
+        {
+            return (new List<string>(), false);
+        }
+        JsonObject? root = null;
+        try { root = JsonNode.Parse(text) as JsonObject; } catch (JsonException) { }
+        JsonObject? choice = root?[Assets.UiText.acN()]?[0] as JsonObject;
+        JsonObject? message = choice?[Assets.UiText.acn()] as JsonObject;
+        if (ok && message != null && ParseToolCall(message[Assets.UiText.aCs()]) is { } call)
+        {
+            return call;
+        }
+
+        // The model chose not to search: its answer is the reply, with that recorded in the web log.
+        JsonObject meta = new JsonObject
+        {
+            [Assets.UiText.aDp()] = new JsonObject
+            {
+                [Assets.UiText.aDF()] = false,
+                [Assets.UiText.aDf()] = depth,
+                [Assets.UiText.TZ()] = Assets.UiText.BIO()
+            }
+        };
+        string output;
+        if (ok && stream && root != null && choice != null && message != null)
+        {
+            bool includeUsage = request[Assets.UiText.BIS()] is JsonObject options
+                && options[Assets.UiText.BIs()] is JsonValue flagValue && flagValue.TryGetValue<bool>(out bool includeFlag) && includeFlag;
+            output = await RunRefinementAsync(A, root, meta, message, choice, includeUsage);
+        }
+        else
+        {
+            A.Response.StatusCode = (int)status;
+            A.Response.ContentType = contentType ?? Assets.UiText.BHN();
+            output = InjectRequestFields(text, ok ? meta : null);
+            await A.Response.WriteAsync(output, A.RequestAborted);
+        }
+        (int inputTokens, int outputTokens, double cost) = ParseUsage(output);
+        AppendLog(BuildLogEntry(A, (int)status, B.Elapsed.TotalMilliseconds, inputTokens, outputTokens, cost, stream, Assets.UiText.BIO()));
+        return null;
     }
 }

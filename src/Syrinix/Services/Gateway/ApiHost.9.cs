@@ -30,7 +30,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
 
         if (body == null)
         {
-            await WriteErrorAsync(ctx, timer, 400, Assets.UiText.aDV(), Assets.UiText.BIQ(), Assets.UiText.BIR(), null, null);
+            await WriteStatusAsync(ctx, timer, 400, Assets.UiText.aDV(), Assets.UiText.BIQ(), Assets.UiText.BIR(), null, null);
             return null;
         }
 
@@ -38,7 +38,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
         // never reaches BuildRequest.
         if (!skipValidation && body[Assets.UiText.aCu()] == null)
         {
-            await WriteErrorAsync(ctx, timer, 400, Assets.UiText.aDV(), Assets.UiText.BIr(), null, null, null);
+            await WriteStatusAsync(ctx, timer, 400, Assets.UiText.aDV(), Assets.UiText.BIr(), null, null, null);
             return null;
         }
 
@@ -49,7 +49,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
         }
         catch (MessageConverter.RequestFormatException ex)
         {
-            await WriteErrorAsync(ctx, timer, 400, Assets.UiText.aDV(), ex.Message, null, null, null);
+            await WriteStatusAsync(ctx, timer, 400, Assets.UiText.aDV(), ex.Message, null, null, null);
             return null;
         }
     }
@@ -210,7 +210,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
                 }
                 else
                 {
-                    output = await RunRefinementAsync(ctx, root, choice, message, meta, useCache);
+                    output = await RunRefinementAsync(ctx, root, meta, message, choice, useCache);
                 }
 
                 // Usage is read from the text actually written, which in streaming mode comes from
@@ -246,4 +246,41 @@ internal sealed partial class ApiHost : IAsyncDisposable
             scope.Cancellation.Dispose();
         }
     }
+
+    /// <summary>Refinement progress for a streamed request: the refiner's changes are captured as a
+    /// line of text, and while the refiner runs each new line goes to the client as a stream comment.</summary>
+    private sealed class RefineLogStreamer
+    {
+        public HttpContext Context;
+        public RefineLog? Log2;
+        public CancellationTokenSource Cancellation;
+        public string RenderedLog;
+
+        public void CaptureLog() => RenderedLog = Log2?.Headline() ?? RenderedLog;
+
+        public async Task StreamLogAsync()
+        {
+            string sent = RenderedLog;
+            while (!Cancellation.IsCancellationRequested)
+            {
+                try { await Task.Delay(500, Cancellation.Token); }
+                catch (OperationCanceledException) { return; }
+                string text = RenderedLog;
+                if (text == sent) continue;
+                sent = text;
+                await Context.Response.WriteAsync(": " + text + "\n\n", Context.RequestAborted);
+                await Context.Response.Body.FlushAsync(Context.RequestAborted);
+            }
+        }
+    }
+
+    private static JsonNode RefinePassToNode(RefinePass pass) => new JsonObject
+    {
+        ["number"] = pass.Number,
+        ["score"] = pass.Score,
+        ["verdict"] = pass.Verdict,
+        ["summary"] = pass.Summary,
+        ["outcome"] = pass.Outcome,
+        ["error"] = pass.Error,
+    };
 }

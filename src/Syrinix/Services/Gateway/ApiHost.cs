@@ -12,6 +12,7 @@ using Syrinix.Services.Refine;
 using Syrinix.Services.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
 using UiText = global::Assets.UiText;
 
 #pragma warning disable ASPDEPR002
@@ -61,6 +62,9 @@ internal sealed partial class ApiHost : IAsyncDisposable
         add    { Action? c; do { c = onChanged; } while (Interlocked.CompareExchange(ref onChanged, c + value, c) != c); }
         remove { Action? c; do { c = onChanged; } while (Interlocked.CompareExchange(ref onChanged, c - value, c) != c); }
     }
+
+    public void AddChanged(Action handler) => Changed += handler;
+    public void RemoveChanged(Action handler) => Changed -= handler;
 
     private readonly LinkedList<ApiLogEntry> apiLog = new();
     private readonly SemaphoreSlim logGate = new(1, 1);
@@ -352,4 +356,61 @@ internal sealed partial class ApiHost : IAsyncDisposable
         return new ModelDescriptor<string, string, int, string, string, int, bool>(model.PublicId, "chat", 1760000000, "local",
             model.Name, context, _engine.IsReady && _engine.LoadedModel?.Id == model.Id);
     }
+
+    /// <summary>The lambdas the gateway passes to LINQ, routing and Kestrel, kept as one instance.</summary>
+    private sealed class CachedDelegates
+    {
+        public static readonly CachedDelegates Instance = new();
+
+        /// <summary>A text part of a message's content.</summary>
+        public bool IsUserMessage(JsonObject part) => AsStringValue(part[UiText.cv()]) == UiText.gz();
+        public string? ReadStringValue(JsonObject part) => AsStringValue(part[UiText.gz()]);
+        public bool IsNotUserMessage(JsonObject part) => !IsUserMessage(part);
+        public JsonNode CloneNode(JsonObject part) => part.DeepClone();
+        /// <summary>An image part of a message's content.</summary>
+        public bool IsSpecialRole(JsonObject part) => AsStringValue(part[UiText.cv()]) == UiText.aCK();
+        /// <summary>A user message.</summary>
+        public bool HasMatchingType(JsonObject message) => AsStringValue(message[UiText.lp()]) == UiText.Io();
+
+        public JsonNode? SourceRefToNode(SourceRef s) =>
+            new JsonObject { ["index"] = s.Index, ["title"] = s.Name, ["url"] = s.Url, ["snippet"] = s.Snippet };
+        public JsonNode? SourceRefToDocNode(SourceRef s) =>
+            new JsonObject { ["index"] = s.Index, ["name"] = s.Name, ["location"] = s.Location, ["similarity"] = s.Similarity, ["snippet"] = s.Snippet };
+        public object SourceRefToTuple(SourceRef s) => new { index = s.Index, title = s.Name, url = s.Url };
+        public object SourceRefToScoredTuple(SourceRef s) => new { index = s.Index, name = s.Name, location = s.Location, similarity = s.Similarity };
+        public string FormatSourceRef(SourceRef s) => $"[{s.Index}] {s.Name} {s.Url}";
+        public JsonNode? StringToNode(string text) => JsonValue.Create(text);
+        public JsonNode? PageLogToNode(WebPageLog page) =>
+            new JsonObject { ["url"] = page.Url, ["title"] = page.Title, ["status"] = page.Status, ["source"] = page.Source };
+        public object DocumentToRecord(KDocument d) =>
+            new { id = d.Id, collection = d.CollectionId, name = d.Name, kind = d.Kind, size = d.Size, status = d.Status, chunks = d.Chunks, pages = d.Pages, added = d.Added };
+        public object RagHitToRecord(RagHit h) =>
+            new { document = h.Doc.Name, doc_id = h.Doc.Id, location = h.Location, heading = h.Heading, text = h.Text, similarity = h.Similarity, score = h.Score };
+
+        /// <summary>The code server: loopback only, on a port the system picks, with the main server's body limit.</summary>
+        public void ConfigureServerLimits(KestrelServerOptions options)
+        {
+            options.Limits.MaxRequestBodySize = 64L * 1024 * 1024;
+            options.Listen(IPAddress.Loopback, 0);
+        }
+
+        public IResult OkResult() => Results.Ok();
+        public IResult BuildCapabilitiesResult() => Results.Json(new { status = "ok" });
+    }
+
+    /// <summary>Matches a knowledge collection by id or by name.</summary>
+    private sealed class CollectionFilter
+    {
+        public string CollectionName = "";
+        public long CollectionId;
+        public bool MatchesName(Collection c) => c.Name.Equals(CollectionName, StringComparison.OrdinalIgnoreCase);
+        public bool MatchesId(Collection c) => c.Id == CollectionId;
+    }
+
+    // Reply payloads: the property names are the JSON keys.
+    private sealed record ModelDescriptor<T1, T2, T3, T4, T5, T6, T7>(T1 id, T2 type, T3 created, T4 owned_by, T5 name, T6 context_length, T7 loaded);
+    private sealed record ModelTuple<T1, T2, T3, T4, T5, T6, T7, T8>(T1 id, T2 @object, T3 created, T4 owned_by, T5 name, T6 type, T7 dimensions, T8 loaded);
+    private sealed record DocumentsPayload<T1, T2>(T1 @object, T2 data);
+    private sealed record Envelope<T>(T error);
+    private sealed record ErrorDetail<T1, T2, T3>(T1 message, T2 type, T3 code);
 }
