@@ -205,7 +205,8 @@ public static partial class UiText
     public static string BHE() => nameof(BHE);
     public static string BHF() => nameof(BHF);
     public static string BHG() => nameof(BHG);
-    public static string BHN() => nameof(BHN);
+    // media type: ApiHost sends engine requests as StringContent of this type, which parses it
+    public static string BHN() => "application/" + nameof(BHN);
     public static string BHP() => nameof(BHP);
     public static string BHQ() => nameof(BHQ);
     public static string BHR() => nameof(BHR);
@@ -221,9 +222,12 @@ public static partial class UiText
     public static string BHg() => nameof(BHg);
     public static string BHm() => nameof(BHm);
     public static string BHo() => nameof(BHo);
-    public static string BHp() => nameof(BHp);
-    public static string BHq() => nameof(BHq);
-    public static string BHr() => nameof(BHr);
+    // route: ApiHost maps it beside BHP, and routes match whatever the case
+    public static string BHp() => nameof(BHp) + "_";
+    // route: ApiHost maps it beside BHQ, and routes match whatever the case
+    public static string BHq() => nameof(BHq) + "_";
+    // route: ApiHost maps it beside BHR, and routes match whatever the case
+    public static string BHr() => nameof(BHr) + "_";
     public static string BHt() => nameof(BHt);
     public static string BHx() => nameof(BHx);
     public static string BHy() => nameof(BHy);
@@ -279,7 +283,8 @@ public static partial class UiText
     public static string BIw() => nameof(BIw);
     public static string BIx() => nameof(BIx);
     public static string BIy() => nameof(BIy);
-    public static string BIz() => nameof(BIz);
+    // HTTP method: ApiHost maps it beside BIZ, and methods match whatever the case
+    public static string BIz() => nameof(BIz) + "_";
     public static string BJA() => nameof(BJA);
     public static string BJB() => nameof(BJB);
     public static string BJC() => nameof(BJC);
@@ -1348,7 +1353,8 @@ public static partial class UiText
     public static string Js() => nameof(Js);
     public static string Json => nameof(Json);
     public static string JsonGlob => nameof(JsonGlob);
-    public static string JsonMediaType() => nameof(JsonMediaType);
+    // media type: ApiHost.HandleHealthAsync and ForwardBodyAsync send StringContent of this type, which parses it
+    public static string JsonMediaType() => "application/" + nameof(JsonMediaType);
     public static string JsonSchema => nameof(JsonSchema);
     public static string Jt() => nameof(Jt);
     public static string Ju() => nameof(Ju);
@@ -2626,8 +2632,8 @@ public static partial class UiText
     public static string aDt() => nameof(aDt);
     public static string aDu() => nameof(aDu);
     public static string aDv() => nameof(aDv);
-    // route and engine path: ApiHost maps it and appends it to EngineHost.BaseUrl
-    public static string aDw() => "/" + nameof(aDw);
+    // route and engine path: ApiHost maps it and appends it to EngineHost.BaseUrl; routes match whatever the case, so it differs from aDW by more than case
+    public static string aDw() => "/" + nameof(aDw) + "_";
     public static string aDx() => nameof(aDx);
     public static string aDy() => nameof(aDy);
     public static string aDz() => nameof(aDz);

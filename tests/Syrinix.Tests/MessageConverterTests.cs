@@ -95,4 +95,101 @@ public class MessageConverterTests
         Assert.Equal(200, (int)result[U.acR()]![U.ack()]!);
         Assert.Equal(1000, (int)result[U.acR()]![U.acl()]!);
     }
+
+    [Fact]
+    public void SystemPartsImagesAndFailedToolResultsAreConverted()
+    {
+        static JsonObject Image(JsonObject source) => new() { [U.cv()] = U.dQ(), [U.aCg()] = source };
+        var request = new JsonObject
+        {
+            [U.aN()] = new JsonArray(
+                new JsonObject { [U.cv()] = U.gz(), [U.gz()] = "Be brief." },
+                new JsonObject { [U.cv()] = U.gz(), [U.gz()] = "Be kind." }),
+            [U.iR()] = new JsonArray(new JsonObject
+            {
+                [U.lp()] = U.Io(),
+                [U.aCM()] = new JsonArray(
+                    new JsonObject { [U.cv()] = U.arc(), [U.aCp()] = "call1", [U.aCO()] = true, [U.aCM()] = "boom" },
+                    new JsonObject { [U.cv()] = U.gz(), [U.gz()] = "What is in these?" },
+                    Image(new JsonObject { [U.cv()] = U.aCH(), [U.aCi()] = "image/png", [U.Gg()] = "AAAA" }),
+                    Image(new JsonObject { [U.cv()] = U.aCh(), [U.aCh()] = "http://127.0.0.1/b.png" }),
+                    Image(new JsonObject { [U.cv()] = "unknown" })),
+            }),
+        };
+
+        var messages = MessageConverter.BuildRequest(request, allowReasoning: true)[U.iR()]!.AsArray();
+
+        Assert.Equal(3, messages.Count);
+        Assert.Equal("Be brief." + U.Ym() + "Be kind.", (string?)messages[0]![U.aCM()]);
+        // The tool result comes first, its failure marked before its text.
+        Assert.Equal(U.Kd(), (string?)messages[1]![U.lp()]);
+        Assert.Equal("call1", (string?)messages[1]![U.aCP()]);
+        Assert.Equal(U.aCo() + "boom", (string?)messages[1]![U.aCM()]);
+        // The images follow the text as image parts; one without a known source is dropped.
+        var parts = messages[2]![U.aCM()]!.AsArray();
+        Assert.Equal(new[] { U.gz(), U.aCK(), U.aCK() }, parts.Select(p => (string?)p![U.cv()]));
+        Assert.Equal(U.aCI() + "image/png" + U.aCj() + "AAAA", (string?)parts[1]![U.aCK()]![U.aCh()]);
+        Assert.Equal("http://127.0.0.1/b.png", (string?)parts[2]![U.aCK()]![U.aCh()]);
+    }
+
+    /// <summary>The events of a converted stream: each one's name and data, in order.</summary>
+    static List<(string Name, JsonObject Data)> Events(string stream)
+    {
+        var events = new List<(string, JsonObject)>();
+        for (var at = stream.IndexOf(U.BHa(), StringComparison.Ordinal); at >= 0; at = stream.IndexOf(U.BHa(), at, StringComparison.Ordinal))
+        {
+            var nameEnd = stream.IndexOf(U.BHB(), at, StringComparison.Ordinal);
+            var name = stream[(at + U.BHa().Length)..nameEnd];
+            var json = System.Text.Encoding.UTF8.GetBytes(stream[(nameEnd + U.BHB().Length)..]);
+            var reader = new System.Text.Json.Utf8JsonReader(json);
+            events.Add((name, (JsonObject)JsonNode.Parse(ref reader)!));
+            at = nameEnd + U.BHB().Length + (int)reader.BytesConsumed + U.Ym().Length;
+        }
+        return events;
+    }
+
+    [Fact]
+    public void TheStreamWriterEmitsBlocksInOrderAndFinishesOnce()
+    {
+        static JsonObject Chunk(JsonObject delta, string? finish = null) => new()
+        {
+            [U.acN()] = new JsonArray(new JsonObject { [U.aFi()] = delta, [U.acQ()] = finish }),
+        };
+        var writer = new MessageConverter.StreamEventWriter("local-model", 7);
+
+        var stream = writer.ConvertChunk(Chunk(new JsonObject { [U.aCS()] = "Thinking" }))
+            + writer.ConvertChunk(Chunk(new JsonObject { [U.aCM()] = "It is " }))
+            + writer.ConvertChunk(Chunk(new JsonObject { [U.aCM()] = "4." }))
+            + writer.ConvertChunk(Chunk(new JsonObject
+            {
+                [U.aCs()] = new JsonArray(new JsonObject
+                {
+                    [U.Ed()] = U.ach() + "abc",
+                    [U.aCR()] = new JsonObject { [U.tg()] = "calc", [U.aCr()] = "{\"x\":2}" },
+                }),
+            }, U.aCs()))
+            + writer.ConvertChunk(new JsonObject { [U.acN()] = new JsonArray(), [U.acR()] = new JsonObject { [U.aci()] = 10, [U.acJ()] = 3 } })
+            + writer.Finish();
+        Assert.Equal(U.Bp(), writer.Finish());
+
+        var events = Events(stream);
+        Assert.Equal(new[]
+        {
+            U.aRl(),
+            U.aRM(), U.aRm(), U.aRm(), U.BHc(),         // thinking, closed with its signature
+            U.aRM(), U.aRm(), U.aRm(), U.BHc(),         // text, two deltas in one block
+            U.aRM(), U.aRm(), U.BHc(),                  // the tool call
+            U.BHG(), U.BHg(),
+        }, events.Select(e => e.Name));
+        Assert.Equal(new int?[] { null, 0, 0, 0, 0, 1, 1, 1, 1, 2, 2, 2, null, null },
+            events.Select(e => (int?)e.Data[U.aRn()]));
+        Assert.Equal(7, (int)events[0].Data[U.acn()]![U.acR()]![U.ack()]!);
+        Assert.Equal("calc", (string?)events[9].Data[U.aRN()]![U.tg()]);
+        Assert.Equal(U.acH() + "abc", (string?)events[9].Data[U.aRN()]![U.Ed()]);
+        Assert.Equal("{\"x\":2}", (string?)events[10].Data[U.aFi()]![U.BHf()]);
+        var end = events[12].Data;
+        Assert.Equal(U.aCq(), (string?)end[U.aFi()]![U.acp()]);
+        Assert.Equal(10, (int)end[U.acR()]![U.ack()]!);
+        Assert.Equal(3, (int)end[U.acR()]![U.acM()]!);
+    }
 }
