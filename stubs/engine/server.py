@@ -17,6 +17,10 @@ PROMPT_MS = 0.5
 DIM = 2560
 ARITHMETIC = re.compile(r"\d+(?:\.\d+)?(?:\s*[-+*/×÷]\s*\d+(?:\.\d+)?)+")
 IDS = itertools.count(1)
+# The data analyst's system prompt (ChatLoop) asks for its code this way.
+ANALYST = "reply with exactly one ```python code block"
+# The companion (CopilotService) and the item extractor ask for their lines this way.
+JSON_LINES = "one json object per line"
 ARGS = None
 STARTED = time.monotonic()
 
@@ -118,36 +122,39 @@ def formatted(text, response_format):
     if isinstance(schema, dict):
         value = fill(schema, schema, re.findall(r"\w+", text), len(text.split()), [0])
         return json.dumps(value, ensure_ascii=False)
-    if kind in ("json_object", "json_schema"):
+    if kind in ("json_object", "json_schema") or (isinstance(response_format, dict) and kind is None):
+        # A response_format without a type (as a placeholder schema gives) still asks for JSON.
         return json.dumps({"answer": answer_text(text)}, ensure_ascii=False)
     return answer_text(text)
 
 
 def pieces(text):
-    """Whitespace words, each but the last with its trailing space."""
-    words = text.split()
-    return [w + (" " if i < len(words) - 1 else "") for i, w in enumerate(words)]
+    """Whitespace words, each but the last with the white space that follows it."""
+    return re.findall(r"\S+\s*", text.strip())
 
 
-def plan(body, text, thinking, tools):
-    """The events to emit, cut at max_tokens: [(kind, piece, tokens)], finish_reason."""
+def plan(body, text, thinking, tools, reply=None, call=None):
+    """The events to emit, cut at max_tokens: [(kind, piece, tokens)], finish_reason. A given reply
+    replaces the answer; a given call is made as the tool call."""
     events = []
     if thinking:
         events += [("reasoning", p, 1) for p in pieces("Reading the question: " + " ".join(text.split()[:20]) + ".")]
-    if tools:
+    if call:
+        events.append(("tool", call, max(1, len(call["function"]["arguments"].split()))))
+    elif tools:
         name = (tools[0].get("function") or {}).get("name", "") if isinstance(tools[0], dict) else ""
         call = {"id": "call_%d" % next(IDS), "type": "function",
                 "function": {"name": name, "arguments": json.dumps({"queries": [text]}, ensure_ascii=False)}}
         events.append(("tool", call, max(1, len(call["function"]["arguments"].split()))))
     else:
-        events += [("content", p, 1) for p in pieces(formatted(text, body.get("response_format")))]
+        events += [("content", p, 1) for p in pieces(reply if reply is not None else formatted(text, body.get("response_format")))]
     limit, used = body.get("max_tokens"), 0
     if isinstance(limit, int) and limit > 0:  # missing, 0 or -1: no limit
         for i, event in enumerate(events):
             used += event[2]
             if used > limit:
                 return events[:i], "length"
-    return events, "tool_calls" if tools else "stop"
+    return events, "tool_calls" if tools or call else "stop"
 
 
 def usage_and_timings(n_prompt, n_done):
@@ -233,6 +240,25 @@ class Handler(BaseHTTPRequestHandler):
         answered = any(m.get("role") == "tool" for m in messages[last + 1:])
         tools = body.get("tools") if isinstance(body.get("tools"), list) and body.get("tools") else None
         wants_tool = tools and not answered and re.search(r"search|latest", text, re.I)
+        system = " ".join(text_of(m.get("content")) for m in messages if m.get("role") == "system")
+        code = re.search(r"`([^`]+)`", text)
+        offered = [(t.get("function") or {}).get("name") for t in tools or [] if isinstance(t, dict)]
+        first = next((text_of(m.get("content")) for m in messages if m.get("role") == "user"), "")
+        calls = [c for c in re.findall(r"`(\w+) (\{[^`]*\})`", first) if c[0] in offered]
+        done = sum(1 for m in messages if m.get("role") == "user") - 1
+        if calls and done < len(calls):
+            # A task that quotes tool calls (`name {json}`): each turn makes the next one, a result coming back as the next user turn.
+            call = {"id": "call_%d" % next(IDS), "type": "function", "function": {"name": calls[done][0], "arguments": calls[done][1]}}
+            return self.generate(body, prompt_tokens(messages), text, False, None, chat=True, call=call)
+        quoted = [l.strip() for l in text.splitlines() if l.strip().startswith("{") and l.strip().endswith("}")]
+        if JSON_LINES in system.lower() and quoted:
+            # JSON lines asked for (the companion, the item extractor): the ones the message quotes, one a line.
+            return self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")), None,
+                                 chat=True, reply="\n".join(quoted))
+        if ANALYST in system and code and not any(m.get("role") == "assistant" for m in messages):
+            # The data analyst's first turn: the code the question quotes, as the fenced block it asks for.
+            return self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")), None,
+                                 chat=True, reply="```python\n" + code.group(1) + "\n```")
         self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")),
                       tools if wants_tool else None, chat=True)
 
@@ -241,11 +267,11 @@ class Handler(BaseHTTPRequestHandler):
         text = " ".join(map(str, prompt)) if isinstance(prompt, list) else str(prompt)
         self.generate(body, math.ceil(len(text) / 4), text, False, None, chat=False)
 
-    def generate(self, body, n_prompt, text, thinking, tools, chat):
+    def generate(self, body, n_prompt, text, thinking, tools, chat, reply=None, call=None):
         if n_prompt > ARGS.ctx_size:
             return self.error(400, "the request exceeds the available context size", "context_length_exceeded",
                               n_prompt_tokens=n_prompt, n_ctx=ARGS.ctx_size)
-        events, finish = plan(body, text, thinking, tools)
+        events, finish = plan(body, text, thinking, tools, reply, call)
         n_done = sum(e[2] for e in events)
         usage, timings = usage_and_timings(n_prompt, n_done)
         model = body.get("model") if isinstance(body.get("model"), str) else os.path.basename(ARGS.model)
