@@ -205,7 +205,8 @@ public static partial class UiText
     public static string BHE() => nameof(BHE);
     public static string BHF() => nameof(BHF);
     public static string BHG() => nameof(BHG);
-    public static string BHN() => nameof(BHN);
+    // media type: ApiHost sends engine requests as StringContent of this type, which parses it
+    public static string BHN() => "application/" + nameof(BHN);
     public static string BHP() => nameof(BHP);
     public static string BHQ() => nameof(BHQ);
     public static string BHR() => nameof(BHR);
@@ -221,9 +222,12 @@ public static partial class UiText
     public static string BHg() => nameof(BHg);
     public static string BHm() => nameof(BHm);
     public static string BHo() => nameof(BHo);
-    public static string BHp() => nameof(BHp);
-    public static string BHq() => nameof(BHq);
-    public static string BHr() => nameof(BHr);
+    // route: ApiHost maps it beside BHP, and routes match whatever the case
+    public static string BHp() => nameof(BHp) + "_";
+    // route: ApiHost maps it beside BHQ, and routes match whatever the case
+    public static string BHq() => nameof(BHq) + "_";
+    // route: ApiHost maps it beside BHR, and routes match whatever the case
+    public static string BHr() => nameof(BHr) + "_";
     public static string BHt() => nameof(BHt);
     public static string BHx() => nameof(BHx);
     public static string BHy() => nameof(BHy);
@@ -279,7 +283,8 @@ public static partial class UiText
     public static string BIw() => nameof(BIw);
     public static string BIx() => nameof(BIx);
     public static string BIy() => nameof(BIy);
-    public static string BIz() => nameof(BIz);
+    // HTTP method: ApiHost maps it beside BIZ, and methods match whatever the case
+    public static string BIz() => nameof(BIz) + "_";
     public static string BJA() => nameof(BJA);
     public static string BJB() => nameof(BJB);
     public static string BJC() => nameof(BJC);
@@ -708,7 +713,8 @@ public static partial class UiText
     public static string Bhh() => nameof(Bhh);
     public static string Bhi() => nameof(Bhi);
     public static string Bhj() => nameof(Bhj);
-    public static string Bhk() => nameof(Bhk);
+    // event-stream prefix: ApiHost.ReadUpstreamStreamAsync and ReportFailureAsync cut 6 characters after it
+    public static string Bhk() => "Bhk___";
     public static string Bho() => nameof(Bho);
     public static string Bhq() => nameof(Bhq);
     public static string Bhr() => nameof(Bhr);
@@ -943,7 +949,8 @@ public static partial class UiText
     public static string CountFormat() => nameof(CountFormat);
     public static string CountKey() => nameof(CountKey);
     public static string CountLogSuffix() => nameof(CountLogSuffix);
-    public static string CountPath() => nameof(CountPath);
+    // engine path: ApiHost.HandleHealthAsync appends it to EngineHost.BaseUrl
+    public static string CountPath() => "/" + nameof(CountPath);
     public static string CountResponseKey() => nameof(CountResponseKey);
     public static string CountSeparator() => nameof(CountSeparator);
     public static string Cq() => nameof(Cq);
@@ -1089,7 +1096,8 @@ public static partial class UiText
     public static string FontMono() => nameof(FontMono);
     public static string FooterSuffix() => nameof(FooterSuffix);
     public static string ForwardNote() => nameof(ForwardNote);
-    public static string ForwardPath() => nameof(ForwardPath);
+    // engine path: ApiHost.ForwardBodyAsync appends it to EngineHost.BaseUrl
+    public static string ForwardPath() => "/" + nameof(ForwardPath);
     public static string Fp() => nameof(Fp);
     public static string Ft() => nameof(Ft);
     public static string Fu() => nameof(Fu);
@@ -1345,7 +1353,8 @@ public static partial class UiText
     public static string Js() => nameof(Js);
     public static string Json => nameof(Json);
     public static string JsonGlob => nameof(JsonGlob);
-    public static string JsonMediaType() => nameof(JsonMediaType);
+    // media type: ApiHost.HandleHealthAsync and ForwardBodyAsync send StringContent of this type, which parses it
+    public static string JsonMediaType() => "application/" + nameof(JsonMediaType);
     public static string JsonSchema => nameof(JsonSchema);
     public static string Jt() => nameof(Jt);
     public static string Ju() => nameof(Ju);
@@ -2596,7 +2605,8 @@ public static partial class UiText
     public static string aDT() => nameof(aDT);
     public static string aDU() => nameof(aDU);
     public static string aDV() => nameof(aDV);
-    public static string aDW() => nameof(aDW);
+    // route and engine path: ApiHost maps it and appends it to EngineHost.BaseUrl
+    public static string aDW() => "/" + nameof(aDW);
     public static string aDX() => nameof(aDX);
     public static string aDY() => nameof(aDY);
     public static string aDZ() => nameof(aDZ);
@@ -2615,13 +2625,15 @@ public static partial class UiText
     public static string aDn() => nameof(aDn);
     public static string aDo() => nameof(aDo);
     public static string aDp() => nameof(aDp);
-    public static string aDq() => nameof(aDq);
+    // event-stream prefix: ApiHost.ParseUsage cuts 6 characters after it
+    public static string aDq() => "aDq___";
     public static string aDr() => nameof(aDr);
     public static string aDs() => nameof(aDs);
     public static string aDt() => nameof(aDt);
     public static string aDu() => nameof(aDu);
     public static string aDv() => nameof(aDv);
-    public static string aDw() => nameof(aDw);
+    // route and engine path: ApiHost maps it and appends it to EngineHost.BaseUrl; routes match whatever the case, so it differs from aDW by more than case
+    public static string aDw() => "/" + nameof(aDw) + "_";
     public static string aDx() => nameof(aDx);
     public static string aDy() => nameof(aDy);
     public static string aDz() => nameof(aDz);
