@@ -475,6 +475,9 @@ internal sealed class CodeTaskManager : IDisposable
 					?? Snapshots.Read(SnapshotFile(dir, UiText.arV(), turn - 1));
 				var snapshot = Snapshots.Take(task.Project, previous, CancellationToken.None);
 				Snapshots.Save(snapshot, SnapshotFile(dir, UiText.arV(), turn));
+				// The first turn's start is the project before the task: the baseline of the total diff.
+				if (turn == 1)
+					Snapshots.Save(snapshot, Path.Combine(dir, UiText.aSB()));
 			});
 		}
 		catch (Exception) { }

@@ -106,8 +106,8 @@ internal sealed class SessionManager2 : IDisposable
     private static IEnumerable<string> GetPathDirectories()
     {
         List<string> dirs = new();
-        string?[] sources = { Microsoft.Win32.Registry.GetValue(UiText.aQy(), UiText.aQZ(), null) as string,
-                              Microsoft.Win32.Registry.GetValue(UiText.aQz(), UiText.aQZ(), null) as string,
+        string?[] sources = { OperatingSystem.IsWindows() ? Microsoft.Win32.Registry.GetValue(UiText.aQy(), UiText.aQZ(), null) as string : null,
+                              OperatingSystem.IsWindows() ? Microsoft.Win32.Registry.GetValue(UiText.aQz(), UiText.aQZ(), null) as string : null,
                               Environment.GetEnvironmentVariable(UiText.aqA()) };
         foreach (string? s in sources)
             if (s != null) dirs.AddRange(s.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));

@@ -1,9 +1,12 @@
+using System.Text;
+using System.Text.Json.Nodes;
 using Copilot;
 using Syrinix.Services.Code;
+using UiText = Assets.UiText;
 
 namespace Syrinix.Tests;
 
-/// <summary>Code tasks: snapshots and their diffs, and the terminal's output buffer.</summary>
+/// <summary>Code tasks: snapshots and their diffs, static previews, and the terminal's output buffer.</summary>
 public class CodeTests : IDisposable
 {
     readonly string project = Path.Combine(TestData.Root, "project-" + Guid.NewGuid().ToString("N")[..8]);
@@ -78,6 +81,29 @@ public class CodeTests : IDisposable
         Assert.Equal((0, 0, 1, 2), (created.OldStart, created.OldCount, created.NewStart, created.NewCount));
         Assert.Equal(["+a", "+b"], created.Lines);
         Assert.Empty(LineDiff.Hunks(old, old, 3));
+    }
+
+    [Fact]
+    public async Task AStaticPreviewServesTheIndexAndFilesAndAMissingFileIsNotFound()
+    {
+        // The site's folder is the one ProjectInspector finds the index page in.
+        var site = Path.Combine(project, UiText.Bp());
+        Directory.CreateDirectory(site);
+        File.WriteAllText(Path.Combine(site, UiText.ash()), "<h1>home</h1>");
+        File.WriteAllText(Path.Combine(site, "style.css"), "h1{}");
+        using var previews = new DevServerHost();
+        var session = previews.StartSession(project, "", null);
+        Task<JsonObject> Get(string path) => previews.ProxyRequestAsync(session.Id, "GET", path, null, null, CancellationToken.None);
+        static (int, string) Read(JsonObject r) => ((int)r[UiText.UD()]!, Encoding.UTF8.GetString(Convert.FromBase64String((string)r[UiText.xa()]!)));
+
+        Assert.Equal(UiText.BL(), session.State);
+        var (status, body) = Read(await Get("/"));
+        Assert.Equal(200, status);
+        Assert.Contains("<h1>home</h1>", body);
+        var css = await Get("/style.css");
+        Assert.Equal((200, "h1{}"), Read(css));
+        Assert.StartsWith("text/css", (string?)css[UiText.aqv()]![UiText.asR()]);
+        Assert.Equal(404, Read(await Get("/missing.css")).Item1);
     }
 
     [Fact]
