@@ -95,11 +95,14 @@ public partial class Main : ComponentBase, IDisposable
     if (scheme != Ui.DarkActive)
     {
       Ui.DarkActive = scheme;
-      MainWindow.Current?.SetDark(scheme);
+      if (OperatingSystem.IsWindows()) SetWindowDark(scheme);
       StateHasChanged();
       Ui.Refresh();
     }
   }
+
+  /// <summary>The window's frame follows the scheme (WPF); on its own so the theme logic runs off Windows.</summary>
+  private static void SetWindowDark(bool dark) => MainWindow.Current?.SetDark(dark);
 
   private async Task ToggleTheme()
   {
