@@ -103,13 +103,13 @@ public partial class RemotePage : IDisposable
     {
         var pairing = Remote.Devices.CurrentPairing;
         if (pairing == null) return;
-        await JS.InvokeVoidAsync(Assets.UiText.BdG(), Remote.PairingLink(pairing));
-        Ui.Notify(Assets.UiText.Beb(), Assets.UiText.cd(), 4200);
+        await JS.InvokeVoidAsync(global::Assets.UiText.BdG(), Remote.PairingLink(pairing));
+        Ui.Notify(global::Assets.UiText.Beb(), global::Assets.UiText.cd(), 4200);
     }
 
     private async Task SetDeviceCode(RemoteDevice device, bool enable)
     {
-        if (enable && !await MainWindow.ConfirmAsync(Assets.UiText.BeE() + device.Name + Assets.UiText.Bee()))
+        if (enable && !await MainWindow.ConfirmAsync(global::Assets.UiText.BeE() + device.Name + global::Assets.UiText.Bee()))
         {
             // Re-render so the toggle shows the unchanged setting after the user declines.
             StateHasChanged();
@@ -117,24 +117,24 @@ public partial class RemotePage : IDisposable
         }
         Remote.Devices.SetCode(device.Id, enable);
         Ui.Notify(enable
-                ? device.Name + Assets.UiText.Bef()
-                : Assets.UiText.BeF() + device.Name + Assets.UiText.Ep(),
-            Assets.UiText.cd(), 4200);
+                ? device.Name + global::Assets.UiText.Bef()
+                : global::Assets.UiText.BeF() + device.Name + global::Assets.UiText.Ep(),
+            global::Assets.UiText.cd(), 4200);
     }
 
     private async Task RemoveDevice(RemoteDevice device)
     {
-        if (!await MainWindow.ConfirmAsync(Assets.UiText.BeC() + device.Name + Assets.UiText.Bec())) return;
+        if (!await MainWindow.ConfirmAsync(global::Assets.UiText.BeC() + device.Name + global::Assets.UiText.Bec())) return;
         Remote.RemoveDevice(device.Id, null);
-        Ui.Notify(device.Name + Assets.UiText.BeD(), Assets.UiText.cd(), 4200);
+        Ui.Notify(device.Name + global::Assets.UiText.BeD(), global::Assets.UiText.cd(), 4200);
     }
 
     private static string Countdown(RemoteStore.Pairing pairing)
     {
         // Minutes are truncated. With 125 s left, this shows 2 minutes and 5 seconds.
         var left = pairing.Expires - DateTime.UtcNow;
-        if (left.TotalSeconds <= 0) return Assets.UiText.Oi();
-        return $"{(int)left.TotalMinutes}{Assets.UiText.Oh()}{left.Seconds.ToString(Assets.UiText.GT())}{Assets.UiText.OI()}";
+        if (left.TotalSeconds <= 0) return global::Assets.UiText.Oi();
+        return $"{(int)left.TotalMinutes}{(global::Assets.UiText.Oh())}{left.Seconds.ToString(global::Assets.UiText.GT())}{(global::Assets.UiText.OI())}";
     }
 
     private static string Ago(DateTime when)
@@ -142,45 +142,45 @@ public partial class RemotePage : IDisposable
         // This uses local time while Countdown uses UTC, so `when` must be local. Example: 90
         // minutes ago falls in the hours branch and shows 1.
         var ago = DateTime.Now - when;
-        if (ago.TotalMinutes < 1) return Assets.UiText.Ok();
-        if (ago.TotalHours < 1) return $"{(int)ago.TotalMinutes}{Assets.UiText.OK()}";
-        if (ago.TotalDays < 1) return $"{(int)ago.TotalHours}{Assets.UiText.Oj()}";
-        if (ago.TotalDays < 30) return $"{(int)ago.TotalDays}{Assets.UiText.OJ()}";
-        return when.ToString(Assets.UiText.mX());
+        if (ago.TotalMinutes < 1) return global::Assets.UiText.Ok();
+        if (ago.TotalHours < 1) return $"{(int)ago.TotalMinutes}{(global::Assets.UiText.OK())}";
+        if (ago.TotalDays < 1) return $"{(int)ago.TotalHours}{(global::Assets.UiText.Oj())}";
+        if (ago.TotalDays < 30) return $"{(int)ago.TotalDays}{(global::Assets.UiText.OJ())}";
+        return when.ToString(global::Assets.UiText.mX());
     }
 
     private string RelayLabel()
     {
-        if (!Remote.Running) return Assets.UiText.cZ();
+        if (!Remote.Running) return global::Assets.UiText.cZ();
         return Remote.Relay switch
         {
-            RelayState.Connecting => Assets.UiText.Ol(),
-            RelayState.Online => Assets.UiText.OL(),
-            _ => Assets.UiText.OM()
+            RelayState.Connecting => global::Assets.UiText.Ol(),
+            RelayState.Online => global::Assets.UiText.OL(),
+            _ => global::Assets.UiText.OM()
         };
     }
 
     private string RelayDetail()
     {
-        if (!Remote.Running) return Assets.UiText.Om();
+        if (!Remote.Running) return global::Assets.UiText.Om();
         return Remote.Relay switch
         {
-            RelayState.Connecting => Assets.UiText.OO(),
-            RelayState.Online => Engine.IsReady ? Assets.UiText.On() : Assets.UiText.ON(),
-            _ => (Remote.RelayError ?? Assets.UiText.Oo()) + Assets.UiText.OP()
-                 + (Cfg.Value.RemoteDirect ? Assets.UiText.Op() : "")
+            RelayState.Connecting => global::Assets.UiText.OO(),
+            RelayState.Online => Engine.IsReady ? global::Assets.UiText.On() : global::Assets.UiText.ON(),
+            _ => (Remote.RelayError ?? global::Assets.UiText.Oo()) + global::Assets.UiText.OP()
+                 + (Cfg.Value.RemoteDirect ? global::Assets.UiText.Op() : "")
         };
     }
 
     private string RelayClass()
     {
         if (!Remote.Running) return "";
-        return Remote.Relay != RelayState.Online ? Assets.UiText.GL() : Assets.UiText.cd();
+        return Remote.Relay != RelayState.Online ? global::Assets.UiText.GL() : global::Assets.UiText.cd();
     }
 
     private string OnlineClass()
     {
-        return Remote.Running && Remote.Relay == RelayState.Online ? Assets.UiText.dy() : "";
+        return Remote.Running && Remote.Relay == RelayState.Online ? global::Assets.UiText.dy() : "";
     }
 
     private async Task PersistPort()

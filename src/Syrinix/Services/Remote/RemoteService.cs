@@ -564,8 +564,12 @@ public sealed class RemoteService : IAsyncDisposable
   public void KeepAwake(bool on)
   {
     // SetThreadExecutionState must be called from the UI thread that pumps messages.
+    if (OperatingSystem.IsWindows()) OnDispatcher();
+    void OnDispatcher()
+    {
     try { System.Windows.Application.Current?.Dispatcher.Invoke(() => SetThreadExecutionState(on ? (KeepRunning | KeepSystemOn) : KeepRunning)); }
     catch { }
+    }
   }
 
   // -- Direct: the phone reaches this PC over the LAN ----

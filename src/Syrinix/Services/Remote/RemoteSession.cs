@@ -274,9 +274,10 @@ public sealed class RemoteSession
     private static int? I(JsonNode? n) => n is JsonValue v && v.TryGetValue<int>(out var i) ? i : null;
 
     /// <summary>
-    /// Runs f on the WPF dispatcher and completes with its result.
+    /// Runs f on the WPF dispatcher (off Windows, on the calling thread) and completes with its result.
     /// </summary>
-    private static Task<TResult> OnUi<TResult>(Func<TResult> f) => Application.Current.Dispatcher.InvokeAsync(f).Task;
+    private static Task<TResult> OnUi<TResult>(Func<TResult> f) => OperatingSystem.IsWindows() ? OnDispatcher(f) : Task.FromResult(f());
+    private static Task<TResult> OnDispatcher<TResult>(Func<TResult> f) => Application.Current.Dispatcher.InvokeAsync(f).Task;
 
     // ---- dispatch -----------------------------------------------------------
     private async Task Dispatch(JsonObject f)

@@ -45,8 +45,8 @@ public sealed class RemoteStore
 
     public event Action? Changed;
 
-    string Protect(byte[] b) => Convert.ToBase64String(ProtectedData.Protect(b, Entropy, DataProtectionScope.CurrentUser));
-    byte[] Unprotect(string s) => ProtectedData.Unprotect(Convert.FromBase64String(s), Entropy, DataProtectionScope.CurrentUser);
+    string Protect(byte[] b) => Convert.ToBase64String(OperatingSystem.IsWindows() ? ProtectedData.Protect(b, Entropy, DataProtectionScope.CurrentUser) : b);
+    byte[] Unprotect(string s) => OperatingSystem.IsWindows() ? ProtectedData.Unprotect(Convert.FromBase64String(s), Entropy, DataProtectionScope.CurrentUser) : Convert.FromBase64String(s);
 
     void Save()
     {
