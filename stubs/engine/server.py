@@ -128,6 +128,26 @@ def formatted(text, response_format):
     return answer_text(text)
 
 
+def review(messages):
+    """A ReviewVerdict for the answer under review (the turn before the last): the arithmetic of the
+    request before it is worked out again, and an answer that does not give its result is sent back."""
+    request, draft = text_of(messages[-3].get("content")), text_of(messages[-2].get("content"))
+    expected = answer_text(request)
+    if not ARITHMETIC.search(request) or expected in draft:
+        return {"issues": [], "score": 9, "verdict": "ready", "summary": "The answer is correct."}
+    return {"issues": [{"severity": "high", "problem": "The result is wrong.", "fix": "Write: " + expected}],
+            "score": 3, "verdict": "revise", "summary": "The arithmetic is wrong."}
+
+
+def revising(messages):
+    """True when the turn before the last is a review (a JSON object with a verdict): the reply is
+    then the answer to the request that review was about (the fifth turn from the end)."""
+    try:
+        return len(messages) >= 5 and "verdict" in json.loads(text_of(messages[-2].get("content")))
+    except (ValueError, TypeError):
+        return False
+
+
 def pieces(text):
     """Whitespace words, each but the last with the white space that follows it."""
     return re.findall(r"\S+\s*", text.strip())
@@ -259,8 +279,14 @@ class Handler(BaseHTTPRequestHandler):
             # The data analyst's first turn: the code the question quotes, as the fenced block it asks for.
             return self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")), None,
                                  chat=True, reply="```python\n" + code.group(1) + "\n```")
+        response_format = body.get("response_format") if isinstance(body.get("response_format"), dict) else {}
+        reply = None
+        if (response_format.get("json_schema") or {}).get("name") == "ReviewVerdict" and len(messages) >= 3:
+            reply = json.dumps(review(messages), ensure_ascii=False)
+        elif revising(messages):
+            text = text_of(messages[-5].get("content"))
         self.generate(body, prompt_tokens(messages), text, bool(body.get("enable_thinking")),
-                      tools if wants_tool else None, chat=True)
+                      tools if wants_tool else None, chat=True, reply=reply)
 
     def completions(self, body):
         prompt = body.get("prompt", "")
