@@ -3,8 +3,8 @@ using UiText = Assets.UiText;
 
 namespace Syrinix.Services.Remote;
 
-/// <summary>The host's plaintext handshake error: wire version, type and message. The keys are the ones
-/// the session reads from the phone ("v" and the type key).</summary>
+/// <summary>The host's plaintext handshake error: wire version and type under the keys the session reads
+/// from the phone ("v" and the type key), and the message under "msg", as the session's error replies name it.</summary>
 public sealed record Envelope3<TV, TType, TMsg>(
     [property: JsonPropertyName("v")] TV V,
     [property: JsonIgnore] TType Type,

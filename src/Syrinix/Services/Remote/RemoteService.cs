@@ -564,6 +564,7 @@ public sealed class RemoteService : IAsyncDisposable
   public void KeepAwake(bool on)
   {
     // SetThreadExecutionState must be called from the UI thread that pumps messages.
+    // A method of its own, so the WPF assembly is only loaded on Windows.
     if (OperatingSystem.IsWindows()) OnDispatcher();
     void OnDispatcher()
     {

@@ -275,6 +275,7 @@ public sealed class RemoteSession
 
     /// <summary>
     /// Runs f on the WPF dispatcher (off Windows, on the calling thread) and completes with its result.
+    /// The dispatcher call is a method of its own, so the WPF assembly is only loaded on Windows.
     /// </summary>
     private static Task<TResult> OnUi<TResult>(Func<TResult> f) => OperatingSystem.IsWindows() ? OnDispatcher(f) : Task.FromResult(f());
     private static Task<TResult> OnDispatcher<TResult>(Func<TResult> f) => Application.Current.Dispatcher.InvokeAsync(f).Task;
