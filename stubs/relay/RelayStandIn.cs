@@ -81,8 +81,9 @@ sealed class RelayStandIn : IAsyncDisposable
             return;
         }
         HostId = Base32(SHA256.HashData(pub).AsSpan(0, 16));
-        await ws.SendAsync(Encoding.UTF8.GetBytes(new JsonObject { ["t"] = "ready", ["hostId"] = WrongHostId ?? HostId }.ToJsonString()), WebSocketMessageType.Text, true, default);
+        // The tunnel is open before "ready" goes out, so a phone may connect as soon as the host is online.
         host = ws;
+        await ws.SendAsync(Encoding.UTF8.GetBytes(new JsonObject { ["t"] = "ready", ["hostId"] = WrongHostId ?? HostId }.ToJsonString()), WebSocketMessageType.Text, true, default);
         try
         {
             while (true)

@@ -274,11 +274,13 @@ public sealed class RemoteSession
     private static int? I(JsonNode? n) => n is JsonValue v && v.TryGetValue<int>(out var i) ? i : null;
 
     /// <summary>
-    /// Runs f on the WPF dispatcher (off Windows, on the calling thread) and completes with its result.
+    /// Runs f on the WPF dispatcher and completes with its result. Off Windows, an exclusive scheduler
+    /// stands in for the UI thread: f, and the continuations of what it starts, run one at a time.
     /// The dispatcher call is a method of its own, so the WPF assembly is only loaded on Windows.
     /// </summary>
-    private static Task<TResult> OnUi<TResult>(Func<TResult> f) => OperatingSystem.IsWindows() ? OnDispatcher(f) : Task.FromResult(f());
+    private static Task<TResult> OnUi<TResult>(Func<TResult> f) => OperatingSystem.IsWindows() ? OnDispatcher(f) : Task.Factory.StartNew(f, CancellationToken.None, TaskCreationOptions.None, Ui);
     private static Task<TResult> OnDispatcher<TResult>(Func<TResult> f) => Application.Current.Dispatcher.InvokeAsync(f).Task;
+    private static readonly TaskScheduler Ui = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
 
     // ---- dispatch -----------------------------------------------------------
     private async Task Dispatch(JsonObject f)
