@@ -564,8 +564,13 @@ public sealed class RemoteService : IAsyncDisposable
   public void KeepAwake(bool on)
   {
     // SetThreadExecutionState must be called from the UI thread that pumps messages.
+    // A method of its own, so the WPF assembly is only loaded on Windows.
+    if (OperatingSystem.IsWindows()) OnDispatcher();
+    void OnDispatcher()
+    {
     try { System.Windows.Application.Current?.Dispatcher.Invoke(() => SetThreadExecutionState(on ? (KeepRunning | KeepSystemOn) : KeepRunning)); }
     catch { }
+    }
   }
 
   // -- Direct: the phone reaches this PC over the LAN ----
