@@ -8,22 +8,18 @@ using Syrinix.Engine;
 using Syrinix.Services;
 using Syrinix.Services.Gateway;
 using Syrinix.Services.Knowledge;
+using Syrinix.Services.Remote;
 using Syrinix.Services.Web;
 
 namespace Syrinix.Tests;
 
-/// <summary>The pages over the services as App.OnStartup registers them.</summary>
+/// <summary>Main and the pages over the services as App.OnStartup registers them.</summary>
 public class RenderTests
 {
-    static readonly Lazy<string> ModelsDir = new(() => TestModels.Install(TestModels.Chat, TestModels.Embedding));
-
-    /// <summary>App.OnStartup's container, on a returning user's settings with the test models.</summary>
+    /// <summary>App.OnStartup's container, on a returning user's settings in the light theme.</summary>
     static ServiceProvider Services(Action<IServiceCollection>? more = null)
     {
-        TestModels.Ensure();
         var settings = new SettingsService();
-        settings.Value.ModelsDir = ModelsDir.Value;
-        settings.Value.DevPython = "python3";
         settings.Value.FirstRunDone = true;
         settings.Value.Theme = "Light";
         var sc = new ServiceCollection();
@@ -37,6 +33,7 @@ public class RenderTests
         sc.AddSingleton<ApiHost>();
         sc.AddSingleton<ChatStore>();
         sc.AddSingleton<ChatRunner>();
+        sc.AddSingleton<RemoteService>();
         sc.AddSingleton<KnowledgeService>();
         sc.AddSingleton<WebSearchService>();
         sc.AddSingleton<GpuMonitor>();
@@ -62,12 +59,54 @@ public class RenderTests
     [Theory]
     [InlineData("KnowledgePage")]
     [InlineData("ResearchPage")]
+    [InlineData("RemotePage")]
     public async Task ThePageRendersWithTheProgramsServices(string page)
     {
         await using var services = Services();
         await using var renderer = new HtmlRenderer(services, NullLoggerFactory.Instance);
-        var type = typeof(SettingsService).Assembly.GetType("Syrinix.Pages." + page)!;
+        var type = typeof(Main).Assembly.GetType("Syrinix.Pages." + page)!;
         var html = await renderer.Dispatcher.InvokeAsync(async () => (await renderer.RenderComponentAsync(type)).ToHtmlString());
         Assert.NotEmpty(html);
+    }
+
+    /// <summary>No script runs here: every call answers its type's default (the scheme reads as light).</summary>
+    sealed class NoScript : IJSRuntime
+    {
+        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) => ValueTask.FromResult(default(T)!);
+        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken cancellationToken, object?[]? args) => ValueTask.FromResult(default(T)!);
+    }
+
+    /// <summary>
+    /// A renderer that keeps going when a child cannot render here (a parameter under a hidden name), so
+    /// Main's own code runs as in the web view.
+    /// </summary>
+    sealed class Renderer(IServiceProvider services) : Microsoft.AspNetCore.Components.RenderTree.Renderer(services, NullLoggerFactory.Instance)
+    {
+        public override Dispatcher Dispatcher { get; } = Dispatcher.CreateDefault();
+        protected override void HandleException(Exception exception) { }
+        protected override Task UpdateDisplayAsync(in Microsoft.AspNetCore.Components.RenderTree.RenderBatch batch) => Task.CompletedTask;
+
+        public Task<T> Show<T>() where T : IComponent => Dispatcher.InvokeAsync(async () =>
+        {
+            var component = (T)InstantiateComponent(typeof(T));
+            await RenderRootComponentAsync(AssignRootComponentId(component));
+            return component;
+        });
+    }
+
+    [Fact]
+    public async Task TheThemeChosenWithTheToggleIsTheThemeTheNextStartReads()
+    {
+        await using var services = Services(sc => sc.AddSingleton<IJSRuntime, NoScript>());
+        services.GetRequiredService<SettingsService>().Save();
+        Assert.False(new SettingsService().Value.StartsDark(() => false));
+
+        using var renderer = new Renderer(services);
+        var main = await renderer.Show<Main>();
+        // The menu bar's theme button.
+        await renderer.Dispatcher.InvokeAsync(() => (Task)typeof(Main)
+            .GetMethod("ToggleTheme", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(main, null)!);
+
+        Assert.True(new SettingsService().Value.StartsDark(() => false));
     }
 }

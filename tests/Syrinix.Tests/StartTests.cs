@@ -24,7 +24,7 @@ public class StartTests
 
         // Each window's root component selector names an element of the host page.
         var src = Src();
-        foreach (var window in new[] { "Launcher/AnywhereWindow.xaml" })
+        foreach (var window in new[] { "Syrinix/MainWindow.xaml", "Launcher/AnywhereWindow.xaml" })
         {
             var xaml = File.ReadAllText(Path.Combine(src, window));
             Assert.Contains("HostPage=\"wwwroot/index.html\"", xaml);
