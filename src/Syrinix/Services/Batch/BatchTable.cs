@@ -170,13 +170,7 @@ public sealed class BatchTable
     private static List<string[]> ReadXlsx(string path)
     {
         using ZipArchive zip = ZipFile.OpenRead(path);
-        XDocument? Xml(string entry)
-        {
-            ZipArchiveEntry? z = zip.GetEntry(entry);
-            if (z is null) return null;
-            using Stream s = z.Open();
-            return XDocument.Load(s);
-        }
+        XDocument? Xml(string entry) => DocumentParser.Xml(zip, entry);
         List<string> shared = Xml("xl/sharedStrings.xml")?.Root?.Elements(SheetNs + "si")
             .Select(si => string.Concat(si.Descendants(SheetNs + "t").Select(t => t.Value))).ToList() ?? [];
         XDocument workbook = Xml("xl/workbook.xml") ?? throw new InvalidDataException("Missing xl/workbook.xml");

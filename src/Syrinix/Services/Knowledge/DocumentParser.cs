@@ -134,7 +134,7 @@ public static class DocumentParser
     }
 
     // OOXML zip helper: loads one part as XML, or null if the part is missing.
-    private static XDocument? Xml(ZipArchive zip, string entry)
+    internal static XDocument? Xml(ZipArchive zip, string entry)
     {
         ZipArchiveEntry? z = zip.GetEntry(entry);
         if (z is null) return null;
