@@ -12,9 +12,6 @@ namespace Syrinix.Tests;
 /// SettingsService, KnowledgeService, WebSearchService, Refiner and ChatStore.</summary>
 public class ChatTests : IDisposable
 {
-    /// <summary>The chat and embedding packs, present, so the engine starts with embeddings on.</summary>
-    static readonly Lazy<string> ModelsDir = new(() => TestModels.Install(TestModels.Chat, TestModels.Embedding));
-
     readonly string files = Directory.CreateDirectory(Path.Combine(TestData.Root, "chat-" + Guid.NewGuid().ToString("N"))).FullName;
     EngineHost? engine;
     KnowledgeService? knowledge;
@@ -33,7 +30,7 @@ public class ChatTests : IDisposable
     {
         TestModels.Ensure();
         var cfg = new SettingsService();
-        cfg.Value.ModelsDir = ModelsDir.Value;
+        cfg.Value.ModelsDir = TestModels.ChatAndEmbedding.Value;
         cfg.Value.DevPython = "python3";
         var models = new ModelManager(cfg);
         engine = new EngineHost(cfg, models);

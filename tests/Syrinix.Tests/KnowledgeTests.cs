@@ -14,9 +14,6 @@ namespace Syrinix.Tests;
 /// stand-in, which embeds), EngineClient and ModelManager; the store in the test data folder.</summary>
 public class KnowledgeTests : IDisposable
 {
-    /// <summary>The chat and embedding packs, present, so the engine starts with embeddings on.</summary>
-    static readonly Lazy<string> ModelsDir = new(() => TestModels.Install(TestModels.Chat, TestModels.Embedding));
-
     readonly string files = Directory.CreateDirectory(Path.Combine(TestData.Root, "kb-" + Guid.NewGuid().ToString("N"))).FullName;
     EngineHost? engine;
     KnowledgeService? kb;
@@ -35,7 +32,7 @@ public class KnowledgeTests : IDisposable
     {
         TestModels.Ensure();
         var cfg = new SettingsService();
-        cfg.Value.ModelsDir = ModelsDir.Value;
+        cfg.Value.ModelsDir = TestModels.ChatAndEmbedding.Value;
         cfg.Value.DevPython = "python3";
         var models = new ModelManager(cfg);
         engine = new EngineHost(cfg, models);

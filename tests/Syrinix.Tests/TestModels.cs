@@ -45,6 +45,10 @@ static class TestModels
         return path;
     });
 
+    /// <summary>One folder with the chat and embedding packs present, shared by the tests that need the
+    /// engine to start with embeddings on (never changed by them).</summary>
+    public static readonly Lazy<string> ChatAndEmbedding = new(() => Install(Chat, Embedding));
+
     /// <summary>Writes the manifest if this process has not yet; call before building a ModelManager.</summary>
     public static string Ensure() => Manifest.Value;
 

@@ -1,0 +1,45 @@
+using Copilot;
+using Microsoft.Extensions.DependencyInjection;
+using Syrinix.Engine;
+using Syrinix.Services;
+using Syrinix.Services.Gateway;
+using Syrinix.Services.Knowledge;
+using Syrinix.Services.Remote;
+using Syrinix.Services.Web;
+
+namespace Syrinix.Tests;
+
+/// <summary>The services App.OnStartup registers, in its order (App itself is a WPF type, which does not load here).</summary>
+static class AppServices
+{
+    public static ServiceCollection Of(SettingsService settings)
+    {
+        var sc = new ServiceCollection();
+        sc.AddWpfBlazorWebView();
+        sc.AddSingleton(settings);
+        sc.AddSingleton<ModelManager>();
+        sc.AddSingleton<EngineHost>();
+        sc.AddSingleton<EngineClient>();
+        sc.AddSingleton<Services.Refine.Refiner>();
+        sc.AddSingleton<LicenseManager>();
+        sc.AddSingleton<ApiHost>();
+        sc.AddSingleton<ChatStore>();
+        sc.AddSingleton<ChatRunner>();
+        sc.AddSingleton<RemoteService>();
+        sc.AddSingleton<KnowledgeService>();
+        sc.AddSingleton<WebSearchService>();
+        sc.AddSingleton<GpuMonitor>();
+        sc.AddSingleton<ModelDownloader>();
+        sc.AddSingleton<MarkdownRenderer>();
+        sc.AddSingleton<UiState>();
+        sc.AddSingleton<SessionManager2>();
+        sc.AddSingleton<CodeTaskManager>();
+        sc.AddSingleton<DevServerHost>();
+        sc.AddSingleton<SessionManager>();
+        sc.AddSingleton<CopilotService>();
+        sc.AddSingleton<AnywhereController>();
+        sc.AddSingleton<ResearchService>();
+        sc.AddSingleton<BatchJob>();
+        return sc;
+    }
+}
