@@ -79,33 +79,7 @@ public partial class App : System.Windows.Application
         // Persist WebView2's own data inside the app's data folder.
         Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", Path.Combine(AppPaths.DataDir, "WebView2"));
 
-        var sc = new ServiceCollection();
-        sc.AddWpfBlazorWebView();
-        sc.AddSingleton(settings);
-        sc.AddSingleton<ModelManager>();
-        sc.AddSingleton<EngineHost>();
-        sc.AddSingleton<EngineClient>();
-        sc.AddSingleton<Services.Refine.Refiner>();
-        sc.AddSingleton<LicenseManager>();
-        sc.AddSingleton<ApiHost>();
-        sc.AddSingleton<ChatStore>();
-        sc.AddSingleton<ChatRunner>();
-        sc.AddSingleton<RemoteService>();
-        sc.AddSingleton<KnowledgeService>();
-        sc.AddSingleton<WebSearchService>();
-        sc.AddSingleton<GpuMonitor>();
-        sc.AddSingleton<ModelDownloader>();
-        sc.AddSingleton<MarkdownRenderer>();
-        sc.AddSingleton<UiState>();
-        sc.AddSingleton<SessionManager2>();
-        sc.AddSingleton<CodeTaskManager>();
-        sc.AddSingleton<DevServerHost>();
-        sc.AddSingleton<SessionManager>();
-        sc.AddSingleton<CopilotService>();
-        sc.AddSingleton<AnywhereController>();
-        sc.AddSingleton<ResearchService>();
-        sc.AddSingleton<BatchJob>();
-        Services = sc.BuildServiceProvider();
+        Services = AppServices.Of(settings).BuildServiceProvider();
 
         // Construct these singletons eagerly, before any chat is created.
         Services.GetRequiredService<EngineHost>();

@@ -7,10 +7,10 @@ using Syrinix.Services.Knowledge;
 using Syrinix.Services.Remote;
 using Syrinix.Services.Web;
 
-namespace Syrinix.Tests;
+namespace Syrinix;
 
-/// <summary>The services App.OnStartup registers, in its order (App itself is a WPF type, which does not load here).</summary>
-static class AppServices
+/// <summary>The services App.OnStartup registers; outside App so that code without WPF can build the same container.</summary>
+internal static class AppServices
 {
     public static ServiceCollection Of(SettingsService settings)
     {
