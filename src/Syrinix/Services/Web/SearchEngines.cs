@@ -164,11 +164,12 @@ public sealed class SearchEngines(HeadlessBrowser browser)
             if (r.ClassList.Contains("result--ad")) continue;
             var a = r.QuerySelector("a.result__a");
             var href = a?.GetAttribute("href");
-            if (href is null || href.Contains("duckduckgo.com")) continue;
+            if (href is null) continue;
             if (href.StartsWith("//")) href = "https:" + href;
             // DDG sometimes redirects through its own host with the real URL in uddg.
             if (Uri.TryCreate(href, UriKind.Absolute, out var dh) && dh.Host.EndsWith("duckduckgo.com"))
                 href = QueryParam(dh, "uddg") ?? href;
+            if (href.Contains("duckduckgo.com")) continue;
             // Rank counts only the hits kept, starting at 1.
             results.Add(new SearchHit(href, Text(a), Text(r.QuerySelector(".result__snippet")), "DuckDuckGo",
                 results.Count + 1));
@@ -379,8 +380,8 @@ public sealed class SearchEngines(HeadlessBrowser browser)
             ct, accept: "application/json");
         using var json = JsonDocument.Parse(body);
         var results = new List<SearchHit>();
-        // A reply without a "search" array throws and is reported as the engine's error.
-        foreach (var r in json.RootElement.GetProperty("search").EnumerateArray())
+        // A reply without a "query.search" array throws and is reported as the engine's error.
+        foreach (var r in json.RootElement.GetProperty("query").GetProperty("search").EnumerateArray())
         {
             var key = r.GetProperty("title").GetString();
             if (key is null) continue;
