@@ -29,7 +29,7 @@ internal sealed partial class CopilotService : IDisposable {
     static string FormatItemsRun2(ItemsRun run) {
         var md = new StringBuilder();
         md.Append($"{run.Items.Count} {run.ItemType}(s) from {run.Source}{(run.Currency.Length > 0 ? UiText.CurrencyLead() + run.Currency : "")}.\n");
-        md.Append("| " + string.Join(" | ", run.Columns.Select(c => c.Name)) + UiText.HeaderRule());
+        md.Append("| Name | " + string.Join(" | ", run.Columns.Select(c => c.Name)) + UiText.HeaderRule());
         // Only the first three items are shown; names are cut to 80 characters.
         foreach (var it in run.Items.Take(3)) md.Append("| " + NativeMethods.CollapseAndTruncate(it.Name, 80) + " | " + string.Join(" | ", run.Columns.Select(c => NormalizeText(it.Fields.GetValueOrDefault(c.Key, "")))) + "\n");
         // A pick without a name is shown by its data JSON.
@@ -193,7 +193,7 @@ internal sealed partial class CopilotService : IDisposable {
         if (Directory.Exists(p)) { Process.Start(new ProcessStartInfo("explorer.exe") { ArgumentList = { p }, UseShellExecute = false }); return "Folder open — " + p + " selected"; }
         // Executables and batch files are started directly rather than selected in Explorer.
         if (ScreenReader.GetFileKind(p) is var kind && (kind == ".exe" || kind == ".bat")) { Process.Start(new ProcessStartInfo(p) { UseShellExecute = true }); return "Opened " + Path.GetFileName(p); }
-        Process.Start("explorer.exe", "/select," + p + "");
+        Process.Start("explorer.exe", "/select,\"" + p + "\"");
         return "Opened a folder and Explorer with " + Path.GetFileName(p) + " selected";
     }
 
