@@ -165,7 +165,8 @@ internal sealed class DevServerHost : IDisposable
 		{
 			string rootPath = Path.GetFullPath(Path.Combine(project, root ?? ProjectInspector.ResolveSubfolder(project) ?? UiText.Bp()));
 			// Rejects a root that resolves outside the project path.
-			if (!rootPath.StartsWith(project, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(UiText.asm());
+			string projectPrefix = Path.EndsInDirectorySeparator(project) ? project : project + Path.DirectorySeparatorChar;
+			if (!rootPath.Equals(project, StringComparison.OrdinalIgnoreCase) && !rootPath.StartsWith(projectPrefix, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(UiText.asm());
 			Session staticSession = new()
 			{
 				Project = project,
