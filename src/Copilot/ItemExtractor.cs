@@ -50,7 +50,8 @@ internal static class ItemExtractor
                     + Assets.UiText.Brw() + hint + "\n\nPage text:\n\"\"\"\n" + sample + "\n\"\"\"\n\nReturn the JSON only.")
             }, false, "0.05", 1500, token, PlanSchema, null, null, null);
 
-            JsonObject planJson = plan.Ok ? JsonNode.Parse(plan.Text) as JsonObject : null;
+            JsonObject planJson = null;
+            try { planJson = plan.Ok ? JsonNode.Parse(plan.Text) as JsonObject : null; } catch (System.Text.Json.JsonException) { }
             if (planJson != null)
             {
                 run.ItemType = NativeMethods.CollapseAndTruncate((string)planJson["itemType"], 40) is string itemType && itemType.Length > 0 ? itemType : "items";
@@ -214,7 +215,8 @@ internal static class ItemExtractor
 
             if (verdict.Ok)
             {
-                JsonObject verdictJson = JsonNode.Parse(verdict.Text) as JsonObject;
+                JsonObject verdictJson = null;
+                try { verdictJson = JsonNode.Parse(verdict.Text) as JsonObject; } catch (System.Text.Json.JsonException) { }
                 if (verdictJson != null)
                 {
                     run.Summary = ((string)verdictJson[Assets.UiText.HI()] ?? "").Trim();
@@ -227,7 +229,8 @@ internal static class ItemExtractor
                         PageItem picked = run.Items.FirstOrDefault(p => p.Index == index);
                         // Only the first six distinct items get ranks 1–6. An item already ranked
                         // keeps its first rank and reason.
-                        if (picked != null && picked.Pick <= 0 && picks < 6)
+                        bool isCons = pick?["cons"] is JsonValue consValue && consValue.TryGetValue(out bool cons) && cons;
+                        if (picked != null && !isCons && picked.Pick <= 0 && picks < 6)
                         {
                             picked.Pick = ++picks;
                             picked.Reason = NativeMethods.CollapseAndTruncate((string)pick?["reason"], 260);
@@ -333,7 +336,7 @@ internal static class ItemExtractor
             PageItem item = new() { Name = name };
             foreach (ItemColumn column in run.Columns)
             {
-                JsonNode node = data[column.Key];
+                JsonNode node = (data["values"] as JsonObject)?[column.Key] ?? (data["text"] as JsonObject)?[column.Key] ?? data[column.Key];
                 if (node == null) continue;
                 // Non-text columns try a number first and fall back to the raw text when it
                 // doesn't parse.

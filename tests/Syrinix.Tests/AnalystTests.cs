@@ -94,7 +94,7 @@ public class AnalystTests : IDisposable
         // first kettle is listed twice.
         var filler = string.Concat(Enumerable.Repeat("Free delivery on orders over twenty pounds. Kettles for every kitchen.\n", 120));
         var page = "Kettles\n{\"id\": 1, \"name\": \"Steel Kettle 1.7 L\", \"value\": \"24 GBP\"}\n"
-            + "{\"id\": 2, \"name\": \"Glass Kettle\", \"value\": \"30 GBP\"}\n"
+            + "{\"id\": 2, \"name\": \"Glass Kettle\", \"text\": {\"value\": \"30 GBP\"}}\n"
             + filler + "{\"id\": 3, \"name\": \"Travel Kettle\", \"value\": \"12 GBP\"}\n" + filler
             + "{\"id\": 4, \"name\": \"Steel Kettle 1.7 L\", \"value\": \"24 GBP\"}\n";
         var run = new ItemsRun { What = "kettles", Source = "Shop", Url = "https://shop.example/kettles" };
@@ -108,6 +108,8 @@ public class AnalystTests : IDisposable
         Assert.Equal(["Steel Kettle 1.7 L", "Glass Kettle", "Travel Kettle"], run.Items.Select(i => i.Name));
         Assert.Equal([1, 2, 3], run.Items.Select(i => i.Index));
         Assert.Equal("24 GBP", run.Items[0].Show(run.Columns[0]));
+        // A value may also come nested under "values" or "text", the form the prompt asks for.
+        Assert.Equal("30 GBP", run.Items[1].Show(run.Columns[0]));
         Assert.Equal(["https://shop.example/steel", "https://shop.example/glass", null], run.Items.Select(i => i.Link));
         Assert.True(File.Exists(run.DataPath));
         Assert.Contains("Travel Kettle", File.ReadAllText(run.DataPath!));
