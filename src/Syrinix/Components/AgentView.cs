@@ -333,10 +333,9 @@ namespace Syrinix.Components
                         __builder.AddAttribute(143, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
                         __builder.AddAttribute(144, "placeholder", "Type it here and press Enter — it can relay words, but not key codes — copy those (or press the key) yourself.");
                         __builder.AddAttribute(145, "value", BindConverter.FormatValue(question));
-                        // The default binder writes question on the change event, not on every
-                        // keystroke. Until the input commits, the Send button's disabled state and
-                        // Answer read the last committed text.
-                        __builder.AddAttribute(146, "onchange", EventCallback.Factory.CreateBinder(this, __value => question = __value, question));
+                        // The binder writes question on every input event, so the Send button's
+                        // disabled state and Answer read the text as typed so far.
+                        __builder.AddAttribute(146, "oninput", EventCallback.Factory.CreateBinder(this, __value => question = __value, question));
                         __builder.SetUpdatesAttributeName("value");
                         __builder.CloseElement();
                         __builder.AddMarkupContent(147, "\r\n                                ");
