@@ -94,10 +94,10 @@ public class CopilotData : ComponentBase
                 // Disabling the input is what stops a follow-up while a run is active;
                 // SendSameAsync does not check unfinished runs itself.
                 __builder.AddAttribute(20, "disabled", S.Runs.Any(r => !r.Finished));
-                // The input binds on change, not per keystroke, so _diry and the send button's
-                // disabled state update only when the browser commits the value.
+                // The input binds per keystroke, so _diry and the send button's disabled state
+                // follow each edit.
                 __builder.AddAttribute(21, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(_diry));
-                __builder.AddAttribute(22, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => _diry = __value, _diry));
+                __builder.AddAttribute(22, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => _diry = __value, _diry));
                 __builder.SetUpdatesAttributeName("value");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(23, UiText.Cd());
