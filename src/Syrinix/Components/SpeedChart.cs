@@ -64,6 +64,13 @@ public class SpeedChart : ComponentBase
     double RefSpeedup(string t) => HasRef ? (double)Speed(t) / Math.Max(1, ReferenceSpeed(t)) : 0;
     bool grown;     // animate GROW only after first paint
     int? selected;
+    string? selectedModelId;
+    protected override void OnParametersSet()
+    {
+        if (ModelId == selectedModelId) return;
+        selectedModelId = ModelId;
+        selected = null;
+    }
     /// <summary>
     /// The first render draws every bar at value 0. The 60 ms pause lets that frame show before
     /// grown switches the bars to their real values.
