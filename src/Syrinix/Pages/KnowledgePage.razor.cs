@@ -245,6 +245,7 @@ public partial class KnowledgePage : ComponentBase, IDisposable
         // The elapsed time is recorded for failed searches too.
         searchMs = sw.ElapsedMilliseconds;
         searching = false;
+        StateHasChanged();
     }
 
     private static void Open(string path)
