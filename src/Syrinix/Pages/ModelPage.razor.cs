@@ -339,7 +339,6 @@ public class ModelPage : ComponentBase, IDisposable
     private RenderFragment RenderModel(ModelPack pack, bool hero = false) => b =>
     {
         var info = pack.Info;
-        string size = hero ? "width:32px;height:32px" : "width:17px;height:17px";
 
         if (!pack.Present)
         {
@@ -374,7 +373,7 @@ public class ModelPage : ComponentBase, IDisposable
                 b.AddAttribute(154, "onclick", EventCallback.Factory.Create(this, pack.Refresh));
                 b.AddContent(155, "Check again");
                 b.CloseElement();
-                b.OpenElement(157, "button"); b.AddAttribute(158, "class", size);
+                b.OpenElement(157, "button"); b.AddAttribute(158, "class", "gx-btn");
                 b.AddAttribute(159, "onclick", EventCallback.Factory.Create(this, () => Dl.Enqueue(pack)));
                 b.OpenComponent<Icon>(160); b.AddComponentParameter(161, "Name", "od-download"); b.AddComponentParameter(162, "Size", hero ? 20 : 16); b.CloseComponent();
                 // Any bytes already on disk turn the action into a resume. A fresh download shows
@@ -440,7 +439,7 @@ public class ModelPage : ComponentBase, IDisposable
             b.CloseElement();
             if (!hero) b.AddContent(212, RenderCtx(info));
             b.OpenElement(213, "div"); b.AddAttribute(214, "class","modelactions");
-            b.OpenElement(215, "button"); b.AddAttribute(216, "class", size); b.AddAttribute(217, "onclick", EventCallback.Factory.Create(this, Engine.Restart));
+            b.OpenElement(215, "button"); b.AddAttribute(216, "class", "gx-btn"); b.AddAttribute(217, "onclick", EventCallback.Factory.Create(this, Engine.Restart));
             b.OpenComponent<Icon>(218); b.AddComponentParameter(219, "Name", "od-refresh"); b.AddComponentParameter(220, "Size", hero ? 20 : 16); b.CloseComponent();
             b.AddContent(221, "Try again");
             b.CloseElement();
@@ -475,14 +474,14 @@ public class ModelPage : ComponentBase, IDisposable
             b.OpenComponent<Icon>(240); b.AddComponentParameter(241, "Name", "od-unplug"); b.AddComponentParameter(242, "Size", 15); b.CloseComponent();
             b.AddContent(243, "Take off missiles");
             b.CloseElement();
-            b.OpenElement(245, "button"); b.AddAttribute(246, "class",size); b.AddAttribute(247, "onclick", EventCallback.Factory.Create(this, () => Ui.Go(AppPage.Chat)));
+            b.OpenElement(245, "button"); b.AddAttribute(246, "class", "gx-btn"); b.AddAttribute(247, "onclick", EventCallback.Factory.Create(this, () => Ui.Go(AppPage.Chat)));
             b.OpenComponent<Icon>(248); b.AddComponentParameter(249, "Name", "od-chat"); b.AddComponentParameter(250, "Size", hero ? 20 : 16); b.CloseComponent();
             b.AddContent(251, "Open chat");
             b.CloseElement();
         }
         else if (Engine.IsReady || Engine.IsBusyLoading)
         {
-            b.OpenElement(252, "button"); b.AddAttribute(253, "class", size); b.AddAttribute(254, "onclick", EventCallback.Factory.Create(this, () => SwitchTo(pack)));
+            b.OpenElement(252, "button"); b.AddAttribute(253, "class", "gx-btn"); b.AddAttribute(254, "onclick", EventCallback.Factory.Create(this, () => SwitchTo(pack)));
             b.AddAttribute(255, "title", "Summon the " + Engine.Model.Name + " brain to take over this tab");
             b.OpenComponent<Icon>(256); b.AddComponentParameter(257, "Name", "od-refresh"); b.AddComponentParameter(258, "Size", hero ? 20 : 16); b.CloseComponent();
             b.AddContent(259, "Summon turret");
@@ -490,7 +489,7 @@ public class ModelPage : ComponentBase, IDisposable
         }
         else
         {
-            b.OpenElement(260, "button"); b.AddAttribute(261, "class", size); b.AddAttribute(262, "onclick", EventCallback.Factory.Create(this, () => SwitchTo(pack)));
+            b.OpenElement(260, "button"); b.AddAttribute(261, "class", "gx-btn"); b.AddAttribute(262, "onclick", EventCallback.Factory.Create(this, () => SwitchTo(pack)));
             b.AddAttribute(263, "title", "Power up this brain — lock on");
             b.OpenComponent<Icon>(264); b.AddComponentParameter(265, "Name", "od-turret"); b.AddComponentParameter(266, "Size", hero ? 20 : 16); b.CloseComponent();
             b.AddContent(267, hero ? "Power up" : "Spin up (default)");
