@@ -78,7 +78,7 @@ public sealed class ItemsRun
     public static string Format(ItemColumn c, double v) => c.Type switch
     {
         "number" => v.ToString(v == Math.Floor(v) ? "F0" : "F3", System.Globalization.CultureInfo.InvariantCulture),
-        "price" => v.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + "%",
+        "price" => v.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
         "money" => v.ToString("C2", System.Globalization.CultureInfo.InvariantCulture),
         _ => Math.Abs(v) >= 1000 || v == Math.Floor(v) ? v.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) : v.ToString("F3", System.Globalization.CultureInfo.InvariantCulture),
     };
