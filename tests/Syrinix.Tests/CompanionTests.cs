@@ -126,4 +126,12 @@ public class CompanionTests : IDisposable
         }
         finally { Directory.Delete(path); }
     }
+
+    [Fact]
+    public void TheFirstErrorOnAScreenIsTheLineThatHoldsTheErrorWord()
+    {
+        // The pattern's leading whitespace may run over the line break before the error line.
+        Assert.Equal("Error: x", ScreenFacts.Detect("ok\nError: x", null, new ScreenContext()).FirstError);
+        Assert.Equal("Error: x", ScreenFacts.Detect("\nError: x", null, new ScreenContext()).FirstError);
+    }
 }

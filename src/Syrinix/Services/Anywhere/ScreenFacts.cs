@@ -97,8 +97,8 @@ public sealed class ScreenFacts
         f.Errors = errs.Count;
         if (errs.Count > 0)
         {
-            int i = errs[0].Index;
-            // Takes the line that holds the start of the first match. For "ok\nError: x", i = 3,
+            int i = errs[0].Groups[2].Index;
+            // Takes the line that holds the error word of the first match. For "ok\nError: x", i = 3,
             // LastIndexOf finds 2 and ls = 3; there is no later newline, so the line runs to the
             // end: "Error: x".
             int ls = screen.LastIndexOf('\n', Math.Max(0, i - 1)) + 1;
