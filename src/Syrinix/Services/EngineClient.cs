@@ -194,8 +194,9 @@ public sealed class EngineClient
         if (root.TryGetProperty("error", out var err))
         {
             // When "error" is a bare string or has no message, its whole text becomes the message.
-            var msg = err.TryGetProperty("message", out var m) ? m.GetString() : err.ToString();
-            var code = err.TryGetProperty("code", out var c) ? c.ToString() : null;
+            var isObj = err.ValueKind == JsonValueKind.Object;
+            var msg = isObj && err.TryGetProperty("message", out var m) ? m.GetString() : err.ToString();
+            var code = isObj && err.TryGetProperty("code", out var c) ? c.ToString() : null;
             return new StreamEvent { Error = msg, ErrorCode = code };
         }
 
