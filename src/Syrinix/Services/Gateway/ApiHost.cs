@@ -319,7 +319,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
                 {
                     // The message is left untouched when no excerpt fits, so the question goes to
                     // the model unchanged.
-                    AppendUserMessage(message, prompt);
+                    AppendUserMessage(message, prompt, images);
                     WriteSourceHeaders(ctx, Array.Empty<SourceRef>(), sources);
                     meta[UiText.YL()] = SourcesToJson(Array.Empty<SourceRef>(), sources);
                 }
