@@ -405,7 +405,7 @@ namespace Syrinix.Services.Gateway
                             while (true)
                             {
                                 // [^\n]
-                                int k = slice.IndexOfAnyExcept('\n');
+                                int k = !slice.IsEmpty && slice[0] != '\n' ? 1 : 0;
                                 if (k < 0)
                                 {
                                     k = slice.Length;
