@@ -89,7 +89,7 @@ public static partial class Chunker
         for (int i = 0; i < s.Length; i += maxLen) yield return s.Substring(i, Math.Min(maxLen, s.Length - i));
     }
 
-    [GeneratedRegex(@"^(#{1,6})\s+(.+)$")] private static partial Regex Heading();
+    [GeneratedRegex(@"^(#{1,6})\s+(.+)$", RegexOptions.Multiline)] private static partial Regex Heading();
     [GeneratedRegex(@"[ \t]+")] private static partial Regex WS();
     [GeneratedRegex(@"\n\s*\n\s*\n+")] private static partial Regex BLK();
     [GeneratedRegex(@"(?<=[.!?。！？])\s+")] private static partial Regex SEN();
