@@ -119,7 +119,7 @@ public static class DocumentParser
                     byte[]? bytes;
                     // If the image cannot be converted to PNG, its stored bytes are passed to
                     // recognition unchanged.
-                    if (!img.TryGetPng(out var pngBytes)) { Span<byte> span = img.RawBytes; bytes = span.ToArray(); } else { bytes = pngBytes; }
+                    if (!img.TryGetPng(out var pngBytes)) { bytes = img.RawBytes.ToArray(); } else { bytes = pngBytes; }
                     if (bytes == null || bytes.Length == 0) continue;
                     string r = await Ocr.RecognizeAsync(bytes);
                     // ocred counts images that yielded text, not pages.
@@ -209,8 +209,10 @@ public static class DocumentParser
                 string shape = string.Concat(sp.Descendants(DrawingNs + "t").Select(t => t.Value));
                 if (shape.Trim().Length > 0) body.AppendLine(shape);
             }
-            // Notes are paired with a slide by the number in its file name.
-            XDocument? notes = Xml(zip, $"ppt/notesSlides/notesSlide{num}.xml");
+            // Notes are paired with a slide through the slide's relationship to its notes part.
+            string? notesTarget = Xml(zip, "ppt/slides/_rels/" + entry.Name + ".rels")?.Root?.Elements()
+                .FirstOrDefault(r => ((string?)r.Attribute("Type"))?.EndsWith("/notesSlide") == true)?.Attribute("Target")?.Value;
+            XDocument? notes = notesTarget is null ? null : Xml(zip, notesTarget.StartsWith('/') ? notesTarget.TrimStart('/') : Regex.Replace("ppt/slides/" + notesTarget, @"[^/]+/\.\./", ""));
             if (notes is not null)
             {
                 string notesText = string.Join("\n", notes.Descendants(DrawingNs + "p")
@@ -249,7 +251,15 @@ public static class DocumentParser
                 // The cap counts every row element, including blank rows. The note is written and
                 // the rest of the sheet is skipped.
                 if (++rowCount > 20000) { sb.AppendLine("（表格过长，仅入库前2万行）"); break; }
-                List<string> cells = row.Elements(SheetNs + "c").Select(CellText).ToList();
+                List<string> cells = [];
+                foreach (XElement c in row.Elements(SheetNs + "c"))
+                {
+                    // The cell reference, e.g. "C5", gives the column; empty cells are usually not stored.
+                    string letters = new(((string?)c.Attribute("r") ?? "").TakeWhile(char.IsLetter).ToArray());
+                    int column = letters.Length == 0 ? cells.Count : letters.Aggregate(0, (a, ch) => a * 26 + char.ToUpperInvariant(ch) - 'A' + 1) - 1;
+                    while (cells.Count < column) cells.Add("");
+                    cells.Add(CellText(c));
+                }
                 // Blank rows are skipped, but empty cells inside a kept row keep their tab
                 // position.
                 if (cells.Any(cell => cell.Length > 0)) sb.AppendLine(string.Join("\t", cells));
@@ -343,11 +353,18 @@ public static class DocumentParser
     {
         // The \b keeps control words such as \pard from being read as paragraph marks.
         string paragraphs = Regex.Replace(rtf, @"\\par\b", "\n");
+        // A \uN escape is followed by \ucN fallback units (default 1), which are dropped.
+        int uc = 1;
+        string unicodeDecoded = Regex.Replace(paragraphs, @"\\uc(\d+) ?|\\u(-?\d+) ?((?:\\'[0-9a-fA-F]{2}|[^\\{}\r\n])*)", m =>
+        {
+            if (m.Groups[1].Success) { uc = int.Parse(m.Groups[1].Value); return m.Value; }
+            string rest = string.Concat(Regex.Matches(m.Groups[3].Value, @"\\'[0-9a-fA-F]{2}|.", RegexOptions.Singleline).Skip(uc).Select(f => f.Value));
+            return ((char)(short)int.Parse(m.Groups[2].Value)).ToString() + rest;
+        });
         // The hex byte becomes the character with that code point, e.g. \'e9 becomes U+00E9.
-        string hexDecoded = Regex.Replace(paragraphs, @"\\'([0-9a-fA-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-        string unicodeDecoded = Regex.Replace(hexDecoded, @"\\u(-?\d+)\??", m => ((char)(short)int.Parse(m.Groups[1].Value)).ToString());
+        string hexDecoded = Regex.Replace(unicodeDecoded, @"\\'([0-9a-fA-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
         // Removes a control word, its optional signed number and one delimiting space.
-        string noControlWords = Regex.Replace(unicodeDecoded, @"\\[a-zA-Z]+-?\d* ?", "");
+        string noControlWords = Regex.Replace(hexDecoded, @"\\[a-zA-Z]+-?\d* ?", "");
         string noControlSymbols = Regex.Replace(noControlWords, @"\\[^a-zA-Z]", "");
         return noControlSymbols.Replace("{", "").Replace("}", "").Replace("\r\n", "\n").Trim();
     }
