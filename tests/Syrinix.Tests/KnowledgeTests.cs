@@ -197,6 +197,13 @@ public class KnowledgeTests : IDisposable
         Assert.NotEqual(hitB.ChunkId, newB.ChunkId);
         Assert.Empty(kb.Store.Vectors([hitB.ChunkId]));
         Assert.Equal([newB.ChunkId], kb.Store.KeywordSearch("orchids humidity", 40, null));
+        // A document still being indexed when the store closed goes, with its rows and file, when the store opens again.
+        kb.Store.SetStatus(docB.Id, DocStatus.Indexing);
+        using (new KnowledgeStore()) { }
+        Assert.Null(kb.Store.Document(docB.Id));
+        Assert.Empty(kb.Store.Vectors([newB.ChunkId]));
+        Assert.Empty(kb.Store.KeywordSearch("orchids humidity", 40, null));
+        Assert.False(File.Exists(docB.StoredPath));
     }
 
     [Fact]

@@ -73,7 +73,7 @@ public sealed class KnowledgeStore : IDisposable
             Exec("INSERT INTO collections(name, created) VALUES('General', @c);", ("@c", Now()));
         Exec("INSERT OR REPLACE INTO meta(key, value) VALUES('embedding_model', @q);", ("@q", EmbeddingModel));
         // A document still marked 'embedding' when the store opens is removed rather than resumed.
-        Exec("DELETE FROM documents WHERE status='embedding';");
+        foreach (var doc in Documents(status: "embedding")) DeleteDocument(doc.Id);
     }
 
     private static string Now() => DateTime.UtcNow.ToString("o");
