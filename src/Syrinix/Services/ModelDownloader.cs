@@ -45,6 +45,8 @@ public sealed class ModelDownloader : IDisposable
     private double _avgRate;
     /// Downloaded bytes at the previous sample, -1 when there is none.
     private long _lastBytes = -1;
+    /// Count of Start calls, so a driver can tell a resume happened during its download.
+    private int _starts;
 
     /// <summary>
     /// This is raised from the timer thread and the queue task and is not marshalled here, so UI
@@ -199,6 +201,7 @@ public sealed class ModelDownloader : IDisposable
     {
         lock (_lock)
         {
+            _starts++;
             if (_task is { IsCompleted: false })
                 return;
             _task = Task.Run(RunQueueAsync);
@@ -211,8 +214,14 @@ public sealed class ModelDownloader : IDisposable
         while (!Paused)
         {
             ModelPack? next;
+            int starts;
             lock (_lock)
+            {
                 next = _queue.FirstOrDefault(p => !p.Present && p.DownloadError == null);
+                if (next == null)
+                    _task = null;
+                starts = _starts;
+            }
             if (next == null)
                 break;
 
@@ -230,10 +239,10 @@ public sealed class ModelDownloader : IDisposable
                 LastError = next.Info.Name + Assets.UiText.ZQ() + error;
                 _ui.Notify(LastError, Assets.UiText.cD(), 4200);
             }
-            else if (Queue.Contains(next))
+            else if (Queue.Contains(next) && starts == _starts)
             {
                 // The pack is not installed, has no error and is still queued, so it was cancelled
-                // without Remove, as Pause does. The loop stops here.
+                // without Remove, as Pause does. Unless a resume came since, the loop stops here.
                 Paused = true;
             }
             Changed?.Invoke();
