@@ -133,7 +133,7 @@ public sealed record ModelInfo
     public int TypicalSpeed => StatedTypicalSpeed ?? MeasuredTypicalSpeed;
 
     /// <summary>Fastest generation of any task.</summary>
-    public int PeakSpeed => Speeds.Max(s => s.TokensPerSecond);
+    public int PeakSpeed => Speeds.Where(s => s.Task != "Prompt processing").Max(s => s.TokensPerSecond);
 
     /// <summary>Speedup over stock llama.cpp.</summary>
     public double TypicalSpeedup => LlamaTypicalSpeed > 0 ? (double)TypicalSpeed / LlamaTypicalSpeed : 0;
