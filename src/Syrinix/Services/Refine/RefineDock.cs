@@ -23,9 +23,9 @@ public sealed record RefineDock(
         var issues = last?.Issues.Count ?? 0;
         // Once done, the bar is pinned full.
         var progress = !done ? RefineDock.ProgressOf(rf, last, content) : 1;
-        var title = !done ? (revising ? $"Verifying {RefineDock.Plural(issues, "problem")}" : "Refinements kept")
+        var title = !done ? (revising ? $"❶ {RefineDock.Plural(issues, "problem")} → ❷ revising…" : $"Verifying {RefineDock.Plural(issues, "problem")}")
                 : !fixedUp ? (draftKept ? "Nothing to change" : "Finishing")
-                : $"❶ {RefineDock.Plural(issues, "problem")} → ❷ revising…";
+                : "Refinements kept";
         var sub = !done
             ? $"{(revising && last?.Score is { } viewScore ? $"score {viewScore}/100 − " : "")}draft {(int)System.Math.Round(progress * 100)}%"
             : $"{(last?.Score is { } score ? $"score {score}/100 − " : "")}{(draftKept ? (rf.Note ?? "") : $"{rf.Tokens} tokens · {RefineLog.Secs(rf.Seconds)}")}";
