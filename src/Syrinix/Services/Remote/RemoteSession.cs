@@ -1176,7 +1176,7 @@ public sealed class RemoteSession
 
     internal void AppendTerminalOutput(int id, string text)
     {
-        if (!IsOpen || IsPairing) return;
+        if (!IsOpen || IsPairing || !CodeAllowed) return;
         lock (codeSubs)
         {
             if (!codeSubs.Contains(id)) return;
