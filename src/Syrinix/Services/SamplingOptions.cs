@@ -60,7 +60,7 @@ public sealed class SamplingOptions
     public void Apply(JsonObject body, bool thinking)
     {
         // A greedy request also drops the seed, even when Custom sets one.
-        if (IsGreedy(thinking)) return; // leave the fields out
+        if (IsGreedy(thinking)) { body["temperature"] = 0.0; return; } // send only temperature 0
         var (t, p, k, mp, pres, freq, rep) = Values(thinking);
         // Temperature is always sent once sampling is on; the rest are sent only when they differ
         // from their neutral value.
@@ -84,7 +84,7 @@ public sealed class SamplingOptions
     {
         // Keep these checks matched to Apply so the summary lists exactly the fields that are
         // sent.
-        if (IsGreedy(thinking)) return "默认";
+        if (IsGreedy(thinking)) return "temp 0";
         var (t, p, k, mp, pres, freq, rep) = Values(thinking);
         var parts = new List<string> { "temp " + F(t) };
         if (p < 1) parts.Add("top_p " + F(p));
