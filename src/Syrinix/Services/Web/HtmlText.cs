@@ -89,6 +89,14 @@ public static partial class HtmlText
         return Clean(sb.ToString());
     }
 
+    /// <summary>Converts one table cell into text, continuing the depth count.</summary>
+    private static string CellText(INode cell, bool pageChrome, int depth)
+    {
+        var sb = new StringBuilder();
+        Walk(cell, sb, pageChrome, depth);
+        return Clean(sb.ToString());
+    }
+
     private static void Walk(INode node, StringBuilder sb, bool pageChrome, int depth)
     {
         // Deeply nested markup is cut off rather than risk running out of stack.
@@ -145,12 +153,12 @@ public static partial class HtmlText
             // split from its label.
             if (tag == UiText.GI())
             {
-                // Only direct children with the two cell tags count as cells. Each cell goes
-                // through ToText, so it restarts the depth count at 0 and gets its own Clean pass
-                // before its newlines are flattened.
+                // Only direct children with the two cell tags count as cells. Each cell is walked
+                // one level deeper than the row and gets its own Clean pass before its newlines
+                // are flattened.
                 var cells = el.Children
                     .Where(c => c.LocalName == UiText.Gi() || c.LocalName == UiText.hP())
-                    .Select(c => Gaps().Replace(ToText(c, pageChrome).Replace('\n', ' '), " ").Trim())
+                    .Select(c => Gaps().Replace(CellText(c, pageChrome, depth + 1).Replace('\n', ' '), " ").Trim())
                     .ToList();
                 // Empty cells stay in the join so later cells keep their positions, but a row
                 // whose cells are all empty adds nothing.
