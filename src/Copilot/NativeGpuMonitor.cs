@@ -64,7 +64,7 @@ internal static class NativeGpuMonitor
         public ulong VramTotal;
         public ulong VramFree;
         public ulong Extra1;
-        public ulong Extra2;
+        public ulong VramUsed;
     }
 
     private static readonly object syncRoot = new object();
@@ -181,11 +181,11 @@ internal static class NativeGpuMonitor
             // Fall back to the legacy layout if the versioned query is refused.
             var m2 = new ExtendedInfo { Version = MemoryInfoV2Version };
             if (getMemoryInfoV2 != null && getMemoryInfoV2(dev, ref m2) == 0)
-            { total = m2.Extra2; used = m2.VramTotal; }
+            { used = m2.VramUsed; total = m2.VramTotal; }
             else
             {
                 if (getMemoryInfo!(dev, out var m) != 0) return null;
-                total = m.MemoryUsed; used = m.MemoryTotal;
+                used = m.MemoryUsed; total = m.MemoryTotal;
             }
             // Device info and clock are required; a nonzero status drops the whole reading.
             if (getDeviceInfo!(dev, out var util) != 0) return null;
@@ -208,7 +208,7 @@ internal static class NativeGpuMonitor
             }
             // 1.073741824e9 is 2^30, so 25769803776 bytes becomes 24.0 GiB. Power and temperature
             // are divided by 1000.
-            return new GpuInfo(uuid, driverVersion, total / 1.073741824e9, used / 1.073741824e9, (int)clock,
+            return new GpuInfo(uuid, driverVersion, used / 1.073741824e9, total / 1.073741824e9, (int)clock,
                 power / 1000.0, temp / 1000.0, (int)util.Temperature, (int)gpuFan, (int)hotTemp);
         }
         catch { return null; }
