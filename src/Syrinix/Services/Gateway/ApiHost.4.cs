@@ -35,10 +35,10 @@ internal sealed partial class ApiHost
             finally { this.Gate.Release(); }
         }
         /// <summary>
-        /// Checks once a second and writes the done marker after 10 or more idle seconds.
+        /// Checks once a second and writes the keep-alive event after 10 or more idle seconds.
         /// Cancellation ends the loop by throwing out of Task.Delay.
         /// </summary>
-        internal async Task RunHeartbeat() { while (!this.CancellationSource.IsCancellationRequested) { await Task.Delay(1000, this.CancellationSource.Token); if (this.Timer.Elapsed.TotalSeconds >= 10d) await this.WriteChunk(MessageConverter.StreamEventWriter.GetDoneMarker()); } }
+        internal async Task RunHeartbeat() { while (!this.CancellationSource.IsCancellationRequested) { await Task.Delay(1000, this.CancellationSource.Token); if (this.Timer.Elapsed.TotalSeconds >= 10d) await this.WriteChunk(MessageConverter.StreamEventWriter.GetKeepAliveEvent()); } }
     }
 
     private async Task<string> HandleChatAsync(HttpContext context, JsonObject message, string collection, JsonObject log)

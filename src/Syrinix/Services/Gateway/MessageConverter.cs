@@ -494,7 +494,7 @@ internal static class MessageConverter
             });
         }
  
-        public static string GetDoneMarker()
+        public static string GetKeepAliveEvent()
             => Assets.UiText.BHb();
 
         private string CloseBlock()
