@@ -16,30 +16,30 @@ namespace Syrinix.Services.Gateway;
 internal sealed partial class ApiHost : IAsyncDisposable
 {
     // Chat completions relayed here; the response streams back.
-    private async Task ForwardChatAsync(HttpContext A, bool isChat, string path)
+    private async Task ForwardChatAsync(HttpContext context, bool isChat, string path)
     {
         // Started before the body is read, so every logged duration includes parsing and
         // validation time.
-        Stopwatch B = Stopwatch.StartNew();
+        Stopwatch timer = Stopwatch.StartNew();
         // A null result means ReadBodyAsync has already logged a 400, so this method only returns.
-        JsonObject? obj = await ReadBodyAsync(A, B);
-        if (obj == null)
+        JsonObject? request = await ReadBodyAsync(context, timer);
+        if (request == null)
         {
             return;
         }
-        if (!await TryRouteAsync(A, B))
+        if (!await TryRouteAsync(context, timer))
         {
             return;
         }
         ModelInfo model = _engine.Model;
-        string? value = AsStringValue(obj[Assets.UiText.acP()]);
+        string? value = AsStringValue(request[Assets.UiText.acP()]);
         // Only a name that resolves to a different catalog model is rejected. Unknown names and
         // the loaded model pass, and the field is overwritten with the loaded model's id further
         // down.
         if (value != null && ModelCatalog.FindApi(value) is ModelInfo modelInfo && modelInfo.Id != model.Id)
         {
             string message = string.Concat(Assets.UiText.aDU(), value, Assets.UiText.BIi(), modelInfo.Name, Assets.UiText.BId(), model.PublicId, Assets.UiText.BIE());
-            await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, message, Assets.UiText.BhO(), Assets.UiText.aDV(), value + Assets.UiText.BIe());
+            await LogCompletionAsync(context, timer, StatusCodes.Status400BadRequest, message, Assets.UiText.BhO(), Assets.UiText.aDV(), value + Assets.UiText.BIe());
             return;
         }
 
@@ -48,95 +48,95 @@ internal sealed partial class ApiHost : IAsyncDisposable
         JsonObject? lastMessage = null;
         // These two keys are accepted only on the chat path; anything else gets a 400 before any
         // resolution runs.
-        if (obj.ContainsKey(Assets.UiText.aDp()) || obj.ContainsKey(Assets.UiText.IJ()))
+        if (request.ContainsKey(Assets.UiText.aDp()) || request.ContainsKey(Assets.UiText.IJ()))
         {
             if (!isChat)
             {
-                await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIJ(), Assets.UiText.BIj(), Assets.UiText.aDV(), (string?)null);
+                await LogCompletionAsync(context, timer, StatusCodes.Status400BadRequest, Assets.UiText.BIJ(), Assets.UiText.BIj(), Assets.UiText.aDV(), null);
                 return;
             }
-            if (!TryResolveWebDepth(obj[Assets.UiText.aDp()], out webDepth))
+            if (!TryResolveWebDepth(request[Assets.UiText.aDp()], out webDepth))
             {
-                await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIK(), Assets.UiText.BIk(), Assets.UiText.aDV(), (string?)null);
+                await LogCompletionAsync(context, timer, StatusCodes.Status400BadRequest, Assets.UiText.BIK(), Assets.UiText.BIk(), Assets.UiText.aDV(), null);
                 return;
             }
-            if (obj.ContainsKey(Assets.UiText.IJ()))
+            if (request.ContainsKey(Assets.UiText.IJ()))
             {
-                (string? item, string? item2, int item3) = ResolveScope(obj[Assets.UiText.IJ()]);
-                if (item2 != null)
+                (string? scopeName, string? scopeError, int scopeStatus) = ResolveScope(request[Assets.UiText.IJ()]);
+                if (scopeError != null)
                 {
                     // The label follows the status from ResolveScope: 503, 404, or any other code.
-                    string label = item3 switch
+                    string label = scopeStatus switch
                     {
                         503 => Assets.UiText.Bhq(),
                         404 => Assets.UiText.Bhs(),
                         _ => Assets.UiText.BIL(),
                     };
-                    await LogCompletionAsync(A, B, item3, item2, label, item3 == StatusCodes.Status503ServiceUnavailable ? Assets.UiText.Bho() : Assets.UiText.aDV(), (string?)null);
+                    await LogCompletionAsync(context, timer, scopeStatus, scopeError, label, scopeStatus == StatusCodes.Status503ServiceUnavailable ? Assets.UiText.Bho() : Assets.UiText.aDV(), null);
                     return;
                 }
-                scope = item;
+                scope = scopeName;
             }
             // Search or retrieval needs non-blank text in the last message, so this is checked
             // before any upstream work.
             if (webDepth != null || scope != null)
             {
-                lastMessage = LastMessage(obj);
+                lastMessage = LastMessage(request);
                 string? text = ReadText(lastMessage?[Assets.UiText.aCM()]);
                 if (text == null || text.Trim().Length == 0)
                 {
-                    await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIl(), Assets.UiText.Bht(), Assets.UiText.aDV(), (string?)null);
+                    await LogCompletionAsync(context, timer, StatusCodes.Status400BadRequest, Assets.UiText.BIl(), Assets.UiText.Bht(), Assets.UiText.aDV(), null);
                     return;
                 }
             }
         }
 
-        int input = 0;
-        if (obj.ContainsKey(Assets.UiText.Ik()))
+        int effort = 0;
+        if (request.ContainsKey(Assets.UiText.Ik()))
         {
             if (!isChat)
             {
-                await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIM(), Assets.UiText.BIj(), Assets.UiText.aDV(), (string?)null);
+                await LogCompletionAsync(context, timer, StatusCodes.Status400BadRequest, Assets.UiText.BIM(), Assets.UiText.BIj(), Assets.UiText.aDV(), null);
                 return;
             }
-            if (!TryParseEffort(obj[Assets.UiText.Ik()], out input))
+            if (!TryParseEffort(request[Assets.UiText.Ik()], out effort))
             {
-                await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIm(), Assets.UiText.BIN(), Assets.UiText.aDV(), (string?)null);
+                await LogCompletionAsync(context, timer, StatusCodes.Status400BadRequest, Assets.UiText.BIm(), Assets.UiText.BIN(), Assets.UiText.aDV(), null);
                 return;
             }
             // A positive effort is refused when that key holds a number above 1.
-            if (input > 0 && obj[Assets.UiText.hQ()] is JsonValue jsonValue && jsonValue.TryGetValue<double>(out double number) && number > 1d)
+            if (effort > 0 && request[Assets.UiText.hQ()] is JsonValue jsonValue && jsonValue.TryGetValue<double>(out double number) && number > 1d)
             {
-                await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIn(), Assets.UiText.BIN(), Assets.UiText.aDV(), (string?)null);
+                await LogCompletionAsync(context, timer, StatusCodes.Status400BadRequest, Assets.UiText.BIn(), Assets.UiText.BIN(), Assets.UiText.aDV(), null);
                 return;
             }
         }
 
         // All validation runs first, so a rejected request returns before reaching this step.
-        if (!await TryServeAsync(A, B))
+        if (!await TryServeAsync(context, timer))
         {
             return;
         }
-        // Runs after webDepth, scope and input are captured, so removing their keys loses nothing.
+        // Runs after webDepth, scope and effort are captured, so removing their keys loses nothing.
         // A client-supplied value for the flag set further down never passes through.
         foreach (string key in new string[] { Assets.UiText.aFI(), Assets.UiText.BIG(), Assets.UiText.BIg(), Assets.UiText.acB(), Assets.UiText.aDp(), Assets.UiText.IJ(), Assets.UiText.Ik() })
         {
-            obj.Remove(key);
+            request.Remove(key);
         }
         if (_settings.Value.ApiGreedy)
         {
             foreach (string key in SamplingOptions.RequestKeys)
             {
-                obj.Remove(key);
+                request.Remove(key);
             }
         }
-        JsonObject obj2 = new JsonObject();
-        string? text4 = null;
-        // Identity questions skip the search. The skip is recorded in obj2, and webDepth is
+        JsonObject meta = new JsonObject();
+        string? note = null;
+        // Identity questions skip the search. The skip is recorded in meta, and webDepth is
         // cleared so no search branch below runs.
         if (webDepth != null && Syrinix.Services.Identity.IsIdentityQuestion(Syrinix.Services.Identity.TextOf(lastMessage![Assets.UiText.aCM()])))
         {
-            obj2[Assets.UiText.aDp()] = new JsonObject
+            meta[Assets.UiText.aDp()] = new JsonObject
             {
                 [Assets.UiText.aDF()] = false,
                 [Assets.UiText.aDf()] = webDepth,
@@ -146,111 +146,110 @@ internal sealed partial class ApiHost : IAsyncDisposable
         }
         // Read before the keys are stripped; it drives both the streaming decision and the log
         // entry.
-        bool flag = obj[Assets.UiText.aFh()]?.GetValue<bool>() ?? false;
+        bool stream = request[Assets.UiText.aFh()]?.GetValue<bool>() ?? false;
         if (isChat)
         {
-            Syrinix.Services.Identity.Apply(obj);
+            Syrinix.Services.Identity.Apply(request);
         }
-        obj[Assets.UiText.acP()] = model.Id;
-        bool flag2 = false;
+        request[Assets.UiText.acP()] = model.Id;
+        bool searchPlanned = false;
         // A null plan ends the request here without forwarding.
-        if (webDepth != null && input == 0 && IsUnlinkedPage(obj, lastMessage!))
+        if (webDepth != null && effort == 0 && IsUnlinkedPage(request, lastMessage!))
         {
-            (List<string>, bool)? plan = await PrepareWebSearchAsync(A, B, obj, webDepth, flag);
+            (List<string>, bool)? plan = await PrepareWebSearchAsync(context, timer, request, webDepth, stream);
             if (!plan.HasValue)
             {
                 return;
             }
-            text4 = await RunWebSearchAsync(A, lastMessage!, obj, webDepth, scope, obj2, plan.Value.Item1, plan.Value.Item2);
-            flag2 = true;
+            note = await RunWebSearchAsync(context, lastMessage!, request, webDepth, scope, meta, plan.Value.Item1, plan.Value.Item2);
+            searchPlanned = true;
         }
         else if (webDepth != null)
         {
-            text4 = await RunWebSearchAsync(A, lastMessage!, obj, webDepth, scope, obj2, null, false);
+            note = await RunWebSearchAsync(context, lastMessage!, request, webDepth, scope, meta, null, false);
         }
         else if (scope != null)
         {
-            text4 = await HandleChatAsync(A, lastMessage!, scope, obj2);
+            note = await HandleChatAsync(context, lastMessage!, scope, meta);
         }
-        if (!flag2)
+        if (!searchPlanned)
         {
-            obj[Assets.UiText.BIG()] = true;
+            request[Assets.UiText.BIG()] = true;
         }
-        // Re-reads the last message from obj after Identity.Apply, so it can differ from
+        // Re-reads the last message from request after Identity.Apply, so it can differ from
         // lastMessage.
-        if (input > 0 && !Syrinix.Services.Identity.IsIdentityQuestion(Syrinix.Services.Identity.TextOf(LastMessage(obj)?[Assets.UiText.aCM()])))
+        if (effort > 0 && !Syrinix.Services.Identity.IsIdentityQuestion(Syrinix.Services.Identity.TextOf(LastMessage(request)?[Assets.UiText.aCM()])))
         {
-            await RefineCompletionAsync(A, obj, path, B, flag, text4, obj2, input);
+            await RefineCompletionAsync(context, request, path, timer, stream, note, meta, effort);
             return;
         }
 
-        HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, _engine.BaseUrl + path);
-        httpRequestMessage.Content = new StringContent(obj.ToJsonString(), Encoding.UTF8, Assets.UiText.BHN());
-        using HttpRequestMessage httpRequestMessage2 = httpRequestMessage;
+        using HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, _engine.BaseUrl + path);
+        httpRequestMessage.Content = new StringContent(request.ToJsonString(), Encoding.UTF8, Assets.UiText.BHN());
         HttpResponseMessage httpResponseMessage;
         try
         {
             // ResponseHeadersRead lets the body be relayed while the engine is still producing it.
-            httpResponseMessage = await _engine.Http.SendAsync(httpRequestMessage2, HttpCompletionOption.ResponseHeadersRead, A.RequestAborted);
+            httpResponseMessage = await _engine.Http.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, context.RequestAborted);
         }
-        catch (OperationCanceledException) when (A.RequestAborted.IsCancellationRequested)
+        catch (OperationCanceledException) when (context.RequestAborted.IsCancellationRequested)
         {
-            AppendLog(BuildLogEntry(A, 499, B.Elapsed.TotalMilliseconds, 0, 0, 0.0, flag, Assets.UiText.BHm()));
+            AppendLog(BuildLogEntry(context, 499, timer.Elapsed.TotalMilliseconds, 0, 0, 0.0, stream, Assets.UiText.BHm()));
             return;
         }
         catch (Exception ex)
         {
-            await LogCompletionAsync(A, B, StatusCodes.Status502BadGateway, Assets.UiText.BIH() + ex.Message, Assets.UiText.BIo(), Assets.UiText.Bho(), Assets.UiText.BIh());
+            await LogCompletionAsync(context, timer, StatusCodes.Status502BadGateway, Assets.UiText.BIH() + ex.Message, Assets.UiText.BIo(), Assets.UiText.Bho(), Assets.UiText.BIh());
             return;
         }
         using (httpResponseMessage)
         {
             // Relayed as an event stream only when streaming was requested, the engine succeeded
             // and the media type matches. Errors take the buffered path.
-            bool eventStream = flag && httpResponseMessage.IsSuccessStatusCode && httpResponseMessage.Content.Headers.ContentType?.MediaType == Assets.UiText.BIP();
+            bool eventStream = stream && httpResponseMessage.IsSuccessStatusCode && httpResponseMessage.Content.Headers.ContentType?.MediaType == Assets.UiText.BIP();
             // Status and headers cannot change once the response has started.
-            if (!A.Response.HasStarted)
+            if (!context.Response.HasStarted)
             {
-                A.Response.StatusCode = (int)httpResponseMessage.StatusCode;
-                A.Response.ContentType = httpResponseMessage.Content.Headers.ContentType?.ToString() ?? Assets.UiText.BHN();
+                context.Response.StatusCode = (int)httpResponseMessage.StatusCode;
+                context.Response.ContentType = httpResponseMessage.Content.Headers.ContentType?.ToString() ?? Assets.UiText.BHN();
                 if (eventStream)
                 {
-                    A.Response.Headers.CacheControl = Assets.UiText.ast();
+                    context.Response.Headers.CacheControl = Assets.UiText.ast();
                 }
             }
-            string text7;
+            string responseText;
             try
             {
                 if (eventStream)
                 {
-                    text7 = await ReadUpstreamStreamAsync(httpResponseMessage, A, (obj2.Count > 0) ? obj2 : null);
+                    responseText = await ReadUpstreamStreamAsync(httpResponseMessage, context, (meta.Count > 0) ? meta : null);
                 }
                 else
                 {
                     // Extra data is attached to a buffered reply only on success.
-                    text7 = await ReadUpstreamAsync(httpResponseMessage, A, (httpResponseMessage.IsSuccessStatusCode && obj2.Count > 0) ? obj2 : null);
+                    responseText = await ReadUpstreamAsync(httpResponseMessage, context, (httpResponseMessage.IsSuccessStatusCode && meta.Count > 0) ? meta : null);
                 }
             }
             catch (OperationCanceledException)
             {
-                AppendLog(BuildLogEntry(A, 499, B.Elapsed.TotalMilliseconds, 0, 0, 0.0, flag, Assets.UiText.BHm()));
+                AppendLog(BuildLogEntry(context, 499, timer.Elapsed.TotalMilliseconds, 0, 0, 0.0, stream, Assets.UiText.BHm()));
                 return;
             }
-            (int inputTokens, int outputTokens, double cost) = ParseUsage(text7);
-            AppendLog(BuildLogEntry(A, (int)httpResponseMessage.StatusCode, B.Elapsed.TotalMilliseconds, inputTokens, outputTokens, cost, flag, httpResponseMessage.StatusCode == HttpStatusCode.PaymentRequired ? Assets.UiText.BIp() : text4));
+            (int inputTokens, int outputTokens, double cost) = ParseUsage(responseText);
+            AppendLog(BuildLogEntry(context, (int)httpResponseMessage.StatusCode, timer.Elapsed.TotalMilliseconds, inputTokens, outputTokens, cost, stream, httpResponseMessage.StatusCode == HttpStatusCode.PaymentRequired ? Assets.UiText.BIp() : note));
         }
     }
 
-    private async Task<JsonObject?> ReadBodyAsync(HttpContext A, Stopwatch B)
+    private async Task<JsonObject?> ReadBodyAsync(HttpContext context, Stopwatch timer)
     {
         JsonObject? obj;
         // Valid JSON that is not an object becomes null through the cast, so it gets the same 400
         // as malformed input.
-        try { obj = await JsonNode.ParseAsync(A.Request.Body, cancellationToken: A.RequestAborted) as JsonObject; }
+        try { obj = await JsonNode.ParseAsync(context.Request.Body, cancellationToken: context.RequestAborted) as JsonObject; }
         catch { obj = null; }
         if (obj == null)
         {
-            await LogCompletionAsync(A, B, StatusCodes.Status400BadRequest, Assets.UiText.BIQ(), Assets.UiText.BIq(), Assets.UiText.aDV(), Assets.UiText.BIR());
+            await LogCompletionAsync(context, timer, StatusCodes.Status400BadRequest, Assets.UiText.BIQ(), Assets.UiText.BIq(), Assets.UiText.aDV(), Assets.UiText.BIR());
         }
         return obj;
     }
@@ -260,7 +259,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
     /// Its tool call gives the queries; a reply without one (or an engine error) goes to the client
     /// here and null is returned.
     /// </summary>
-    private async Task<(List<string> Queries, bool Priority)?> PrepareWebSearchAsync(HttpContext A, Stopwatch B, JsonObject request, string depth, bool stream)
+    private async Task<(List<string> Queries, bool Priority)?> PrepareWebSearchAsync(HttpContext context, Stopwatch timer, JsonObject request, string depth, bool stream)
     {
         JsonObject probe = (JsonObject)request.DeepClone();
         probe[Assets.UiText.aFh()] = false;
@@ -271,19 +270,19 @@ internal sealed partial class ApiHost : IAsyncDisposable
         try
         {
             using HttpResponseMessage response = await _engine.Http.PostAsync(_engine.BaseUrl + Assets.UiText.aDW(),
-                new StringContent(probe.ToJsonString(), Encoding.UTF8, Assets.UiText.BHN()), A.RequestAborted);
+                new StringContent(probe.ToJsonString(), Encoding.UTF8, Assets.UiText.BHN()), context.RequestAborted);
             status = response.StatusCode;
             contentType = response.Content.Headers.ContentType?.ToString();
-            text = await response.Content.ReadAsStringAsync(A.RequestAborted);
+            text = await response.Content.ReadAsStringAsync(context.RequestAborted);
         }
-        catch (OperationCanceledException) when (A.RequestAborted.IsCancellationRequested)
+        catch (OperationCanceledException) when (context.RequestAborted.IsCancellationRequested)
         {
-            AppendLog(BuildLogEntry(A, 499, B.Elapsed.TotalMilliseconds, 0, 0, 0.0, stream, Assets.UiText.BHm()));
+            AppendLog(BuildLogEntry(context, 499, timer.Elapsed.TotalMilliseconds, 0, 0, 0.0, stream, Assets.UiText.BHm()));
             return null;
         }
         catch (Exception ex)
         {
-            await LogCompletionAsync(A, B, StatusCodes.Status502BadGateway, Assets.UiText.BIH() + ex.Message, Assets.UiText.BIo(), Assets.UiText.Bho(), Assets.UiText.BIh());
+            await LogCompletionAsync(context, timer, StatusCodes.Status502BadGateway, Assets.UiText.BIH() + ex.Message, Assets.UiText.BIo(), Assets.UiText.Bho(), Assets.UiText.BIh());
             return null;
         }
 
@@ -317,17 +316,17 @@ internal sealed partial class ApiHost : IAsyncDisposable
         {
             bool includeUsage = request[Assets.UiText.BIS()] is JsonObject options
                 && options[Assets.UiText.BIs()] is JsonValue flagValue && flagValue.TryGetValue<bool>(out bool includeFlag) && includeFlag;
-            output = await RunRefinementAsync(A, root, meta, message, choice, includeUsage);
+            output = await RunRefinementAsync(context, root, meta, message, choice, includeUsage);
         }
         else
         {
-            A.Response.StatusCode = (int)status;
-            A.Response.ContentType = contentType ?? Assets.UiText.BHN();
+            context.Response.StatusCode = (int)status;
+            context.Response.ContentType = contentType ?? Assets.UiText.BHN();
             output = InjectRequestFields(text, ok ? meta : null);
-            await A.Response.WriteAsync(output, A.RequestAborted);
+            await context.Response.WriteAsync(output, context.RequestAborted);
         }
         (int inputTokens, int outputTokens, double cost) = ParseUsage(output);
-        AppendLog(BuildLogEntry(A, (int)status, B.Elapsed.TotalMilliseconds, inputTokens, outputTokens, cost, stream, Assets.UiText.BIO()));
+        AppendLog(BuildLogEntry(context, (int)status, timer.Elapsed.TotalMilliseconds, inputTokens, outputTokens, cost, stream, Assets.UiText.BIO()));
         return null;
     }
 }
