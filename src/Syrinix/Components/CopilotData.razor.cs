@@ -21,7 +21,7 @@ public class CopilotData : ComponentBase
     [Parameter, EditorRequired] public Suggestion S { get; set; } = default!;
     [Parameter] public ScreenContext? Ctx { get; set; }
 
-    string _diry = "";
+    string _question = "";
     /// <summary>
     /// Expanded steps are held per component instance, keyed by AnalystStep's own equality, not
     /// stored on the step.
@@ -31,11 +31,11 @@ public class CopilotData : ComponentBase
 
     async Task SendSameAsync()
     {
-        string q = _diry.Trim();
+        string q = _question.Trim();
         if (q.Length == 0) return;
         // The box is cleared before the await, so another Enter or click during the request finds
         // an empty string and returns at the length check.
-        _diry = "";
+        _question = "";
         await Any.AnalyzeSuggestionAsync(S, q);
     }
     async Task OnRerunKey(KeyboardEventArgs k) { if (k.Key == "Enter") await SendSameAsync(); }
@@ -94,16 +94,16 @@ public class CopilotData : ComponentBase
                 // Disabling the input is what stops a follow-up while a run is active;
                 // SendSameAsync does not check unfinished runs itself.
                 __builder.AddAttribute(20, "disabled", S.Runs.Any(r => !r.Finished));
-                // The input binds per keystroke, so _diry and the send button's disabled state
+                // The input binds per keystroke, so _question and the send button's disabled state
                 // follow each edit.
-                __builder.AddAttribute(21, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(_diry));
-                __builder.AddAttribute(22, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => _diry = __value, _diry));
+                __builder.AddAttribute(21, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(_question));
+                __builder.AddAttribute(22, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => _question = __value, _question));
                 __builder.SetUpdatesAttributeName("value");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(23, UiText.Cd());
                 __builder.OpenElement(24, "button");
                 __builder.AddAttribute(25, "class", (string?)("copilot-mini"));
-                __builder.AddAttribute(26, "disabled", _diry.Trim().Length == 0 || S.Runs.Any(r => !r.Finished));
+                __builder.AddAttribute(26, "disabled", _question.Trim().Length == 0 || S.Runs.Any(r => !r.Finished));
                 __builder.AddAttribute(27, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SendSameAsync));
                 __builder.OpenComponent<Icon>(28);
                 __builder.AddComponentParameter(29, UiText.bY(), (object?)(UiText.JT()));
