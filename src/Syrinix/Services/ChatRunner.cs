@@ -260,20 +260,20 @@ public sealed class ChatRunner
         {
             return (searchAsTool: false, fetched: null);
         }
-        bool flag = o.Web && !Identity.IsIdentityQuestion(chatMessage.PlainText());
+        bool searchWeb = o.Web && !Identity.IsIdentityQuestion(chatMessage.PlainText());
         // Search as a tool only for non-JSON turns whose text links no pages.
-        bool flag2 = flag && !o.Json && LinkedPages.Find(chatMessage.PlainText()).Count == 0;
+        bool asTool = searchWeb && !o.Json && LinkedPages.Find(chatMessage.PlainText()).Count == 0;
         // Grounding already on the user message from an earlier run is reused and no search runs.
         // Without tool search, either knowledge text or a web log that neither searched nor failed
         // counts. With tool search, both knowledge text and a completed search are needed.
-        if ((!flag2 && (chatMessage.KnowledgeText != null || (chatMessage.Web != null && !chatMessage.Web.Searched && !chatMessage.Web.Failed))) || (flag2 && chatMessage.KnowledgeText != null && chatMessage.Web?.Searched == true))
+        if ((!asTool && (chatMessage.KnowledgeText != null || (chatMessage.Web != null && !chatMessage.Web.Searched && !chatMessage.Web.Failed))) || (asTool && chatMessage.KnowledgeText != null && chatMessage.Web?.Searched == true))
         {
             message.Sources = chatMessage.Sources;
             message.Web = chatMessage.Web;
             return (searchAsTool: false, fetched: null);
         }
         List<RagHit>? hits = await SearchKnowledge(conv, chatMessage, message, o, onPaint, ct);
-        if (flag2)
+        if (asTool)
         {
             // Earlier grounding is cleared so the first pass sees only knowledge-base hits, and
             // the web search waits for the model's tool call.
@@ -284,63 +284,59 @@ public sealed class ChatRunner
             Ungrounded(chatMessage, message, hits);
             return (searchAsTool: true, fetched: hits);
         }
-        WebOutcome? outcome = flag ? await SearchWeb(conv, chatMessage, message, o, onPaint, ct) : null;
+        WebOutcome? outcome = searchWeb ? await SearchWeb(conv, chatMessage, message, o, onPaint, ct) : null;
         Attach(chatMessage, message, outcome, hits);
         return (searchAsTool: false, fetched: null);
     }
 
     /// <summary>Attach the web outcome and any knowledge-base excerpts the model may cite.</summary>
-    private void Attach(ChatMessage g, ChatMessage h, WebOutcome? outcome, List<RagHit>? hits)
+    private void Attach(ChatMessage userMessage, ChatMessage message, WebOutcome? outcome, List<RagHit>? hits)
     {
         if (outcome != null && outcome.Any)
         {
             string? kndoc = null;
-            List<SourceRef> list = new List<SourceRef>();
+            List<SourceRef> kbSources = new List<SourceRef>();
             if (hits != null && hits.Count > 0)
             {
-                (string, List<SourceRef>) tuple = KnowledgeService.BuildExcerpts(hits, _engine.Model.RagContextTokens, outcome.Sources.Count + 1);
-                kndoc = tuple.Item1;
-                list = tuple.Item2;
+                (kndoc, kbSources) = KnowledgeService.BuildExcerpts(hits, _engine.Model.RagContextTokens, outcome.Sources.Count + 1);
                 // Hits that don't fit the token budget yield no excerpts, so no excerpt text is
                 // sent.
-                if (list.Count == 0)
+                if (kbSources.Count == 0)
                 {
                     kndoc = null;
                 }
             }
-            g.RefImages = outcome.Shots;
+            userMessage.RefImages = outcome.Shots;
             // Only images still present in the image store are counted.
-            g.KnowledgeText = WebSearchService.BuildPrompt(g.PlainText(), outcome.Block, kndoc, outcome.Links, g.Images.Count((ImageAttachment x) => ImageStore.Exists(x)));
-            g.Sources = h.Sources = outcome.Sources.Concat(list).ToList();
+            userMessage.KnowledgeText = WebSearchService.BuildPrompt(userMessage.PlainText(), outcome.Block, kndoc, outcome.Links, userMessage.Images.Count((ImageAttachment x) => ImageStore.Exists(x)));
+            userMessage.Sources = message.Sources = outcome.Sources.Concat(kbSources).ToList();
             // Any knowledge note from the search (such as no hits) stays unless excerpts were
             // actually used.
-            if (list.Count > 0)
+            if (kbSources.Count > 0)
             {
-                h.KnowledgeNote = null;
+                message.KnowledgeNote = null;
             }
         }
         else
         {
-            Ungrounded(g, h, hits);
+            Ungrounded(userMessage, message, hits);
         }
     }
 
     /// <summary>No web results — ground the turn in the knowledge-base hits, if any fit the context budget.</summary>
-    private void Ungrounded(ChatMessage g, ChatMessage h, List<RagHit>? hits)
+    private void Ungrounded(ChatMessage userMessage, ChatMessage message, List<RagHit>? hits)
     {
         if (hits == null || hits.Count <= 0)
         {
             return;
         }
-        (string, List<SourceRef>) tuple = KnowledgeService.BuildPrompt(g.PlainText(), hits, _engine.Model.RagContextTokens);
-        string item = tuple.Item1;
-        List<SourceRef> item2 = tuple.Item2;
+        var (prompt, sources) = KnowledgeService.BuildPrompt(userMessage.PlainText(), hits, _engine.Model.RagContextTokens);
         // Nothing is attached when no hit fits the context budget.
-        if (item2.Count != 0)
+        if (sources.Count != 0)
         {
-            g.KnowledgeText = item;
-            g.Sources = h.Sources = item2;
-            h.KnowledgeNote = null;
+            userMessage.KnowledgeText = prompt;
+            userMessage.Sources = message.Sources = sources;
+            message.KnowledgeNote = null;
         }
     }
 
@@ -521,7 +517,7 @@ public sealed class ChatRunner
                     }
                     break;
                 }
-                (List<string>, bool)? tuple = WebSearchService.ParseToolCall(search.Arguments);
+                (List<string>, bool)? call = WebSearchService.ParseToolCall(search.Arguments);
                 // The text streamed before the tool call is discarded, and think time is measured
                 // again on the next pass.
                 message.Content = UiText.Bp();
@@ -529,16 +525,16 @@ public sealed class ChatRunner
                 message.ThinkSeconds = null;
                 double secs2 = sw.Elapsed.TotalSeconds;
                 // If the tool arguments don't parse, the user's own text becomes the single query.
-                List<string> queries = tuple?.Item1 ?? new List<string> { pending.PlainText() };
-                WebOutcome? webOutcome2 = await SearchWeb(conv, pending, message, options, onPaint, ct, queries, tuple?.Item2 ?? false);
+                List<string> queries = call?.Item1 ?? new List<string> { pending.PlainText() };
+                WebOutcome? toolOutcome = await SearchWeb(conv, pending, message, options, onPaint, ct, queries, call?.Item2 ?? false);
                 // Search time accumulates here so it is excluded from ThinkSeconds.
                 thinkAdjust += sw.Elapsed.TotalSeconds - secs2;
-                List<string>? asked = webOutcome2?.Log.Queries;
+                List<string>? asked = toolOutcome?.Log.Queries;
                 if (asked != null && asked.Count > 0 && message.Reasoning.Length > 0)
                 {
                     message.Reasoning = message.Reasoning.TrimEnd() + UiText.BiF() + string.Join(UiText.eG(), asked) + UiText.Ym();
                 }
-                Attach(pending, message, webOutcome2, hits);
+                Attach(pending, message, toolOutcome, hits);
                 onPaint(obj: true);
             }
             // Refine runs only on a complete, non-empty, error-free answer that was not cancelled
