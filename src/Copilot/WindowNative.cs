@@ -544,24 +544,24 @@ namespace Copilot
         }
 
         Rectangle virtualScreen = System.Windows.Forms.SystemInformation.VirtualScreen;
-        int num = Math.Max(value.Left, virtualScreen.Left);
-        int num2 = Math.Max(value.Top, virtualScreen.Top);
-        int num3 = Math.Min(value.Right, virtualScreen.Right);
-        int num4 = Math.Min(value.Bottom, virtualScreen.Bottom);
-        int num5 = num3 - num;
-        int num6 = num4 - num2;
+        int left = Math.Max(value.Left, virtualScreen.Left);
+        int top = Math.Max(value.Top, virtualScreen.Top);
+        int right = Math.Min(value.Right, virtualScreen.Right);
+        int bottom = Math.Min(value.Bottom, virtualScreen.Bottom);
+        int width = right - left;
+        int height = bottom - top;
         // The rectangle is clipped to the virtual screen first; anything under 40 pixels in either
         // dimension yields null.
-        if (num5 < 40 || num6 < 40)
+        if (width < 40 || height < 40)
         {
           return null;
         }
 
-        using Bitmap bitmap = new Bitmap(num5, num6);
+        using Bitmap bitmap = new Bitmap(width, height);
         using (Graphics graphics = Graphics.FromImage(bitmap))
         {
           // Copies screen pixels, so whatever overlaps the window appears in the image.
-          graphics.CopyFromScreen(num, num2, 0, 0, new System.Drawing.Size(num5, num6));
+          graphics.CopyFromScreen(left, top, 0, 0, new System.Drawing.Size(width, height));
         }
 
         using MemoryStream memoryStream = new MemoryStream();
