@@ -518,16 +518,16 @@ internal sealed class DevServerHost : IDisposable
 				status = (int)resp.StatusCode;
 				// Response and content headers are merged into one map with lowercase names, and
 				// multiple values are joined.
-				foreach (KeyValuePair<string, IEnumerable<string>> declaration in resp.Headers.Concat(resp.Content.Headers))
+				foreach (KeyValuePair<string, IEnumerable<string>> header in resp.Headers.Concat(resp.Content.Headers))
 				{
-					if (!IgnoreHeaders.Contains(declaration.Key) && !declaration.Key.Equals(UiText.BOA(), StringComparison.OrdinalIgnoreCase))
+					if (!IgnoreHeaders.Contains(header.Key) && !header.Key.Equals(UiText.BOA(), StringComparison.OrdinalIgnoreCase))
 					{
-						string text2 = string.Join(UiText.lF(), declaration.Value);
-						if (declaration.Key.Equals(UiText.BHt(), StringComparison.OrdinalIgnoreCase))
+						string value = string.Join(UiText.lF(), header.Value);
+						if (header.Key.Equals(UiText.BHt(), StringComparison.OrdinalIgnoreCase))
 						{
-							text2 = Regex.Replace(text2, UiText.BOa(), UiText.Bp());
+							value = Regex.Replace(value, UiText.BOa(), UiText.Bp());
 						}
-						respHeaders[declaration.Key.ToLowerInvariant()] = text2;
+						respHeaders[header.Key.ToLowerInvariant()] = value;
 					}
 				}
 				bytes = await resp.Content.ReadAsByteArrayAsync(cancellationToken);
@@ -606,57 +606,57 @@ internal sealed class DevServerHost : IDisposable
 	}
 
 	/// <summary>读取文件 → (状态, 内容字节)，并写入响应头。负责安全的路径规范化与静态服务。</summary>
-	private (int Status, byte[] Data) ServeStaticFile(Session session, string path, JsonObject h)
+	private (int Status, byte[] Data) ServeStaticFile(Session session, string path, JsonObject headers)
 	{
 		// Query and fragment are cut before unescaping, so an encoded '?' or '#' stays part of the
 		// file name.
-		int num = path.IndexOfAny(new char[2]
+		int cut = path.IndexOfAny(new char[2]
 		{
 			'?',
 			'#'
 		});
-		string value = path;
-		if (num >= 0)
+		string pathPart = path;
+		if (cut >= 0)
 		{
-			value = path.Substring(0, num);
+			pathPart = path.Substring(0, cut);
 		}
-		string relative = Uri.UnescapeDataString(value).TrimStart('/').Replace('/', '\\');
+		string relative = Uri.UnescapeDataString(pathPart).TrimStart('/').Replace('/', '\\');
 		string root = session.Root!;
-		string text = Path.GetFullPath(Path.Combine(root, relative));
+		string file = Path.GetFullPath(Path.Combine(root, relative));
 		string rootPrefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
 		// Checked after GetFullPath has resolved ".." segments. Requiring root or root plus a
 		// separator rejects a sibling such as C:\site2 when the root is C:\site.
-		if (!text.Equals(root, StringComparison.OrdinalIgnoreCase) && !text.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
+		if (!file.Equals(root, StringComparison.OrdinalIgnoreCase) && !file.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
 		{
-			return TextResponse(h, 403, UiText.asQ());
+			return TextResponse(headers, 403, UiText.asQ());
 		}
-		if (Directory.Exists(text))
+		if (Directory.Exists(file))
 		{
-			text = Path.Combine(text, UiText.ash());
+			file = Path.Combine(file, UiText.ash());
 		}
-		string? value2;
-		if (!File.Exists(text))
+		string? contentType;
+		if (!File.Exists(file))
 		{
-			string text2 = Path.Combine(root, UiText.ash());
+			string fallback = Path.Combine(root, UiText.ash());
 			// Only extensionless paths fall back to the root default file. A missing file with an
 			// extension gets 404.
-			if (Path.GetExtension(text).Length == 0 && File.Exists(text2))
+			if (Path.GetExtension(file).Length == 0 && File.Exists(fallback))
 			{
-				text = text2;
+				file = fallback;
 			}
 			else
 			{
-				return TextResponse(h, 404, UiText.asq() + path);
+				return TextResponse(headers, 404, UiText.asq() + path);
 			}
 		}
-		h[UiText.asR()] = (contentTypes.TryGetContentType(text, out value2) ? (value2 + (value2.StartsWith(UiText.asS()) || value2.Contains(UiText.aEP()) ? UiText.ass() : UiText.Bp())) : UiText.asr());
-		h[UiText.asT()] = UiText.ast();
-		return (200, File.ReadAllBytes(text));
+		headers[UiText.asR()] = (contentTypes.TryGetContentType(file, out contentType) ? (contentType + (contentType.StartsWith(UiText.asS()) || contentType.Contains(UiText.aEP()) ? UiText.ass() : UiText.Bp())) : UiText.asr());
+		headers[UiText.asT()] = UiText.ast();
+		return (200, File.ReadAllBytes(file));
 	}
 
-	private static (int Status, byte[] Data) TextResponse(JsonObject h, int status, string msg)
+	private static (int Status, byte[] Data) TextResponse(JsonObject headers, int status, string msg)
 	{
-		h[UiText.asR()] = UiText.asU();
+		headers[UiText.asR()] = UiText.asU();
 		return (status, Encoding.UTF8.GetBytes(msg));
 	}
 
