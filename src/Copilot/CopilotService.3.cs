@@ -26,7 +26,7 @@ internal sealed partial class CopilotService : IDisposable {
 
     /// <summary>Markdown digest of an itemizing run: count, item type, source, currency,
     /// the first three items and what was marked interesting.</summary>
-    static string FormatItemsRun2(ItemsRun run) {
+    static string FormatItemsDigest(ItemsRun run) {
         var md = new StringBuilder();
         md.Append($"{run.Items.Count} {run.ItemType}(s) from {run.Source}{(run.Currency.Length > 0 ? UiText.CurrencyLead() + run.Currency : "")}.\n");
         md.Append("| Name | " + string.Join(" | ", run.Columns.Select(c => c.Name)) + UiText.HeaderRule());

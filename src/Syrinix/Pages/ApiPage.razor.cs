@@ -74,7 +74,7 @@ public class ApiPage : ComponentBase, IDisposable
         // The switch's checked state comes from Api.Running, not from the saved flag. If the host
         // fails to start, the switch shows off after the next render while ApiEnabled stays true.
         if (this.Cfg.Value.ApiEnabled) await this.Api.StartAsync();
-        else await this.Api.DisposeAsync2();
+        else await this.Api.StopAsync();
     }
 
     /// <summary>Apply a settings change, save it and restart a running host so it picks the change up.</summary>

@@ -51,7 +51,7 @@ public async Task<string> WaitForCodeAsync()
 	}
 }
 
-public async Task DisposeAsync2()
+public async Task StopAsync()
 {
 	// The field is cleared before any await, so a repeated call finds null and does not dispose
 	// the same app twice.
@@ -63,8 +63,8 @@ public async Task DisposeAsync2()
 		// way.
 		try
 		{
-			using CancellationTokenSource ctsSeds = new CancellationTokenSource(2000);
-			await webApplication.StopAsync(ctsSeds.Token);
+			using CancellationTokenSource timeout = new CancellationTokenSource(2000);
+			await webApplication.StopAsync(timeout.Token);
 		}
 		catch
 		{
@@ -78,17 +78,17 @@ public async Task DisposeAsync2()
 public async Task StartAsync()
 {
 	// A restart first tears down the previous server.
-	await DisposeAsync2();
+	await StopAsync();
 	this.Error = null;
 	try
 	{
-		WebApplicationBuilder codex = WebApplication.CreateSlimBuilder(new WebApplicationOptions
+		WebApplicationBuilder builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions
 		{
 			ContentRootPath = AppPaths.DataDir
 		});
-		codex.Logging.ClearProviders();
-		codex.WebHost.ConfigureKestrel(ConfigureKestrel);
-		WebApplication app = codex.Build();
+		builder.Logging.ClearProviders();
+		builder.WebHost.ConfigureKestrel(ConfigureKestrel);
+		WebApplication app = builder.Build();
 		app.Use(RunWithBodyLimitAsync);
 		Func<IResult> capabilities = CachedDelegates.Instance.BuildCapabilitiesResult;
 		app.MapGet(Assets.UiText.Hs(), capabilities);

@@ -74,7 +74,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await DisposeAsync2();
+        await StopAsync();
         var host = serverApp;
         if (host == null)
             return;

@@ -127,8 +127,8 @@ internal sealed partial class ApiHost : IAsyncDisposable
 
         var content = AsStringValue(message[Assets.UiText.aCM()]) ?? Assets.UiText.Bp();
         var finish = AsStringValue(choice[Assets.UiText.acQ()]);
-        // A null Log2 means no refinement ran, and the summary below relies on that.
-        scope.Log2 = null;
+        // A null Log means no refinement ran, and the summary below relies on that.
+        scope.Log = null;
         Task? logTask = null;
         // The source is created before the try so that finally can always cancel and dispose it.
         scope.Cancellation = new CancellationTokenSource();
@@ -159,7 +159,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
                         await ctx.Response.Body.FlushAsync(ct);
                     }
 
-                    scope.Log2 = new RefineLog();
+                    scope.Log = new RefineLog();
                     scope.RenderedLog = Assets.UiText.bP();
                     var callbacks = new RefineCallbacks { Changed = scope.CaptureLog };
                     if (stream)
@@ -169,7 +169,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
                     foreach (var key in new[] { Assets.UiText.BIG(), Assets.UiText.BIS() })
                         request.Remove(key);
 
-                    await refiner.RunAsync(request, content, finish, AsStringValue(message[Assets.UiText.aCS()]) ?? Assets.UiText.Bp(), attempt, callbacks, ct, scope.Log2);
+                    await refiner.RunAsync(request, content, finish, AsStringValue(message[Assets.UiText.aCS()]) ?? Assets.UiText.Bp(), attempt, callbacks, ct, scope.Log);
                     // The progress streamer must be cancelled before it is awaited, or the await
                     // could wait on a loop that never ends.
                     scope.Cancellation.Cancel();
@@ -184,7 +184,7 @@ internal sealed partial class ApiHost : IAsyncDisposable
                         return;
                     }
 
-                    var log = scope.Log2;
+                    var log = scope.Log;
                     // If the final version has no text, the upstream content is kept.
                     message[Assets.UiText.aCM()] = log.VersionText(log.FinalVersion) ?? content;
                     if (message.ContainsKey(Assets.UiText.aCS()))
@@ -216,8 +216,8 @@ internal sealed partial class ApiHost : IAsyncDisposable
                 // Usage is read from the text actually written, which in streaming mode comes from
                 // RunRefinementAsync.
                 var (promptTokens, completionTokens, tokensPerSecond) = ParseUsage(output);
-                var summary = scope.Log2 != null
-                    ? $"{Assets.UiText.BIW()}{scope.Log2.Passes.Count}{Assets.UiText.bJ()}{(scope.Log2.Passes.Count == 1 ? Assets.UiText.aOp() : Assets.UiText.aDl())}{Assets.UiText.lF()}{scope.Log2.Revisions}{Assets.UiText.bJ()}{(scope.Log2.Revisions == 1 ? Assets.UiText.aOQ() : Assets.UiText.aDN())}"
+                var summary = scope.Log != null
+                    ? $"{Assets.UiText.BIW()}{scope.Log.Passes.Count}{Assets.UiText.bJ()}{(scope.Log.Passes.Count == 1 ? Assets.UiText.aOp() : Assets.UiText.aDl())}{Assets.UiText.lF()}{scope.Log.Revisions}{Assets.UiText.bJ()}{(scope.Log.Revisions == 1 ? Assets.UiText.aOQ() : Assets.UiText.aDN())}"
                     : Assets.UiText.BIw();
                 AppendLog(BuildLogEntry(ctx, 200, timer.Elapsed.TotalMilliseconds, promptTokens, completionTokens, tokensPerSecond, stream,
                     label == null ? summary : label + Assets.UiText.eG() + summary));
@@ -252,11 +252,11 @@ internal sealed partial class ApiHost : IAsyncDisposable
     private sealed class RefineLogStreamer
     {
         public HttpContext Context;
-        public RefineLog? Log2;
+        public RefineLog? Log;
         public CancellationTokenSource Cancellation;
         public string RenderedLog;
 
-        public void CaptureLog() => RenderedLog = Log2?.Headline() ?? RenderedLog;
+        public void CaptureLog() => RenderedLog = Log?.Headline() ?? RenderedLog;
 
         public async Task StreamLogAsync()
         {
