@@ -8,8 +8,8 @@ namespace Copilot;
 internal sealed partial class CopilotService
 {
     private Dispatcher UiDispatcher;
-    private SuggestionPopup2? popup;
-    private SuggestionPopup? nudge;
+    private SuggestionPopup? popup;
+    private SuggestionNudge? nudge;
 
     private void AttachUi()
     {
@@ -23,9 +23,9 @@ internal sealed partial class CopilotService
 
     private bool Dark => settingsService.Value.Theme == "Dark";
 
-    private SuggestionPopup CreateNudge()
+    private SuggestionNudge CreateNudge()
     {
-        var p = new SuggestionPopup();
+        var p = new SuggestionNudge();
         p.ActionChosen += (analysis, suggestion) => Pick(analysis, suggestion);
         p.AnalysisDismissed += Dismiss;
         p.TaskNudgeChosen += (task, _) => Store?.SetTaskNotified(task.Id);
@@ -36,7 +36,7 @@ internal sealed partial class CopilotService
     {
         if (popup == null)
         {
-            popup = new SuggestionPopup2();
+            popup = new SuggestionPopup();
             popup.SuggestionChosen += Pick;
             popup.Dismissed += Dismiss;
             popup.CloseRequested += () => popup?.Hide();
