@@ -53,7 +53,7 @@ internal sealed class CodeTaskManager : IDisposable
 	readonly SettingsService settings;
 	readonly EngineHost engine;
 	readonly ApiHost apiHost;
-	readonly SessionManager2 sessions;
+	readonly AgentSessionManager sessions;
 	readonly EngineClient client;
 	readonly List<CodeTask> tasks = [];
 	readonly System.Threading.Timer sweepTimer;
@@ -87,7 +87,7 @@ internal sealed class CodeTaskManager : IDisposable
 		while (!ReferenceEquals(current, seen));
 	}
 
-	public CodeTaskManager(SettingsService settings, EngineHost engine, ApiHost apiHost, SessionManager2 sessions,
+	public CodeTaskManager(SettingsService settings, EngineHost engine, ApiHost apiHost, AgentSessionManager sessions,
 		EngineClient client)
 	{
 		this.settings = settings;
@@ -443,7 +443,7 @@ internal sealed class CodeTaskManager : IDisposable
 			throw new InvalidDataException(UiText.BMD());
 		if (!engine.IsReady && MockModel == null)
 			throw new InvalidOperationException(engine.IsBusyLoading ? UiText.aNX() : UiText.aNw());
-		var exe = SessionManager2.ResolveBundledPath() ?? throw new InvalidOperationException(UiText.BnG());
+		var exe = AgentSessionManager.ResolveBundledPath() ?? throw new InvalidOperationException(UiText.BnG());
 		if (!Directory.Exists(task.Project))
 			throw new InvalidOperationException(UiText.Bng());
 		int turn;
@@ -553,7 +553,7 @@ internal sealed class CodeTaskManager : IDisposable
 		var args = new List<string>
 		{
 			UiText.Bni(), UiText.BnJ(), UiText.Bnj(), UiText.BnK(), UiText.Bnj(), UiText.Bnk(), UiText.BnL(),
-			UiText.Bnl(), UiText.BnM(), UiText.Bnm(), SessionManager2.McpConfigPath, UiText.BnN(), UiText.Bnn()
+			UiText.Bnl(), UiText.BnM(), UiText.Bnm(), AgentSessionManager.McpConfigPath, UiText.BnN(), UiText.Bnn()
 		};
 		if (task.Mode == UiText.UJ())
 			args.AddRange([UiText.BnO(), UiText.aRH()]);

@@ -7,7 +7,7 @@ public enum AppFeature { Anywhere, Research, Batch }
 public enum PurchaseState { Idle, Starting, WaitingForPayment, Activating, Failed, Done }
 
 /// <summary>
-/// What a terminal session runs. SessionManager2 names the coding agent <c>a</c> and the
+/// What a terminal session runs. AgentSessionManager names the coding agent <c>a</c> and the
 /// install run <c>B</c>.
 /// </summary>
 public enum SessionKind

@@ -186,7 +186,7 @@ internal sealed class DevServerHost : IDisposable
 			Port = 0
 		};
 		sessions[session.Id] = session;
-		Dictionary<string, string> env = SessionManager2.BuildEnvironment();
+		Dictionary<string, string> env = AgentSessionManager.BuildEnvironment();
 		env[UiText.asN()] = port.ToString();
 		env[UiText.asn()] = UiText.ka();
 		env[UiText.asO()] = UiText.Cc();

@@ -121,7 +121,7 @@ public partial class App : System.Windows.Application
     {
         if (Services is not null)
         {
-            try { Services.GetRequiredService<SessionManager2>().Dispose(); } catch { }
+            try { Services.GetRequiredService<AgentSessionManager>().Dispose(); } catch { }
             try { Services.GetRequiredService<CodeTaskManager>().Dispose(); } catch { }
             try { Services.GetRequiredService<DevServerHost>().Dispose(); } catch { }
             try { Services.GetRequiredService<SessionManager>().Dispose(); } catch { }

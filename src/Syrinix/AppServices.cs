@@ -32,7 +32,7 @@ internal static class AppServices
         sc.AddSingleton<ModelDownloader>();
         sc.AddSingleton<MarkdownRenderer>();
         sc.AddSingleton<UiState>();
-        sc.AddSingleton<SessionManager2>();
+        sc.AddSingleton<AgentSessionManager>();
         sc.AddSingleton<CodeTaskManager>();
         sc.AddSingleton<DevServerHost>();
         sc.AddSingleton<SessionManager>();

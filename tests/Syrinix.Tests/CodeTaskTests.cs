@@ -42,7 +42,7 @@ public class CodeTaskTests : IDisposable
         var knowledge = new KnowledgeService(engine, client, models);
         var web = new WebSearchService(engine, client, cfg);
         var api = new ApiHost(cfg, engine, licence, models, knowledge, web, new Refiner(client));
-        var sessions = new SessionManager2(cfg, engine, api);
+        var sessions = new AgentSessionManager(cfg, engine, api);
         started.AddRange([licence, knowledge, sessions]);
         hosts.AddRange([web, api]);
         CodeTaskManager Build()
@@ -54,7 +54,7 @@ public class CodeTaskTests : IDisposable
         return (Build(), Build);
     }
 
-    /// <summary>The agent stand-in where SessionManager2 looks for the installed agent, with its vocabulary.</summary>
+    /// <summary>The agent stand-in where AgentSessionManager looks for the installed agent, with its vocabulary.</summary>
     static void InstallAgent()
     {
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), UiText.aqb(), UiText.aqC());

@@ -47,7 +47,7 @@ public class CodePage : ComponentBase, IAsyncDisposable
     [Inject] LicenseManager License { get; set; } = default!;
     [Inject] EngineHost Engine { get; set; } = default!;
     [Inject] CodeTaskManager CodeTasks { get; set; } = default!;
-    [Inject] SessionManager2 Code { get; set; } = default!;
+    [Inject] AgentSessionManager Code { get; set; } = default!;
 
     /// <summary>
     /// Fitted terminal size returned by the JS host when a terminal is created.
@@ -115,8 +115,8 @@ public class CodePage : ComponentBase, IAsyncDisposable
 
     void ResolveTools()
     {
-        bundledPath = SessionManager2.ResolveBundledPath();
-        gitBash = SessionManager2.FindGitBashPath();
+        bundledPath = AgentSessionManager.ResolveBundledPath();
+        gitBash = AgentSessionManager.FindGitBashPath();
     }
 
     /// <summary>
@@ -674,7 +674,7 @@ public class CodePage : ComponentBase, IAsyncDisposable
             b.AddContent(153, UiText.le());
             b.CloseElement();
             // The PowerShell option is offered only when it is installed.
-            if (SessionManager2.HasPwsh)
+            if (AgentSessionManager.HasPwsh)
             {
                 b.OpenElement(154, UiText.bt());
                 b.AddAttribute(155, UiText.br(), Cfg.Value.CodeShell == UiText.lD() ? UiText.dy() : UiText.Bp());

@@ -40,7 +40,7 @@ public sealed class RemoteService : IAsyncDisposable
   internal CodeTaskManager CodeTasks { get; }
   internal DevServerHost Previews { get; }
   internal SessionManager Runs { get; }
-  internal SessionManager2 Terminals { get; }
+  internal AgentSessionManager Terminals { get; }
   internal LicenseManager License { get; }
   public RemoteStore Devices { get; } = new();
 
@@ -58,7 +58,7 @@ public sealed class RemoteService : IAsyncDisposable
     CodeTasks = (CodeTaskManager)services.GetService(typeof(CodeTaskManager))!;
     Previews = (DevServerHost)services.GetService(typeof(DevServerHost))!;
     Runs = (SessionManager)services.GetService(typeof(SessionManager))!;
-    Terminals = (SessionManager2)services.GetService(typeof(SessionManager2))!;
+    Terminals = (AgentSessionManager)services.GetService(typeof(AgentSessionManager))!;
     License = (LicenseManager)services.GetService(typeof(LicenseManager))!;
 
     CodeTasks.AddActivityHandler(OnCodeTaskChanged);

@@ -19,7 +19,7 @@ namespace Copilot;
 /// Runs the <c>claude</c> agent in a pseudo-terminal (<see cref="PseudoConsoleProcess"/>), pointed straight at the local
 /// model server (<see cref="EngineHost"/>) via environment variables.
 /// </summary>
-internal sealed class SessionManager2 : IDisposable
+internal sealed class AgentSessionManager : IDisposable
 {
     public const string ClaudeInstallCommand = "irm https://claude.ai/install.ps1 | iex";
     public const string GitInstallCommand = "winget install --id Git.Git -e --source winget";
@@ -79,7 +79,7 @@ internal sealed class SessionManager2 : IDisposable
     private readonly List<TerminalSession> _sessions = new();
     private int _nextId;
 
-    public SessionManager2(SettingsService settings, EngineHost host, ApiHost agent)
+    public AgentSessionManager(SettingsService settings, EngineHost host, ApiHost agent)
     {
         _settings = settings;
         _host = host;
