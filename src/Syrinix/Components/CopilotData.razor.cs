@@ -49,7 +49,7 @@ public class CopilotData : ComponentBase
         if (S.Runs.Count > 0 || S.Items is null)
         {
             __builder.OpenElement(1, "div");
-            __builder.AddAttribute(2, "class", (string?)("copilot"));
+            __builder.AddAttribute(2, "class", "copilot");
             // A run's question is repeated only when it isn't the sole content: more than one run,
             // or an items list above it.
             foreach (var x in S.Runs) __builder.AddContent(3, RenderRun(x, S.Runs.Count > 1 || S.Items is not null));
@@ -58,7 +58,7 @@ public class CopilotData : ComponentBase
             if (S.Runs.Count == 0 && S.Status == UiText.BM())
             {
                 __builder.OpenElement(4, "div");
-                __builder.AddAttribute(5, "class", (string?)("cop-run"));
+                __builder.AddAttribute(5, "class", "cop-run");
                 __builder.AddMarkupContent(6, "<img class=\"cop-logo\" src=\"copilot.png\" alt=\"\" />");
                 __builder.OpenElement(7, "span");
                 // The pattern only matches when Ctx, Deep and ProfileTask are all non-null and the
@@ -78,19 +78,19 @@ public class CopilotData : ComponentBase
             if (S.Items is null || (S.Items.Finished && S.Items.Status == "needs-input"))
             {
                 __builder.OpenElement(9, "div");
-                __builder.AddAttribute(10, "class", (string?)("copilot-follow"));
+                __builder.AddAttribute(10, "class", "copilot-follow");
                 __builder.OpenComponent<Icon>(11);
                 __builder.AddComponentParameter(12, UiText.bY(), (object?)(UiText.LT()));
                 __builder.AddComponentParameter(13, "Size", (object?)((int)(15)));
                 __builder.CloseComponent();
                 __builder.AddMarkupContent(14, UiText.Cd());
                 __builder.OpenElement(15, "input");
-                __builder.AddAttribute(16, "class", (string?)(UiText.cV()));
+                __builder.AddAttribute(16, "class", UiText.cV());
                 __builder.AddAttribute(17, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, OnRerunKey));
-                __builder.AddAttribute(18, UiText.dv(), (string?)(UiText.Uu()));
-                __builder.AddAttribute(19, UiText.du(), (string?)(S.Items is null
+                __builder.AddAttribute(18, UiText.dv(), UiText.Uu());
+                __builder.AddAttribute(19, UiText.du(), S.Items is null
                     ? UiText.UV()
-                    : $"{UiText.Uv()}{S.Items.Items.Count}{UiText.bJ()}{S.Items.ItemType}{UiText.UW()}"));
+                    : $"{UiText.Uv()}{S.Items.Items.Count}{UiText.bJ()}{S.Items.ItemType}{UiText.UW()}");
                 // Disabling the input is what stops a follow-up while a run is active;
                 // SendSameAsync does not check unfinished runs itself.
                 __builder.AddAttribute(20, "disabled", S.Runs.Any(r => !r.Finished));
@@ -102,7 +102,7 @@ public class CopilotData : ComponentBase
                 __builder.CloseElement();
                 __builder.AddMarkupContent(23, UiText.Cd());
                 __builder.OpenElement(24, "button");
-                __builder.AddAttribute(25, "class", (string?)("copilot-mini"));
+                __builder.AddAttribute(25, "class", "copilot-mini");
                 __builder.AddAttribute(26, "disabled", _question.Trim().Length == 0 || S.Runs.Any(r => !r.Finished));
                 __builder.AddAttribute(27, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SendSameAsync));
                 __builder.OpenComponent<Icon>(28);
