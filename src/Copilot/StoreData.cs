@@ -7,7 +7,7 @@ namespace Copilot;
 /// <summary>
 /// Code holds the short reason key; the second argument becomes the exception message.
 /// </summary>
-sealed class StoreException(string r,string s):Exception(s){public string Code=>r;}
+sealed class StoreException(string code,string message):Exception(message){public string Code=>code;}
 
 sealed class StoreData
 {
