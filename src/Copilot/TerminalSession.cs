@@ -137,42 +137,42 @@ internal sealed class TerminalSession
 
 	public void AddDataReceived(Action<TerminalSession, string> value)
 	{
-		Action<TerminalSession, string> action = dataReceived;
-		Action<TerminalSession, string> action2;
+		Action<TerminalSession, string> current = dataReceived;
+		Action<TerminalSession, string> seen;
 		// The add is lock-free. If another thread swapped the delegate between the read and the
 		// exchange, it retries on the newer value.
 		do
 		{
-			action2 = action;
-			Action<TerminalSession, string> value2 = (Action<TerminalSession, string>)Delegate.Combine(action2, value);
-			action = Interlocked.CompareExchange(ref dataReceived, value2, action2);
+			seen = current;
+			Action<TerminalSession, string> combined = (Action<TerminalSession, string>)Delegate.Combine(seen, value);
+			current = Interlocked.CompareExchange(ref dataReceived, combined, seen);
 		}
-		while ((object)action != action2);
+		while ((object)current != seen);
 	}
 
 	public void RemoveDataReceived(Action<TerminalSession, string> value)
 	{
-		Action<TerminalSession, string> action = dataReceived;
-		Action<TerminalSession, string> action2;
+		Action<TerminalSession, string> current = dataReceived;
+		Action<TerminalSession, string> seen;
 		do
 		{
-			action2 = action;
-			Action<TerminalSession, string> value2 = (Action<TerminalSession, string>)Delegate.Remove(action2, value);
-			action = Interlocked.CompareExchange(ref dataReceived, value2, action2);
+			seen = current;
+			Action<TerminalSession, string> remaining = (Action<TerminalSession, string>)Delegate.Remove(seen, value);
+			current = Interlocked.CompareExchange(ref dataReceived, remaining, seen);
 		}
-		while ((object)action != action2);
+		while ((object)current != seen);
 	}
 
 	public int Cols { get; private set; } = 120;
 
 	public int Rows { get; private set; } = 30;
 
-	internal void Write(string r)
+	internal void Write(string text)
 	{
 		lock (sync)
 		{
-			pending.Append(r);
-			history.Append(r);
+			pending.Append(text);
+			history.Append(text);
 			// History is trimmed only once it passes 2621440 characters, and then back to
 			// MaxHistoryLength (2097152). Each trim drops at least 524288 characters, so large
 			// removals do not happen on every write.
@@ -182,14 +182,14 @@ internal sealed class TerminalSession
 			}
 		}
 		// Subscribers run outside the lock, so a handler never holds sync while it runs.
-		dataReceived?.Invoke(this, r);
+		dataReceived?.Invoke(this, text);
 	}
 
-	public string ReadTail(int r)
+	public string ReadTail(int maxChars)
 	{
 		lock (sync)
 		{
-			return (history.Length <= r) ? history.ToString() : history.ToString(history.Length - r, r);
+			return (history.Length <= maxChars) ? history.ToString() : history.ToString(history.Length - maxChars, maxChars);
 		}
 	}
 
@@ -219,16 +219,16 @@ internal sealed class TerminalSession
 		}
 	}
 
-	public void ForwardOutput(string r)
+	public void ForwardOutput(string input)
 	{
-		Sink?.WriteInput(r);
+		Sink?.WriteInput(input);
 	}
 
-	public void Resize(int r, int s)
+	public void Resize(int cols, int rows)
 	{
 		// The size is stored even when Sink is null.
-		Cols = r;
-		Rows = s;
-		Sink?.ResizeConsole(r, s);
+		Cols = cols;
+		Rows = rows;
+		Sink?.ResizeConsole(cols, rows);
 	}
 }
