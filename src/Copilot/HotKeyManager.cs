@@ -42,26 +42,26 @@ internal sealed class HotKeyManager : IDisposable
     {
         add     // value 是调用端传进来的委托（=要触发的回调）
         {
-            Action? pln;
-            Action? plo;
+            Action? observed;
+            Action? updated;
             // Retries if another thread swapped the delegate between the read and the exchange.
             do
             {
-                pln = pressed;
-                plo = pln + value;
+                observed = pressed;
+                updated = observed + value;
             }
-            while (!ReferenceEquals(Interlocked.CompareExchange(ref pressed, plo, pln), pln));
+            while (!ReferenceEquals(Interlocked.CompareExchange(ref pressed, updated, observed), observed));
         }
         remove
         {
-            Action? pln;
-            Action? plo;
+            Action? observed;
+            Action? updated;
             do
             {
-                pln = pressed;
-                plo = pln - value;
+                observed = pressed;
+                updated = observed - value;
             }
-            while (!ReferenceEquals(Interlocked.CompareExchange(ref pressed, plo, pln), pln));
+            while (!ReferenceEquals(Interlocked.CompareExchange(ref pressed, updated, observed), observed));
         }
     }
 
@@ -74,13 +74,13 @@ internal sealed class HotKeyManager : IDisposable
         (uint, uint)? parsed = ParseHotKey(hotKey);
         if (!parsed.HasValue)
             return UiText.atc() + hotKey + UiText.BCz();
-        var p3 = parsed.Value;
+        var hotKeyCodes = parsed.Value;
         if (source == null)
             source = CreateSource();
         // ModNoRepeat stops held keys from firing repeatedly. Failure usually means the
         // combination is already taken. Since Unregister ran first, no hotkey stays active and
         // Current remains null.
-        if (!RegisterHotKey(source.Handle, HotKeyId, p3.Item1 | ModNoRepeat, p3.Item2))
+        if (!RegisterHotKey(source.Handle, HotKeyId, hotKeyCodes.Item1 | ModNoRepeat, hotKeyCodes.Item2))
         {
             return FormatHotKey(hotKey) + UiText.BcA();
         }
@@ -114,16 +114,16 @@ internal sealed class HotKeyManager : IDisposable
     {
         // Parent -3 is HWND_MESSAGE, giving a message-only window that is never shown but still
         // receives WM_HOTKEY.
-        var r = new HwndSourceParameters(UiText.Bca())
+        var parameters = new HwndSourceParameters(UiText.Bca())
         {
             ParentWindow = new IntPtr(-3),
             Width = 0,
             Height = 0,
             WindowStyle = 0
         };
-        var s = new HwndSource(r);
-        s.AddHook(WndProc);
-        return s;
+        var hwndSource = new HwndSource(parameters);
+        hwndSource.AddHook(WndProc);
+        return hwndSource;
     }
 
     // 快捷键字符串 → (modifiers, virtualKey)  的不变量语法解析器。
@@ -133,30 +133,30 @@ internal sealed class HotKeyManager : IDisposable
     {
         if (string.IsNullOrWhiteSpace(hotkey))
             return null;
-        uint num = 0;
+        uint modifiers = 0;
         uint? vk = null;
-        string[] array = hotkey.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        foreach (string p3 in array)
+        string[] tokens = hotkey.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        foreach (string token in tokens)
         {
-            string lower = p3.ToLowerInvariant();
+            string lower = token.ToLowerInvariant();
             if (lower == UiText.BcB() || lower == UiText.Bcb())
             {
-                num |= ModControl;
+                modifiers |= ModControl;
                 continue;
             }
             if (lower == UiText.jY())
             {
-                num |= ModAlt;
+                modifiers |= ModAlt;
                 continue;
             }
             if (lower == UiText.BcD())
             {
-                num |= ModShift;
+                modifiers |= ModShift;
                 continue;
             }
             if (lower == UiText.BcC() || lower == UiText.Bcc())
             {
-                num |= ModWin;
+                modifiers |= ModWin;
                 continue;
             }
             if (lower == UiText.Bcd())
@@ -164,17 +164,17 @@ internal sealed class HotKeyManager : IDisposable
                 vk = 32;
                 continue;
             }
-            if (p3.Length == 1 && char.IsAsciiLetterOrDigit(p3[0]))
+            if (token.Length == 1 && char.IsAsciiLetterOrDigit(token[0]))
             {
                 // An uppercase ASCII letter or digit equals its virtual-key code, e.g. 'a' → 'A' →
                 // 65.
-                vk = char.ToUpperInvariant(p3[0]);
+                vk = char.ToUpperInvariant(token[0]);
                 continue;
             }
-            if (p3.Length is >= 2 and <= 3)
+            if (token.Length is >= 2 and <= 3)
             {
-                char c = p3[0];
-                if ((c == 'F' || c == 'f') && int.TryParse(p3.Substring(1), out var value) && value > 0 && value <= 24)
+                char c = token[0];
+                if ((c == 'F' || c == 'f') && int.TryParse(token.Substring(1), out var value) && value > 0 && value <= 24)
                 {
                     // F-keys are consecutive from 112, so F1 → 112 and F24 → 135. Other short
                     // tokens starting with F fall through to the Key enum.
@@ -183,7 +183,7 @@ internal sealed class HotKeyManager : IDisposable
                 }
             }
             // Key.None is excluded so "None" cannot map to a zero key code.
-            if (Enum.TryParse<Key>(p3, ignoreCase: true, out var result) && result != Key.None)
+            if (Enum.TryParse<Key>(token, ignoreCase: true, out var result) && result != Key.None)
             {
                 vk = (uint)KeyInterop.VirtualKeyFromKey(result);
                 continue;
@@ -193,9 +193,9 @@ internal sealed class HotKeyManager : IDisposable
         }
         // Needs a key and at least one of Alt, Ctrl or Win. Shift alone or a bare key is rejected.
         // If several key tokens appear, the last one wins.
-        if (!vk.HasValue || (num & (ModAlt | ModControl | ModWin)) == 0)
+        if (!vk.HasValue || (modifiers & (ModAlt | ModControl | ModWin)) == 0)
             return null;
-        return (num, vk.Value);
+        return (modifiers, vk.Value);
     }
 
     // 把快捷键字符串规范化成显示用格式（修饰符在前，主键首字母大写）
