@@ -209,48 +209,48 @@ namespace Copilot
     /// Climbs to the root owner (GA_ROOTOWNER); a null handle, or a failed lookup, returns the
     /// input unchanged.
     /// </summary>
-    public static IntPtr GetRootOwner(IntPtr r)
+    public static IntPtr GetRootOwner(IntPtr hwnd)
     {
-      if (!(r == IntPtr.Zero))
+      if (!(hwnd == IntPtr.Zero))
       {
-        IntPtr intPtr = GetAncestor(r, 3u);
-        if (!(intPtr == IntPtr.Zero))
+        IntPtr rootOwner = GetAncestor(hwnd, 3u);
+        if (!(rootOwner == IntPtr.Zero))
         {
-          return intPtr;
+          return rootOwner;
         }
 
-        return r;
+        return hwnd;
       }
 
-      return r;
+      return hwnd;
     }
 
     public static IntPtr GetForegroundRootWindow()
     {
-      IntPtr intPtr = GetForegroundWindow();
+      IntPtr foreground = GetForegroundWindow();
       // Uses GA_ROOT so a focused child control reports its top-level window; without a foreground
       // window it returns zero.
-      IntPtr intPtr2 = ((intPtr == IntPtr.Zero) ? IntPtr.Zero : GetAncestor(intPtr, 2u));
-      if (!(intPtr2 == IntPtr.Zero))
+      IntPtr root = ((foreground == IntPtr.Zero) ? IntPtr.Zero : GetAncestor(foreground, 2u));
+      if (!(root == IntPtr.Zero))
       {
-        return intPtr2;
+        return root;
       }
 
-      return intPtr;
+      return foreground;
     }
 
-    public static int GetWindowProcessId(IntPtr r)
+    public static int GetWindowProcessId(IntPtr hwnd)
     {
-      GetWindowThreadProcessId(r, out var value);
+      GetWindowThreadProcessId(hwnd, out var value);
       return (int)value;
     }
 
-    public static string GetWindowClassName(IntPtr r)
+    public static string GetWindowClassName(IntPtr hwnd)
     {
       System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(256);
       // Class names are limited to 256 characters, so this buffer never truncates one; a failed
       // lookup returns the fallback text.
-      if (GetClassName(r, stringBuilder, stringBuilder.Capacity) <= 0)
+      if (GetClassName(hwnd, stringBuilder, stringBuilder.Capacity) <= 0)
       {
         return Assets.UiText.Bp();
       }
@@ -258,11 +258,11 @@ namespace Copilot
       return stringBuilder.ToString();
     }
 
-    public static string GetWindowTitle(IntPtr r)
+    public static string GetWindowTitle(IntPtr hwnd)
     {
       // Titles longer than the 511-character buffer come back truncated.
       System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(512);
-      if (GetWindowText(r, stringBuilder, stringBuilder.Capacity) <= 0)
+      if (GetWindowText(hwnd, stringBuilder, stringBuilder.Capacity) <= 0)
       {
         return Assets.UiText.Bp();
       }
@@ -270,11 +270,11 @@ namespace Copilot
       return stringBuilder.ToString();
     }
 
-    public static string GetProcessDescription(IntPtr r)
+    public static string GetProcessDescription(IntPtr hwnd)
     {
       try
       {
-        using (Process process = Process.GetProcessById(GetWindowProcessId(r)))
+        using (Process process = Process.GetProcessById(GetWindowProcessId(hwnd)))
         {
           try
           {
@@ -305,10 +305,10 @@ namespace Copilot
       }
     }
 
-    public static bool IsSystemWindow(IntPtr r)
+    public static bool IsSystemWindow(IntPtr hwnd)
     {
       // Class names are checked first, so shell windows match without opening their process.
-      string text = GetWindowClassName(r);
+      string text = GetWindowClassName(hwnd);
       if (text == Assets.UiText.Bcg() || text == Assets.UiText.BcH() || text == Assets.UiText.Bch() || text == Assets.UiText.BcI() || text == Assets.UiText.Bci() || text == Assets.UiText.BcJ())
       {
         return true;
@@ -317,7 +317,7 @@ namespace Copilot
       try
       {
         // Any failure to open the owning process counts as not a system window.
-        using (Process process = Process.GetProcessById(GetWindowProcessId(r)))
+        using (Process process = Process.GetProcessById(GetWindowProcessId(hwnd)))
         {
           string processName = process.ProcessName.ToLowerInvariant();
           return processName == Assets.UiText.Bcj()
@@ -343,15 +343,16 @@ namespace Copilot
     }
 
     /// <summary>
-    /// Polls every 10 ms; returns false if a modifier is still held after r milliseconds, so
-    /// injected keys are not combined with physically held ones.
+    /// Polls every 10 ms; returns false if a modifier is still held after
+    /// <paramref name="timeoutMs"/> milliseconds, so injected keys are not combined with
+    /// physically held ones.
     /// </summary>
-    public static async Task<bool> WaitForModifierReleaseAsync(int r)
+    public static async Task<bool> WaitForModifierReleaseAsync(int timeoutMs)
     {
       Stopwatch stopwatch = Stopwatch.StartNew();
       while (IsAnyModifierDown())
       {
-        if (stopwatch.ElapsedMilliseconds > r)
+        if (stopwatch.ElapsedMilliseconds > timeoutMs)
         {
           return false;
         }
@@ -370,57 +371,57 @@ namespace Copilot
         return;
       }
 
-      InputRecord[] array = new InputRecord[2]
+      InputRecord[] inputs = new InputRecord[2]
       {
         CreateKeyInput(232, isKeyUp: false),
         CreateKeyInput(232, isKeyUp: true)
       };
-      SendInputs(array);
+      SendInputs(inputs);
     }
 
     /// <summary>
     /// Type 1 is a keyboard input and flag 2 is key-up; the scan code is mapped from the virtual
-    /// key, and r is truncated to 16 bits.
+    /// key, and <paramref name="virtualKey"/> is truncated to 16 bits.
     /// </summary>
-    private static InputRecord CreateKeyInput(int r, bool isKeyUp)
+    private static InputRecord CreateKeyInput(int virtualKey, bool isKeyUp)
     {
       InputRecord result = default(InputRecord);
       result.Type = 1;
       InputUnion union = default(InputUnion);
       union.KeyboardInput = new KeyboardInputData
       {
-        VirtualKey = (ushort)r,
-        ScanCode = (ushort)MapVirtualKey((uint)r, 0u),
+        VirtualKey = (ushort)virtualKey,
+        ScanCode = (ushort)MapVirtualKey((uint)virtualKey, 0u),
         Flags = (uint)(isKeyUp ? 2 : 0)
       };
       result.Union = union;
       return result;
     }
 
-    private static string SendInputs(InputRecord[] r)
+    private static string SendInputs(InputRecord[] inputs)
     {
       // The struct size passed here must match the native layout or no input is injected.
-      uint num = SendInput((uint)r.Length, r, Marshal.SizeOf<InputRecord>());
-      if (num != r.Length)
+      uint sent = SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<InputRecord>());
+      if (sent != inputs.Length)
       {
         // Failure text carries the injected count, the expected count and the last Win32 error,
         // which SetLastError on the import makes available.
-        return $"{num}{Assets.UiText.Hs()}{r.Length}{Assets.UiText.Bcn()}{Marshal.GetLastWin32Error()}{Assets.UiText.CH()}";
+        return $"{sent}{Assets.UiText.Hs()}{inputs.Length}{Assets.UiText.Bcn()}{Marshal.GetLastWin32Error()}{Assets.UiText.CH()}";
       }
 
-      return num.ToString();
+      return sent.ToString();
     }
 
     /// <summary>
     /// The character code is used as the virtual key with Ctrl held, so 'V' (86) produces Ctrl+V.
     /// </summary>
-    public static string SendUnicodeCharacter(char r)
+    public static string SendUnicodeCharacter(char character)
     {
       return SendInputs(new InputRecord[4]
       {
         CreateKeyInput(17, isKeyUp: false),
-        CreateKeyInput(r, isKeyUp: false),
-        CreateKeyInput(r, isKeyUp: true),
+        CreateKeyInput(character, isKeyUp: false),
+        CreateKeyInput(character, isKeyUp: true),
         CreateKeyInput(17, isKeyUp: true)
       });
     }
@@ -436,15 +437,16 @@ namespace Copilot
     }
 
     /// <summary>
-    /// r must be the sequence number read before triggering the copy, or a change that already
-    /// happened is missed; polls every 12 ms for up to s ms.
+    /// <paramref name="previousSequence"/> must be the sequence number read before triggering the
+    /// copy, or a change that already happened is missed; polls every 12 ms for up to
+    /// <paramref name="timeoutMs"/> ms.
     /// </summary>
-    public static async Task<bool> WaitForClipboardChangeAsync(uint r, int s)
+    public static async Task<bool> WaitForClipboardChangeAsync(uint previousSequence, int timeoutMs)
     {
       Stopwatch stopwatch = Stopwatch.StartNew();
-      while (GetClipboardSequenceNumber() == r)
+      while (GetClipboardSequenceNumber() == previousSequence)
       {
-        if (stopwatch.ElapsedMilliseconds > s)
+        if (stopwatch.ElapsedMilliseconds > timeoutMs)
         {
           return false;
         }
@@ -457,21 +459,21 @@ namespace Copilot
 
     /// <summary>
     /// Up to 3 focus attempts, each polled 20 times at 15 ms, about 900 ms in all; the check
-    /// compares root windows, so r should be a root window.
+    /// compares root windows, so <paramref name="hwnd"/> should be a root window.
     /// </summary>
-    public static async Task<bool> WaitForForegroundWindowAsync(IntPtr r)
+    public static async Task<bool> WaitForForegroundWindowAsync(IntPtr hwnd)
     {
-      if (!IsWindow(r))
+      if (!IsWindow(hwnd))
       {
         return false;
       }
 
       for (int i = 0; i < 3; i++)
       {
-        SetForegroundWindow(r);
+        SetForegroundWindow(hwnd);
         for (int j = 0; j < 20; j++)
         {
-          if (GetForegroundRootWindow() == r)
+          if (GetForegroundRootWindow() == hwnd)
           {
             return true;
           }
@@ -480,16 +482,16 @@ namespace Copilot
         }
       }
 
-      return GetForegroundRootWindow() == r;
+      return GetForegroundRootWindow() == hwnd;
     }
 
-    public static NativePoint GetCaretScreenPosition(IntPtr r)
+    public static NativePoint GetCaretScreenPosition(IntPtr hwnd)
     {
       GuiThreadInfo info = new GuiThreadInfo
       {
         StructSize = Marshal.SizeOf<GuiThreadInfo>()
       };
-      uint threadId = GetWindowThreadProcessId(r, out _);
+      uint threadId = GetWindowThreadProcessId(hwnd, out _);
       // A caret of zero height, or none at all, falls through to the mouse position.
       if (GetGUIThreadInfo(threadId, ref info) && info.CaretWindow != IntPtr.Zero && info.CaretRect.Bottom > info.CaretRect.Top)
       {
@@ -502,17 +504,17 @@ namespace Copilot
         };
         // A caret point outside the window's rectangle is discarded and the mouse position used
         // instead.
-        if (ClientToScreen(info.CaretWindow, ref point) && GetWindowRect(r, out var rect) && point.X >= rect.Left && point.X <= rect.Right && point.Y >= rect.Top && point.Y <= rect.Bottom)
+        if (ClientToScreen(info.CaretWindow, ref point) && GetWindowRect(hwnd, out var rect) && point.X >= rect.Left && point.X <= rect.Right && point.Y >= rect.Top && point.Y <= rect.Bottom)
         {
           return point;
         }
       }
 
-      GetCursorPos(out var point2);
-      return point2;
+      GetCursorPos(out var cursor);
+      return cursor;
     }
 
-    public static NativeRect GetMonitorWorkArea(NativePoint r)
+    public static NativeRect GetMonitorWorkArea(NativePoint point)
     {
       MonitorInfo info = new MonitorInfo
       {
@@ -520,13 +522,13 @@ namespace Copilot
       };
       // Flag 2 picks the nearest monitor, so off-screen points still get a work area; the result
       // of GetMonitorInfo is not checked.
-      GetMonitorInfo(MonitorFromPoint(r, 2u), ref info);
+      GetMonitorInfo(MonitorFromPoint(point, 2u), ref info);
       return info.WorkAreaRect;
     }
 
-    public static byte[] CaptureWindowPng(IntPtr r)
+    public static byte[] CaptureWindowPng(IntPtr hwnd)
     {
-      if (!IsWindow(r) || IsIconic(r))
+      if (!IsWindow(hwnd) || IsIconic(hwnd))
       {
         return null;
       }
@@ -538,7 +540,7 @@ namespace Copilot
       {
         // Attribute 9 gives the visible frame bounds without invisible resize borders;
         // GetWindowRect is the fallback.
-        if (DwmGetWindowAttribute(r, 9, out var value, Marshal.SizeOf<NativeRect>()) != 0 && !GetWindowRect(r, out value))
+        if (DwmGetWindowAttribute(hwnd, 9, out var value, Marshal.SizeOf<NativeRect>()) != 0 && !GetWindowRect(hwnd, out value))
         {
           return null;
         }
@@ -601,27 +603,27 @@ namespace Copilot
       return RunWithTimeoutAsync<string>(ReadClipboardText, 1500, null);
     }
 
-    public static Task<bool> SetClipboardTextAsync(string r)
+    public static Task<bool> SetClipboardTextAsync(string text)
     {
-      return RunWithTimeoutAsync(() => WriteClipboardText(r), 2000, false);
+      return RunWithTimeoutAsync(() => WriteClipboardText(text), 2000, false);
     }
 
     private static IDataObject CaptureClipboardSnapshot()
     {
       try
       {
-        IDataObject dataObject = RetryClipboard(delegate
+        IDataObject current = RetryClipboard(delegate
         {
           return System.Windows.Clipboard.GetDataObject();
         });
-        if (dataObject == null)
+        if (current == null)
         {
           return null;
         }
 
-        DataObject dataObject2 = new DataObject();
-        int num = 0;
-        string[] array = new string[6]
+        DataObject snapshot = new DataObject();
+        int copiedFormats = 0;
+        string[] formats = new string[6]
         {
           System.Windows.DataFormats.UnicodeText,
           System.Windows.DataFormats.Rtf,
@@ -630,19 +632,19 @@ namespace Copilot
           System.Windows.DataFormats.FileDrop,
           Assets.UiText.Bco()
         };
-        foreach (string text in array)
+        foreach (string format in formats)
         {
           try
           {
             // autoConvert false copies each format as stored rather than synthesized; a format
             // that throws is skipped alone.
-            if (!dataObject.GetDataPresent(text, autoConvert: false) || dataObject.GetData(text, autoConvert: false) is not { } data)
+            if (!current.GetDataPresent(format, autoConvert: false) || current.GetData(format, autoConvert: false) is not { } data)
             {
               continue;
             }
 
-            dataObject2.SetData(text, data);
-            num++;
+            snapshot.SetData(format, data);
+            copiedFormats++;
           }
           catch
           {
@@ -651,7 +653,7 @@ namespace Copilot
 
         try
         {
-          if (dataObject.GetDataPresent(System.Windows.DataFormats.Bitmap))
+          if (current.GetDataPresent(System.Windows.DataFormats.Bitmap))
           {
             System.Windows.Media.Imaging.BitmapSource image = System.Windows.Clipboard.GetImage();
             if (image != null)
@@ -662,8 +664,8 @@ namespace Copilot
                 image.Freeze();
               }
 
-              dataObject2.SetImage(image);
-              num++;
+              snapshot.SetImage(image);
+              copiedFormats++;
             }
           }
         }
@@ -672,12 +674,12 @@ namespace Copilot
         }
 
         // Null here means nothing capturable, and restoring null clears the clipboard.
-        if (num <= 0)
+        if (copiedFormats <= 0)
         {
           return null;
         }
 
-        return dataObject2;
+        return snapshot;
       }
       catch
       {
@@ -685,12 +687,11 @@ namespace Copilot
       }
     }
 
-    private static void RestoreClipboardSnapshot(IDataObject r)
+    private static void RestoreClipboardSnapshot(IDataObject snapshot)
     {
-      IDataObject dataObject = r;
       try
       {
-        if (dataObject == null)
+        if (snapshot == null)
         {
           RetryClipboard(delegate
           {
@@ -703,7 +704,7 @@ namespace Copilot
           RetryClipboard(delegate
           {
             // copy: true leaves the data on the clipboard after this process exits.
-            System.Windows.Clipboard.SetDataObject(dataObject, copy: true);
+            System.Windows.Clipboard.SetDataObject(snapshot, copy: true);
             return true;
           });
         }
@@ -734,12 +735,12 @@ namespace Copilot
       }
     }
 
-    private static bool WriteClipboardText(string r)
+    private static bool WriteClipboardText(string text)
     {
       try
       {
         DataObject dataObject = new DataObject();
-        dataObject.SetData(System.Windows.DataFormats.UnicodeText, r);
+        dataObject.SetData(System.Windows.DataFormats.UnicodeText, text);
         // Three extra formats, each a 4-byte zero stream, are set alongside the text.
         dataObject.SetData(Assets.UiText.BcP(), new MemoryStream(new byte[4]));
         dataObject.SetData(Assets.UiText.Bcp(), new MemoryStream(new byte[4]));
@@ -761,13 +762,13 @@ namespace Copilot
     /// Up to 9 attempts 25 ms apart while the clipboard is held elsewhere; the ninth failure, or
     /// any other exception type, propagates.
     /// </summary>
-    private static T RetryClipboard<T>(Func<T> r)
+    private static T RetryClipboard<T>(Func<T> action)
     {
       for (int i = 0; ; i++)
       {
         try
         {
-          return r();
+          return action();
         }
         catch (COMException) when (i < 8)
         {
