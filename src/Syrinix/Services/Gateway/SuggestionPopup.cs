@@ -147,10 +147,10 @@ internal sealed class SuggestionPopup : Window
         var width = (int)Math.Ceiling(ActualWidth * scale);
         var height = (int)Math.Ceiling(ActualHeight * scale);
         // CreateRoundRectRgn takes the ellipse width and height, so the radius is doubled.
-        var num = (int)Math.Round(_cornerRadius * 2 * scale);
+        var cornerDiameter = (int)Math.Round(_cornerRadius * 2 * scale);
         // The +1 keeps the last pixel column and row inside the region. After a successful
         // SetWindowRgn the system owns the region handle.
-        SetWindowRgn(_hwnd, CreateRoundRectRgn(0, 0, width + 1, height + 1, num, num), true);
+        SetWindowRgn(_hwnd, CreateRoundRectRgn(0, 0, width + 1, height + 1, cornerDiameter, cornerDiameter), true);
     }
 
     private void ApplyTheme(bool dark)
@@ -243,17 +243,17 @@ internal sealed class SuggestionPopup : Window
     private static ControlTemplate ButtonTemplate(double radius)
     {
         var controlTemplate = new ControlTemplate(typeof(Button));
-        var frameworkElementFactory = new FrameworkElementFactory(typeof(Border));
-        frameworkElementFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
-        frameworkElementFactory.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(BorderBrushProperty));
-        frameworkElementFactory.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(BorderThicknessProperty));
-        frameworkElementFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
-        frameworkElementFactory.SetValue(Border.PaddingProperty, new TemplateBindingExtension(PaddingProperty));
-        var frameworkElementFactory2 = new FrameworkElementFactory(typeof(ContentPresenter));
-        frameworkElementFactory2.SetValue(HorizontalAlignmentProperty, new TemplateBindingExtension(HorizontalContentAlignmentProperty));
-        frameworkElementFactory2.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        frameworkElementFactory.AppendChild(frameworkElementFactory2);
-        controlTemplate.VisualTree = frameworkElementFactory;
+        var border = new FrameworkElementFactory(typeof(Border));
+        border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
+        border.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(BorderBrushProperty));
+        border.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(BorderThicknessProperty));
+        border.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
+        border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(PaddingProperty));
+        var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
+        presenter.SetValue(HorizontalAlignmentProperty, new TemplateBindingExtension(HorizontalContentAlignmentProperty));
+        presenter.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+        border.AppendChild(presenter);
+        controlTemplate.VisualTree = border;
         return controlTemplate;
     }
 
@@ -425,7 +425,7 @@ internal sealed class SuggestionPopup : Window
         var top = analysis.Top ?? analysis.Quick.FirstOrDefault();
         var stackPanel = new StackPanel { Orientation = Orientation.Horizontal };
         stackPanel.Children.Add(Logo(28, analysis.All.Any(IsRunning)));
-        var stackPanel2 = new StackPanel
+        var textPanel = new StackPanel
         {
             Margin = new Thickness(10, 0, 4, 0),
             VerticalAlignment = VerticalAlignment.Center,
@@ -433,15 +433,15 @@ internal sealed class SuggestionPopup : Window
         };
         if (top != null)
         {
-            stackPanel2.Children.Add(Text(top.Title, 13.5, _textBrush, FontWeights.SemiBold));
-            stackPanel2.Children.Add(Text(analysis.Situation.Length > 0 ? analysis.Situation : top.Why, 11.2, _subTextBrush));
+            textPanel.Children.Add(Text(top.Title, 13.5, _textBrush, FontWeights.SemiBold));
+            textPanel.Children.Add(Text(analysis.Situation.Length > 0 ? analysis.Situation : top.Why, 11.2, _subTextBrush));
         }
         else
         {
-            stackPanel2.Children.Add(Text(analysis.Situation, 13, _textBrush, FontWeights.Medium));
+            textPanel.Children.Add(Text(analysis.Situation, 13, _textBrush, FontWeights.Medium));
         }
         // 文字按钮
-        var button = FlatButton(stackPanel2, delegate
+        var button = FlatButton(textPanel, delegate
         {
             if (top != null)
             {
@@ -476,15 +476,15 @@ internal sealed class SuggestionPopup : Window
             morePanel.Children.Add(ActionExtensions.Apply(Glyph(UiText.MoreGlyph(), 10, _subTextBrush), textBlock => textBlock.Margin = new Thickness(6, 1, 0, 0)));
             stackPanel.Children.Add(ActionExtensions.Apply(FlatButton(morePanel, () => SetState(PopupState.Expanded), 12, new Thickness(10, 5, 10, 5), null, null, UiText.MoreTooltip()), moreButton => moreButton.Margin = new Thickness(6, 0, 0, 0)));
         }
-        var button2 = IconButton(UiText.CloseGlyph(), UiText.CloseTooltip(), delegate
+        var closeButton = IconButton(UiText.CloseGlyph(), UiText.CloseTooltip(), delegate
         {
             // Dismissed is raised before hiding, with the analysis captured when this view was
             // built.
             Dismissed?.Invoke(analysis);
             Hide();
         });
-        button2.Margin = new Thickness(2, 0, 0, 0);
-        stackPanel.Children.Add(button2);
+        closeButton.Margin = new Thickness(2, 0, 0, 0);
+        stackPanel.Children.Add(closeButton);
         return stackPanel;
     }
 
@@ -499,15 +499,15 @@ internal sealed class SuggestionPopup : Window
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.Children.Add(Logo(34, analysis.All.Any(IsRunning)));
-        var stackPanel3 = new StackPanel
+        var titlePanel = new StackPanel
         {
             Margin = new Thickness(12, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        stackPanel3.Children.Add(ActionExtensions.Apply(Text(UiText.AppLabelPrefix() + analysis.Context.App.ToUpperInvariant(), 10.5, _mutedBrush, FontWeights.SemiBold), textBlock => textBlock.Margin = new Thickness(0, 0, 0, 2)));
-        stackPanel3.Children.Add(Text(analysis.Situation.Length > 0 ? analysis.Situation : UiText.NoSituationText(), 14, _textBrush, FontWeights.SemiBold, true, 2));
-        Grid.SetColumn(stackPanel3, 1);
-        grid.Children.Add(stackPanel3);
+        titlePanel.Children.Add(ActionExtensions.Apply(Text(UiText.AppLabelPrefix() + analysis.Context.App.ToUpperInvariant(), 10.5, _mutedBrush, FontWeights.SemiBold), textBlock => textBlock.Margin = new Thickness(0, 0, 0, 2)));
+        titlePanel.Children.Add(Text(analysis.Situation.Length > 0 ? analysis.Situation : UiText.NoSituationText(), 14, _textBrush, FontWeights.SemiBold, true, 2));
+        Grid.SetColumn(titlePanel, 1);
+        grid.Children.Add(titlePanel);
         var actions = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -556,12 +556,12 @@ internal sealed class SuggestionPopup : Window
             {
                 Columns = ((list.Count == 1) ? 1 : 2)
             };
-            var num = 0;
-            foreach (var item2 in list)
+            var cardIndex = 0;
+            foreach (var suggestion in list)
             {
                 // The index starts at 1. BuildCard gives card 1 the accent and uses the index
                 // parity for the gutter.
-                uniformGrid.Children.Add(BuildCard(analysis, item2, ++num));
+                uniformGrid.Children.Add(BuildCard(analysis, suggestion, ++cardIndex));
             }
 
             stackPanel.Children.Add(uniformGrid);
@@ -571,34 +571,34 @@ internal sealed class SuggestionPopup : Window
             // The header priority is the special file kind first, then a listing, then the plain
             // quick-actions header.
             stackPanel.Children.Add(SectionHeader(deep?.FileKind == UiText.SpecialFileKind() ? UiText.SpecialFileHeader() : (deep?.Facts.Listing ?? false) ? UiText.ListingHeader() : UiText.QuickActionsHeader()));
-            var wrapPanel2 = new WrapPanel();
+            var quickPanel = new WrapPanel();
             foreach (var suggestion in analysis.Quick)
             {
-                var stackPanel2 = new StackPanel
+                var chipContent = new StackPanel
                 {
                     Orientation = Orientation.Horizontal
                 };
-                stackPanel2.Children.Add(ActionExtensions.Apply(Glyph(KindIcon(suggestion.Kind), 12, _accentBrush), textBlock => textBlock.Margin = new Thickness(0, 1, 7, 0)));
-                stackPanel2.Children.Add(ActionExtensions.Apply(Text(suggestion.Title, 12.3, _textBrush, FontWeights.Medium), textBlock => textBlock.MaxWidth = 300));
+                chipContent.Children.Add(ActionExtensions.Apply(Glyph(KindIcon(suggestion.Kind), 12, _accentBrush), textBlock => textBlock.Margin = new Thickness(0, 1, 7, 0)));
+                chipContent.Children.Add(ActionExtensions.Apply(Text(suggestion.Title, 12.3, _textBrush, FontWeights.Medium), textBlock => textBlock.MaxWidth = 300));
                 if (IsReady(suggestion))
                 {
-                    stackPanel2.Children.Add(Badge(UiText.StatusReady(), true));
+                    chipContent.Children.Add(Badge(UiText.StatusReady(), true));
                 }
 
-                wrapPanel2.Children.Add(ActionExtensions.Apply(FlatButton(stackPanel2, () => Choose(analysis, suggestion), 11, new Thickness(10, 6, 11, 7), _chipBrush, null, suggestion.Why, true), button => button.Margin = new Thickness(0, 0, 6, 6)));
+                quickPanel.Children.Add(ActionExtensions.Apply(FlatButton(chipContent, () => Choose(analysis, suggestion), 11, new Thickness(10, 6, 11, 7), _chipBrush, null, suggestion.Why, true), button => button.Margin = new Thickness(0, 0, 6, 6)));
             }
-            stackPanel.Children.Add(wrapPanel2);
+            stackPanel.Children.Add(quickPanel);
         }
-        var grid2 = new Grid
+        var footer = new Grid
         {
             Margin = new Thickness(0, 10, 0, 0)
         };
         // The summary takes the remaining width, and the two actions and the hint size to their
         // content.
-        grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         string summary;
         if (deep?.Profile is { } profile)
         {
@@ -608,41 +608,41 @@ internal sealed class SuggestionPopup : Window
         {
             summary = deep?.Facts.Listing ?? false ? UiText.ListingSummary() : UiText.DefaultSummary();
         }
-        var stackPanel4 = new StackPanel
+        var summaryContent = new StackPanel
         {
             Orientation = Orientation.Horizontal
         };
-        stackPanel4.Children.Add(ActionExtensions.Apply(Glyph(UiText.KindIcon13(), 12, _subTextBrush), textBlock => textBlock.Margin = new Thickness(2, 1, 9, 0)));
-        stackPanel4.Children.Add(Text(summary, 12.5, _subTextBrush));
-        var button2 = FlatButton(stackPanel4, () => ActionRequested?.Invoke(analysis, UiText.SummaryActionKey()), 12, new Thickness(12, 8, 12, 9), _chipBrush, null, UiText.SummaryTooltip(), true);
-        grid2.Children.Add(button2);
-        var stackPanel5 = new StackPanel
+        summaryContent.Children.Add(ActionExtensions.Apply(Glyph(UiText.KindIcon13(), 12, _subTextBrush), textBlock => textBlock.Margin = new Thickness(2, 1, 9, 0)));
+        summaryContent.Children.Add(Text(summary, 12.5, _subTextBrush));
+        var summaryButton = FlatButton(summaryContent, () => ActionRequested?.Invoke(analysis, UiText.SummaryActionKey()), 12, new Thickness(12, 8, 12, 9), _chipBrush, null, UiText.SummaryTooltip(), true);
+        footer.Children.Add(summaryButton);
+        var secondContent = new StackPanel
         {
             Orientation = Orientation.Horizontal
         };
-        stackPanel5.Children.Add(ActionExtensions.Apply(Glyph(UiText.KindIcon12(), 12, _textBrush), textBlock => textBlock.Margin = new Thickness(0, 1, 7, 0)));
-        stackPanel5.Children.Add(Text(UiText.SecondActionLabel(), 12.3, _textBrush, FontWeights.Medium));
-        var button3 = ActionExtensions.Apply(FlatButton(stackPanel5, () => ActionRequested?.Invoke(analysis, UiText.SecondActionKey()), 12, new Thickness(12, 8, 12, 9), _chipBrush, null, UiText.SecondActionTooltip(), true), button => button.Margin = new Thickness(6, 0, 0, 0));
-        Grid.SetColumn(button3, 1);
-        grid2.Children.Add(button3);
-        var stackPanel6 = new StackPanel
+        secondContent.Children.Add(ActionExtensions.Apply(Glyph(UiText.KindIcon12(), 12, _textBrush), textBlock => textBlock.Margin = new Thickness(0, 1, 7, 0)));
+        secondContent.Children.Add(Text(UiText.SecondActionLabel(), 12.3, _textBrush, FontWeights.Medium));
+        var secondButton = ActionExtensions.Apply(FlatButton(secondContent, () => ActionRequested?.Invoke(analysis, UiText.SecondActionKey()), 12, new Thickness(12, 8, 12, 9), _chipBrush, null, UiText.SecondActionTooltip(), true), button => button.Margin = new Thickness(6, 0, 0, 0));
+        Grid.SetColumn(secondButton, 1);
+        footer.Children.Add(secondButton);
+        var thirdContent = new StackPanel
         {
             Orientation = Orientation.Horizontal
         };
-        stackPanel6.Children.Add(ActionExtensions.Apply(Glyph(UiText.ThirdActionGlyph(), 12, _textBrush), textBlock => textBlock.Margin = new Thickness(0, 1, 7, 0)));
-        stackPanel6.Children.Add(Text(UiText.ThirdActionLabel(), 12.3, _textBrush, FontWeights.Medium));
-        var button4 = ActionExtensions.Apply(FlatButton(stackPanel6, () => ActionRequested?.Invoke(analysis, UiText.ThirdActionKey()), 12, new Thickness(12, 8, 12, 9), _chipBrush, null, UiText.ThirdActionTooltip(), true), button => button.Margin = new Thickness(6, 0, 0, 0));
-        Grid.SetColumn(button4, 2);
-        grid2.Children.Add(button4);
-        var textBlock = ActionExtensions.Apply(Text(_hint, 11, _mutedBrush), hint =>
+        thirdContent.Children.Add(ActionExtensions.Apply(Glyph(UiText.ThirdActionGlyph(), 12, _textBrush), textBlock => textBlock.Margin = new Thickness(0, 1, 7, 0)));
+        thirdContent.Children.Add(Text(UiText.ThirdActionLabel(), 12.3, _textBrush, FontWeights.Medium));
+        var thirdButton = ActionExtensions.Apply(FlatButton(thirdContent, () => ActionRequested?.Invoke(analysis, UiText.ThirdActionKey()), 12, new Thickness(12, 8, 12, 9), _chipBrush, null, UiText.ThirdActionTooltip(), true), button => button.Margin = new Thickness(6, 0, 0, 0));
+        Grid.SetColumn(thirdButton, 2);
+        footer.Children.Add(thirdButton);
+        var hintText = ActionExtensions.Apply(Text(_hint, 11, _mutedBrush), hint =>
         {
             hint.Margin = new Thickness(10, 0, 2, 0);
             hint.VerticalAlignment = VerticalAlignment.Center;
             hint.ToolTip = UiText.HintTooltip();
         });
-        Grid.SetColumn(textBlock, 3);
-        grid2.Children.Add(textBlock);
-        stackPanel.Children.Add(grid2);
+        Grid.SetColumn(hintText, 3);
+        footer.Children.Add(hintText);
+        stackPanel.Children.Add(footer);
         return stackPanel;
     }
 
@@ -791,7 +791,7 @@ internal sealed class SuggestionPopup : Window
     {
         // Only the same Analysis instance may keep the Expanded view. A new analysis always opens
         // Compact.
-        var flag = ReferenceEquals(Analysis, analysis);
+        var sameAnalysis = ReferenceEquals(Analysis, analysis);
         Analysis = analysis;
         _hint = hint;
         // IsLoaded is false before the first Show, so the brushes are always built once before any
@@ -803,8 +803,8 @@ internal sealed class SuggestionPopup : Window
 
         // A bar that is visible but already Hidden is fading out, so it gets the full show
         // animation again.
-        var flag2 = !IsVisible || _state == PopupState.Hidden;
-        if (flag2)
+        var wasHidden = !IsVisible || _state == PopupState.Hidden;
+        if (wasHidden)
         {
             // Starting at opacity 0 hides the first frame, which is shown at the -20000 off-screen
             // position or the old position before PositionNearTarget runs.
@@ -814,12 +814,12 @@ internal sealed class SuggestionPopup : Window
 
         // ApplyTheme only replaces the brushes. The content must be rebuilt here so that the new
         // brushes and analysis appear.
-        SetState(_state == PopupState.Expanded && flag ? PopupState.Expanded : PopupState.Compact);
-        if (flag2 && quick)
+        SetState(_state == PopupState.Expanded && sameAnalysis ? PopupState.Expanded : PopupState.Compact);
+        if (wasHidden && quick)
         {
             BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(120)));
         }
-        else if (flag2)
+        else if (wasHidden)
         {
             BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(200)));
             _slide.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(18, 0, TimeSpan.FromMilliseconds(260))
