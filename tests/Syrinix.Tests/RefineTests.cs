@@ -33,7 +33,7 @@ public class RefineTests : IDisposable
         Assert.Equal("revise", pass.Verdict);
         Assert.Equal(3, pass.Score);
         Assert.Single(pass.Issues);
-        Assert.Equal(RefineVerdicts.C, pass.Outcome);
+        Assert.Equal(RefineVerdicts.Revised, pass.Outcome);
         Assert.Equal(1, rejected.FinalVersion);
         Assert.Equal("12*7 = 84.", rejected.VersionText(rejected.FinalVersion));
         Assert.Equal("12*7 = 84.", revisions[^1]);
@@ -43,7 +43,7 @@ public class RefineTests : IDisposable
 
         pass = Assert.Single(accepted.Passes);
         Assert.Equal("ready", pass.Verdict);
-        Assert.Equal(RefineVerdicts.A, pass.Outcome);
+        Assert.Equal(RefineVerdicts.Ready, pass.Outcome);
         Assert.Null(pass.Revision);
         Assert.Equal(0, accepted.FinalVersion);
         Assert.Equal("12*7 = 84.", accepted.VersionText(accepted.FinalVersion));
@@ -60,14 +60,14 @@ public class RefineTests : IDisposable
         var cut = await refiner.RunAsync(request, "12*7 = 74.", "stop", null, 1, new RefineCallbacks(), CancellationToken.None);
 
         var pass = Assert.Single(cut.Passes);
-        Assert.Equal(RefineVerdicts.D, pass.Outcome);
+        Assert.Equal(RefineVerdicts.Discarded, pass.Outcome);
         Assert.Equal(0, cut.FinalVersion);
         Assert.Equal("12*7 = 74.", cut.VersionText(cut.FinalVersion));
         Assert.Contains("cut off", cut.Note);
 
         var stopped = await refiner.RunAsync(request, "12*7 = 74.", "stop", null, 1, new RefineCallbacks(), new CancellationToken(true));
 
-        Assert.Equal(RefineVerdicts.E, Assert.Single(stopped.Passes).Outcome);
+        Assert.Equal(RefineVerdicts.Stopped, Assert.Single(stopped.Passes).Outcome);
         Assert.Equal(0, stopped.FinalVersion);
         Assert.StartsWith("Refining was cancelled", stopped.Note);
     }

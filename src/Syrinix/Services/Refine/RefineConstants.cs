@@ -1,17 +1,17 @@
 namespace Syrinix.Services.Refine;
 
 /// <summary>
-/// Values of <see cref="RefinePass.Outcome"/> as Refiner writes them. A, D and E are the
-/// outcomes that keep a draft when refining ends (ready, discarded, stopped).
+/// Values of <see cref="RefinePass.Outcome"/> as Refiner writes them. Ready, Discarded and
+/// Stopped are the outcomes that keep a draft when refining ends (ready, discarded, stopped).
 /// </summary>
 public static class RefineVerdicts
 {
-    public const string A = "ready";
-    public const string B = "revising";
-    public const string C = "revised";
-    public const string D = "discarded";
-    public const string E = "stopped";
-    public const string F = "working";
+    public const string Ready = "ready";
+    public const string Revising = "revising";
+    public const string Revised = "revised";
+    public const string Discarded = "discarded";
+    public const string Stopped = "stopped";
+    public const string Working = "working";
 }
 
 /// <summary>Values of <see cref="RefineIssue.Severity"/>.</summary>

@@ -13,13 +13,13 @@ public sealed record RefineDock(
     {
         var last = rf.Passes.LastOrDefault();
         var done = !rf.Running;
-        var revising = !done && last?.Outcome == RefineVerdicts.B;
+        var revising = !done && last?.Outcome == RefineVerdicts.Revising;
         // While running, elapsed is live time since Started, and 0 if Started was never set; once
         // done it is the log's own Seconds.
         var elapsed = !done ? (rf.Started == default ? 0 : (System.DateTime.UtcNow - rf.Started).TotalSeconds) : rf.Seconds;
         var fixedUp = done && rf.Revisions > 0;
         // This can hold together with fixedUp, but the title checks fixedUp first.
-        var draftKept = done && last?.Outcome is RefineVerdicts.D or RefineVerdicts.E or RefineVerdicts.A or RefineVerdicts.C;
+        var draftKept = done && last?.Outcome is RefineVerdicts.Discarded or RefineVerdicts.Stopped or RefineVerdicts.Ready or RefineVerdicts.Revised;
         var issues = last?.Issues.Count ?? 0;
         // Once done, the bar is pinned full.
         var progress = !done ? RefineDock.ProgressOf(rf, last, content) : 1;
@@ -34,7 +34,7 @@ public sealed record RefineDock(
             : (last?.Summary is { Length: > 0 } summary ? summary : null);
         // Outcome defaults to empty rather than null, so null here only means there is no pass
         // yet.
-        var scanning = rf.Running && (last?.Outcome == null || last.Outcome == RefineVerdicts.F);
+        var scanning = rf.Running && (last?.Outcome == null || last.Outcome == RefineVerdicts.Working);
         return new(done, revising, scanning, fixedUp, draftKept, issues, progress, elapsed, title, sub, tick, last);
     }
 
@@ -45,7 +45,7 @@ public sealed record RefineDock(
     private static double ProgressOf(RefineLog log, RefinePass pass, string content)
     {
         if (pass == null) return 0.04;
-        if (pass.Outcome != RefineVerdicts.B)
+        if (pass.Outcome != RefineVerdicts.Revising)
             return 0.04 + 0.52 * (1 - System.Math.Exp(-pass.ReviewReasoning.Length / 3500.0)); // 4–56 while checking
         // Falls back to the draft when VersionText returns null.
         var reviewed = log.VersionText(pass.Reviewed) ?? log.Draft;

@@ -28,8 +28,8 @@ public sealed class RefinePass
     public string Outcome { get; set; } = "";
     public string? Error { get; set; }
     [JsonIgnore]
-    public bool Accepted => Outcome == RefineVerdicts.C;
+    public bool Accepted => Outcome == RefineVerdicts.Revised;
     /// <summary>The review finished and was acted on: nothing to fix ("ready") or revised.</summary>
     [JsonIgnore]
-    public bool Applied => Outcome is RefineVerdicts.A or RefineVerdicts.C;
+    public bool Applied => Outcome is RefineVerdicts.Ready or RefineVerdicts.Revised;
 }
