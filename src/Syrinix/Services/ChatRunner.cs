@@ -196,7 +196,7 @@ public sealed class ChatRunner
             message.Streaming = false;
             conv.Updated = DateTime.Now;
             _store.Save(conv);
-            paint(obj: true);
+            paint(true);
             Progress?.Invoke(conv, message, true);
         }
         // Follow-ups run only for free-text answers that finished without error or cancellation
@@ -224,16 +224,16 @@ public sealed class ChatRunner
         {
             Changed = delegate
             {
-                paint(obj: true);
+                paint(true);
             },
             Streamed = delegate
             {
-                paint(obj: false);
+                paint(false);
             },
             Revision = delegate(string t)
             {
                 message.Content = t;
-                paint(obj: false);
+                paint(false);
             },
             Live = delegate(int n, double tps)
             {
@@ -243,7 +243,7 @@ public sealed class ChatRunner
                     message.LiveTps = n / tps * 1000.0;
             }
         };
-        paint(obj: true);
+        paint(true);
         await _refiner.RunAsync(body, message.Content, message.Finish, message.Reasoning, o.Refine, callbacks, ct, log);
         message.Content = log.VersionText(log.FinalVersion) ?? log.Draft;
         message.Finish = log.VersionFinish(log.FinalVersion) ?? message.Finish;
@@ -354,7 +354,7 @@ public sealed class ChatRunner
             return null;
         }
         message.KnowledgeNote = UiText.Big() + _knowledge.ScopeName(options.Knowledge).ToLowerInvariant() + UiText.Gu();
-        onPaint(obj: true);
+        onPaint(true);
         try
         {
             string text = ((userMessage.Content.Trim().Length > 0) ? userMessage.Content.Trim() : userMessage.PlainText());
@@ -406,7 +406,7 @@ public sealed class ChatRunner
     private async Task Run(Conversation conv, ChatMessage message, ChatRunOptions options, Action<bool> onPaint, Stopwatch sw, CancellationToken ct)
     {
         double thinkAdjust = 0.0;
-        long lastPaint2 = -80L;
+        long lastPaint = -80L;
         try
         {
             (bool searchAsTool, List<RagHit>? hits) = await PrepareContext(conv, message, options, onPaint, ct);
@@ -449,20 +449,20 @@ public sealed class ChatRunner
                     }
                     if (current.Tokens.HasValue)
                     {
-                        int valueOrDefault = current.Tokens.GetValueOrDefault();
+                        int tokens = current.Tokens.GetValueOrDefault();
                         double? decodeMs = current.DecodeMs;
                         if (decodeMs.HasValue)
                         {
-                            double valueOrDefault2;
-                            if ((valueOrDefault2 = decodeMs.GetValueOrDefault()) > 0.0)
+                            double ms;
+                            if ((ms = decodeMs.GetValueOrDefault()) > 0.0)
                             {
-                                message.LiveTokens = valueOrDefault;
+                                message.LiveTokens = tokens;
                                 // Rate is shown only once more than 60 ms of decode has passed, so
                                 // tiny windows give no spikes. For example, 120 tokens in 1500 ms
                                 // gives 80 tokens per second.
-                                if (valueOrDefault2 > 60.0)
+                                if (ms > 60.0)
                                 {
-                                    message.LiveTps = valueOrDefault / valueOrDefault2 * 1000.0;
+                                    message.LiveTps = tokens / ms * 1000.0;
                                 }
                             }
                         }
@@ -481,10 +481,10 @@ public sealed class ChatRunner
                         message.ErrorCode = current.ErrorCode;
                     }
                     long elapsedMilliseconds = sw.ElapsedMilliseconds;
-                    if (elapsedMilliseconds - lastPaint2 >= PaintIntervalMs)
+                    if (elapsedMilliseconds - lastPaint >= PaintIntervalMs)
                     {
-                        lastPaint2 = elapsedMilliseconds;
-                        onPaint(obj: true);
+                        lastPaint = elapsedMilliseconds;
+                        onPaint(true);
                         await Task.Yield();
                     }
                 }
@@ -523,19 +523,19 @@ public sealed class ChatRunner
                 message.Content = UiText.Bp();
                 message.Finish = null;
                 message.ThinkSeconds = null;
-                double secs2 = sw.Elapsed.TotalSeconds;
+                double searchStarted = sw.Elapsed.TotalSeconds;
                 // If the tool arguments don't parse, the user's own text becomes the single query.
                 List<string> queries = call?.Item1 ?? new List<string> { pending.PlainText() };
                 WebOutcome? toolOutcome = await SearchWeb(conv, pending, message, options, onPaint, ct, queries, call?.Item2 ?? false);
                 // Search time accumulates here so it is excluded from ThinkSeconds.
-                thinkAdjust += sw.Elapsed.TotalSeconds - secs2;
+                thinkAdjust += sw.Elapsed.TotalSeconds - searchStarted;
                 List<string>? asked = toolOutcome?.Log.Queries;
                 if (asked != null && asked.Count > 0 && message.Reasoning.Length > 0)
                 {
                     message.Reasoning = message.Reasoning.TrimEnd() + UiText.BiF() + string.Join(UiText.eG(), asked) + UiText.Ym();
                 }
                 Attach(pending, message, toolOutcome, hits);
-                onPaint(obj: true);
+                onPaint(true);
             }
             // Refine runs only on a complete, non-empty, error-free answer that was not cancelled
             // and is not an identity question.
@@ -574,11 +574,11 @@ public sealed class ChatRunner
             if (sw.ElapsedMilliseconds - lastPaint >= 120 || p.Done >= p.Total)
             {
                 lastPaint = sw.ElapsedMilliseconds;
-                onPaint(obj: true);
+                onPaint(true);
             }
         });
         message.WebStatus = ((queries != null && queries.Count > 0) ? UiText.Bij() : UiText.BiJ());
-        onPaint(obj: true);
+        onPaint(true);
         try
         {
             List<ImageAttachment> images = userMessage.Images.Where((ImageAttachment x) => ImageStore.Exists(x)).ToList();
@@ -673,7 +673,7 @@ public sealed class ChatRunner
             {
                 // Removes only its own entry: a newer job for this conversation may already have
                 // replaced it.
-                if (_followUpJobs.TryGetValue(conv.Id, out CancellationTokenSource? value3) && ReferenceEquals(value3, ourCts))
+                if (_followUpJobs.TryGetValue(conv.Id, out CancellationTokenSource? registeredCts) && ReferenceEquals(registeredCts, ourCts))
                 {
                     _followUpJobs.Remove(conv.Id);
                 }
@@ -727,14 +727,14 @@ public sealed class ChatRunner
 
     public static string FallbackTitle(string text)
     {
-        string text2 = text.Split('\n', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim() ?? UiText.iK();
-        text2 = text2.TrimStart('#', ' ', '>', '-', '*');
+        string title = text.Split('\n', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Trim() ?? UiText.iK();
+        title = title.TrimStart('#', ' ', '>', '-', '*');
         // A line over 52 characters keeps its first 49, right-trimmed, plus the UiText.Gu()
         // suffix.
-        if (text2.Length > 52)
+        if (title.Length > 52)
         {
-            return text2.Substring(0, 49).TrimEnd() + UiText.Gu();
+            return title.Substring(0, 49).TrimEnd() + UiText.Gu();
         }
-        return text2;
+        return title;
     }
 }
