@@ -243,10 +243,10 @@ internal sealed class DevServerHost : IDisposable
 					int? exitCode = TryGetExitCode(process);
 					session.Error = UiText.BnX() + (exitCode.HasValue ? UiText.arU() + exitCode.Value + UiText.pw() : UiText.Ep());
 				}
-				Action<Session>? event2 = sessionChanged;
-				if (event2 != null)
+				Action<Session>? handler = sessionChanged;
+				if (handler != null)
 				{
-					event2(session);
+					handler(session);
 				}
 			};
 			process.BeginOutputReadLine();
@@ -281,7 +281,7 @@ internal sealed class DevServerHost : IDisposable
 	}
 
 	/// <summary>把子进程输出累积到日志（截断保留末尾），并尝试从中解析监听端口（多个都记）。</summary>
-	private void AppendOutput(Session session, string? line, int main)
+	private void AppendOutput(Session session, string? line, int assignedPort)
 	{
 		if (line == null)
 		{
@@ -317,14 +317,14 @@ internal sealed class DevServerHost : IDisposable
 				});
 			}
 		}
-		Action<Session>? event2 = sessionChanged;
-		if (event2 != null)
+		Action<Session>? handler = sessionChanged;
+		if (handler != null)
 		{
-			event2(session);
+			handler(session);
 		}
 	}
 
-	private async Task WaitForPortAsync(Session session, int main)
+	private async Task WaitForPortAsync(Session session, int assignedPort)
 	{
 		Stopwatch sw = Stopwatch.StartNew();
 		// Polling continues every 500 ms for at most 5 minutes, or until the state leaves its
@@ -340,7 +340,7 @@ internal sealed class DevServerHost : IDisposable
 				}
 			}
 			// The assigned port is always probed too, after any ports parsed from output.
-			set.Add(main);
+			set.Add(assignedPort);
 			using (IEnumerator<int> enumerator = set.Distinct().GetEnumerator())
 			{
 				while (enumerator.MoveNext())
@@ -350,10 +350,10 @@ internal sealed class DevServerHost : IDisposable
 					{
 						session.Port = value;
 						session.State = UiText.BL();
-						Action<Session>? event2 = sessionChanged;
-						if (event2 != null)
+						Action<Session>? handler = sessionChanged;
+						if (handler != null)
 						{
-							event2(session);
+							handler(session);
 						}
 						return;
 					}
@@ -365,10 +365,10 @@ internal sealed class DevServerHost : IDisposable
 		{
 			session.State = UiText.bo();
 			session.Error = UiText.BOb();
-			Action<Session>? event2 = sessionChanged;
-			if (event2 != null)
+			Action<Session>? handler = sessionChanged;
+			if (handler != null)
 			{
-				event2(session);
+				handler(session);
 			}
 		}
 	}
@@ -464,8 +464,8 @@ internal sealed class DevServerHost : IDisposable
 		int status;
 		if (session.Kind == UiText.aSO())
 		{
-			var (num, data) = ServeStaticFile(session, path, respHeaders);
-			status = num;
+			var (statusCode, data) = ServeStaticFile(session, path, respHeaders);
+			status = statusCode;
 			bytes = data;
 		}
 		else
@@ -549,10 +549,10 @@ internal sealed class DevServerHost : IDisposable
 		// id to fetch the rest starting at MaxChunkBytes.
 		if (bytes.Length > MaxChunkBytes)
 		{
-			string id2 = Guid.NewGuid().ToString(UiText.acg()).Substring(0, 12);
-			pendingChunks[id2] = (bytes, DateTime.Now);
+			string chunkId = Guid.NewGuid().ToString(UiText.acg()).Substring(0, 12);
+			pendingChunks[chunkId] = (bytes, DateTime.Now);
 			json[UiText.xa()] = Convert.ToBase64String(bytes, 0, MaxChunkBytes);
-			json[UiText.aMJ()] = id2;
+			json[UiText.aMJ()] = chunkId;
 		}
 		else
 		{
@@ -584,18 +584,18 @@ internal sealed class DevServerHost : IDisposable
 		// offset 6291456. For a 15728640-byte body, the inline part is 6291456 bytes, the read at
 		// 6291456 returns 6291456 more plus the id, and the read at 12582912 returns the last
 		// 3145728.
-		int num = (int)Math.Min(6 * 1024 * 1024, value.Data.Length - offset);
-		// A negative offset, or one at or past the end (num <= 0), is rejected here, before any
+		int chunkLength = (int)Math.Min(6 * 1024 * 1024, value.Data.Length - offset);
+		// A negative offset, or one at or past the end (chunkLength <= 0), is rejected here, before any
 		// bytes are read.
-		if (offset < 0 || num <= 0)
+		if (offset < 0 || chunkLength <= 0)
 		{
 			throw new InvalidDataException(UiText.asp());
 		}
 		JsonObject jsonObject = new JsonObject
 		{
-			[UiText.xa()] = Convert.ToBase64String(value.Data, (int)offset, num)
+			[UiText.xa()] = Convert.ToBase64String(value.Data, (int)offset, chunkLength)
 		};
-		if (offset + num < value.Data.Length)
+		if (offset + chunkLength < value.Data.Length)
 		{
 			jsonObject[UiText.aMJ()] = taskId;
 		}else{
