@@ -168,11 +168,11 @@ internal sealed partial class AnywhereController : IDisposable
     {
         var s = Session;
         if (keepOpen || s == null || s.Status == AnywhereSession.Running || s.Autopilot is { Finished: false } || s.Agents.Any(a => !a.Finished)) return;
-        Close2();
+        Close();
     }
 
     /// <summary>Closes the window; what runs in the session stops.</summary>
-    public void Close2()
+    public void Close()
     {
         Open = false;
         try { Session?.Life.Cancel(); } catch { }
@@ -324,7 +324,7 @@ internal sealed partial class AnywhereController : IDisposable
         chats.Add(c);
         chats.Save(c);
         ui.OpenConversation(c.Id);
-        Close2();
+        Close();
     }
 
     // ---- the companion's suggestions ---------------------------------------------------

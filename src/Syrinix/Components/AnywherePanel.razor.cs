@@ -318,7 +318,7 @@ public class AnywherePanel : ComponentBase, IDisposable
             if (s != null) s.Error = null;
             // The error is cleared and the panel closed only when copying succeeded. On failure
             // the panel stays open with its state unchanged.
-            Any.Close2();
+            Any.Close();
         }
     }
 
@@ -328,7 +328,7 @@ public class AnywherePanel : ComponentBase, IDisposable
     {
         // The panel closes before the license view opens. The exhausted-usage message is passed
         // only when actions are used up, otherwise null.
-        Any.Close2();
+        Any.Close();
         Ui.OpenLicense(OutOfActions ? License.BuildFeatureExhaustedMessage(AppFeature.Anywhere, License.GetFeatureUsage(AppFeature.Anywhere)) : null);
         MainWindow.Current?.Reopen();
     }
@@ -379,14 +379,14 @@ public class AnywherePanel : ComponentBase, IDisposable
             else if (s.Agents.Count > 0 && s.Autopilot == null) Any.ResetAgents();
             else if (s.Active != null && s.Active.Status != Str.BM()) Any.ClearActive();
             else if (s.Autopilot is { Finished: false }) Any.CancelAutopilot();
-            else Any.Close2();
+            else Any.Close();
         }
         else if (key == Str.cK())
         {
             if (s.Autopilot is { } run)
             {
                 if (run.Status == Str.rC()) Any.SubmitAutopilotDecision(Str.td());
-                else if (run.Finished) Any.Close2();
+                else if (run.Finished) Any.Close();
             }
             else if (s.Agent != null && s.Agent.Status == Str.rC() && inputEmpty)
             {
@@ -412,7 +412,7 @@ public class AnywherePanel : ComponentBase, IDisposable
                     else if (output == Str.ay() || output == Str.aZ() || output == Str.gz() || output == Str.aW())
                         await CopyAndClose();
                     else
-                        Any.Close2();
+                        Any.Close();
                 }
                 else if (active.Status == Str.rC())
                 {
@@ -530,7 +530,7 @@ public class AnywherePanel : ComponentBase, IDisposable
         // Stops propagation here too, so the close button does not also trigger the header's hide
         // handler.
         builder.AddEventStopPropagationAttribute(30, Str.SI(), true);
-        builder.AddAttribute(31, Str.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, Any.Close2));
+        builder.AddAttribute(31, Str.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, Any.Close));
         builder.OpenComponent<Icon>(32);
         builder.AddComponentParameter(33, Str.bY(), Str.em());
         builder.AddComponentParameter(34, Str.bZ(), 16);
@@ -1226,7 +1226,7 @@ public class AnywherePanel : ComponentBase, IDisposable
             {
                 builder.OpenElement(381, Str.bt());
                 builder.AddAttribute(382, Str.br(), Str.gj());
-                builder.AddAttribute(383, Str.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, Any.Close2));
+                builder.AddAttribute(383, Str.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, Any.Close));
                 builder.OpenComponent<Icon>(384);
                 builder.AddComponentParameter(385, Str.bY(), Str.ce());
                 builder.AddComponentParameter(386, Str.bZ(), 15);
@@ -1306,7 +1306,7 @@ public class AnywherePanel : ComponentBase, IDisposable
             builder.AddAttribute(426, Str.br(), Str.DU());
             // Cancelling a running verb closes the panel, unlike the suggestion card, whose cancel
             // only clears the active suggestion.
-            builder.AddAttribute(427, Str.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, Any.Close2));
+            builder.AddAttribute(427, Str.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, Any.Close));
             builder.AddContent(428, Str.Hr());
             builder.CloseElement();
         }
@@ -1670,7 +1670,7 @@ public class AnywherePanel : ComponentBase, IDisposable
             builder.AddAttribute(639, Str.br(), Str.rr());
             builder.OpenElement(640, Str.bt());
             builder.AddAttribute(641, Str.br(), Str.gj());
-            builder.AddAttribute(642, Str.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, Any.Close2));
+            builder.AddAttribute(642, Str.bV(), EventCallback.Factory.Create<MouseEventArgs>(this, Any.Close));
             builder.AddContent(643, Str.kW());
             builder.AddMarkupContent(644, Str.rf());
             builder.CloseElement();
