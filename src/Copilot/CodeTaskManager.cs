@@ -563,7 +563,7 @@ internal sealed class CodeTaskManager : IDisposable
 			args.AddRange([UiText.Bno(), task.SessionId]);
 		else
 			args.AddRange([UiText.BnP(), task.SessionId]);
-		var runner = JsonProcessHost.Start2(exe, args, task.Project, environment);
+		var runner = JsonProcessHost.Start(exe, args, task.Project, environment);
 		runner.MessageReceived += message => OnMessage(task, runner, message);
 		runner.Exited += exitCode => OnExited(task, runner, exitCode);
 		// Set before the readers start, so the first messages already pass the runner check in

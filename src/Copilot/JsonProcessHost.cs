@@ -34,7 +34,7 @@ internal sealed class JsonProcessHost : IDisposable
         };
     }
 
-    public static JsonProcessHost Start2(string fileName, IEnumerable<string> arguments, string workingDirectory, IDictionary<string, string> environment)
+    public static JsonProcessHost Start(string fileName, IEnumerable<string> arguments, string workingDirectory, IDictionary<string, string> environment)
     {
         ProcessStartInfo startInfo = new ProcessStartInfo
         {
