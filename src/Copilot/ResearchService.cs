@@ -369,7 +369,7 @@ internal sealed class ResearchService
         // The section count allowed to write at once is MaxContext / 24000, clamped to 1..8. For
         // example, a 131072-token window gives 5, and a 16384-token window gives 0, which is
         // raised to 1.
-        using var all = new SemaphoreSlim(WritesAtOnce);
+        using var writeGate = new SemaphoreSlim(WritesAtOnce);
         await Task.WhenAll(pending.Select(async section =>
         {
             WebOutcome? found = null;
@@ -383,21 +383,21 @@ internal sealed class ResearchService
                 section.Activity = UiText.ResearchGatheringMaterial;
                 Changed();
 
-                var pace = new Progress<WebProgress>(step =>
+                var progress = new Progress<WebProgress>(step =>
                 {
                     section.Activity = step.Text; section.Done = step.Done; section.Total = step.Total;
                     Changed();
                 });
                 var clock = Stopwatch.StartNew();
-                using (var hunt = CancellationTokenSource.CreateLinkedTokenSource(token))
+                using (var searchCts = CancellationTokenSource.CreateLinkedTokenSource(token))
                 {
                     // The hunt is capped at 240 s in standard mode and 420 s in deep mode. Hitting
                     // the cap cancels only this section's search, not the run.
-                    hunt.CancelAfter(TimeSpan.FromSeconds(hard ? HardCapDeepSeconds : HardCapStandardSeconds));
+                    searchCts.CancelAfter(TimeSpan.FromSeconds(hard ? HardCapDeepSeconds : HardCapStandardSeconds));
                     try
                     {
                         found = await _web.RunAsync([], section.Question, null, false, UiText.SectionSystem,
-                            hard ? UiText.Deep : UiText.StandardEffort, pace, hunt.Token, true, section.Queries, false);
+                            hard ? UiText.Deep : UiText.StandardEffort, progress, searchCts.Token, true, section.Queries, false);
                         Log($"{UiText.LogSearch}{section.Heading}{UiText.LogQueries}{found.Log.Queries.Count}{UiText.LogRead}{found.Log.Read}{UiText.LogSources}{found.Sources.Count}{UiText.LogSearchTook}{clock.Elapsed.TotalSeconds.ToString(UiText.SecondsFormat)}{UiText.LogSecondsUnit}");
                     }
                     catch (OperationCanceledException) when (!token.IsCancellationRequested)
@@ -413,7 +413,7 @@ internal sealed class ResearchService
                         section.Activity = UiText.SectionSearchFailed + ex.Message;
                         Log(UiText.LogSearch + section.Heading + UiText.LogSearchFailed + ex.Message);
                     }
-                    // The store search uses the run token rather than the hunt token, so it still
+                    // The store search uses the run token rather than the searchCts token, so it still
                     // runs after the web hunt ran out of time.
                     if (r.UseKnowledge)
                         try
@@ -443,7 +443,7 @@ internal sealed class ResearchService
             }
             finally { gate.Release(); }
 
-            await all.WaitAsync(token);
+            await writeGate.WaitAsync(token);
             try
             {
                 try
@@ -461,7 +461,7 @@ internal sealed class ResearchService
                     Log(UiText.LogSection + section.Heading + UiText.LogSectionFailed + ex.Message);
                 }
             }
-            finally { all.Release(); Changed(); }
+            finally { writeGate.Release(); Changed(); }
         }).ToList());
     }
 
@@ -598,37 +598,37 @@ internal sealed class ResearchService
     {
         // Only the span from the first '{' to the last '}' is parsed, so any text around the JSON
         // is ignored.
-        var s = response.IndexOf('{'); var z = response.LastIndexOf('}');
-        if (s < 0 || z <= s) return (UiText.Empty, new());
+        var start = response.IndexOf('{'); var end = response.LastIndexOf('}');
+        if (start < 0 || end <= start) return (UiText.Empty, new());
         try
         {
-            var q = response; var si = s; var doc = JsonDocument.Parse(q[si..(z + 1)], new JsonDocumentOptions { AllowTrailingCommas = true });
+            var doc = JsonDocument.Parse(response[start..(end + 1)], new JsonDocumentOptions { AllowTrailingCommas = true });
             using (doc)
             {
                 var root = doc.RootElement;
-                var topic = root.TryGetProperty(UiText.TitleKey, out var title)
-                    && title.ValueKind == JsonValueKind.String ? title.GetString()!.Trim() : UiText.Empty;
+                var title = root.TryGetProperty(UiText.TitleKey, out var titleJson)
+                    && titleJson.ValueKind == JsonValueKind.String ? titleJson.GetString()!.Trim() : UiText.Empty;
                 var found = new List<ResearchSection>();
-                if (root.TryGetProperty(UiText.SectionsKey, out var defining) && defining.ValueKind == JsonValueKind.Array)
+                if (root.TryGetProperty(UiText.SectionsKey, out var sectionsJson) && sectionsJson.ValueKind == JsonValueKind.Array)
                 {
-                    foreach (var feature in defining.EnumerateArray())
+                    foreach (var sectionJson in sectionsJson.EnumerateArray())
                     {
-                        if (feature.ValueKind != JsonValueKind.Object) continue;
-                        var heading = feature.TryGetProperty(UiText.HeadingKey, out var h)
+                        if (sectionJson.ValueKind != JsonValueKind.Object) continue;
+                        var heading = sectionJson.TryGetProperty(UiText.HeadingKey, out var h)
                             && h.ValueKind == JsonValueKind.String ? h.GetString()!.Trim() : UiText.Empty;
-                        var question = feature.TryGetProperty(UiText.QuestionKey, out var qe)
-                            && qe.ValueKind == JsonValueKind.String ? qe.GetString()!.Trim() : UiText.Empty;
+                        var question = sectionJson.TryGetProperty(UiText.QuestionKey, out var questionJson)
+                            && questionJson.ValueKind == JsonValueKind.String ? questionJson.GetString()!.Trim() : UiText.Empty;
                         var queries = new List<string>();
-                        if (feature.TryGetProperty(UiText.QueriesKey, out var list)
+                        if (sectionJson.TryGetProperty(UiText.QueriesKey, out var list)
                             && list.ValueKind == JsonValueKind.Array)
                             foreach (var item in list.EnumerateArray())
                                 if (item.ValueKind == JsonValueKind.String)
                                 {
-                                    var q2 = item.GetString()!.Trim();
+                                    var query = item.GetString()!.Trim();
                                     // One-character queries and case-insensitive duplicates are
                                     // skipped. Each kept query is cut to 200 characters.
-                                    if (q2.Length > 1 && !queries.Contains(q2, StringComparer.OrdinalIgnoreCase))
-                                        queries.Add(Trunc(q2, 200));
+                                    if (query.Length > 1 && !queries.Contains(query, StringComparer.OrdinalIgnoreCase))
+                                        queries.Add(Trunc(query, 200));
                                 }
                         // An entry with neither a heading nor a question is dropped. If only one
                         // is present, it fills the other, with the heading cut to 80 characters.
@@ -643,7 +643,7 @@ internal sealed class ResearchService
                         if (found.Count >= max) break;
                     }
                 }
-                return (topic.TrimStart('#', ' ').Trim(), found);
+                return (title.TrimStart('#', ' ').Trim(), found);
             }
         }
         catch (JsonException) { return (UiText.Empty, new()); }
