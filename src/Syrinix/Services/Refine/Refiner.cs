@@ -198,10 +198,10 @@ public sealed class Refiner
                     review["max_tokens"] = DefaultRevisionBudget;
                 }
 
-                double phaseStarted = sw.Elapsed.TotalSeconds;
+                double reviewStarted = sw.Elapsed.TotalSeconds;
                 (string text, string? finish, int tokens, string? error, bool cancelled) =
                     await StreamAsync(review, cb, onText: null, onReasoning: t => step.ReviewReasoning = t, ct);
-                step.ReviewSeconds = sw.Elapsed.TotalSeconds - phaseStarted;
+                step.ReviewSeconds = sw.Elapsed.TotalSeconds - reviewStarted;
                 step.ReviewTokens = tokens;
                 // Tokens are counted even when the stage later fails or is cancelled.
                 log.Tokens += tokens;
@@ -279,10 +279,10 @@ public sealed class Refiner
                     ("assistant", RenderPass(step)),
                     ("user", RevisionPrompt));
 
-                double phaseStarted2 = sw.Elapsed.TotalSeconds;
+                double reviseStarted = sw.Elapsed.TotalSeconds;
                 (string rtext, string? rfinish, int rtokens, string? rerror, bool rcancelled) =
                     await StreamAsync(revise, cb, onText: cb?.Revision, onReasoning: t => step.RevisionReasoning = t, ct);
-                step.ReviseSeconds = sw.Elapsed.TotalSeconds - phaseStarted2;
+                step.ReviseSeconds = sw.Elapsed.TotalSeconds - reviseStarted;
                 step.ReviseTokens = rtokens;
                 log.Tokens += rtokens;
 
