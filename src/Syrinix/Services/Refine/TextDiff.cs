@@ -18,42 +18,42 @@ public static class TextDiff
 
     public static List<(Op Op, string Text)> Diff(string a, string b)
     {
-        var A = Tok.Matches(a).Select(m => m.Value).ToList();
-        var B = Tok.Matches(b).Select(m => m.Value).ToList();
+        var oldTokens = Tok.Matches(a).Select(m => m.Value).ToList();
+        var newTokens = Tok.Matches(b).Select(m => m.Value).ToList();
         // For very large inputs LCS is O(n·m) in both time and memory; fall back to a
         // line-level diff (still exact: joining the ops reproduces both inputs).
-        if ((long)A.Count * B.Count > 16_000_000) {
-            A = Lines(a);
-            B = Lines(b);
+        if ((long)oldTokens.Count * newTokens.Count > 16_000_000) {
+            oldTokens = Lines(a);
+            newTokens = Lines(b);
         }
 
         var result = new List<(Op, string)>();
 
         // Trim the common prefix/suffix before the quadratic algorithm — text changes are
         // usually localized, so this keeps the O(n·m) core small.
-        int p = 0;
-        while (p < A.Count && p < B.Count && A[p] == B[p]) p++;
-        // The suffix scan stops at Count - p, so suffix and prefix never share a token: for
-        // A=[x,y,x] and B=[x], p=1 and s stays 0.
-        int s = 0;
-        while (s < A.Count - p && s < B.Count - p && A[A.Count - 1 - s] == B[B.Count - 1 - s]) s++;
-        if (p > 0) result.Add((Op.Same, string.Concat(A.Take(p))));
-        var ai = A.Skip(p).Take(A.Count - p - s).ToList();
-        var bi = B.Skip(p).Take(B.Count - p - s).ToList();
+        int prefix = 0;
+        while (prefix < oldTokens.Count && prefix < newTokens.Count && oldTokens[prefix] == newTokens[prefix]) prefix++;
+        // The suffix scan stops at Count - prefix, so suffix and prefix never share a token: for
+        // oldTokens=[x,y,x] and newTokens=[x], prefix=1 and suffix stays 0.
+        int suffix = 0;
+        while (suffix < oldTokens.Count - prefix && suffix < newTokens.Count - prefix && oldTokens[oldTokens.Count - 1 - suffix] == newTokens[newTokens.Count - 1 - suffix]) suffix++;
+        if (prefix > 0) result.Add((Op.Same, string.Concat(oldTokens.Take(prefix))));
+        var oldMiddle = oldTokens.Skip(prefix).Take(oldTokens.Count - prefix - suffix).ToList();
+        var newMiddle = newTokens.Skip(prefix).Take(newTokens.Count - prefix - suffix).ToList();
         // The changed middle is still too large for the DP table: retry it with line tokens,
         // and if that is still too large, report it as one removed and one added block.
-        if ((long)ai.Count * bi.Count > 4_000_000) {
-            ai = Lines(string.Concat(ai));
-            bi = Lines(string.Concat(bi));
+        if ((long)oldMiddle.Count * newMiddle.Count > 4_000_000) {
+            oldMiddle = Lines(string.Concat(oldMiddle));
+            newMiddle = Lines(string.Concat(newMiddle));
         }
-        if ((long)ai.Count * bi.Count > 4_000_000)
+        if ((long)oldMiddle.Count * newMiddle.Count > 4_000_000)
         {
-            if (ai.Count > 0) result.Add((Op.Removed, string.Concat(ai)));
-            if (bi.Count > 0) result.Add((Op.Added, string.Concat(bi)));
+            if (oldMiddle.Count > 0) result.Add((Op.Removed, string.Concat(oldMiddle)));
+            if (newMiddle.Count > 0) result.Add((Op.Added, string.Concat(newMiddle)));
         }
         else
-            Diff(ai, bi, result);
-        if (s > 0) result.Add((Op.Same, string.Concat(A.Skip(A.Count - s))));
+            Diff(oldMiddle, newMiddle, result);
+        if (suffix > 0) result.Add((Op.Same, string.Concat(oldTokens.Skip(oldTokens.Count - suffix))));
         return Coalesce(result);
     }
 
@@ -69,26 +69,26 @@ public static class TextDiff
     }
 
     /// <summary>LCS DP with traceback using the classic reverse-suffix table.</summary>
-    internal static void Diff(List<string> A, List<string> B, List<(Op, string)> result)
+    internal static void Diff(List<string> oldTokens, List<string> newTokens, List<(Op, string)> result)
     {
-        int n = A.Count, m = B.Count;
-        // Flat table of LCS lengths for the suffixes A[i..] and B[j..]. Row n and column m stay
+        int n = oldTokens.Count, m = newTokens.Count;
+        // Flat table of LCS lengths for the suffixes oldTokens[i..] and newTokens[j..]. Row n and column m stay
         // zero as the empty-suffix base. The 4,000,000-cell cap limits it to about 16 MB of ints.
         var dp = new int[(n + 1) * (m + 1)];
         int w = m + 1;
         for (int i = n - 1; i >= 0; i--)
             for (int j = m - 1; j >= 0; j--)
-                dp[i * w + j] = A[i] == B[j] ? dp[(i + 1) * w + j + 1] + 1
+                dp[i * w + j] = oldTokens[i] == newTokens[j] ? dp[(i + 1) * w + j + 1] + 1
                                               : Math.Max(dp[(i + 1) * w + j], dp[i * w + j + 1]);
         int x = 0, y = 0;
         while (x < n && y < m)
         {
-            if (A[x] == B[y]) { result.Add((Op.Same, A[x])); x++; y++; }
-            else if (dp[(x + 1) * w + y] >= dp[x * w + y + 1]) result.Add((Op.Removed, A[x++]));
-            else result.Add((Op.Added, B[y++]));
+            if (oldTokens[x] == newTokens[y]) { result.Add((Op.Same, oldTokens[x])); x++; y++; }
+            else if (dp[(x + 1) * w + y] >= dp[x * w + y + 1]) result.Add((Op.Removed, oldTokens[x++]));
+            else result.Add((Op.Added, newTokens[y++]));
         }
-        while (x < n) result.Add((Op.Removed, A[x++]));
-        while (y < m) result.Add((Op.Added, B[y++]));
+        while (x < n) result.Add((Op.Removed, oldTokens[x++]));
+        while (y < m) result.Add((Op.Added, newTokens[y++]));
     }
 
     /// <summary>Merge adjacent runs; a lone whitespace token between two changes is folded into them.</summary>
@@ -110,27 +110,27 @@ public static class TextDiff
             tmp.Add((op, t));
         }
         var merged = new List<(Op, string)>();
-        int z = 0;
-        while (z < tmp.Count)
+        int pos = 0;
+        while (pos < tmp.Count)
         {
-            if (tmp[z].Op == Op.Same)
+            if (tmp[pos].Op == Op.Same)
             {
                 var sb = new System.Text.StringBuilder();
-                while (z < tmp.Count && tmp[z].Op == Op.Same) sb.Append(tmp[z++].Text);
+                while (pos < tmp.Count && tmp[pos].Op == Op.Same) sb.Append(tmp[pos++].Text);
                 merged.Add((Op.Same, sb.ToString()));
                 continue;
             }
-            var r = new System.Text.StringBuilder();
-            var ad = new System.Text.StringBuilder();
+            var removed = new System.Text.StringBuilder();
+            var added = new System.Text.StringBuilder();
             // A run of changes becomes at most one Removed then one Added block. Each side keeps
             // its own order, but the interleaving between them is dropped.
-            while (z < tmp.Count && tmp[z].Op != Op.Same)
+            while (pos < tmp.Count && tmp[pos].Op != Op.Same)
             {
-                (tmp[z].Op == Op.Removed ? r : ad).Append(tmp[z].Text);
-                z++;
+                (tmp[pos].Op == Op.Removed ? removed : added).Append(tmp[pos].Text);
+                pos++;
             }
-            if (r.Length > 0) merged.Add((Op.Removed, r.ToString()));
-            if (ad.Length > 0) merged.Add((Op.Added, ad.ToString()));
+            if (removed.Length > 0) merged.Add((Op.Removed, removed.ToString()));
+            if (added.Length > 0) merged.Add((Op.Added, added.ToString()));
         }
         return merged;
     }
