@@ -63,23 +63,23 @@ public static class LineDiff
     /// (over 4,000,000 cells, as TextDiff) counts as all removed, then all added.</summary>
     static List<(TextDiff.Op Op, string Line)> Ops(string a, string b)
     {
-        var A = Split(a);
-        var B = Split(b);
-        int p = 0;
-        while (p < A.Length && p < B.Length && A[p] == B[p]) p++;
-        int s = 0;
-        while (s < A.Length - p && s < B.Length - p && A[A.Length - 1 - s] == B[B.Length - 1 - s]) s++;
-        var ops = A.Take(p).Select(l => (TextDiff.Op.Same, l)).ToList();
-        var ai = A[p..(A.Length - s)].ToList();
-        var bi = B[p..(B.Length - s)].ToList();
-        if ((long)ai.Count * bi.Count > 4_000_000)
+        var oldLines = Split(a);
+        var newLines = Split(b);
+        int prefix = 0;
+        while (prefix < oldLines.Length && prefix < newLines.Length && oldLines[prefix] == newLines[prefix]) prefix++;
+        int suffix = 0;
+        while (suffix < oldLines.Length - prefix && suffix < newLines.Length - prefix && oldLines[oldLines.Length - 1 - suffix] == newLines[newLines.Length - 1 - suffix]) suffix++;
+        var ops = oldLines.Take(prefix).Select(l => (TextDiff.Op.Same, l)).ToList();
+        var oldMiddle = oldLines[prefix..(oldLines.Length - suffix)].ToList();
+        var newMiddle = newLines[prefix..(newLines.Length - suffix)].ToList();
+        if ((long)oldMiddle.Count * newMiddle.Count > 4_000_000)
         {
-            ops.AddRange(ai.Select(l => (TextDiff.Op.Removed, l)));
-            ops.AddRange(bi.Select(l => (TextDiff.Op.Added, l)));
+            ops.AddRange(oldMiddle.Select(l => (TextDiff.Op.Removed, l)));
+            ops.AddRange(newMiddle.Select(l => (TextDiff.Op.Added, l)));
         }
         else
-            TextDiff.Diff(ai, bi, ops);
-        ops.AddRange(A.Skip(A.Length - s).Select(l => (TextDiff.Op.Same, l)));
+            TextDiff.Diff(oldMiddle, newMiddle, ops);
+        ops.AddRange(oldLines.Skip(oldLines.Length - suffix).Select(l => (TextDiff.Op.Same, l)));
         return ops;
     }
 }
