@@ -41,13 +41,13 @@ public sealed class ScreenContext
         // Two empty reads count as identical; one empty read against a non-empty one scores 0
         // below.
         if (a.Length == 0 && b.Length == 0) return 1;
-        var A = Grams(a);
-        var B = Grams(b);
-        if (A.Count == 0 || B.Count == 0) return 0;
-        int shared = A.Count(B.Contains);
+        var gramsA = Grams(a);
+        var gramsB = Grams(b);
+        if (gramsA.Count == 0 || gramsB.Count == 0) return 0;
+        int shared = gramsA.Count(gramsB.Contains);
         // Dividing by the larger set keeps a read contained in a longer one below 1: 10 grams
         // inside 20 gives 0.5.
-        return (double)shared / Math.Max(A.Count, B.Count);
+        return (double)shared / Math.Max(gramsA.Count, gramsB.Count);
     }
 
     private static HashSet<int> Grams(string s)
