@@ -211,7 +211,7 @@ public sealed class RemoteSession
         // 16; anything else throws, and Receive closes the session.
         if (hello.Length == 0 || hello.Length > 64
             || !Base64Url.TryDecode(S(h["ct"]), 65, out var theirCt)
-            || !Base64Url.TryDecode(S(h["n"]), 16, out var sN))
+            || !Base64Url.TryDecode(S(h["n"]), 16, out var theirSalt))
             throw new InvalidDataException("bad hello");
 
         byte[]? secret;
@@ -237,16 +237,16 @@ public sealed class RemoteSession
 
         eph = RemoteCrypto.NewEphemeral();
         var pub = RemoteCrypto.PublicPoint(eph);
-        var sNb = RandomNumberGenerator.GetBytes(16);
+        var ourSalt = RandomNumberGenerator.GetBytes(16);
         // The transcript hash covers the id, both points and both salts. The derived keys are
         // therefore tied to this exact exchange.
-        var transcript = RemoteCrypto.TranscriptHash(hello, theirCt, sN, pub, sNb);
+        var transcript = RemoteCrypto.TranscriptHash(hello, theirCt, theirSalt, pub, ourSalt);
         keys = RemoteCrypto.DeriveKeys(secret, RemoteCrypto.Agree(eph, theirCt), transcript);
         // The secret is zeroed only after DeriveKeys has used it.
         CryptographicOperations.ZeroMemory(secret);
 
         state = SessionState.Authenticating;
-        Enqueue(EncodeEnvelope(new Envelope5<int, string, string, string, string>(1, UiText.anr(), Base64Url.Encode(pub), Base64Url.Encode(sNb), Base64Url.Encode(keys.HostMac()))), false);
+        Enqueue(EncodeEnvelope(new Envelope5<int, string, string, string, string>(1, UiText.anr(), Base64Url.Encode(pub), Base64Url.Encode(ourSalt), Base64Url.Encode(keys.HostMac()))), false);
     }
 
     private void Verify(byte[] m)
@@ -379,20 +379,20 @@ public sealed class RemoteSession
 
     private JsonNode LoadModel()
     {
-        var E = svc.Engine;
-        if (E.State == default) throw new StoreException(UiText.aNW(), "请在电脑端选择一个模型。");
+        var engine = svc.Engine;
+        if (engine.State == default) throw new StoreException(UiText.aNW(), "请在电脑端选择一个模型。");
         // This starts a load only when none is ready or in progress, and returns without waiting.
-        if (!E.IsReady && !E.IsBusyLoading) E.Load();
+        if (!engine.IsReady && !engine.IsBusyLoading) engine.Load();
         return new JsonObject();
     }
 
     private JsonNode KnowledgeList()
     {
-        var K = svc.Knowledge;
-        var cols = K.Available ? K.Store.Collections() : new List<Collection>();
+        var knowledge = svc.Knowledge;
+        var cols = knowledge.Available ? knowledge.Store.Collections() : new List<Collection>();
         return new JsonObject
         {
-            ["embed"] = K.Available && K.EmbeddingInstalled,
+            ["embed"] = knowledge.Available && knowledge.EmbeddingInstalled,
             ["collections"] = new JsonArray(cols.Select(c => (JsonNode?)new JsonObject { ["id"] = $"c:{c.Id}", ["name"] = c.Name, ["docs"] = c.Documents }).ToArray()),
         };
     }
@@ -505,9 +505,9 @@ public sealed class RemoteSession
 
     private JsonNode? ExecuteSend(JsonObject d, JsonNode? rid, string text, bool regenerate, int? editIndex, List<ImageAttachment> images)
     {
-        var E = svc.Engine;
-        if (!E.IsReady) throw new StoreException(UiText.aNW(), E.IsBusyLoading ? "模型正在载入。" : "请在电脑端选择一个模型。");
-        if (images.Count > 0 && E.VisionStatus == UiText.ahd()) throw new StoreException(UiText.aNJ(), UiText.BMB());
+        var engine = svc.Engine;
+        if (!engine.IsReady) throw new StoreException(UiText.aNW(), engine.IsBusyLoading ? "模型正在载入。" : "请在电脑端选择一个模型。");
+        if (images.Count > 0 && engine.VisionStatus == UiText.ahd()) throw new StoreException(UiText.aNJ(), UiText.BMB());
 
         var cfg = svc.Config.Value;
         Conversation c;
@@ -744,9 +744,9 @@ public sealed class RemoteSession
             ["queries"] = new JsonArray(w.Queries.Select(x => (JsonNode?)x).ToArray()), ["read"] = w.Read, ["sec"] = Math.Round(w.Seconds, 1), ["note"] = w.Note,
         };
         if (m.KnowledgeNote is { } note && m.Role == UiText.JJ()) o["note"] = note;
-        if (m.Stats is { } s2) o["stats"] = new JsonObject
+        if (m.Stats is { } stats) o["stats"] = new JsonObject
         {
-            ["tps"] = Math.Round(s2.TokensPerSecond), ["tok"] = s2.Tokens, ["ptok"] = s2.PromptTokens, ["pms"] = Math.Round(s2.PromptMs),
+            ["tps"] = Math.Round(stats.TokensPerSecond), ["tok"] = stats.Tokens, ["ptok"] = stats.PromptTokens, ["pms"] = Math.Round(stats.PromptMs),
         };
         if (m.Error is { } e) o["error"] = e;
         if (m.Finish is { } fin) o[UiText.aNs()] = fin;
@@ -772,9 +772,9 @@ public sealed class RemoteSession
 
     private void RequireModel()
     {
-        var E = svc.Engine;
+        var engine = svc.Engine;
         // With a mock model set, no loaded engine is required.
-        if (!E.IsReady && CodeTaskManager.MockModel == null) throw new StoreException(UiText.aNW(), E.IsBusyLoading ? "模型正在载入。" : "请在电脑端选择一个模型。");
+        if (!engine.IsReady && CodeTaskManager.MockModel == null) throw new StoreException(UiText.aNW(), engine.IsBusyLoading ? "模型正在载入。" : "请在电脑端选择一个模型。");
     }
 
     private static JsonObject ProjectToJson(FileEntry p) => new()
@@ -784,16 +784,16 @@ public sealed class RemoteSession
 
     private JsonNode CodeList()
     {
-        var E = svc.Engine;
+        var engine = svc.Engine;
         var L = svc.License;
         var usage = L.CodeUsage;
         return new JsonObject
         {
             [UiText.aNY()] = true,
-            ["ready"]   = E.IsReady,
-            [UiText.bp()] = E.IsBusyLoading,
-            [UiText.acP()] = E.IsReady ? E.Model.Name : null,
-            ["maxCtx"]  = E.IsReady ? E.MaxContext : null,
+            ["ready"]   = engine.IsReady,
+            [UiText.bp()] = engine.IsBusyLoading,
+            [UiText.acP()] = engine.IsReady ? engine.Model.Name : null,
+            ["maxCtx"]  = engine.IsReady ? engine.MaxContext : null,
             [UiText.aNy()] = AgentSessionManager.ResolveBundledPath() != null,
             ["cloud"]   = AgentSessionManager.FindGitBashPath() != null,
             ["projects"] = new JsonArray(svc.CodeTasks.ListProjects().Select(p => (JsonNode?)ProjectToJson(p)).ToArray()),
