@@ -32,8 +32,8 @@ public partial class Main : ComponentBase, IDisposable
   private bool _codeRendered;
   // Last-observed run flags, so StateHasChanged fires only on a real change - the
   // coarse menu-dot refresh would otherwise re-render the whole page on every report.
-  private (bool R, bool B) _busy;
-  private (bool R, bool Online) _remote;
+  private (bool Research, bool Batch) _busy;
+  private (bool Running, bool Online) _remote;
 
   protected override void OnInitialized()
   {
