@@ -103,8 +103,8 @@ public sealed class EngineClient
         {
             if (!resp.IsSuccessStatusCode)
             {
-                var body2 = await resp.Content.ReadAsStringAsync(ct);
-                var (msg, code) = ErrorText(body2, resp);
+                var errorBody = await resp.Content.ReadAsStringAsync(ct);
+                var (msg, code) = ErrorText(errorBody, resp);
                 yield return new StreamEvent { Error = msg, ErrorCode = code, Status = (int)resp.StatusCode };
                 yield break;
             }
@@ -208,8 +208,8 @@ public sealed class EngineClient
 
         if (root.TryGetProperty("choices", out var choices) && choices.GetArrayLength() > 0)
         {
-            var c0 = choices[0];
-            if (c0.TryGetProperty("delta", out var delta))
+            var choice = choices[0];
+            if (choice.TryGetProperty("delta", out var delta))
             {
                 if (delta.TryGetProperty("content", out var ct) && ct.ValueKind == JsonValueKind.String)
                     content = ct.GetString();
@@ -226,7 +226,7 @@ public sealed class EngineClient
                                     ? (ar.ValueKind == JsonValueKind.String ? ar.GetString() ?? "{}" : ar.GetRawText())
                                     : "{}"));
             }
-            if (c0.TryGetProperty("finish_reason", out var fr) && fr.ValueKind == JsonValueKind.String)
+            if (choice.TryGetProperty("finish_reason", out var fr) && fr.ValueKind == JsonValueKind.String)
                 finish = fr.GetString();
         }
 
