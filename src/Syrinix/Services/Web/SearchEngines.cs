@@ -130,9 +130,9 @@ public sealed class SearchEngines(HeadlessBrowser browser)
         using var resp = await PageReader.Http.SendAsync(req, ct);
         // The body is read before the status check; a non-success status throws "HTTP 503" style
         // text, which never pauses an engine.
-        var body2 = await resp.Content.ReadAsStringAsync(ct);
+        var text = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode) throw new HttpRequestException("HTTP " + (int)resp.StatusCode);
-        return body2;
+        return text;
     }
 
     /// <summary>
