@@ -475,8 +475,8 @@ internal sealed class BrowserPageReader
                         string? href = ct == ControlType.Hyperlink && value != null && value.Length > 0 &&
                                        (value.StartsWith(UiText.UrlScheme1()) || value.StartsWith(UiText.AltLinkPrefix())) ? value : null;
                         bool input = (ct == ControlType.Edit || ct == ControlType.ComboBox) && !readOnly;
-                        var n2 = name;
-                        if (n2.Length == 0) { try { n2 = NativeMethods.CollapseAndTruncate(e.Cached.HelpText, 80); } catch { } }
+                        var label = name;
+                        if (label.Length == 0) { try { label = NativeMethods.CollapseAndTruncate(e.Cached.HelpText, 80); } catch { } }
                         // A nameless field falls back to its help text, which often carries the
                         // visible label or placeholder.
                         string? state = input && !password ? (value != null && value.Length > 0 ? NativeMethods.CollapseAndTruncate(value, 120) : null)
@@ -484,7 +484,7 @@ internal sealed class BrowserPageReader
                             : ct == ControlType.RadioButton || ct == ControlType.TabItem ? (Raw(e, SelectionItemPattern.IsSelectedProperty) is true ? "[selected]" : null)
                             : ct == ControlType.ComboBox ? NativeMethods.CollapseAndTruncate(value, 80) : null;
                         if (elements.Count < 600)
-                            elements.Add(new PageElement(0, RoleOf(ct), n2, state, href, rect, offscreen, input, password, e));
+                            elements.Add(new PageElement(0, RoleOf(ct), label, state, href, rect, offscreen, input, password, e));
                     }
                     if (ct == ControlType.Hyperlink) continue; // a link's text child is the same name again
                     if (ct == ControlType.Button) continue;
