@@ -67,8 +67,8 @@ namespace Syrinix.Services
             {
                 // The size moves only if the replacement offers it, and never overwrites a size
                 // already chosen for the replacement. The old entry is dropped either way.
-                if (Value.ContextSizes.TryGetValue(Assets.UiText.OriginalModelId(), out var coder) && ModelCatalog.Get(Assets.UiText.ReplacementModelId()).Contexts.Contains(coder))
-                    Value.ContextSizes.TryAdd(Assets.UiText.ReplacementModelId(), coder);
+                if (Value.ContextSizes.TryGetValue(Assets.UiText.OriginalModelId(), out var oldContext) && ModelCatalog.Get(Assets.UiText.ReplacementModelId()).Contexts.Contains(oldContext))
+                    Value.ContextSizes.TryAdd(Assets.UiText.ReplacementModelId(), oldContext);
                 Value.ContextSizes.Remove(Assets.UiText.OriginalModelId());
                 if (Value.StartupModel == Assets.UiText.OriginalModelId()) Value.StartupModel = Assets.UiText.ReplacementModelId();
                 if (Value.ActiveModel == Assets.UiText.OriginalModelId()) Value.ActiveModel = Assets.UiText.ReplacementModelId();
@@ -78,8 +78,8 @@ namespace Syrinix.Services
             // This step does for the other retired model what step 6 does.
             if (Value.SettingsVersion < 7)
             {
-                if (Value.ContextSizes.TryGetValue(Assets.UiText.RetiredModelId(), out var a3b) && ModelCatalog.Get(Assets.UiText.ReplacementModelId()).Contexts.Contains(a3b))
-                    Value.ContextSizes.TryAdd(Assets.UiText.ReplacementModelId(), a3b);
+                if (Value.ContextSizes.TryGetValue(Assets.UiText.RetiredModelId(), out var retiredContext) && ModelCatalog.Get(Assets.UiText.ReplacementModelId()).Contexts.Contains(retiredContext))
+                    Value.ContextSizes.TryAdd(Assets.UiText.ReplacementModelId(), retiredContext);
                 Value.ContextSizes.Remove(Assets.UiText.RetiredModelId());
                 if (Value.StartupModel == Assets.UiText.RetiredModelId()) Value.StartupModel = Assets.UiText.ReplacementModelId();
                 if (Value.ActiveModel == Assets.UiText.RetiredModelId()) Value.ActiveModel = Assets.UiText.ReplacementModelId();
