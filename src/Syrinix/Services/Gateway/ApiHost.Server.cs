@@ -136,28 +136,28 @@ private async Task ReportFailureAsync(HttpContext context, Stopwatch watch, Http
 	scope.CancellationSource = CancellationTokenSource.CreateLinkedTokenSource(scope.Token);
 	try
 	{
-		Task writerTask = Task.CompletedTask;
+		Task heartbeatTask = Task.CompletedTask;
 		double contextUsedFraction = 0.0;
 		try
 		{
 			try
 			{
 				await scope.WriteChunk(writer.StartMessage());
-				writerTask = Task.Run(scope.RunHeartbeat, scope.CancellationSource.Token);
+				heartbeatTask = Task.Run(scope.RunHeartbeat, scope.CancellationSource.Token);
 				await using Stream upstreamStream = await upstream.Content.ReadAsStreamAsync(scope.Token);
 				using StreamReader reader = new StreamReader(upstreamStream, Encoding.UTF8);
-				while (await reader.ReadLineAsync(scope.Token) is string _text)
+				while (await reader.ReadLineAsync(scope.Token) is string line)
 				{
 					// Lines without the expected prefix, malformed JSON and non-object payloads
 					// are skipped.
-					if (!_text.StartsWith(Assets.UiText.Bhk(), StringComparison.Ordinal))
+					if (!line.StartsWith(Assets.UiText.Bhk(), StringComparison.Ordinal))
 					{
 						continue;
 					}
 					JsonObject? parsed;
 					try
 					{
-						parsed = JsonNode.Parse(_text.Substring(6)) as JsonObject;
+						parsed = JsonNode.Parse(line.Substring(6)) as JsonObject;
 					}
 					catch (JsonException)
 					{
@@ -167,7 +167,7 @@ private async Task ReportFailureAsync(HttpContext context, Stopwatch watch, Http
 					{
 						continue;
 					}
-					if (parsed[Assets.UiText.aDQ()]?[Assets.UiText.aDr()] is JsonValue { } _val && _val.TryGetValue<double>(out var promptTokens))
+					if (parsed[Assets.UiText.aDQ()]?[Assets.UiText.aDr()] is JsonValue { } promptTokensNode && promptTokensNode.TryGetValue<double>(out var promptTokens))
 					{
 						// The last value seen in the stream wins.
 						contextUsedFraction = promptTokens;
@@ -189,7 +189,7 @@ private async Task ReportFailureAsync(HttpContext context, Stopwatch watch, Http
 			scope.CancellationSource.Cancel();
 			try
 			{
-				await writerTask;
+				await heartbeatTask;
 			}
 			catch
 			{
