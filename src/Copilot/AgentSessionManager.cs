@@ -92,9 +92,9 @@ internal sealed class AgentSessionManager : IDisposable
         get { lock (_sessions) return _sessions.ToList(); }
     }
 
-    public TerminalSession? FindById(int r)
+    public TerminalSession? FindById(int id)
     {
-        lock (_sessions) return _sessions.FirstOrDefault(e => e.Id == r);
+        lock (_sessions) return _sessions.FirstOrDefault(e => e.Id == id);
     }
 
     /// <summary>
@@ -131,13 +131,13 @@ internal sealed class AgentSessionManager : IDisposable
 
     private static string? FindBundled()
     {
-        string complete = Path.Combine(AppPaths.InstallDir, UiText.aQY(), UiText.aqa());
-        if (File.Exists(complete)) return complete;
-        string? studio = AppPaths.DevRoot is { } git ? Path.Combine(git, UiText.QB(), UiText.aqB(), UiText.aQY()) : null;
-        if (studio == null || !Directory.Exists(studio)) return null;
+        string besideApp = Path.Combine(AppPaths.InstallDir, UiText.aQY(), UiText.aqa());
+        if (File.Exists(besideApp)) return besideApp;
+        string? versionsDir = AppPaths.DevRoot is { } devRoot ? Path.Combine(devRoot, UiText.QB(), UiText.aqB(), UiText.aQY()) : null;
+        if (versionsDir == null || !Directory.Exists(versionsDir)) return null;
         // Of the subfolders holding the executable, the one with the highest version-named folder
         // wins; names that do not parse rank as 0.0.
-        return Directory.GetDirectories(studio).Select(e => Path.Combine(e, UiText.aqa())).Where(File.Exists).OrderByDescending(e => Version.TryParse(Path.GetFileName(Path.GetDirectoryName(e)), out Version? v) ? v : new Version()).FirstOrDefault();
+        return Directory.GetDirectories(versionsDir).Select(e => Path.Combine(e, UiText.aqa())).Where(File.Exists).OrderByDescending(e => Version.TryParse(Path.GetFileName(Path.GetDirectoryName(e)), out Version? v) ? v : new Version()).FirstOrDefault();
     }
 
     private static string? FindInstalled()
@@ -148,12 +148,12 @@ internal sealed class AgentSessionManager : IDisposable
 
     public static string? FindGitBashPath()
     {
-        foreach (string c in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UiText.aqD()) })
+        foreach (string baseDir in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UiText.aqD()) })
         {
-            string g = Path.Combine(c, UiText.aqd(), UiText.aqC(), UiText.aqE());
+            string bashPath = Path.Combine(baseDir, UiText.aqd(), UiText.aqC(), UiText.aqE());
             // A special folder that does not exist comes back empty, and combining it would give a
             // relative path, so it is skipped.
-            if (c.Length > 0 && File.Exists(g)) return g;
+            if (baseDir.Length > 0 && File.Exists(bashPath)) return bashPath;
         }
         string? exe = FindOnPath(UiText.aqe());
         if (exe == null) return null;
@@ -173,7 +173,7 @@ internal sealed class AgentSessionManager : IDisposable
     }
 
     //Quotes an argument for the command line.
-    private static string QuoteArgument(string r) => UiText.TP() + r.Replace(UiText.TP(), UiText.aqH()) + UiText.TP();
+    private static string QuoteArgument(string argument) => UiText.TP() + argument.Replace(UiText.TP(), UiText.aqH()) + UiText.TP();
 
     //Environment variables for a session: the fresh registry environment, else this process's own.
     internal static Dictionary<string, string> BuildEnvironment()
