@@ -26,14 +26,14 @@ public partial class KnowledgePage : ComponentBase, IDisposable
     private ModelManager Models { get; set; }
 
     [Inject]
-    private KnowledgeService K { get; set; }
+    private KnowledgeService Knowledge { get; set; }
     private const string ImportFilter =
         "Documents and images|*.pdf;*.docx;*.pptx;*.xlsx;*.epub;*.html;*.htm;*.txt;*.md;*.markdown;*.csv;*.json;*.xml;"
         + "*.rtf;*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.webp;"
         + "*.py;*.cs;*.js;*.ts;*.java;*.cpp;*.c;*.h;*.go;*.rs;*.sql;*.yaml;*.yml;*.log|All files|*.*";
     protected override void OnInitialized()
     {
-        K.Changed += OnChanged;
+        Knowledge.Changed += OnChanged;
         Engine.Changed += OnChanged;
         Models.Changed += OnChanged;
         Refresh();
@@ -43,7 +43,7 @@ public partial class KnowledgePage : ComponentBase, IDisposable
     {
         // dropRef only has a Context once the drop zone has rendered, and the drop zone is
         // rendered only while the store is available.
-        if (K.Available && dropRef.Context is not null)
+        if (Knowledge.Available && dropRef.Context is not null)
         {
             // One reference is reused across renders and released in Dispose.
             selfRef ??= DotNetObjectReference.Create(this);
@@ -85,14 +85,14 @@ public partial class KnowledgePage : ComponentBase, IDisposable
 
     private void Refresh()
     {
-        if (!K.Available)
+        if (!Knowledge.Available)
             return;
-        collections = K.Store.Collections();
+        collections = Knowledge.Store.Collections();
         // If the filtered collection has gone, fall back to showing all documents.
         if (activeCollection is long id && collections.All(c => c.Id != id))
             activeCollection = null; // the one filtered to no longer exists
-        docs = K.Store.Documents(activeCollection, null);
-        stats = K.Store.Stats();
+        docs = Knowledge.Store.Documents(activeCollection, null);
+        stats = Knowledge.Store.Stats();
     }
     /// <summary>Where a freshly imported file lands: the collection currently being viewed, else the first one.</summary>
     private long TargetCollection
@@ -115,7 +115,7 @@ public partial class KnowledgePage : ComponentBase, IDisposable
         if (c.Documents > 0 && !await MainWindow.ConfirmAsync($"Delete “{c.Name}” and its {c.Documents} imported "
                                                               + "documents? This can’t be undone."))
             return;
-        K.DeleteCollection(id);
+        Knowledge.DeleteCollection(id);
         activeCollection = null;
         Refresh();
     }
@@ -124,14 +124,14 @@ public partial class KnowledgePage : ComponentBase, IDisposable
     {
         var paths = await MainWindow.PickFilesAsync(ImportFilter);
         if (paths is not null)
-            Import(K.Import(paths, TargetCollection));
+            Import(Knowledge.Import(paths, TargetCollection));
     }
 
     private async Task ChooseFolderAsync()
     {
         var f = await MainWindow.PickFolderAsync("Import from folder", null);
         if (f is not null)
-            Import(K.Import([f], TargetCollection));
+            Import(Knowledge.Import([f], TargetCollection));
     }
 
     private void Import(KnowledgeService.ImportResult r)
@@ -156,7 +156,7 @@ public partial class KnowledgePage : ComponentBase, IDisposable
             // If the stream goes past max, the read throws; the catch below counts it as a failed
             // drop.
             await using var read = await data.OpenReadStreamAsync(max);
-            var note = await K.ImportStreamAsync(name, read, size, TargetCollection);
+            var note = await Knowledge.ImportStreamAsync(name, read, size, TargetCollection);
             if (note is null) dropShown++; else { dropFailed++; Ui.Notify(note); }
         }
         catch (Exception e)
@@ -220,8 +220,8 @@ public partial class KnowledgePage : ComponentBase, IDisposable
             Ui.Notify(Text.CollectionAlreadyExists);
             return;
         }
-        activeCollection = K.Store.AddCollection(name);
-        K.Notify();
+        activeCollection = Knowledge.Store.AddCollection(name);
+        Knowledge.Notify();
         Refresh();
     }
 
@@ -240,7 +240,7 @@ public partial class KnowledgePage : ComponentBase, IDisposable
         searchError = null;
         var sw = Stopwatch.StartNew();
         // Scope is the viewed collection's or "all", with at most 12 hits.
-        try { hits = await K.SearchAsync(search.Trim(), activeCollection is long id ? KnowledgeService.CollectionScope(id) : "all", 12, CancellationToken.None); }
+        try { hits = await Knowledge.SearchAsync(search.Trim(), activeCollection is long id ? KnowledgeService.CollectionScope(id) : "all", 12, CancellationToken.None); }
         catch (Exception e) { searchError = e.Message; hits = null; }
         // The elapsed time is recorded for failed searches too.
         searchMs = sw.ElapsedMilliseconds;
@@ -292,7 +292,7 @@ public partial class KnowledgePage : ComponentBase, IDisposable
     public void Dispose()
     {
         // Unsubscribe so the services stop calling into a disposed page.
-        K.Changed -= OnChanged;
+        Knowledge.Changed -= OnChanged;
         Engine.Changed -= OnChanged;
         Models.Changed -= OnChanged;
         pulse?.Dispose();
