@@ -51,18 +51,18 @@ public static partial class Chunker
         return chunks;
     }
 
-    private static string Normalize(string f)
+    private static string Normalize(string text)
     {
-        f = f.Replace("\uFEFF", "").Replace('\r', '\n').Replace('\u00A0', ' ');
-        f = WS().Replace(f, " ");
+        text = text.Replace("\uFEFF", "").Replace('\r', '\n').Replace('\u00A0', ' ');
+        text = WS().Replace(text, " ");
         // Three or more line breaks shrink to one blank line, the exact separator Units splits on.
-        f = BLK().Replace(f, "\n\n");
-        return f.Trim();
+        text = BLK().Replace(text, "\n\n");
+        return text.Trim();
     }
 
-    private static IEnumerable<string> Units(string f)
+    private static IEnumerable<string> Units(string text)
     {
-        foreach (var raw in f.Split("\n\n"))
+        foreach (var raw in text.Split("\n\n"))
         {
             var p = raw.Trim(); if (p.Length == 0) continue;
             if (EstimateTokens(p) <= MaxTokens) { yield return p; continue; }
@@ -80,9 +80,9 @@ public static partial class Chunker
         }
     }
 
-    private static IEnumerable<string> FixedLengthSlices(string f)
+    private static IEnumerable<string> FixedLengthSlices(string text)
     {
-        var s = f.Trim();
+        var s = text.Trim();
         // The slice length is about TargetTokens' worth of characters, at least 200: 2000 Latin
         // chars estimate 500 tokens, giving 2000*380/500 = 1520.
         int maxLen = Math.Max(200, s.Length * TargetTokens / Math.Max(1, EstimateTokens(s)));
