@@ -267,11 +267,11 @@ public class BatchPage : ComponentBase, IDisposable
     /// </summary>
     private void Template(BatchTemplate pick)
     {
-        var u = BatchJob.FromTemplate(pick);
-        u.Skip = Runner.Spec.Skip;   // keep the columns you're already skipping
-        u.Thinking = Runner.Spec.Thinking;
-        u.Refine = Refiner.Clamp(Runner.Spec.Refine);
-        Runner.SetSpec(u);
+        var spec = BatchJob.FromTemplate(pick);
+        spec.Skip = Runner.Spec.Skip;   // keep the columns you're already skipping
+        spec.Thinking = Runner.Spec.Thinking;
+        spec.Refine = Refiner.Clamp(Runner.Spec.Refine);
+        Runner.SetSpec(spec);
     }
 
     private void Save()
