@@ -35,15 +35,15 @@ public sealed class ModelManager
     public ModelManager(SettingsService cfg)
     {
         _cfg = cfg;
-        var origins = LoadManifest();
+        var manifest = LoadManifest();
         // A catalog model missing from the manifest still gets a pack, built with null files and
         // null installed.
-        _packs = ModelCatalog.All.Select(_ =>
-                origins.TryGetValue(_.Id, out var o) ? new ModelPack(cfg, _, o.Files, o.Installed)
-                                                     : new ModelPack(cfg, _, null, null))
+        _packs = ModelCatalog.All.Select(info =>
+                manifest.TryGetValue(info.Id, out var o) ? new ModelPack(cfg, info, o.Files, o.Installed)
+                                                         : new ModelPack(cfg, info, null, null))
             .ToList();
-        _embedding = origins.TryGetValue(ModelCatalog.Embedding.Id, out var eo)
-            ? new ModelPack(cfg, ModelCatalog.Embedding, eo.Files, eo.Installed)
+        _embedding = manifest.TryGetValue(ModelCatalog.Embedding.Id, out var embeddingEntry)
+            ? new ModelPack(cfg, ModelCatalog.Embedding, embeddingEntry.Files, embeddingEntry.Installed)
             : new ModelPack(cfg, ModelCatalog.Embedding, null, null);
         // forward each pack's own events, so subscribers don't need a handler per pack
         foreach (var p in Packs.Append(Embedding))
@@ -61,10 +61,10 @@ public sealed class ModelManager
     /// <summary>The catalog model with that id, else the first catalog entry (so the settings can never
     /// name a model the app no longer ships).</summary>
     public ModelPack Get(string id)
-        => Packs.FirstOrDefault(_ => _.Info.Id == id) ?? Packs[0];
+        => Packs.FirstOrDefault(pack => pack.Info.Id == id) ?? Packs[0];
 
     /// <summary>True if any catalog chat model is on disk — the menu's "no model" marker.</summary>
-    public bool AnyPresent => Packs.Any(_ => _.Present);
+    public bool AnyPresent => Packs.Any(pack => pack.Present);
 
     /// <summary>Every model this manager can account for: the chat models plus the embedding model.</summary>
     public IEnumerable<ModelPack> All => Packs.Append(Embedding);
@@ -158,7 +158,7 @@ public sealed class ModelManager
     /// <summary>The downloaded models whose files lie outside the model folder, in catalog order (chat
     /// models first, then the embedding) — the rows the move panel draws and offers to move.</summary>
     public IReadOnlyList<ModelPack> Elsewhere()
-        => All.Where(_ => _.Elsewhere).ToList();
+        => All.Where(pack => pack.Elsewhere).ToList();
 
     /// <summary>Asks the move to stop at the next read; the part copied so far is removed. No-op when idle.</summary>
     public void CancelMove() => _moveCancel?.Cancel();
@@ -175,12 +175,12 @@ public sealed class ModelManager
     {
         // A second move, or a move while a download writes into these folders, would race on the
         // same files.
-        if (Moving || All.Any(_ => _.Downloading)) return;
+        if (Moving || All.Any(pack => pack.Downloading)) return;
 
         var dest = _cfg.ModelFolder;
-        var files = Elsewhere().SelectMany(_ => _.Files.Select(f
-            => ( path: f.Locate(_.ModelsDir) ?? Path.Combine(_.ModelsDir, f.Name), f )))
-            .DistinctBy(_ => _.path, StringComparer.OrdinalIgnoreCase).ToList();
+        var files = Elsewhere().SelectMany(pack => pack.Files.Select(f
+            => ( path: f.Locate(pack.ModelsDir) ?? Path.Combine(pack.ModelsDir, f.Name), f )))
+            .DistinctBy(file => file.path, StringComparer.OrdinalIgnoreCase).ToList();
         // With nothing to move, the state and the previous status are left as they were.
         if (files.Count == 0) return;
 
@@ -189,7 +189,7 @@ public sealed class ModelManager
         Moving = true;
         MoveError = null;
         MoveDone = 0;
-        MoveTotal = files.Sum(_ => _.f.Size);
+        MoveTotal = files.Sum(file => file.f.Size);
         _moveCancel = new CancellationTokenSource();
         var ct = _moveCancel.Token;
         var copied = new List<string>();
@@ -201,8 +201,8 @@ public sealed class ModelManager
                 throw new IOException($"Can't write to {dest}. Choose another Model folder in the Settings.");
 
             // Only files coming from another drive take new space there; a rename takes none.
-            var bytes = files.Where(_ => !same_drive(_.path, dest))
-                             .Sum(_ => _.f.Size);
+            var bytes = files.Where(file => !SameDrive(file.path, dest))
+                             .Sum(file => file.f.Size);
             var free = FreeSpace(dest);
             // A negative free-space value means the drive couldn't be queried; the check is then
             // skipped rather than blocking the move.
@@ -228,7 +228,7 @@ public sealed class ModelManager
                     if (!Delete(src))                   // already there: only the delete was lost
                         copied.Add(src);                // it can't be deleted: keep it, as a duplicate
                 }
-                else if (same_drive(src, dest))
+                else if (SameDrive(src, dest))
                 {
                     // The token only keeps the task from starting; once the rename runs it
                     // completes.
@@ -315,7 +315,7 @@ public sealed class ModelManager
     }
 
     /// <summary>True when both paths share the same root — the case where a move is a rename.</summary>
-    private static bool same_drive(string a, string b)
+    private static bool SameDrive(string a, string b)
         => string.Equals(Path.GetPathRoot(Path.GetFullPath(a)), Path.GetPathRoot(Path.GetFullPath(b)),
                          StringComparison.OrdinalIgnoreCase);
 
@@ -353,16 +353,16 @@ public sealed class ModelManager
                     // marks a file of that name Bundled.
                     var llama = f.TryGetProperty("llamaFile", out var lf)
                       && lf.ValueKind == JsonValueKind.True
-                        || @default.Any(_ => _.Bundled && _.Name == name);
+                        || @default.Any(catalogFile => catalogFile.Bundled && catalogFile.Name == name);
                     // The catalog entry matches by current or old name; the manifest name is
                     // dropped from OldNames so a file isn't its own old name.
-                    var match = @default.FirstOrDefault(_ => _.Name == name || _.OldNames.Contains(name));
+                    var match = @default.FirstOrDefault(catalogFile => catalogFile.Name == name || catalogFile.OldNames.Contains(name));
                     return new ModelFile(name,
                         f.GetProperty("size").GetInt64(),
                         f.TryGetProperty("hash", out var h) ? h.GetString() : null,
                         f.TryGetProperty("url", out var u) ? u.GetString() : null,
                         llama) { Label = match?.Label,
-                                 OldNames = match?.OldNames.Where(_ => _ != name).ToArray() ?? Array.Empty<string>() };
+                                 OldNames = match?.OldNames.Where(oldName => oldName != name).ToArray() ?? Array.Empty<string>() };
                 }).ToList();
                 // A later entry with the same id replaces an earlier one.
                 all[id] = (files, e.TryGetProperty("installed", out var o) ? o.GetString() : null);
