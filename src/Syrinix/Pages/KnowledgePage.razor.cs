@@ -225,10 +225,10 @@ public partial class KnowledgePage : ComponentBase, IDisposable
         Refresh();
     }
 
-    private void SearchKey(KeyboardEventArgs e)
+    private async Task SearchKey(KeyboardEventArgs e)
     {
         if (e.Key == "Enter")
-            _ = RunSearch();
+            await RunSearch();
     }
 
     private async Task RunSearch()
@@ -245,7 +245,6 @@ public partial class KnowledgePage : ComponentBase, IDisposable
         // The elapsed time is recorded for failed searches too.
         searchMs = sw.ElapsedMilliseconds;
         searching = false;
-        StateHasChanged();
     }
 
     private static void Open(string path)
