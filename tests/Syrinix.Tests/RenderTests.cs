@@ -84,4 +84,20 @@ public class RenderTests
 
         Assert.True(new SettingsService().Value.StartsDark(() => false));
     }
+
+    [Fact]
+    public async Task TheOffChoiceForKeptConversationsKeepsWhatTheNotebookHolds()
+    {
+        await using var services = Services(sc => sc.AddSingleton<IJSRuntime, NoScript>());
+        var store = services.GetRequiredService<CopilotService>().Store!;
+        var kept = store.AddMoment(DateTime.Now.AddDays(-1), DateTime.Now, "mail", "Mail", "Inbox", "", "", "", null);
+
+        using var renderer = new Renderer(services);
+        var page = await renderer.Show<Syrinix.Pages.AnywherePage>();
+        // The "Off" button of "forget conversations after".
+        await renderer.Dispatcher.InvokeAsync(() => typeof(Syrinix.Pages.AnywherePage)
+            .GetMethod("SetHistoryDays", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(page, [0]));
+
+        Assert.Contains(store.Recent(100), m => m.Id == kept);
+    }
 }

@@ -156,7 +156,6 @@ public partial class AnywherePage : ComponentBase, IDisposable
         Cfg.Value.CopilotHistoryDays = value;
         Cfg.Save();
         if (value > 0) Any.Copilot.Store?.Forget(value);
-        else Any.Copilot.Store?.Forget(0);
         LoadMoments();
     }
 
