@@ -273,7 +273,7 @@ public sealed class SearchEngines(HeadlessBrowser browser)
         foreach (var a in doc.QuerySelectorAll("a"))
         {
             var r = a.Closest("li,div");
-            var href = r?.GetAttribute("href");
+            var href = a.GetAttribute("href");
             if (r is null || href is null) continue;
             if (href.StartsWith("/y.js?ad_domain=") && Uri.TryCreate("https://www.bing.com" + href,
                     UriKind.Absolute, out var absolute))
