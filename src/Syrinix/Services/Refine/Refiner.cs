@@ -390,7 +390,7 @@ public sealed class Refiner
     private static bool ThinkingMlx(JsonObject request)
     {
         var fields = request["model_params"] as JsonObject;
-        var flag = request["stream"] ?? fields?["stream"];
+        var flag = request["enable_thinking"] ?? fields?["enable_thinking"];
         var model = request["pinned_model"] ?? fields?["pinned_model"];
         string? kind = model is JsonValue value && value.TryGetValue(out string? text) ? text.ToLowerInvariant() : null;
         // "none" wins over an explicit flag.
