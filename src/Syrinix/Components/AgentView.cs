@@ -215,7 +215,14 @@ namespace Syrinix.Components
                             __builder.CloseElement();
                             __builder.CloseElement();
                             __builder.AddMarkupContent(68, "\r\n                                ");
-                            __builder.AddMarkupContent(69, "<textarea class=\"auto\" rows=\"3\" placeholder=\"Your answer…\"></textarea>");
+                            __builder.OpenElement(69, "textarea");
+                            __builder.AddAttribute(245, "class", "auto");
+                            __builder.AddAttribute(246, "rows", "3");
+                            __builder.AddAttribute(247, "placeholder", "Your answer…");
+                            __builder.AddAttribute(248, "value", BindConverter.FormatValue(question));
+                            __builder.AddAttribute(249, "oninput", EventCallback.Factory.CreateBinder(this, __value => question = __value, question));
+                            __builder.SetUpdatesAttributeName("value");
+                            __builder.CloseElement();
                             // The code preview appears only when the pending step carries code.
                             var code = ask.Code;
                             if (code != null)
@@ -239,7 +246,8 @@ namespace Syrinix.Components
                             __builder.AddAttribute(80, "class", "btnrow");
                             __builder.OpenElement(81, "button");
                             __builder.AddAttribute(82, "class", "pri");
-                            __builder.AddAttribute(83, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Any.CompleteAgentDecision("y")));
+                            // A typed answer is sent as the user's words; an empty box approves.
+                            __builder.AddAttribute(83, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () => { if (question.Trim().Length > 0) await Answer(); else Any.CompleteAgentDecision("y"); }));
                             __builder.OpenComponent<global::Syrinix.Components.Icon>(84);
                             __builder.AddComponentParameter(85, "Name", "send");
                             __builder.AddComponentParameter(86, "Size", 13);
